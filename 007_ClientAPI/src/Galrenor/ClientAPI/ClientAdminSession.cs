@@ -1,0 +1,114 @@
+using System;
+
+namespace Galrenor.ClientAPI
+{
+	public partial class ClientAdminSession : IDisposable
+	{
+		private unsafe CCriticalSection* _lock;
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+
+		/// MarshalSTR used
+		unsafe public string GetTKSessionQueryString(Int32 queryid, Int32 attrid)
+		{
+			// None of these calls pass an instance handle, so every ClientAdminSession instance
+			// works on the same native state. The returned BSTR is converted to a managed string.
+			return System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)Module1.ClientAdminSession_GetTKSessionQueryString(queryid, attrid));
+		}
+
+		/// <!-- 
+		/// Initialize a thread with respect to COM use. Must be called before any
+		/// object and API call, and for each thread using any object or call of the API.
+		/// -->
+		unsafe public static void InitializeThreadAccess()
+		{
+			Module1.ClientAdminSession_InitializeThreadAccess();
+		}
+
+		/// <!-- 
+		/// Uninitialize a thread.
+		/// -->
+		unsafe public static void UninitializeThreadAccess()
+		{
+			// Call this on the same thread that called InitializeThreadAccess.
+			Module1.ClientAdminSession_UninitializeThreadAccess();
+		}
+
+		unsafe public Int32 GetNumTKSessionAttributes(Int32 sessionid)
+		{
+			return Module1.ClientAdminSession_GetNumTKSessionAttributes(sessionid);
+		}
+
+		unsafe public Int32 CreateTKSessionQuery(Int32 sessionid)
+		{
+			return Module1.ClientAdminSession_CreateTKSessionQuery(sessionid);
+		}
+
+		unsafe public Int32 AddTKSessionQueryAttribute(Int32 queryid, string name)
+		{
+			return Module1.ClientAdminSession_AddTKSessionQueryAttribute(queryid, name);
+		}
+
+		unsafe public Boolean DestroyTKSessionQuery(Int32 queryid)
+		{
+			// A nonzero native result maps to true, and zero maps to false.
+			return Module1.ClientAdminSession_DestroyTKSessionQuery(queryid) == 0 ? false : true;
+		}
+
+		unsafe public Int32 UpdateTKSessionQueryValues(Int32 queryid)
+		{
+			return Module1.ClientAdminSession_UpdateTKSessionQueryValues(queryid);
+		}
+
+		unsafe public Int32 GetTKSessionQueryInt(Int32 queryid, Int32 attrid)
+		{
+			return Module1.ClientAdminSession_GetTKSessionQueryInt(queryid, attrid);
+		}
+
+		unsafe public void SetTKSessionQueryString(Int32 queryid, Int32 attrid, System.String value)
+		{
+			Module1.ClientAdminSession_SetTKSessionQueryString(queryid, attrid, value);
+		}
+
+		unsafe public void SetTKSessionQueryInt(Int32 queryid, Int32 attrid, Int32 value)
+		{
+			Module1.ClientAdminSession_SetTKSessionQueryInt(queryid, attrid, value);
+		}
+
+		unsafe public void UpdateTKSessionInfo()
+		{
+			Module1.ClientAdminSession_UpdateTKSessionInfo();
+		}
+
+		unsafe public void SetHost(string host, Int32 port, string loginid)
+		{
+			Module1.ClientAdminSession_SetHost(host, port, loginid);
+		}
+
+		unsafe public Boolean IsHostVisible()
+		{
+			// Same mapping: any nonzero result means the host is visible.
+			return Module1.ClientAdminSession_IsHostVisible() == 0 ? false : true;
+		}
+
+		[System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
+		unsafe protected virtual void Dispose(bool disposing)
+		{
+			// Both branches run the same release. Unlike ClientSession, disposing here never
+			// uninitializes thread access.
+			if (disposing)
+			{
+				// Free managed resources
+				release_managed();
+			}
+			else
+			{
+				release_managed();
+			}
+		}
+	}
+}

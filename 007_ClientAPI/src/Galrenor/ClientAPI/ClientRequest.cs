@@ -1,0 +1,81 @@
+using System;
+
+namespace Galrenor.ClientAPI
+{
+	/// <!-- 
+	/// This class represents a single request. An object of this class must be used 
+	/// to open any type of request.
+	/// -->
+	public partial class ClientRequest : IDisposable
+	{
+		private unsafe void* _handle;
+		private unsafe CCriticalSection* _lock;
+		private Int32 m_EventQueueMode;
+
+		internal unsafe void* get_handle()
+		{
+			return this._handle;
+		}
+
+		internal Boolean m_EventMappingInstalled = false;
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+
+		[System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
+		unsafe protected virtual void Dispose(Boolean disposing)
+		{
+			// Both branches run the same release, so Dispose(false) frees what Dispose(true)
+			// frees.
+			if (disposing)
+			{
+				// Free managed resources
+				release_managed();
+			}
+			else
+			{
+				release_managed();
+			}
+		}
+
+		private RequestReplyEventHandler RequestReply__;
+
+		public event RequestReplyEventHandler RequestReply
+		{
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+			add
+			{
+				RequestReply__ = (RequestReplyEventHandler)Delegate.Combine(RequestReply__, value);
+			}
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+			remove
+			{
+				RequestReply__ = (RequestReplyEventHandler)Delegate.Remove(RequestReply__, value);
+			}
+		}
+
+		[System.Runtime.CompilerServices.SpecialName]
+		protected void raise_RequestReply(string value0, Int16 value1, MessageData value2)
+		{
+			RequestReplyEventHandler handler__;
+			if ((handler__ = this.RequestReply__) != null)
+				handler__(value0, value1, value2);
+		}
+
+		unsafe internal void RequestReplyArrived(char* name, Int16 messageType, MessageData messageData)
+		{
+			// name must point to a null-terminated UTF-16 string. It is copied before any handler
+			// runs.
+			string reqname = new string(name);
+			
+			RequestReplyEventHandler handler;
+			// Handlers run synchronously in subscription order, and the first exception stops the
+			// rest.
+			if ((handler = RequestReply__) != null)
+					handler(reqname, messageType, messageData);
+		}
+	}
+}

@@ -1,0 +1,141 @@
+using System;
+using System.Collections;
+
+namespace Galrenor.ClientAPI
+{
+	/// <summary>
+	/// Wraps one native array handle. Every accessor throws ApplicationException once Dispose has
+	/// cleared the handle.
+	/// </summary>
+	public class MessageFieldArray : IDisposable, IEnumerable
+	{
+		private unsafe void* _handle;
+		private ArrayEnumerator mEnumerator;
+
+		internal unsafe MessageFieldArray(void* handle)
+		{
+			// The handle must be set before the enumerator is built, because the enumerator's
+			// constructor reads the count and element type through this object. A null handle
+			// therefore makes construction throw.
+			_handle = handle;
+			this.mEnumerator = new ArrayEnumerator(this, Module1.MessageFieldArray_GetEnumerator(_handle));
+		}
+
+		unsafe public Int16 GetElementDataType()
+		{
+			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
+			return Module1.MessageFieldArray_GetElementDataType(_handle);
+		}
+
+		unsafe public short ElementDataType
+		{
+			get
+			{
+				return GetElementDataType();
+			}
+		}
+
+		unsafe public Int32 GetElementDataSize()
+		{
+			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
+			return Module1.MessageFieldArray_GetElementDataSize(_handle);
+		}
+
+		unsafe public Int32 ElementDataSize
+		{
+			get
+			{
+				return GetElementDataSize();
+			}
+		}
+
+		unsafe public Int32 GetCount()
+		{
+			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
+			return Module1.MessageFieldArray_GetCount(_handle);
+		}
+
+		unsafe public Int32 Count
+		{
+			get
+			{
+				return GetCount();
+			}
+		}
+
+		/// <summary>
+		/// Each call wraps a new native record handle in a MessageData that releases it on its own
+		/// Dispose.
+		/// </summary>
+		unsafe public MessageData GetRecordAt(Int32 index)
+		{
+			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
+			return new MessageData(Module1.MessageFieldArray_GetRecordAt(_handle, index));
+		}
+
+		unsafe public System.String GetStringAt(Int32 index)
+		{
+			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
+			char* r__ = Module1.MessageFieldArray_GetStringAt(_handle, index);
+			// The text is copied into a managed string before the BSTR is freed. Swapping these
+			// two lines would read freed memory.
+			string ret__ = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)r__);
+			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)r__);
+			return ret__;
+		}
+
+		unsafe public Int64 GetInt64At(Int32 index)
+		{
+			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
+			return Module1.MessageFieldArray_GetInt64At(_handle, index);
+		}
+
+		unsafe public Double GetDoubleAt(Int32 index)
+		{
+			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
+			return Module1.MessageFieldArray_GetDoubleAt(_handle, index);
+		}
+
+		/// <summary>
+		/// Every call returns the same enumerator, so repeated or nested loops share one position.
+		/// Call Reset before a second pass, or MoveNext stays false.
+		/// </summary>
+		unsafe public virtual IEnumerator GetEnumerator()
+		{
+			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
+			return mEnumerator;
+		}
+
+		private unsafe void release_managed()
+		{
+			// The enumerator is emptied before the array handle it was obtained from is released.
+			// Nulling the handle afterwards makes a second Dispose a no-op.
+			if (this.mEnumerator != null) ((IDisposable)this.mEnumerator).Dispose();
+			if (_handle != null)
+			{
+				Module1.MessageFieldArray_Release(_handle);
+				_handle = null;
+			}
+		}
+
+		[System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
+		unsafe protected virtual void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				// Free managed resources
+				release_managed();
+			}
+			else
+			{
+				release_managed();
+			}
+		}
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+}

@@ -1,0 +1,127 @@
+using System;
+
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 30), System.Runtime.CompilerServices.NativeCppClass]
+internal struct OpaqueBlock30
+{
+	private Int64 _value;
+}
+
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 34), System.Runtime.CompilerServices.NativeCppClass]
+internal struct OpaqueBlock34
+{
+	private Int64 _value;
+}
+
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 39), System.Runtime.CompilerServices.NativeCppClass]
+internal struct OpaqueBlock39
+{
+	private Int64 _value;
+}
+
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 53), System.Runtime.CompilerServices.NativeCppClass]
+internal struct OpaqueBlock53
+{
+	private Int64 _value;
+}
+
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 84), System.Runtime.CompilerServices.NativeCppClass]
+internal struct OpaqueBlock84
+{
+	private Int64 _value;
+}
+
+/// <summary>
+/// These three use a 4-byte field, so they take 4-byte alignment instead of 8.
+/// </summary>
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 20), System.Runtime.CompilerServices.NativeCppClass]
+internal struct OpaqueBlock20
+{
+	private Int32 _value;
+}
+
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 28), System.Runtime.CompilerServices.NativeCppClass]
+internal struct OpaqueBlock28
+{
+	private Int32 _value;
+}
+
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 12), System.Runtime.CompilerServices.NativeCppClass]
+internal struct OpaqueBlock12
+{
+	private Int32 _value;
+}
+
+/// <summary>
+/// The names follow native class names. The layout has to match the native definition exactly,
+/// because native code reads and writes these blocks directly.
+/// </summary>
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 112), System.Runtime.CompilerServices.NativeCppClass]
+internal struct @CArchive
+{
+	private Int64 _value;
+}
+
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 56), System.Runtime.CompilerServices.NativeCppClass]
+internal struct @CCriticalSection
+{
+	private Int64 _value;
+}
+
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 16), System.Runtime.CompilerServices.NativeCppClass]
+internal struct @CDumpContext
+{
+	private Int64 _value;
+}
+
+/// <summary>
+/// The nested types are laid out independently of the outer struct; their sizes are not part of the
+/// outer 56 bytes unless native code embeds them.
+/// </summary>
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 56), System.Runtime.CompilerServices.NativeCppClass]
+internal struct WeakHandleTable
+{
+	private Int64 _value;
+	
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 32), System.Runtime.CompilerServices.NativeCppClass]
+	internal struct CAssoc
+	{
+		private Int64 _value;
+	}
+	
+	/// <summary>
+	/// Public inside an internal struct, so it is still not visible outside the assembly.
+	/// CLSCompliant(false) keeps it out of CLS checks.
+	/// </summary>
+	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 16), CLSCompliant(false), System.Runtime.CompilerServices.NativeCppClass]
+	public struct @CPair
+	{
+		private Int64 _value;
+	}
+}
+
+/// <summary>
+/// Here the Size equals the field width, so the attribute adds no padding.
+/// </summary>
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 8), System.Runtime.CompilerServices.NativeCppClass]
+internal struct @CObject
+{
+	private Int64 _value;
+}
+
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 8), System.Runtime.CompilerServices.NativeCppClass]
+internal struct @CPlex
+{
+	private Int64 _value;
+}
+
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 16), System.Runtime.CompilerServices.NativeCppClass]
+internal struct @CSyncObject
+{
+	private Int64 _value;
+}
+
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 88), System.Runtime.CompilerServices.NativeCppClass]
+internal struct EventDescription
+{
+	private Int64 _value;
+}
