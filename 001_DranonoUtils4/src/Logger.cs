@@ -70,7 +70,7 @@ namespace Dranono.Utils4 {
 			m_loggerInitiated = false;
 			m_thread = null;
 			if (Process.GetCurrentProcess().MainModule != null) {
-				m_applicationFileName = Process.GetCurrentProcess().MainModule.FileName;
+				m_applicationFileName = (Assembly.GetEntryAssembly() != null) ? Assembly.GetEntryAssembly().Location : Process.GetCurrentProcess().MainModule.FileName;
 			}
 			if (!String.IsNullOrEmpty(application)) {
 				m_enabled = true;
@@ -98,7 +98,7 @@ namespace Dranono.Utils4 {
 			m_loggerInitiated = false;
 			m_workdir = "";
 			if (Process.GetCurrentProcess().MainModule != null) {
-				m_applicationFileName = Process.GetCurrentProcess().MainModule.FileName;
+				m_applicationFileName = (Assembly.GetEntryAssembly() != null) ? Assembly.GetEntryAssembly().Location : Process.GetCurrentProcess().MainModule.FileName;
 			}
 			InitLogger();
 		}
@@ -112,7 +112,7 @@ namespace Dranono.Utils4 {
 			m_loggerInitiated = false;
 			m_workdir = "";
 			if (Process.GetCurrentProcess().MainModule != null) {
-				m_applicationFileName = Process.GetCurrentProcess().MainModule.FileName;
+				m_applicationFileName = (Assembly.GetEntryAssembly() != null) ? Assembly.GetEntryAssembly().Location : Process.GetCurrentProcess().MainModule.FileName;
 			}
 			InitLogger();
 		}
@@ -120,7 +120,7 @@ namespace Dranono.Utils4 {
 			m_loggerInitiated = false;
 			m_workdir = "";
 			if (Process.GetCurrentProcess().MainModule != null) {
-				m_applicationFileName = Process.GetCurrentProcess().MainModule.FileName;
+				m_applicationFileName = (Assembly.GetEntryAssembly() != null) ? Assembly.GetEntryAssembly().Location : Process.GetCurrentProcess().MainModule.FileName;
 			}
 			InitLogger();
 		}
@@ -134,7 +134,7 @@ namespace Dranono.Utils4 {
 			m_loggerInitiated = false;
 			m_workdir = "";
 			if (Process.GetCurrentProcess().MainModule != null) {
-				m_applicationFileName = Process.GetCurrentProcess().MainModule.FileName;
+				m_applicationFileName = (Assembly.GetEntryAssembly() != null) ? Assembly.GetEntryAssembly().Location : Process.GetCurrentProcess().MainModule.FileName;
 			}
 			InitLogger();
 		}
@@ -170,6 +170,8 @@ namespace Dranono.Utils4 {
 			// is its first two chars, "sv".
 			String apn = Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(Path.GetFileName(m_applicationFileName)));
 			String defaultPrefix = apn.Length > 2 ? apn.Substring(0, 2) : apn;
+			m_maxLogDays = 30;
+			m_maxLogMB = 50;
 			switch (m_sltype) {
 			case (SysLog.SLTYPE.SETTINGS):
 				m_enabled = true;
@@ -208,9 +210,9 @@ namespace Dranono.Utils4 {
 				m_prefix = defaultPrefix;
 				break;
 			}
-			// The whole path is lowercased on Unix, parent folders included.
+			// Backslashes become slashes on Unix; only file names are lowercased there.
 			if (System.Environment.OSVersion.Platform == PlatformID.Unix) {
-				m_workdir = m_workdir.ToLower().Replace("\\", "/");
+				m_workdir = m_workdir.Replace("\\", "/");
 			}
 			if (m_workdir == "") {
 				m_workdir = aname;
@@ -225,8 +227,6 @@ namespace Dranono.Utils4 {
 				return;
 			}
 			m_sw = null;
-			m_maxLogDays = 30;
-			m_maxLogMB = 50;
 			m_flushLine = false;
 			// Zeros force NewDay on the first log call.
 			m_year = 0;
@@ -348,11 +348,11 @@ namespace Dranono.Utils4 {
 			}
 			EraseLogfiles();
 			String filename = string.Format("{0}{1}.LOG", m_prefix, n.ToString("yyyyMMdd"));
-			String uniqueFile = Path.Combine(m_workdir, filename);
 			// Tiedostot lowercasessa UNIX-käyttöjärjestelmissä
 			if (System.Environment.OSVersion.Platform == PlatformID.Unix) {
-				uniqueFile = uniqueFile.ToLower();
+				filename = filename.ToLower();
 			}
+			String uniqueFile = Path.Combine(m_workdir, filename);
 			try {
 				// An existing file for the day is appended to, so a restart continues today's log.
 				if (File.Exists(uniqueFile)) {
@@ -369,9 +369,6 @@ namespace Dranono.Utils4 {
 				// file until the next day change.
 				try {
 					uniqueFile = FileUtils.FindUniqueFileName(Path.Combine(m_workdir, filename));
-					if (System.Environment.OSVersion.Platform == PlatformID.Unix) {
-						uniqueFile = uniqueFile.ToLower();
-					}
 					m_sw = new StreamWriter(uniqueFile, true, m_enc, m_bufferSize);
 					m_filename = Path.GetFullPath(uniqueFile);
 				}

@@ -512,6 +512,8 @@ namespace Dranono.Utils4
                 m_iniFileTime = m_settings.FileChangeDatetime;
                 m_settings.Reload();
                 ReadPrivateSettings();
+                m_logger.SetMaxSize( m_maxLogDays, m_maxLogSize );
+                m_logger.ChangeSyslogSettings( m_syslogServer, m_syslogSeverity, m_syslogPort );
                 m_logger.lprintf( "Configuration file change detected" );
                 OnAppIniFileChanged();
             }

@@ -1227,6 +1227,7 @@ namespace Six.Utils.IQ
 					throw new IQException("Login: Unknown response format (ticket missing)");
 				t.ticket = ticketNode.InnerText;
 			    t.validTime = DateTime.Now.AddHours(TICKET_VALID_TIME); // Sätt ticketets giltighetstid.
+				t.loginTime = DateTime.Now;
 				return t;
 			}
 		}
