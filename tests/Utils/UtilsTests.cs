@@ -1,0 +1,201 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Dranono.Utils4;
+using Xunit;
+
+namespace Tests.Utils
+{
+	public class UtilsTests
+	{
+		static string NewDir(string name)
+		{
+			string d = Path.Combine(Path.GetTempPath(), "utils-" + Guid.NewGuid().ToString("N"), name);
+			Directory.CreateDirectory(d);
+			return d;
+		}
+
+		// The test host has no entry assembly, so the settings are tied to this assembly instead.
+		static Settings NewSettings(string dir, string file)
+		{
+			var s = new Settings(typeof(UtilsTests));
+			s.SetPath(dir);
+			s.SetFilename(file);
+			return s;
+		}
+
+		[Fact]
+		public void LoggerWritesTheDaysFileAndPrunesByTheConfiguredDays()
+		{
+			// A folder with capitals: only the file name is lowercased on Unix.
+			string dir = NewDir("LogDir");
+			foreach (string day in new[] { "20200101", "20200102", "20200103", "20200104" })
+				File.WriteAllText(Path.Combine(dir, "tt" + day + ".log"), "old\n");
+			var s = NewSettings(NewDir("cfg"), "app.config");
+			s.SetString("Log", "Directory", dir);
+			s.SetString("Log", "Prefix", "TT");
+			s.SetInt("Log", "Maxdays", 2);
+
+			using (var log = new Logger(s)) {
+				log.SetDisplay(false);
+				log.lprintf("hello {0}", 42);
+				log.flush();
+				string today = Path.Combine(dir, "tt" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+				Assert.Equal(Path.GetFullPath(today), log.Filename);
+				Assert.Contains("hello 42", File.ReadAllText(today));
+			}
+			var left = Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f).ToList();
+			Assert.Equal(new[] { "tt20200103.log", "tt20200104.log" }, left.Take(2));
+			Assert.Equal(3, left.Count);
+		}
+
+		[Serializable]
+		public class Point { public int X; public string Name; }
+
+		[Fact]
+		public void SettingsRoundTripThroughTheFile()
+		{
+			string dir = NewDir("cfg");
+			var s = NewSettings(dir, "rt.config");
+			s.SetString("Main", "Name", "Zürich");
+			s.SetInt("Main", "Count", -7);
+			s.SetBool("Main", "On", true);
+			s.SetSerialized("Main", "Point", new Point { X = 3, Name = "p" });
+			// Each set saves the file and reloads the document, which cuts an item off from it after
+			// its first value: several values of one item are set with AutoSave off, then saved.
+			s.AutoSave = false;
+			var item = s.AddCollectionItem("Main", "Server");
+			item.SetString("Host", "127.0.0.1");
+			item.SetInt("Port", 9000);
+			s.AddCollectionItem("Main", "Server").SetString("Host", "localhost");
+			s.Save();
+
+			var r = NewSettings(dir, "rt.config");
+			Assert.Equal("Zürich", r.GetString("Main", "Name", ""));
+			Assert.Equal(-7, r.GetInt("Main", "Count", 0));
+			Assert.True(r.GetBool("Main", "On", false));
+			Assert.Equal("fallback", r.GetString("Main", "Missing", "fallback"));
+			var p = (Point)r.GetSerialized("Main", "Point", null);
+			Assert.Equal(3, p.X);
+			Assert.Equal("p", p.Name);
+			Assert.Equal(2, r.GetCollectionSize("Main", "Server"));
+			Assert.Equal(9000, r.GetCollectionItem("Main", "Server", 0).GetInt("Port", 0));
+			Assert.Equal("localhost", r.GetCollectionItem("Main", "Server", 1).GetString("Host", ""));
+		}
+
+		[Fact]
+		public void ServiceAppInConsoleModeRunsTheWorker()
+		{
+			string output = CompileAndRun("svc", @"using System; using Dranono.Utils4;
+class Svc : ServiceApp {
+	public Svc() : base(""TestSvc"", ""Test service"", ""A test"", ""ts"", false) { }
+	protected override void OnAppInit() { Console.WriteLine(""init""); }
+	protected override void OnAppRun() { logger.lprintf(""worker at work""); Console.WriteLine(""run""); }
+	protected override void OnAppPause() { }
+	protected override void OnAppContinue() { }
+	protected override void OnAppDeinit() { Console.WriteLine(""deinit""); Environment.Exit(0); }
+	protected override void OnAppCmdChar(char cmd) { }
+	protected override void OnAppCmdString(string cmd) { }
+	protected override void OnAppIniFileChanged() { }
+	static void Main() { new Svc().Start(new string[0]); }
+}", "-r:System.ServiceProcess");
+			Assert.Matches("(?s)init.*worker at work.*run.*deinit", output);
+		}
+
+		[Fact]
+		public void CrashDumpIsWrittenOnAnUnhandledException()
+		{
+			string output = CompileAndRun("crash", @"class P { static void Main() {
+	new Dranono.Utils4.CrashDump(null, ""crash.dmp"");
+	throw new System.InvalidOperationException(""boom here""); } }", "");
+			Assert.Contains("Unhandled exception - terminating: boom here", output);
+			Assert.Contains("boom here", File.ReadAllText(Path.Combine(s_lastDir, "crash.dmp")));
+		}
+
+		static string s_lastDir;
+
+		// Compiles a small program against Dranono.Utils4 and runs it in its own folder (its own
+		// process: these jobs end or take over the process they run in).
+		static string CompileAndRun(string name, string source, string refs)
+		{
+			string dir = s_lastDir = NewDir(name);
+			string dll = typeof(CrashDump).Assembly.Location;
+			File.Copy(dll, Path.Combine(dir, Path.GetFileName(dll)));
+			File.WriteAllText(Path.Combine(dir, name + ".cs"), source);
+			Run(dir, "mcs", string.Format("-out:{0}.exe -r:{1} {2} {0}.cs", name, dll, refs));
+			return Run(dir, "mono", name + ".exe");
+		}
+
+		static string Run(string dir, string file, string args)
+		{
+			var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = dir };
+			using (var p = Process.Start(psi)) {
+				var err = p.StandardError.ReadToEndAsync();
+				string output = p.StandardOutput.ReadToEnd();
+				Assert.True(p.WaitForExit(60000));
+				return output + err.Result;
+			}
+		}
+
+		[Fact]
+		public void TicketUrlIsVerifiedAndATamperedOneRefused()
+		{
+			string url = new Ticket().GenerateTicket("secret", "http://127.0.0.1/login", "Login", "user=anna", "", false);
+			var other = new Ticket { Password = "secret" };
+			Assert.Equal(0, other.VerifyTicket(url));
+			Assert.Equal(2, other.VerifyTicket(url.Replace("user=anna", "user=bert")));
+			Assert.Equal(1, other.VerifyTicket("http://127.0.0.1/login?user=anna"));
+		}
+
+		[Fact]
+		public void SingleThreadWorkerRunsJobsInOrder()
+		{
+			var order = new List<int>();
+			var done = new ManualResetEvent(false);
+			using (var w = new SingleThreadWorker()) {
+				for (int i = 0; i < 20; i++) {
+					int n = i;
+					w.Add(() => { Thread.Sleep(n % 3); lock (order) order.Add(n); });
+				}
+				w.Add(o => done.Set(), null);
+				Assert.True(done.WaitOne(10000));
+			}
+			Assert.Equal(Enumerable.Range(0, 20), order);
+		}
+
+		[Fact]
+		public void LegacyBufferRoundTrip()
+		{
+			var b = new LegacyBuffer();
+			var when = new DateTime(2024, 5, 6, 7, 8, 9);
+			b.Add(-5); b.Add(1234567890123L); b.Add((ushort)65000); b.Add(2.5); b.Add(12.34m);
+			b.Add(when); b.Add("text"); b.AddString256("short"); b.AddString64K(""); b.Add((byte)9);
+			var r = new LegacyBuffer(b.GetBytes());
+			int i; long l; ushort u; double d; decimal m; DateTime t; string s1, s2, s3; byte by;
+			r.Get(out i); r.Get(out l); r.Get(out u); r.Get(out d); r.Get(out m);
+			r.Get(out t); r.Get(out s1); r.GetString256(out s2); r.GetString64K(out s3); r.Get(out by);
+			Assert.Equal(new object[] { -5, 1234567890123L, (ushort)65000, 2.5, 12.34m, when, "text", "short", "", (byte)9 },
+				new object[] { i, l, u, d, m, t, s1, s2, s3, by });
+			Assert.True(r.Eof());
+		}
+
+		[Fact]
+		public void FileUtilsFindsUniqueNamesAndChecksAccess()
+		{
+			string dir = NewDir("files");
+			string a = Path.Combine(dir, "a.txt");
+			Assert.Equal(a, FileUtils.FindUniqueFileName(a));
+			File.WriteAllText(a, "x");
+			File.WriteAllText(Path.Combine(dir, "a (1).txt"), "x");
+			Assert.Equal(Path.Combine(dir, "a (2).txt"), FileUtils.FindUniqueFileName(a));
+
+			Assert.True(FileUtils.hasFileReadAccess(a));
+			Assert.True(FileUtils.hasFileWriteAccess(a));
+			// A file that doesn't exist yet is judged by its folder.
+			Assert.True(FileUtils.hasFileWriteAccess(Path.Combine(dir, "new.txt")));
+		}
+	}
+}
