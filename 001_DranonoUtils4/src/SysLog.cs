@@ -167,6 +167,7 @@ namespace Dranono.Utils4
 
         public void SendMessage(SysLogLevel level, string text)
         {
+            InitSysLog();
             if (string.IsNullOrEmpty(m_server) || level > m_level)
                 return;
 
