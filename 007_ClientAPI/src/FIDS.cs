@@ -3924,4 +3924,13 @@ public enum FIDS
 	/// </summary>
 	USER_RANGE_END = 7999,
 	USER_RANGE_START = 7000,
+	/// <summary>
+	/// Names the MDF grid reads: Number is the error number of a FimsReturn (the code of NUMBER),
+	/// RequestName the request it answers; AckKey1, AckKey2 and DDMMYY key a record.
+	/// </summary>
+	Number = NUMBER,
+	AckKey1 = 22002,
+	AckKey2 = 22003,
+	DDMMYY = 22004,
+	RequestName = 22005,
 }

@@ -803,297 +803,7 @@ class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     public static extern unsafe void* EncodePointer(void* _Ptr);
 
-    /// <summary>
-    /// Must run on every VARIANT before it is handed to an enumerator Next call, so VariantClear
-    /// later sees a valid empty VARIANT instead of stack garbage.
-    /// </summary>
-    [DllImport("", EntryPoint = "?VariantInit@@YAXPEAUtagVARIANT@@@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern void VariantInit(tagVARIANT* p0);
-
-    [DllImport("", EntryPoint = "?SysFreeString@@YAXPEAG@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern void SysFreeString(System.Char* p0);
-
-    /// <summary>
-    /// Throws and does not return to the caller.
-    /// </summary>
-    [DllImport("", EntryPoint = "?AfxThrowMemoryException@@YAXXZ", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern void AfxThrowMemoryException();
-
-    /// <summary>
-    /// Throws with the given HRESULT and does not return.
-    /// </summary>
-    [DllImport("", EntryPoint = "?AfxThrowOleException@@YAXJ@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern void AfxThrowOleException(int p0);
-
-    /// <summary>
-    /// Frees what a VARIANT owns (BSTR, interface references) and resets it to empty; the HRESULT
-    /// is returned raw and can be fed to ThrowHResult.
-    /// </summary>
-    [DllImport("", EntryPoint = "?VariantClear@@YAJPEAUtagVARIANT@@@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern int VariantClear(tagVARIANT* p0);
-
-    /// <summary>
-    /// Only valid once no thread owns or waits on the section.
-    /// </summary>
-    [DllImport("", EntryPoint = "?DeleteCriticalSection@@YAXPEAU_RTL_CRITICAL_SECTION@@@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern void DeleteCriticalSection(_RTL_CRITICAL_SECTION* p0);
-
-    [DllImport("", EntryPoint = "?__CxxQueryExceptionSize@@YAHXZ", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern int __CxxQueryExceptionSize();
-
-    /// <summary>
-    /// Raises a C++ exception with the given object and throw information; it does not return.
-    /// </summary>
-    [DllImport("", EntryPoint = "?_CxxThrowException@@YAXPEAXPEAU_s__ThrowInfo@@@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
-
-    [DllImport("", EntryPoint = "?__CxxDetectRethrow@@YAHPEAX@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern int __CxxDetectRethrow(void* p0);
-
-    [DllImport("", EntryPoint = "?__CxxUnregisterExceptionObject@@YAXPEAXH@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern void __CxxUnregisterExceptionObject(void* p0, int p1);
-
-    [DllImport("", EntryPoint = "?__CxxExceptionFilter@@YAHPEAX0HPEAX@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
-
-    [DllImport("", EntryPoint = "?GetLastError@@YAKXZ", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern uint GetLastError();
-
-    /// <summary>
-    /// Sized delete: the size must be the one the block was allocated with.
-    /// </summary>
-    [DllImport("", EntryPoint = "??3@YAXPEAX_K@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = false, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void delete(void* p0, ulong p1);
-
-    [DllImport("", EntryPoint = "??3@YAXPEAX@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = false, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void delete(void* p0);
-
-    [DllImport("", EntryPoint = "?LeaveCriticalSection@@YAXPEAU_RTL_CRITICAL_SECTION@@@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern void LeaveCriticalSection(_RTL_CRITICAL_SECTION* p0);
-
-    /// <summary>
-    /// Returns nonzero on success; the section must be initialised before EnterCriticalSection and
-    /// outlives every Enter/Leave pair.
-    /// </summary>
-    [DllImport("", EntryPoint = "?InitializeCriticalSectionAndSpinCount@@YAHPEAU_RTL_CRITICAL_SECTION@@K@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern int InitializeCriticalSectionAndSpinCount(_RTL_CRITICAL_SECTION* p0, uint p1);
-
-    /// <summary>
-    /// Allocation failure throws rather than returning null; a request of 0 bytes still returns a
-    /// distinct non-null pointer per the C++ rule for operator new.
-    /// </summary>
-    [DllImport("", EntryPoint = "??2@YAPEAX_K@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern void* @new(ulong p0);
-
-    /// <summary>
-    /// Constructs in place at p0 and returns it; the memory is provided by the caller and is undone
-    /// with DestructSyncObject.
-    /// </summary>
-    [DllImport("", EntryPoint = "??0CSyncObject@@QEAA@PEBG@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern CSyncObject* ConstructSyncObject(CSyncObject* p0, System.SByte* p1);
-
-    [DllImport("", EntryPoint = "??1CSyncObject@@UEAA@XZ", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern void DestructSyncObject(CSyncObject* p0);
-
-    [DllImport("", EntryPoint = "?__CxxRegisterExceptionObject@@YAHPEAXPEAU_EXCEPTION_POINTERS@@@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern int __CxxRegisterExceptionObject(void* p0, void* p1);
-
-    /// <summary>
-    /// Every Enter must be matched by LeaveCriticalSection on the same thread; entry is recursive
-    /// for the owner.
-    /// </summary>
-    [DllImport("", EntryPoint = "?EnterCriticalSection@@YAXPEAU_RTL_CRITICAL_SECTION@@@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern void EnterCriticalSection(_RTL_CRITICAL_SECTION* p0);
-
-    /// <summary>
-    /// Frees an array block from NewArray; the size must match the allocation.
-    /// </summary>
-    [DllImport("", EntryPoint = "??_V@YAXPEAX_K@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = false, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void DeleteArray(void* p0, ulong p1);
-
-    [DllImport("", EntryPoint = "?nn@@YAPEAX_K@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern void* NewArray(ulong p0);
-
-    [DllImport("", EntryPoint = "?AfxThrowArchiveException@@YAXHPEBG@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern void AfxThrowArchiveException(int p0, System.SByte* p1);
-
-    [DllImport("", EntryPoint = "?AfxThrowInvalidArgException@@YAXXZ", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern void AfxThrowInvalidArgException();
-
-    /// <summary>
-    /// Returns quotient and remainder together; ldiv(7, 2) gives 3 and 1, and a zero divisor is
-    /// undefined.
-    /// </summary>
-    [DllImport("", EntryPoint = "?ldiv@@YA?AU_ldiv_t@@JJ@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern _ldiv_t ldiv(int p0, int p1);
-
-    /// <summary>
-    /// Returns the number of bytes actually read, which can be less than p2 at end of archive.
-    /// </summary>
-    [DllImport("", EntryPoint = "?no@@YAIPEAVCArchive@@PEAXI@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern uint ArchiveRead(CArchive* p0, void* p1, uint p2);
-
-    [DllImport("", EntryPoint = "?np@@YAXPEAVCArchive@@PEAXI@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern void ArchiveWrite(CArchive* p0, void* p1, uint p2);
-
-    [DllImport("", EntryPoint = "?nq@@YAXPEAVCArchive@@@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern ulong ArchiveReadCount(CArchive* p0);
-
-    [DllImport("", EntryPoint = "?nr@@YAXPEAVCArchive@@_K@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern void ArchiveWriteCount(CArchive* p0, ulong p1);
-
-    /// <summary>
-    /// Allocates one block holding p1 elements of p2 bytes and links it at the head of the chain;
-    /// 10 elements of 16 bytes give 160 bytes of payload plus the block header.
-    /// </summary>
-    [DllImport("", EntryPoint = "?Create_euw_ul_ul@@YAPEAUCPlex@@PEAPEAU1@_K1@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern CPlex* CreatePlex(CPlex** p0, ulong p1, ulong p2);
-
-    /// <summary>
-    /// Frees the whole chain starting at the given block.
-    /// </summary>
-    [DllImport("", EntryPoint = "?FreeData_FileTime_uw_ul@@YAXPEAUCPlex@@@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern void FreePlexChain(CPlex* p0);
-
-    /// <summary>
-    /// Array delete without size; only for blocks from NewArray.
-    /// </summary>
-    [DllImport("", EntryPoint = "?nm@@YAXPEAX@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = false, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static unsafe extern void DeleteArray(void* p0);
-
-    [DllImport("", EntryPoint = "?_getFiberPtrId@@YAPEAXXZ", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern unsafe void* _getFiberPtrId();
-
-    [DllImport("", EntryPoint = "?_cexit@@YAXXZ", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern void _cexit();
-
-    /// <summary>
-    /// p0 is in milliseconds; 0 only yields the rest of the time slice.
-    /// </summary>
-    [DllImport("", EntryPoint = "?Sleep@@YAXK@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern void Sleep(uint p0);
-
-    [DllImport("", EntryPoint = "?abort@@YAXXZ", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern void abort();
-
-    /// <summary>
-    /// Has to run before any function that checks the stack cookie, or the check fails on return.
-    /// </summary>
-    [DllImport("", EntryPoint = "?__security_init_cookie@@YAXXZ", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = false, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal static extern void __security_init_cookie();
-
-    [DllImport("", EntryPoint = "?__FrameUnwindFilter@@YAHPEAU_EXCEPTION_POINTERS@@@Z", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static unsafe extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
-
-    [DllImport("", EntryPoint = "?terminate@@YAXXZ", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = true, PreserveSig = true)]
-    [SuppressUnmanagedCodeSecurity()]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    internal static extern void terminate();
-
-    /// <summary>
-    /// Converts a failing HRESULT into an MFC exception. E_OUTOFMEMORY (0x8007000E, here written as
-    /// the signed value -2147024882) gets the dedicated memory exception; any other code, including
-    /// a success code, goes to AfxThrowOleException, so callers must test for failure before
-    /// calling.
-    /// </summary>
-    internal static void ThrowHResult(int hr)
-    {
-        // Compared as a signed int because the HRESULT arrives as int; 0x8007000E has the high bit
-        // set, so its int form is negative.
-        if (hr == -2147024882)
-            AfxThrowMemoryException();
-        // Reached for E_OUTOFMEMORY only if AfxThrowMemoryException returns, which MFC throw
-        // helpers do not do.
-        AfxThrowOleException(hr);
-    }
-
     internal static unsafe void SerializeObject(CObject* p, CArchive* ar) {}
-
-    internal static unsafe void FreeMemory(void* p) {
-        delete(p);
-    }
-
-    internal static unsafe void* AllocateMemory(ulong nSize) {
-        return @new(nSize);
-    }
 
     internal static unsafe void ReleaseObject(CObject* p) {}
 
@@ -1114,4 +824,74 @@ class Module1
     internal static unsafe void delete(void* pointer, void* place) {}
 
     internal static unsafe void ResetObject(CObject* p) {}
+
+    /// <summary>
+    /// The library can't call into C#: the session's event queue is polled here, on the runner's
+    /// thread, and each event raised on the session, until the queue is released.
+    /// </summary>
+    internal static unsafe void ClientSession_Run(void* session)
+    {
+        Galrenor.ClientAPI.ClientSession s = Galrenor.ClientAPI.ClientSession.FromHandle(session);
+        RunEventQueue(ClientSession_GetEventQueue(session), e => s.EventArrived(e));
+    }
+
+    /// <summary>
+    /// Polls the request's own event queue and raises its replies on the request.
+    /// </summary>
+    internal static unsafe void ClientRequest_Run(void* request)
+    {
+        Galrenor.ClientAPI.ClientRequest r = Galrenor.ClientAPI.ClientRequest.FromHandle(request);
+        RunEventQueue(ClientRequest_GetEventQueue(request), e => r.RequestReplyArrived(e->Name, e->MessageType, new Galrenor.ClientAPI.MessageData(e->Data)));
+    }
+
+    internal unsafe delegate void EventHandler(EventDescription* e);
+
+    private static unsafe void RunEventQueue(void* queue, EventHandler handler)
+    {
+        int n;
+        while ((n = EventQueue_HasEvents(queue)) >= 0)
+        {
+            if (n == 0)
+            {
+                System.Threading.Thread.Sleep(5);
+                continue;
+            }
+            EventDescription* e = EventQueue_AccessNextEvent(queue);
+            try
+            {
+                handler(e);
+            }
+            finally
+            {
+                EventQueue_ClearEvent(e);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Copies a BSTR the library returned and frees it.
+    /// </summary>
+    internal static unsafe string TakeBSTR(char* p)
+    {
+        string s = Marshal.PtrToStringBSTR((IntPtr)p);
+        Marshal.FreeBSTR((IntPtr)p);
+        return s;
+    }
+
+    /// <summary>
+    /// The value of a VARIANT an enumerator's Next filled (a BSTR in it is freed); record is the
+    /// handle the enumerator gave for a VT_RECORD.
+    /// </summary>
+    internal static unsafe object VariantValue(tagVARIANT* v, void* record)
+    {
+        switch (v->vt)
+        {
+            case tagVARIANT.VT_I8: return v->llVal;
+            case tagVARIANT.VT_I4: return v->lVal;
+            case tagVARIANT.VT_R8: return v->dblVal;
+            case tagVARIANT.VT_BSTR: return TakeBSTR((char*)v->bstrVal);
+            case tagVARIANT.VT_RECORD: return new Galrenor.ClientAPI.MessageData(record);
+            default: return null;
+        }
+    }
 }

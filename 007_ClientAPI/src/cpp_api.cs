@@ -120,8 +120,38 @@ internal struct @CSyncObject
 	private Int64 _value;
 }
 
-[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 88), System.Runtime.CompilerServices.NativeCppClass]
-internal struct EventDescription
+/// <summary>
+/// One queued event of TK_NETInterfaces (88 bytes on both sides): what the library can't raise
+/// itself, a C# thread reads here (see Module1.ClientSession_Run). The rest of the block is the
+/// library's own.
+/// </summary>
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Explicit, Size = 88), System.Runtime.CompilerServices.NativeCppClass]
+internal unsafe struct EventDescription
 {
-	private Int64 _value;
+	internal const int OpenResult = 1, ConnectionProblem = 2, ServiceStatusChanged = 3, RequestReply = 4;
+	[System.Runtime.InteropServices.FieldOffset(0)] internal Int32 Kind;
+	[System.Runtime.InteropServices.FieldOffset(4)] internal Int32 Int1;
+	[System.Runtime.InteropServices.FieldOffset(8)] internal Int32 Int2;
+	[System.Runtime.InteropServices.FieldOffset(12)] internal Int32 Int3;
+	[System.Runtime.InteropServices.FieldOffset(16)] internal Int16 MessageType;
+	[System.Runtime.InteropServices.FieldOffset(18)] internal Int16 Up;
+	[System.Runtime.InteropServices.FieldOffset(24)] internal void* Request;
+	[System.Runtime.InteropServices.FieldOffset(32)] internal void* Data;
+	[System.Runtime.InteropServices.FieldOffset(40)] internal char* Name;
+	[System.Runtime.InteropServices.FieldOffset(48)] internal char* Text;
+}
+
+/// <summary>
+/// A VARIANT as laid out on 64-bit: vt, three reserved words, then a 16-byte union.
+/// </summary>
+[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Explicit, Size = 24)]
+internal struct tagVARIANT
+{
+	internal const ushort VT_EMPTY = 0, VT_NULL = 1, VT_I4 = 3, VT_R8 = 5, VT_BSTR = 8, VT_I8 = 20, VT_RECORD = 36;
+	[System.Runtime.InteropServices.FieldOffset(0)] internal ushort vt;
+	[System.Runtime.InteropServices.FieldOffset(8)] internal Int64 llVal;
+	[System.Runtime.InteropServices.FieldOffset(8)] internal Int32 lVal;
+	[System.Runtime.InteropServices.FieldOffset(8)] internal Double dblVal;
+	[System.Runtime.InteropServices.FieldOffset(8)] internal IntPtr bstrVal;
+	[System.Runtime.InteropServices.FieldOffset(16)] internal IntPtr pRecInfo;
 }

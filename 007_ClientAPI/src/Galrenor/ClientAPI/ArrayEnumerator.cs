@@ -35,6 +35,7 @@ namespace Galrenor.ClientAPI
 		{
 			Module1.MessageFieldArrayEnumerator_Reset(this._handle);
 			this.mIndex = -1;
+			this.mFetched = -1;
 		}
 
 		private unsafe void release_managed()

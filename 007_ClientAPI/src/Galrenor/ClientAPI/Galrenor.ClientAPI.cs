@@ -145,5 +145,37 @@ namespace Galrenor.ClientAPI
 		TIN_RINGARRAY = 8,
 	}
 
+	/// <summary>
+	/// The message types by the names the MDF grid uses; the values are those of MESSAGE_TYPES.
+	/// </summary>
+	public enum EMessageType : short
+	{
+		StartOfFile = (short)MESSAGE_TYPES.MT_START_DATA,
+		RecordUpdate = (short)MESSAGE_TYPES.MT_DATA_RECORD,
+		EndOfFile = (short)MESSAGE_TYPES.MT_END_DATA,
+		TupleUpdate = (short)MESSAGE_TYPES.MT_UPDATE_DATA_RECORD,
+		FimsReturn = (short)MESSAGE_TYPES.MT_REQUEST_ERROR,
+	}
+
+	/// <summary>
+	/// Field data types by the names the MDF grid uses; the values are those of DATA_TYPES.
+	/// </summary>
+	public enum EMessageFieldType : short
+	{
+		Null = (short)DATA_TYPES.DT_NULL,
+		INT64 = (short)DATA_TYPES.DT_SCALAR,
+		Double = (short)DATA_TYPES.DT_FLOAT,
+		String = (short)DATA_TYPES.DT_TEXT,
+		Record = (short)DATA_TYPES.DT_RECURSIVE,
+	}
+
+	/// <summary>
+	/// OpenResult codes by the names the MDF grid uses; the values are those of OPEN_RESULTS.
+	/// </summary>
+	public enum ESessionStatus : int
+	{
+		Ok = (int)OPEN_RESULTS.OR_SUCCESS,
+	}
+
 	#endregion
 }

@@ -41,6 +41,7 @@ namespace Galrenor.ClientAPI
 			// together.
 			Module1.MessageFieldMapEnumerator_Reset(_handle);
 			mIndex = -1;
+			mFetched = -1;
 		}
 		
 		#region IDisposable Support
