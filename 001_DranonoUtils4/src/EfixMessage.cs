@@ -79,9 +79,8 @@ namespace Dranono.Utils4
 				field.serialize(sb);
 			}
 			
-			// The prefix 65520 gives the body length in UTF-16 chars, not UTF-8 bytes, so for
-			// non-ASCII values it differs from the byte count the reading constructor expects.
-			return "65520=" + sb.Length.ToString() + "\u0001" + sb.ToString();
+			// The prefix 65520 gives the body length in UTF-8 bytes, as the reading constructor counts.
+			return "65520=" + Encoding.UTF8.GetByteCount(sb.ToString()).ToString() + "\u0001" + sb.ToString();
 		}
 
 		public void send(BinaryWriter bw)
