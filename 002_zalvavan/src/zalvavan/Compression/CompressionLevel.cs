@@ -12,6 +12,11 @@ namespace zalvavan.Compression
         None = 0x0,
 
         /// <summary>
+        /// Stored without compression, the same as None.
+        /// </summary>
+        Store = None,
+
+        /// <summary>
         /// Lowest compression level, highest speed.
         /// </summary>
         Lowest = 0x01,

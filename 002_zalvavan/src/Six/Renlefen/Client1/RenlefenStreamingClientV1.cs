@@ -106,6 +106,7 @@ namespace Six.Renlefen.Client1
             if (m_serviceTimer != null)
             {
                 m_serviceTimer.Dispose();
+                m_serviceTimer = null;
             }
 
             if (m_client != null)
@@ -121,7 +122,7 @@ namespace Six.Renlefen.Client1
                 {
                 }
                 m_client.Close();
-                if (m_readThread != null)
+                if (m_readThread != null && m_readThread != Thread.CurrentThread)
                 {
                     try
                     {
@@ -207,7 +208,15 @@ namespace Six.Renlefen.Client1
 
             // Login runs with m_processReply off, so its 200 reply only releases the waiting call.
             m_processReply = false;
+            m_response.msg = null;
             executeCommand(string.Format("LOGIN 1.0 {0} {1} {2}", m_servers[m_server].Username, m_servers[m_server].Password, Environment.MachineName), null, m_messageId++, false, string.Format("Application: {0}\r\nApi: {1}", m_appName, m_apiName));
+            if (m_response.msg == null || m_response.Result != 200)
+            {
+                var result = m_msg.Result;
+                var text = m_msg.Response;
+                Close();
+                throw new RenlefenClientException(result, string.IsNullOrEmpty(text) ? "Login failed" : text);
+            }
 
             if (OnConnected != null)
             {
@@ -338,7 +347,7 @@ namespace Six.Renlefen.Client1
                 int readLengthStep = s.Read(buffer, start, length);
                 if (readLengthStep == 0)
                 {
-                    throw new Exception("Disconnected");
+                    throw new IOException("Disconnected");
                 }
                 start += readLengthStep;
                 readLength += readLengthStep;
@@ -390,7 +399,7 @@ namespace Six.Renlefen.Client1
 
             if (prl.StartsWith("renlefen:"))
             {
-                prl = prl.Substring(5);
+                prl = prl.Substring(9);
             }
             prl = encodeParmaters(prl);
             string request;
@@ -425,7 +434,7 @@ namespace Six.Renlefen.Client1
                 var messageId = m_messageId;
                 ++m_messageId;
                 executeCommand("GET " + request + "#fs", "table", messageId, true, null);
-                if (m_response == null)
+                if (m_response.msg == null)
                 {
                     subscription = null;
                     return;
@@ -449,7 +458,7 @@ namespace Six.Renlefen.Client1
             }
 
             executeCommand("SUBSCRIBE " + prl + " " + m_messageId, "table", messageId2, false, null);
-            if (m_response == null)
+            if (m_response.msg == null)
             {
                 subscription = null;
                 return;
@@ -476,7 +485,7 @@ namespace Six.Renlefen.Client1
             string prl = subscription.Prl;
             if (prl.StartsWith("renlefen:"))
             {
-                prl = prl.Substring(5);
+                prl = prl.Substring(9);
             }
             prl = encodeParmaters(prl);
             string request;
@@ -495,7 +504,7 @@ namespace Six.Renlefen.Client1
             if (!m_fieldSets.TryGetValue(request, out m_fieldSet))
             {
                 executeCommand("GET " + prl + "#fs", "table", m_messageId++, true, null);
-                if (m_response == null)
+                if (m_response.msg == null)
                 {
                     return;
                 }
@@ -512,7 +521,7 @@ namespace Six.Renlefen.Client1
             }
 
             executeCommand("SUBSCRIBE " + prl + " " + subscription.Id, "table", subscription.Id, false, null);
-            if (m_response != null)
+            if (m_response.msg != null)
             {
                 m_response.msg.Subscription = subscription;
             }
@@ -528,7 +537,7 @@ namespace Six.Renlefen.Client1
             m_processReply = true;
             if (prl.StartsWith("renlefen:"))
             {
-                prl = prl.Substring(5);
+                prl = prl.Substring(9);
             }
             prl = encodeParmaters(prl);
             if (format == AcceptFormat.Table)
@@ -546,7 +555,7 @@ namespace Six.Renlefen.Client1
                 if (!m_fieldSets.TryGetValue(request, out m_fieldSet))
                 {
                     executeCommand("GET " + request + "#fs", "table", m_messageId++, true, null);
-                    if (m_response == null)
+                    if (m_response.msg == null)
                     {
                         throw new Exception("No response");
                     }
@@ -954,7 +963,7 @@ namespace Six.Renlefen.Client1
             if (OnText != null)
             {
                 string s;
-                if (m.Length == 0 || m.Start >= m.Length)
+                if (m.Length == 0)
                 {
                     s = "";
                 }
@@ -1239,7 +1248,7 @@ namespace Six.Renlefen.Client1
             var end = m.Start + m.Length;
 
             var start = m.Start + 4;
-            while (start < m.Length)
+            while (start < end)
             {
                 fieldCount++;
                 ensureAvailable(start, 6, end);
@@ -1262,7 +1271,7 @@ namespace Six.Renlefen.Client1
 
             start = m.Start + 4;
             int index = 0;
-            while (start < m.Length)
+            while (start < end)
             {
                 start += 4;
                 ushort numArg = BitConverter.ToUInt16(m.Data, start);

@@ -67,6 +67,7 @@ namespace Six.Renlefen.Client1
 
 			if (m_serviceTimer != null)
 				m_serviceTimer.Dispose();
+			m_serviceTimer = null;
 
 			if (m_client != null)
 			{
@@ -79,7 +80,7 @@ namespace Six.Renlefen.Client1
 
 				m_client.Close();
 
-				if (m_readThread != null)
+				if (m_readThread != null && m_readThread != Thread.CurrentThread)
 				{
 					try
 					{
@@ -177,6 +178,13 @@ namespace Six.Renlefen.Client1
 			buf.CreateHeader((byte) protocol_flag.SINGLE,
 			                 (int) client_command.client_command_login, -1);
 			executeCommand(buf, false);
+			if (!m_response.Finished)
+			{
+				var result = m_response.Result;
+				var text = m_response.msg != null ? m_response.msg.Response : null;
+				Close();
+				throw new RenlefenClientException(result, string.IsNullOrEmpty(text) ? "Login failed" : text);
+			}
 			if (OnConnected != null)
 				OnConnected(m_servers[m_server]);
 		}
@@ -286,6 +294,8 @@ namespace Six.Renlefen.Client1
 				while (true)
 				{
 					var cnt = m_readStream.Read(m_receiveBuffer, 0, m_receiveBuffer.Length);
+					if (cnt == 0)
+						throw new IOException("Disconnected");
 					m_totalBytesRead += cnt;
 					analyze(m_receiveBuffer, cnt);
 				}
@@ -309,6 +319,19 @@ namespace Six.Renlefen.Client1
 			{
 				if (!m_closing)
 					disconnected();
+			}
+			catch (Exception e)
+			{
+				if (!m_closing)
+				{
+					try
+					{
+						if (OnError != null)
+							OnError(null, -1, e.Message);
+					}
+					catch { }
+					disconnected();
+				}
 			}
 		}
 
@@ -551,7 +574,6 @@ namespace Six.Renlefen.Client1
 			{}
 
 			m_response.Init(msg);
-			m_response.Finished = true;
 			m_requestEvent.Set();
 		}
 
@@ -678,9 +700,12 @@ namespace Six.Renlefen.Client1
 			var updates = new List<Update>();
 
 			int msg_id = buf.GetInt();
-			m_avgMessageSizeTotal += buf.GetPos();
+			m_avgMessageSizeTotal += buf.Length;
 			m_avgMessageSizeCount++;
+			RenlefenStreamingClient.TotalNumUpdates++;
 			Subscription subscr = findSubscription(msg_id);
+			if (subscr == null)
+				return;
 
 			while (!buf.GetEof())
 			{
@@ -741,7 +766,7 @@ namespace Six.Renlefen.Client1
 
 				if (subscr.MinTimeBetweenUpdates != 0)
 				{
-					aggregateRecordUpdate(subscr, UpdateType.Initial,
+					aggregateRecordUpdate(subscr, ut,
 					                            record_id, fields);
 				}
 				else
@@ -1271,7 +1296,7 @@ namespace Six.Renlefen.Client1
 			checkConnection();
 
 			if (prl.StartsWith("renlefen:"))
-				prl = prl.Substring(5);
+				prl = prl.Substring(9);
 
 			int msg_id;
 			string nam;
@@ -1359,7 +1384,7 @@ namespace Six.Renlefen.Client1
 			}
 
 			if (prl.StartsWith("renlefen:"))
-				prl = prl.Substring(5);
+				prl = prl.Substring(9);
 
 			var idx = prl.IndexOf('?');
 			int msg_id;

@@ -37,7 +37,9 @@ namespace Six.Renlefen.Client1
         /// </summary>
         Table = 1,
         Text = 2,
-        Xml = 4
+        Xml = 4,
+        Html = Text,
+        MeriddianW3Cv20150213 = Xml
     };
     
     /// <summary>
@@ -99,7 +101,9 @@ namespace Six.Renlefen.Client1
         Updateable = 16,
         NoNull = 32,
         NoBland = 64,
-        UpdateOnly = 128
+        UpdateOnly = 128,
+        NoFlags = 0,
+        KeyField = Key
     };
     
     /// <summary>
@@ -214,7 +218,10 @@ namespace Six.Renlefen.Client1
         Date,
         DictionaryString,
         Blob,
-        LongIndicator
+        LongIndicator,
+        DateTime05 = Timestamp,
+        DateTime22 = Time,
+        DateTime13 = Date
     };
     
     /// <summary>
@@ -268,7 +275,10 @@ namespace Six.Renlefen.Client1
         New = 0,
         Change,
         Delete,
-        Initial
+        Initial,
+        Insert = New,
+        Update = Change,
+        Add = Initial
     }
     
     

@@ -1,0 +1,15 @@
+using System;
+
+namespace zalvavan.Compression.Utils.Exceptions
+{
+    /// <summary>
+    /// Throws the argument exceptions of the compression classes.
+    /// </summary>
+    internal static class ThrowException
+    {
+        public static void ThrowArgumentOutOfRangeException(string paramName, object actualValue, string message)
+        {
+            throw new ArgumentOutOfRangeException(paramName, actualValue, message);
+        }
+    }
+}
