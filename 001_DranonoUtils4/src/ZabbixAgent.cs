@@ -50,7 +50,7 @@ namespace Dranono.Utils4
 
             /// <summary>
             /// m_supported starts false and becomes true only when an active-check reply lists the
-            /// key, so nothing is sent for the item before that.
+            /// key, so nothing is sent for the item before that; each reply sets it anew.
             /// </summary>
             public ZabbixItem(string key, string name, ZabbixItemType type, bool fromZabbix, 
                               SampleStringEvent onSampleStringEvent, SampleIntEvent onSampleIntEvent,
@@ -418,6 +418,7 @@ namespace Dranono.Utils4
                 try
                 {
                     ZabbixItem item;
+                    foreach (ZabbixItem i in m_itemsKey.Values) i.m_supported = false;
                     // Expects lines of exactly three colon-separated fields, with the key first
                     // and the refresh interval second. Other lines, including keys containing a
                     // colon, are skipped.
@@ -450,11 +451,10 @@ namespace Dranono.Utils4
                                         m_logger.eprintf(SysLogLevel.SEV_WARNING,
                                                          "Zabbix server wants variable {0} but it is not registered in agent",
                                                          key);
-                                    // Builds a placeholder whose name is the server key and whose
-                                    // key adds the prefix again. Example: server key "App_x" gives
-                                    // name "App_x" and key "App_App_x". It has type NONE and is
-                                    // never marked supported.
-                                    string newKey = m_appName + "_" + key;
+                                    // Builds a placeholder whose name and key are the server key.
+                                    // Example: server key "App_x" gives name and key "App_x". It has
+                                    // type NONE and is never marked supported.
+                                    string newKey = key;
                                     item = new ZabbixItem(newKey, key, ZabbixItemType.NONE, true, null, null,
                                                           null, key, null, false, 999, 0, 0);
                                     m_itemsName[key] = item;
