@@ -517,7 +517,7 @@ static EventDescription *reply(Request *r, int type, Record *data, int64_t due)
 /* keeps only the fields named in a comma list (ids or names from fields.txt); "*" keeps all */
 static void filter_fields(Record *rec, const char *list)
 {
-	if (!list || !strcmp(list, "*")) return;
+	if (!list || !*list || !strcmp(list, "*")) return;
 	int k = 0;
 	for (int i = 0; i < rec->n; i++) {
 		int keep = 0;
