@@ -299,8 +299,11 @@ namespace Dranono.Utils4
             // Restart the inactivity clock so a fresh connection is not judged quiet at once.
             m_lastUpdateTime = DateTime.Now;
 
-            m_receiveThread = new Thread(receiveThread);
-            m_receiveThread.Start();
+            if (m_receiveThread != Thread.CurrentThread)
+            {
+                m_receiveThread = new Thread(receiveThread);
+                m_receiveThread.Start();
+            }
             return true;
         }
 
