@@ -64,6 +64,8 @@ static uint16_t *bstr_n(const uint16_t *s, int n)
 
 static uint16_t *bstr(const uint16_t *s) { return bstr_n(s, u16len(s)); }
 
+static void bstr_free(uint16_t *b) { if (b) free((char *)b - 4); }
+
 /* UTF-8 (n bytes) to a malloc'd UTF-16 string */
 static uint16_t *from_utf8(const char *s, int n)
 {
@@ -903,10 +905,11 @@ static Session *session_at(int index) { for (Session *s = g_sessions; s; s = s->
 static Query *query_by_id(int id) { for (int i = 0; i < g_nqueries; i++) if (g_queries[i]->id == id) return g_queries[i]; return NULL; }
 static int attr_is_text(int a) { return a < 3; }
 
+/* text values are BSTRs the query owns */
 static void attr_value(Session *s, int a, uint16_t **str, int *num)
 {
 	uint16_t *v[] = { s->user, s->app, s->fimslist };
-	if (attr_is_text(a)) { free(*str); *str = u16dup(v[a]); }
+	if (attr_is_text(a)) { bstr_free(*str); *str = bstr(v[a]); }
 	else *num = a == 3 ? s->open : s->nreqs;
 }
 
@@ -949,7 +952,8 @@ EXPORT int ClientAdminSession_GetTKSession(int index, int *sessionid, int *proce
 {
 	LOCK();
 	Session *s = session_at(index);
-	if (s) { *sessionid = s->id; *processId = getpid(); *connectionState = s->open; *user = bstr(s->user); }
+	/* user stays the session's */
+	if (s) { *sessionid = s->id; *processId = getpid(); *connectionState = s->open; *user = s->user; }
 	UNLOCK();
 	return s ? 0 : -1;
 }
@@ -971,8 +975,10 @@ EXPORT int ClientAdminSession_GetTKSessionAttributeDecl(int sessionid, int index
 	*type = attr_is_text(index) ? DT_TEXT : DT_SCALAR;
 	*out = 1;
 	*valuesize = attr_is_text(index) ? u16len(str) * 2 : 4;
-	*name = bstr_ascii(g_attrs[index]);
-	free(str);
+	static uint16_t *names[NATTRS];
+	if (!names[index]) names[index] = ascii16(g_attrs[index]);
+	*name = names[index];
+	bstr_free(str);
 	UNLOCK();
 	return 0;
 }
@@ -1014,11 +1020,14 @@ EXPORT int ClientAdminSession_UpdateTKSessionQueryValues(int queryid)
 	return s ? 0 : -1;
 }
 
+/* the BSTR stays the query's until its next update or its end */
 EXPORT uint16_t *ClientAdminSession_GetTKSessionQueryString(int queryid, int attrid)
 {
+	static uint16_t *empty;
 	LOCK();
 	Query *q = query_by_id(queryid);
-	uint16_t *r = q && attrid >= 0 && attrid < q->n ? bstr(q->str[attrid]) : bstr_n(NULL, 0);
+	if (!empty) empty = bstr_n(NULL, 0);
+	uint16_t *r = q && attrid >= 0 && attrid < q->n && q->str[attrid] ? q->str[attrid] : empty;
 	UNLOCK();
 	return r;
 }
@@ -1036,7 +1045,7 @@ EXPORT void ClientAdminSession_SetTKSessionQueryString(int queryid, int attrid, 
 {
 	LOCK();
 	Query *q = query_by_id(queryid);
-	if (q && attrid >= 0 && attrid < q->n) { free(q->str[attrid]); q->str[attrid] = u16dup(value); }
+	if (q && attrid >= 0 && attrid < q->n) { bstr_free(q->str[attrid]); q->str[attrid] = bstr(value); }
 	UNLOCK();
 }
 
@@ -1055,7 +1064,7 @@ EXPORT int ClientAdminSession_DestroyTKSessionQuery(int queryid)
 	for (int i = 0; i < g_nqueries; i++)
 		if (g_queries[i]->id == queryid) {
 			Query *q = g_queries[i];
-			for (int k = 0; k < NATTRS; k++) free(q->str[k]);
+			for (int k = 0; k < NATTRS; k++) bstr_free(q->str[k]);
 			free(q);
 			g_queries[i] = g_queries[--g_nqueries];
 			ok = 1;

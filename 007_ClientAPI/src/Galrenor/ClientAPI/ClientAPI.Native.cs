@@ -167,7 +167,8 @@ namespace Galrenor.ClientAPI
 		}
 
 		/// <!-- 
-		/// The index-th open session; returns 0, or -1 past the last.
+		/// The index-th open session; returns 0, or -1 past the last. The user string stays the
+		/// library's.
 		/// -->
 		unsafe public Int32 GetTKSession(Int32 index, out Int32 sessionid, out Int32 processId, out Int32 connectionState, out string user)
 		{
@@ -177,7 +178,7 @@ namespace Galrenor.ClientAPI
 			sessionid = sid;
 			processId = pid;
 			connectionState = state;
-			user = r == 0 ? Module1.TakeBSTR(u) : null;
+			user = r == 0 ? new string(u) : null;
 			return r;
 		}
 
@@ -190,7 +191,7 @@ namespace Galrenor.ClientAPI
 			type = t;
 			isOut = o != 0;
 			valuesize = size;
-			name = r == 0 ? Module1.TakeBSTR(n) : null;
+			name = r == 0 ? new string(n) : null;
 			return r;
 		}
 
