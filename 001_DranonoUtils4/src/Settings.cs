@@ -694,7 +694,7 @@ namespace Dranono.Utils4
 			return sv;
 		}
 
-		public string GetString(string section, string key, string defValue)
+		public string GetString(string section, string key, string defValue = null)
 		{
 			SettingsValue sv = GetValue(section, key);
 			if(!sv.m_valid)
@@ -723,7 +723,7 @@ namespace Dranono.Utils4
 			return intValue;
 		}
 
-		public bool GetBool(string section, string key, bool defValue)
+		public bool GetBool(string section, string key, bool defValue = false)
 		{
 			bool boolValue;
 			SettingsValue sv = GetValue(section, key);

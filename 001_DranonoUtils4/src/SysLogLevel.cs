@@ -15,5 +15,6 @@ namespace Dranono.Utils4
         SEV_NOTICE,
         SEV_INFORMATIONAL,
         SEV_DEBUG,
+        Critical = SEV_CRITICAL, Error = SEV_ERROR, ERR = SEV_ERROR, WARNING = SEV_WARNING,
     }
 }
