@@ -537,8 +537,8 @@ namespace EvteRio.Windows.iGridLib
 			/// </summary>
 			protected virtual void OnRowHdrDoubleClick(iGRowHdrDoubleClickEventArgs e)
 			{
-				if (RowHdrDoubleClick != null)
-					RowHdrDoubleClick(this, e);
+				if (fc != null)
+					fc(this, e);
 			}
 
 			/// <summary>
@@ -546,8 +546,8 @@ namespace EvteRio.Windows.iGridLib
 			/// </summary>
 			protected virtual void OnRowHdrMouseDown(iGRowHdrMouseDownEventArgs e)
 			{
-				if (RowHdrMouseDown != null)
-					RowHdrMouseDown(this, e);
+				if (ey != null)
+					ey(this, e);
 			}
 
 			/// <summary>
@@ -555,8 +555,8 @@ namespace EvteRio.Windows.iGridLib
 			/// </summary>
 			protected virtual void OnRowHdrMouseUp(iGRowHdrMouseUpEventArgs e)
 			{
-				if (RowHdrMouseUp != null)
-					RowHdrMouseUp(this, e);
+				if (ez != null)
+					ez(this, e);
 			}
 
 			/// <summary>
@@ -564,8 +564,8 @@ namespace EvteRio.Windows.iGridLib
 			/// </summary>
 			protected virtual void OnRowHdrMouseEnter(iGRowHdrMouseEnterLeaveEventArgs e)
 			{
-				if (RowHdrMouseEnter != null)
-					RowHdrMouseEnter(this, e);
+				if (fa != null)
+					fa(this, e);
 			}
 
 			/// <summary>
@@ -573,8 +573,8 @@ namespace EvteRio.Windows.iGridLib
 			/// </summary>
 			protected virtual void OnRowHdrMouseLeave(iGRowHdrMouseEnterLeaveEventArgs e)
 			{
-				if (RowHdrMouseLeave != null)
-					RowHdrMouseLeave(this, e);
+				if (fb != null)
+					fb(this, e);
 			}
 
 			/// <summary>
@@ -591,8 +591,8 @@ namespace EvteRio.Windows.iGridLib
 			/// </summary>
 			protected virtual void OnRowHdrClick(iGRowHdrClickEventArgs e)
 			{
-				if (RowHdrClick != null)
-					RowHdrClick(this, e);
+				if (fd != null)
+					fd(this, e);
 			}
 			#endregion RowHdr Action Events
 
