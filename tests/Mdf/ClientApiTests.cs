@@ -104,7 +104,8 @@ namespace Tests.Mdf
 				var upd = Next(replies);
 				Assert.Equal((short)EMessageType.TupleUpdate, upd.Type);
 				Assert.Equal(21.6, upd.Data.GetFieldAsDoubleByID(2000));
-				Assert.Equal(-1, s.SendRequest(Request("Utrig", "create trigger on EQUITY for update as hit", replies)));
+				using (var dup = Request("Utrig", "create trigger on EQUITY for update as hit", replies))
+					Assert.Equal((int)SR_RETURNS.SR_DUPL_NAME, s.SendRequest(dup));
 			}
 		}
 
@@ -141,7 +142,8 @@ namespace Tests.Mdf
 					Assert.Equal("1", n.GetValueAsString());
 					Assert.Equal("U9", name.GetValueAsString());
 				}
-				Assert.Equal((int)SR_RETURNS.SR_ILLEGAL_NAME, s.SendRequest(new ClientRequest { Name = "", Sql = "select * from EQUITY" }));
+				using (var empty = new ClientRequest { Name = "", Sql = "select * from EQUITY" })
+					Assert.Equal((int)SR_RETURNS.SR_ILLEGAL_NAME, s.SendRequest(empty));
 			}
 		}
 
