@@ -1,0 +1,226 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Six.Renlefen.Client1;
+using Xunit;
+
+namespace Tests.Renlefen
+{
+    /// <summary>
+    /// The streaming clients against the market-data server stand-in, started per test on free
+    /// loopback ports (a plain and a compressed one).
+    /// </summary>
+    public class RenlefenClientTests : IDisposable
+    {
+        private const string Stocks = "/snapshot/rt/stock/all";
+        private readonly RenlefenServer.Server m_server;
+        private readonly int m_port;
+        private readonly int m_cport;
+
+        public RenlefenClientTests()
+        {
+            var dir = Path.Combine(Path.GetDirectoryName(new Uri(typeof(RenlefenServer.Server).Assembly.CodeBase).LocalPath), "renlefen-data");
+            m_server = new RenlefenServer.Server(dir);
+            m_port = m_server.Start(0, false);
+            m_cport = m_server.Start(0, true);
+        }
+
+        public void Dispose()
+        {
+            m_server.Stop();
+        }
+
+        private string address(int version, bool compressed)
+        {
+            var port = compressed ? m_cport : m_port;
+            return version == 1 ? "v1:127.0.0.1:" + port + (compressed ? ",c" : ",u") : "v2:127.0.0.1:" + port;
+        }
+
+        private static void waitFor(Func<bool> condition, int seconds = 10)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out");
+                Thread.Sleep(20);
+            }
+        }
+
+        [Theory]
+        [InlineData(1, false)]
+        [InlineData(1, true)]
+        [InlineData(2, false)]
+        [InlineData(2, true)]
+        public void SnapshotQueryFillsDataSet(int version, bool compressed)
+        {
+            DataTable t;
+            using (var c = RenlefenRequestClient.Create(address(version, compressed), "demo", "demo"))
+                t = c.Query(Stocks).Tables[0];
+
+            Assert.Equal(new[] { "Id", "Name", "Mkt", "Last", "Volume", "Time", "Date", "Trades", "Halted", "Isin" },
+                t.Columns.Cast<DataColumn>().Select(col => col.ColumnName));
+            Assert.Equal(new[] { "ABBN", "NESN", "UBSG" }, t.Rows.Cast<DataRow>().Select(r => (string)r["Id"]));
+            var abb = t.Rows[0];
+            Assert.Equal(45.12, Convert.ToDouble(abb["Last"]), 6);
+            Assert.Equal("XSWX", abb["Mkt"]);
+            Assert.Equal(1000, Convert.ToInt32(abb["Volume"]));
+            Assert.Equal(new DateTime(2026, 12, 13, 9, 30, 15, 250), (DateTime)abb["Time"]);
+            Assert.Equal(new DateTime(2026, 12, 13), ((DateTime)abb["Date"]).Date);
+            Assert.Equal("CH0012221716", abb["Isin"]);
+            Assert.True(t.Rows[2].IsNull("Last"));
+            Assert.True(Convert.ToBoolean(t.Rows[2]["Halted"]));
+        }
+
+        [Theory]
+        [InlineData(1, false)]
+        [InlineData(2, false)]
+        public void NewsItemAsText(int version, bool compressed)
+        {
+            using (var c = RenlefenRequestClient.Create(address(version, compressed), "demo", "demo"))
+            {
+                var text = c.QueryText("/news/rt/item1", AcceptFormat.Html);
+                Assert.StartsWith("ABB raises its outlook\r\n\r\n", text);
+                Assert.EndsWith("higher orders in the coming year.", text);
+            }
+        }
+
+        /// <summary>
+        /// Initial table, then change, new, delete and change of the new record, then a reload.
+        /// The records as they stand just before the reload's clear are checked, then after it.
+        /// </summary>
+        [Theory]
+        [InlineData(1, false, 0)]
+        [InlineData(1, true, 400)]
+        [InlineData(2, false, 0)]
+        [InlineData(2, true, 400)]
+        public void SubscriptionPlaysUpdates(int version, bool compressed, int aggregate)
+        {
+            var rows = new Dictionary<ulong, Dictionary<string, object>>();
+            Dictionary<ulong, Dictionary<string, object>> beforeClear = null;
+            var types = new List<UpdateType>();
+            int fieldCount = 0, initCount = -1, filled = 0;
+            using (var c = RenlefenStreamingClient.Create(address(version, compressed), "demo", "demo"))
+            {
+                c.OnFieldsetReceived += (s, fs) => fieldCount = fs.Length;
+                c.OnInitTable += (s, n) => initCount = n;
+                c.OnTableFilled += s => filled++;
+                c.OnClearTable += s =>
+                {
+                    lock (rows)
+                    {
+                        beforeClear = rows.ToDictionary(kv => kv.Key, kv => new Dictionary<string, object>(kv.Value));
+                        rows.Clear();
+                    }
+                };
+                c.OnRecordUpdate += (s, updates) =>
+                {
+                    lock (rows)
+                    {
+                        foreach (var u in updates)
+                        {
+                            types.Add(u.UpdateType);
+                            if (u.UpdateType == UpdateType.Delete)
+                            {
+                                Assert.True(rows.Remove(u.RecordId));
+                                continue;
+                            }
+                            if (u.UpdateType != UpdateType.Change)
+                                rows[u.RecordId] = new Dictionary<string, object>();
+                            foreach (var f in u.Fields.Where(f => f != null))
+                                rows[u.RecordId][f.FieldInfo.Nm] = f.Value;
+                        }
+                    }
+                };
+                c.Connect();
+                Subscription sub;
+                c.Subscribe(Stocks, aggregate, out sub);
+                Assert.Equal(10, fieldCount);
+                Assert.Equal(3, initCount);
+
+                waitFor(() => { lock (rows) return beforeClear != null && rows.Count == 3; });
+                Thread.Sleep(aggregate + 200);
+                lock (rows)
+                {
+                    foreach (var state in new[] { beforeClear, rows })
+                    {
+                        Assert.Equal(new ulong[] { 1, 3, 4 }, state.Keys.OrderBy(k => k));
+                        Assert.Equal(45.3, Convert.ToDouble(state[1]["Last"]), 6);
+                        Assert.Equal(1200, Convert.ToInt32(state[1]["Volume"]));
+                        Assert.Equal("ABB Ltd", state[1]["Name"]);
+                        Assert.Equal(251.2, Convert.ToDouble(state[4]["Last"]), 6);
+                        Assert.Equal("Roche Holding AG", state[4]["Name"]);
+                    }
+                    // Aggregation merges the change of the new record into its insert.
+                    Assert.Equal(aggregate == 0 ? 2 : 1, types.Count(t => t == UpdateType.Change));
+                }
+                if (version == 1)
+                    Assert.Equal(2, filled);
+                c.Unsubscribe(sub);
+            }
+        }
+
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void WrongPasswordFails(int version)
+        {
+            var e = Assert.Throws<RenlefenClientException>(() => RenlefenRequestClient.Create(address(version, false), "demo", "wrong"));
+            Assert.Contains("Invalid user name or password", e.Message);
+        }
+
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void UnknownPathRaisesError(int version)
+        {
+            string error = null;
+            using (var c = RenlefenStreamingClient.Create(address(version, false), "demo", "demo"))
+            {
+                c.OnError += (s, code, text) => error = text;
+                c.Connect();
+                Assert.ThrowsAny<Exception>(() => c.Get("/snapshot/rt/nothing", AcceptFormat.Table));
+                Assert.Contains("Unknown path: /snapshot/rt/nothing", error);
+            }
+            using (var c = RenlefenRequestClient.Create(address(version, false), "demo", "demo"))
+                Assert.Contains("Unknown path", Assert.Throws<RenlefenClientException>(() => c.Query("/snapshot/rt/nothing")).Message);
+        }
+
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void ServerGoingAwayIsReported(int version)
+        {
+            var disconnected = 0;
+            using (var c = RenlefenStreamingClient.Create(address(version, false), "demo", "demo"))
+            {
+                c.OnDisconnected += () => Interlocked.Increment(ref disconnected);
+                c.Connect();
+                m_server.Stop();
+                waitFor(() => disconnected == 1);
+                Assert.False(c.IsConnected);
+            }
+        }
+
+        [Fact]
+        public void V1ReconnectResubscribes()
+        {
+            var filled = 0;
+            using (var c = RenlefenStreamingClient.Create(address(1, false), "demo", "demo", 1, null))
+            {
+                c.OnTableFilled += s => Interlocked.Increment(ref filled);
+                c.Connect();
+                Subscription sub;
+                c.Subscribe("/snapshot/rt/index/all", out sub);
+                Assert.Equal(1, filled);
+                m_server.Stop();
+                Thread.Sleep(200);
+                m_server.Start(m_port, false);
+                waitFor(() => filled == 2);
+                Assert.True(c.IsConnected);
+            }
+        }
+    }
+}
