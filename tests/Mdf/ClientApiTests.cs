@@ -87,23 +87,23 @@ namespace Tests.Mdf
 					var f = d.GetField(i);
 					types[f.Id] = f.DataType;
 				}
-				Assert.Equal((short)EMessageFieldType.Double, types[2000]);
-				Assert.Equal((short)EMessageFieldType.INT64, types[2002]);
-				Assert.Equal((short)EMessageFieldType.Null, types[2004]);
-				Assert.Equal(21.5, d.GetFieldAsDoubleByID(2000));
+				Assert.Equal((short)EMessageFieldType.Double, types[7001]);
+				Assert.Equal((short)EMessageFieldType.INT64, types[7003]);
+				Assert.Equal((short)EMessageFieldType.Null, types[7005]);
+				Assert.Equal(21.5, d.GetFieldAsDoubleByID(7001));
 				MessageField vol = d.GetFieldByName("Volume");
 				d.Dispose();
 				Assert.Equal(120000L, vol.GetValueAsInt64()); // the field outlives its message
 				vol.Dispose();
 				var second = Next(replies).Data;
-				using (var iss = second.GetFieldByID(2005))
+				using (var iss = second.GetFieldByID(7006))
 				using (var rec = iss.GetValueAsRecord())
-					Assert.Equal("Nestlé", rec.GetFieldAsStringByID(2003));
+					Assert.Equal("Nestlé", rec.GetFieldAsStringByID(7004));
 				second.Dispose();
 				Assert.Equal((short)EMessageType.EndOfFile, Next(replies).Type);
 				var upd = Next(replies);
 				Assert.Equal((short)EMessageType.TupleUpdate, upd.Type);
-				Assert.Equal(21.6, upd.Data.GetFieldAsDoubleByID(2000));
+				Assert.Equal(21.6, upd.Data.GetFieldAsDoubleByID(7001));
 				using (var dup = Request("Utrig", "create trigger on EQUITY for update as hit", replies))
 					Assert.Equal((int)SR_RETURNS.SR_DUPL_NAME, s.SendRequest(dup));
 			}
@@ -114,7 +114,7 @@ namespace Tests.Mdf
 		{
 			var replies = new BlockingCollection<Reply>();
 			using (var s = Open())
-			using (var r = Request("77", "select AckKey1, 2000 from tableagent EQUITY", replies))
+			using (var r = Request("77", "select AckKey1, 7001 from tableagent EQUITY", replies))
 			{
 				Assert.Equal(0, s.SendRequest(r));
 				var types = new List<short>();
@@ -158,11 +158,11 @@ namespace Tests.Mdf
 				Next(replies);
 				var d = Next(replies).Data;
 				var values = new List<object>();
-				using (var arr = d.GetFieldAsArrayByID(2006))
+				using (var arr = d.GetFieldAsArrayByID(7007))
 					foreach (object o in arr) values.Add(o);
 				Assert.Equal(new object[] { 21.4, 21.45, 21.5 }, values);
 				var map = new Dictionary<object, object>();
-				using (var f = d.GetFieldByID(2007))
+				using (var f = d.GetFieldByID(7008))
 				using (var m = f.GetValueAsMap())
 					foreach (DictionaryEntry e in m) map[e.Key] = e.Value;
 				Assert.Equal(500L, map[1]);
