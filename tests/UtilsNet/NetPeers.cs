@@ -9,9 +9,10 @@ namespace Tests.UtilsNet
 	/// <summary>Temp folders, loggers and free loopback ports for the network tests.</summary>
 	static class NetPeers
 	{
+		/// <summary>One folder for the logs and settings files of these tests, reused by every run.</summary>
 		public static string TempDir()
 		{
-			string dir = Path.Combine(Path.GetTempPath(), "utilsnet-" + Guid.NewGuid().ToString("N"));
+			string dir = Path.Combine(Path.GetTempPath(), "utilsnet-tests");
 			Directory.CreateDirectory(dir);
 			return dir;
 		}

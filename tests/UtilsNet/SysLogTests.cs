@@ -10,15 +10,16 @@ namespace Tests.UtilsNet
 	public class SysLogTests
 	{
 		// Settings(object) because the test host has no entry assembly for Settings(path, file).
-		Settings Config(int port)
+		Settings Config(string name, int port)
 		{
 			string dir = NetPeers.TempDir();
-			File.WriteAllText(Path.Combine(dir, "app.config"), string.Format(
+			string file = name + ".config";
+			File.WriteAllText(Path.Combine(dir, file), string.Format(
 				"<?xml version=\"1.0\"?><settings><Drift><syslog server=\"127.0.0.1\" port=\"{0}\" level=\"4\" application=\"NetApp\"/>" +
 				"<log directory=\"{1}\"/></Drift></settings>", port, dir));
 			Settings s = new Settings(this);
 			s.SetPath(dir);
-			s.SetFilename("app.config");
+			s.SetFilename(file);
 			return s;
 		}
 
@@ -43,7 +44,7 @@ namespace Tests.UtilsNet
 			int port;
 			using (UdpClient udp = Listen(out port))
 			{
-				using (Logger log = new Logger(this, Config(port)))
+				using (Logger log = new Logger(this, Config("syslog-logger", port)))
 				{
 					log.SetDisplay(false);
 					log.lprintf(SysLogLevel.SEV_NOTICE, "just a notice");
@@ -60,7 +61,7 @@ namespace Tests.UtilsNet
 			int port;
 			using (UdpClient udp = Listen(out port))
 			{
-				new SysLog(Config(port)).SendMessage(SysLogLevel.SEV_ERROR, "from settings");
+				new SysLog(Config("syslog-standalone", port)).SendMessage(SysLogLevel.SEV_ERROR, "from settings");
 				Assert.EndsWith(" NetApp: from settings", Receive(udp, 3000));
 			}
 		}

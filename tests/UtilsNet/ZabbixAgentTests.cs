@@ -87,7 +87,7 @@ namespace Tests.UtilsNet
 					Assert.Equal("ZBX_GET_ACTIVE_CHECKS\nhost1\n", peer.Next());
 					// The first publish tick comes 10 s after the start, then one per second.
 					Assert.Equal(new[] { "host1 App_queue=42", "host1 App_state=running" },
-						new[] { peer.Next(), peer.Next() }.OrderBy());
+						new[] { peer.Next(), peer.Next() }.Sorted());
 
 					// The next active check: the server no longer lists App_queue and now asks for
 					// App_gone, which the agent doesn't know.
@@ -96,7 +96,7 @@ namespace Tests.UtilsNet
 					string req;
 					while (peer.Requests.TryTake(out req) && !req.StartsWith("ZBX_GET_ACTIVE_CHECKS")) { }
 					Assert.Equal(new[] { "host1 App_gone=ZBX_NOTSUPPORTED", "host1 App_state=running" },
-						new[] { peer.Next(), peer.Next() }.OrderBy());
+						new[] { peer.Next(), peer.Next() }.Sorted());
 					Assert.Equal("host1 App_state=running", peer.Next());
 				}
 				finally
@@ -123,6 +123,6 @@ namespace Tests.UtilsNet
 
 	static class Sorting
 	{
-		public static string[] OrderBy(this string[] a) { Array.Sort(a, StringComparer.Ordinal); return a; }
+		public static string[] Sorted(this string[] a) { Array.Sort(a, StringComparer.Ordinal); return a; }
 	}
 }
