@@ -809,8 +809,10 @@ static Value *item_at(CollH *h, int key, int map)
 
 static int elem_size(CollH *h) { return h->v->count ? value_size(&h->v->items[0]) : 0; }
 
+/* NULL for no array: the C# wrapper then fails on the count */
 static Enum *get_enum(CollH *h)
 {
+	if (!h) return NULL;
 	if (!h->en) { h->en = calloc(1, sizeof(Enum)); h->en->v = h->v; }
 	return h->en;
 }
@@ -883,10 +885,10 @@ static Record *enum_record(const VARIANT64 *v)
 	return r;
 }
 
-EXPORT int MessageFieldArrayEnumerator_Reset(Enum *en) { en->pos = 0; return 0; }
+EXPORT int MessageFieldArrayEnumerator_Reset(Enum *en) { if (en) en->pos = 0; return 0; }
 EXPORT int MessageFieldArrayEnumerator_Next(Enum *en, unsigned celt, VARIANT64 *v, unsigned *f) { return enum_next(en, celt, v, f, 0); }
 EXPORT Record *MessageFieldArrayEnumerator_GetRecordValue(Enum *en, VARIANT64 *v) { (void)en; return enum_record(v); }
-EXPORT int MessageFieldMapEnumerator_Reset(Enum *en) { en->pos = 0; return 0; }
+EXPORT int MessageFieldMapEnumerator_Reset(Enum *en) { if (en) en->pos = 0; return 0; }
 EXPORT int MessageFieldMapEnumerator_Next(Enum *en, unsigned celt, VARIANT64 *v, unsigned *f) { return enum_next(en, celt, v, f, 1); }
 EXPORT Record *MessageFieldMapEnumerator_GetRecordValue(Enum *en, VARIANT64 *v) { (void)en; return enum_record(v); }
 
