@@ -67,8 +67,11 @@ namespace EvteRio.Windows.iGridLib
 	{
 		private readonly iGrid fGrid; private readonly bool fVert;
 		internal iGScrollBar(iGrid grid, bool vertical) { fGrid = grid; fVert = vertical; }
-		public int Value { get { return fVert ? fGrid.fVScrollBar.Value : fGrid.fHScrollBar.Value; } }
-		public bool Visible { get { return fVert ? fGrid.fVScrollBar.Visible : fGrid.fHScrollBar.Visible; } }
+		private ScrollBar Bar { get { return fVert ? (ScrollBar)fGrid.fVScrollBar : fGrid.fHScrollBar; } }
+		public int Value { get { return Bar.Value; } set { Bar.Value = value; } }
+		public int Maximum { get { return Bar.Maximum; } }
+		public int LargeChange { get { return Bar.LargeChange; } }
+		public bool Visible { get { return Bar.Visible; } }
 	}
 	public class iGDefaultAutoGroupRow
 	{
@@ -283,6 +286,7 @@ namespace EvteRio.Windows.iGridLib
 		public Color ForeColor { get { return Peek?.ForeColor ?? Color.Empty; } set { Data.ForeColor = value; fGrid.InvalidateAsync(); } }
 		public iGCellStyle Style { get { return Peek?.Style; } set { Data.Style = value; fGrid.InvalidateAsync(); } }
 		public string Text { get { return fGrid.GetCellText(fRow, fCol); } }
+		public Rectangle Bounds { get { lock (fGrid) return fGrid.GetCellBounds(fRow.Index, fCol.Order, false); } }
 		public bool Selected { get { return fGrid.fRowMode ? fRow.Selected : Peek?.Selected == true; } }
 	}
 

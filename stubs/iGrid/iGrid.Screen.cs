@@ -176,7 +176,7 @@ namespace EvteRio.Windows.iGridLib
 			}
 			return x;
 		}
-		private Rectangle GetCellBounds(int rowIndex, int colOrder, bool unused)
+		internal Rectangle GetCellBounds(int rowIndex, int colOrder, bool unused)
 		{
 			var col = fColDatas[fColsMap[colOrder]];
 			return new Rectangle(ColOrderToX(colOrder), RowToY(rowIndex), col.Visible ? col.Width : 0, GetRowDataInternal(rowIndex).Height);
