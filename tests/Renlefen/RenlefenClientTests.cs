@@ -58,7 +58,7 @@ namespace Tests.Renlefen
         {
             DataTable t;
             using (var c = RenlefenRequestClient.Create(address(version, compressed), "demo", "demo"))
-                t = c.Query(Stocks).Tables[0];
+                t = c.Query((compressed ? "renlefen:" : "") + Stocks).Tables[0];
 
             Assert.Equal(new[] { "Id", "Name", "Mkt", "Last", "Volume", "Time", "Date", "Trades", "Halted", "Isin" },
                 t.Columns.Cast<DataColumn>().Select(col => col.ColumnName));

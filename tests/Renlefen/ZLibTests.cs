@@ -1,0 +1,56 @@
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using Xunit;
+using ZLib = zalvavan.Compression.Formats.ZLibCompressedStream;
+
+namespace Tests.Renlefen
+{
+    public class ZLibTests
+    {
+        [Fact]
+        public void RoundTripIsZlib()
+        {
+            var data = Enumerable.Range(0, 100000).Select(i => (byte)(i * 7 % 251 ^ i / 1000)).ToArray();
+            var packed = ZLib.Compress(data);
+            Assert.True(packed.Length < data.Length);
+            Assert.Equal(data, ZLib.Decompress(packed));
+
+            // Header 0x78, deflate data any inflater reads, then the Adler-32 of the data.
+            Assert.Equal(0, (packed[0] << 8 | packed[1]) % 31);
+            var output = new MemoryStream();
+            using (var d = new DeflateStream(new MemoryStream(packed, 2, packed.Length - 6), CompressionMode.Decompress))
+                d.CopyTo(output);
+            Assert.Equal(data, output.ToArray());
+        }
+
+        /// <summary>
+        /// Each flushed message can be read in full while the stream goes on.
+        /// </summary>
+        [Fact]
+        public void SyncFlushedMessagesReadBeforeTheEnd()
+        {
+            var wire = new MemoryStream();
+            var received = new MemoryStream();
+            var writer = new ZLib(wire);
+            var reader = new ZLib(received);
+            foreach (var text in new[] { "first message", new string('x', 70000), "third" })
+            {
+                var msg = Encoding.UTF8.GetBytes(text);
+                writer.Write(msg, 0, msg.Length);
+                writer.Flush();
+                var pos = received.Position;
+                received.Seek(0, SeekOrigin.End);
+                received.Write(wire.ToArray(), (int)received.Length, (int)(wire.Length - received.Length));
+                received.Position = pos;
+
+                var buf = new byte[msg.Length];
+                var n = 0;
+                while (n < buf.Length)
+                    n += reader.Read(buf, n, buf.Length - n);
+                Assert.Equal(text, Encoding.UTF8.GetString(buf));
+            }
+        }
+    }
+}
