@@ -369,7 +369,7 @@ namespace EvteRio.Windows.iGridLib
 			if (fRowCount == 0) return;
 			int order = fCurCell.IsEmpty ? 0 : fColDatas[fCurCell.ColIndex].Order, found = -1;
 			for (int o = toEnd ? (step > 0 ? 1 : fColCount - 1) : order + step; o >= 1 && o < fColCount; o += step)
-				if (fColDatas[fColsMap[o]].Visible) { found = o; if (!toEnd || step < 0) break; }
+				if (fColDatas[fColsMap[o]].Visible) { found = o; break; }
 			if (found < 0) return;
 			SetCurCellInternal(CurRowOr(0), fColsMap[found], select && !fRowMode);
 		}
