@@ -12,6 +12,7 @@ namespace RenlefenServer
     {
         private uint m_msgId;
         private readonly ZLibSyncWriter m_zlib;
+        private System.Threading.Timer m_keepAlive;
 
         public V1Session(Server server, TcpClient client, bool compressed) : base(server, client, compressed)
         {
@@ -28,6 +29,7 @@ namespace RenlefenServer
             var header = new byte[20];
             var parts = new Dictionary<uint, MemoryStream>();
             header[0] = first;
+            m_keepAlive = new System.Threading.Timer(keepAlive, null, 5000, 5000);
             ReadFully(header, 1, 19);
             while (true)
             {
@@ -278,6 +280,32 @@ namespace RenlefenServer
         protected override void SendReload(ServerSubscription sub)
         {
             send("601 Reload\r\ncookie:" + sub.Id + "\r\n\r\n", tableBody(sub.Table));
+        }
+
+        /// <summary>
+        /// V1 has no ping: an update without records to each subscription keeps the client's
+        /// inactivity timeout from tripping.
+        /// </summary>
+        private void keepAlive(object state)
+        {
+            List<int> ids;
+            lock (m_subs)
+                ids = new List<int>(m_subs.Keys);
+            try
+            {
+                foreach (var id in ids)
+                    send("602 Update\r\ncookie:" + id + "\r\n\r\n", new byte[4]);
+            }
+            catch
+            {
+            }
+        }
+
+        public override void Close()
+        {
+            if (m_keepAlive != null)
+                m_keepAlive.Dispose();
+            base.Close();
         }
 
         public override void SendShutdown()
