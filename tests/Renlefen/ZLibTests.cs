@@ -26,6 +26,30 @@ namespace Tests.Renlefen
         }
 
         /// <summary>
+        /// Huffman-coded messages, each sync-flushed by zlib, read one by one as they arrive.
+        /// </summary>
+        [Fact]
+        public void ReadsZlibSyncFlushedMessages()
+        {
+            var received = new MemoryStream();
+            var reader = new ZLib(received);
+            var parts = new[] { "eNpKyywqLlHITS0uTkxPVUgb5UF5AAAAAP//", "Kk5Nzs9LgXF1FBIVkjJLFFIy09JSi1LzSkblCcgDAAAA//8=" };
+            var texts = new[] { string.Concat(Enumerable.Repeat("first message ", 20)), string.Concat(Enumerable.Repeat("second message, a bit different ", 10)) };
+            for (var i = 0; i < 2; i++)
+            {
+                var pos = received.Position;
+                var part = System.Convert.FromBase64String(parts[i]);
+                received.Write(part, 0, part.Length);
+                received.Position = pos;
+                var buf = new byte[texts[i].Length];
+                var n = 0;
+                while (n < buf.Length)
+                    n += reader.Read(buf, n, buf.Length - n);
+                Assert.Equal(texts[i], Encoding.ASCII.GetString(buf));
+            }
+        }
+
+        /// <summary>
         /// Each flushed message can be read in full while the stream goes on.
         /// </summary>
         [Fact]

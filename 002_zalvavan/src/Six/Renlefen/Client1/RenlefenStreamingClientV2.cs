@@ -177,6 +177,7 @@ namespace Six.Renlefen.Client1
 			buf.AddString(m_apiName);
 			buf.CreateHeader((byte) protocol_flag.SINGLE,
 			                 (int) client_command.client_command_login, -1);
+			m_response.msg = null;
 			executeCommand(buf, false);
 			if (!m_response.Finished)
 			{
