@@ -30,6 +30,8 @@ namespace EvteRio.Windows.iGridLib
 		internal int fFirstVisibleOnScreenRowIndex = -1, fFirstVisibleOnScreenRowY;
 		private int fTotalRowsHeight, fHeaderHeight, fVisibleColsWidthPlusGroupObjectLevelArea;
 		private volatile bool fRedrawPosted;
+		// Set while the whole grid waits for its paint, so repeated changes invalidate once.
+		private bool fInvalidated;
 
 		public iGRowHeader RowHeader { get { return fRowHeader; } }
 
@@ -53,7 +55,7 @@ namespace EvteRio.Windows.iGridLib
 		internal void InvalidateAsync()
 		{
 			if (!fRedraw || !IsHandleCreated || IsDisposed) return;
-			if (!InvokeRequired) { Invalidate(); return; }
+			if (!InvokeRequired) { if (!fInvalidated) { fInvalidated = true; Invalidate(); } return; }
 			if (fRedrawPosted) return;
 			fRedrawPosted = true;
 			try
@@ -297,8 +299,14 @@ namespace EvteRio.Windows.iGridLib
 				if (fAutoWidthColMode != iGAutoWidthColMode.Header)
 				{
 					// Measuring every cell of a long table is slow; the longest texts by length stand for the rest.
-					var texts = Enumerable.Range(0, fRowCount).Select(i => GetCellText(fRowsMap[i].Row, col))
-						.Distinct().OrderByDescending(t => t.Length).Take(32);
+					int maxLen = 0;
+					var texts = new System.Collections.Generic.HashSet<string>();
+					for (int i = 0; i < fRowCount; i++)
+					{
+						string t = GetCellText(fRowsMap[i].Row, col);
+						if (t.Length > maxLen) { maxLen = t.Length; texts.RemoveWhere(x => x.Length < maxLen - 2); }
+						if (t.Length >= maxLen - 2 && texts.Count < 64) texts.Add(t);
+					}
 					foreach (var t in texts) w = Math.Max(w, TextRenderer.MeasureText(t, Font).Width);
 				}
 				col.Width = w + 8;
@@ -350,6 +358,7 @@ namespace EvteRio.Windows.iGridLib
 
 		private void DrawCellsAndRowHdrs(Graphics g, int x, int y, int width, int height, Rectangle clip, bool rightToLeft)
 		{
+			fInvalidated = false;
 			lock (this)
 			{
 				var area = GetCellsAndRowHdrAreaBounds(true);
@@ -378,13 +387,6 @@ namespace EvteRio.Windows.iGridLib
 							var row = fRowsMap[i].Row;
 							int rh = VisibleHeight(i);
 							if (rh == 0) continue;
-							if (fRowHeader.GetWidth() > 0)
-							{
-								var hr = new Rectangle(area.X, ry, fRowHeader.GetWidth(), rh);
-								g.FillRectangle(SystemBrushes.Control, hr);
-								g.DrawLine(SystemPens.ControlDark, hr.Left, hr.Bottom - 1, hr.Right - 1, hr.Bottom - 1);
-								g.DrawLine(SystemPens.ControlDark, hr.Right - 1, hr.Top, hr.Right - 1, hr.Bottom - 1);
-							}
 							int cx = cellsArea.X - fHScrollBar.Value;
 							for (int o = 1; o < fColCount; o++)
 							{
@@ -397,6 +399,13 @@ namespace EvteRio.Windows.iGridLib
 							}
 							if (fRowMode && !fCurCell.IsEmpty && fCurCell.RowIndex == i && fFocusRect && focused)
 								ControlPaint.DrawFocusRectangle(g, new Rectangle(cellsArea.X - fHScrollBar.Value, ry, cx - cellsArea.X + fHScrollBar.Value, rh));
+							if (fRowHeader.GetWidth() > 0)
+							{
+								var hr = new Rectangle(area.X, ry, fRowHeader.GetWidth(), rh);
+								g.FillRectangle(SystemBrushes.Control, hr);
+								g.DrawLine(SystemPens.ControlDark, hr.Left, hr.Bottom - 1, hr.Right - 1, hr.Bottom - 1);
+								g.DrawLine(SystemPens.ControlDark, hr.Right - 1, hr.Top, hr.Right - 1, hr.Bottom - 1);
+							}
 							ry += rh;
 						}
 					}
@@ -472,6 +481,12 @@ namespace EvteRio.Windows.iGridLib
 							: new[] { new Point(ax, ay - 2), new Point(ax + 8, ay - 2), new Point(ax + 4, ay + 2) };
 						g.FillPolygon(SystemBrushes.ControlDark, pts);
 					}
+				}
+				if (fRowHeader.GetWidth() > 0)
+				{
+					var corner = new Rectangle(x, y, fRowHeader.GetWidth(), fHeaderHeight);
+					g.FillRectangle(SystemBrushes.Control, corner);
+					ControlPaint.DrawBorder3D(g, corner, Border3DStyle.RaisedInner);
 				}
 				g.Clip = oldClip;
 			}
