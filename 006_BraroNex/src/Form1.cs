@@ -15,15 +15,11 @@ using System.Text;
 using System.Threading;
 using System.Web;
 using System.Windows.Forms;
-using Six.Renlefen.Client.Util.FileUtil;
-using Dranono.Graph.Generators;
-using Dranono.Graph.Basic;
 using Dranono.Utils4;
 using Six.Renlefen.Client;
 using EvteRio.Windows.iGridLib;
 using Six.Win;
 using Six.Utils.IQ;
-using Six.Utils.Utils1;
 
 namespace BraroNex
 {
@@ -85,7 +81,7 @@ namespace BraroNex
         private bool m_newConnForEvery;
         private bool m_v1;
         private bool m_searchAll;
-        public readonly byte[] dk = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+        public readonly byte[] dk = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 };
         public readonly byte[] iv = new byte[] { 9, 8, 7, 6, 5, 4, 3, 2 };
         private readonly string logdir;
         private bool m_checkForNewVersion;
@@ -261,7 +257,7 @@ namespace BraroNex
             logger.SetDisplay(false);
             logger.Ms = true;
             logger.SetMaxSize(10, 100);
-            new CrashDumpForm(logger, Path.Combine(m_workDir, "crash.dmp"));
+            new CrashDump(logger, Path.Combine(m_workDir, "crash.dmp"));
             var renlefenClient = new Client(); // need this only to initialize assembly resolver, so InitializeComponent() will find the assemblies
             Six.Renlefen.Client1.RenlefenStreamingClient.Create("v1:1.2.3.4:1,c", "", "");
             m_iq = new SIXIQ("", "");
@@ -364,7 +360,7 @@ namespace BraroNex
             if (m_checkForNewVersion)
                 ThreadPool.QueueUserWorkItem(checkNewVersion, true);
             if (m_phonebook.Count == 0)
-                Process.Start(Path.Combine(FileUtils.ExeDirectory, @"GettingStarted\GettingStarted.html"));
+                openDocument(Path.Combine(FileUtils.ExeDirectory, @"GettingStarted\GettingStarted.html"));
             // do a better adjust of splitter distance
             splitContainer1.SplitterDistance = ClientSize.Height - (button8.Location.Y + button8.Size.Height + button8.Margin.Vertical) - 4 - Padding.Vertical;
 

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Drawing.Imaging;
 
 using Six.Utils;
-using Six.Utils.Math;
 using Six.Renlefen;
 using Six.Renlefen.Client;
 
