@@ -206,6 +206,7 @@ namespace EvteRio.Windows.iGridLib
 		public int Index { get { return fData.Index; } }
 		public string Key { get { return fData.Key; } set { lock (fGrid) { fGrid.fRowKeys.Set(fData.Key, value, fData); fData.Key = value; } } }
 		public iGRowCellCollection Cells { get { return new iGRowCellCollection(fGrid, fData); } }
+		public iGCell RowTextCell { get { return new iGCell(fGrid, fData, fGrid.fColDatas[0]); } }
 		public iGCellStyle CellStyle { get { return fData.CellStyle ?? (fData.CellStyle = new iGCellStyle()); } set { fData.CellStyle = value; fGrid.InvalidateAsync(); } }
 		public int Height { get { return fData.Height; } set { fGrid.SetRowHeight(fData.Index, value, false); } }
 		public bool Visible { get { return fData.Visible; } set { fData.Visible = value; fGrid.OnLayoutChanged(); } }

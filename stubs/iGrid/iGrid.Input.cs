@@ -179,102 +179,118 @@ namespace EvteRio.Windows.iGridLib
 		#region Mouse overrides
 		protected override void OnMouseMove(MouseEventArgs e)
 		{
-			ProcessMouseMove(e.X, e.Y, e.Button);
-			base.OnMouseMove(e);
+			// Input reads rows that worker threads change under the same lock.
+			lock (this)
+			{
+				ProcessMouseMove(e.X, e.Y, e.Button);
+				base.OnMouseMove(e);
+			}
 		}
 
 		protected override void OnMouseDown(MouseEventArgs e)
 		{
-			if (!fDoNotFocusOnMouseDown && CanFocus) Focus();
-			if (StopAnyMouseAction(false)) { base.OnMouseDown(e); return; }
-			if (e.Button == MouseButtons.Middle)
+			lock (this)
 			{
-				StartAutoScroll(e.X, e.Y);
+				if (!fDoNotFocusOnMouseDown && CanFocus) Focus();
+				if (StopAnyMouseAction(false)) { base.OnMouseDown(e); return; }
+				if (e.Button == MouseButtons.Middle)
+				{
+					StartAutoScroll(e.X, e.Y);
+					base.OnMouseDown(e);
+					return;
+				}
+				ProcessMouseMove(e.X, e.Y, MouseButtons.None);
+				switch (fMouseData.Area)
+				{
+					case iGMouseArea.RowHdr: ProcessRowHdrMouseDown(e.X, e.Y, e.Button); break;
+					case iGMouseArea.ResizeRow: ProcessRowResizeAreaMouseDown(e.X, e.Y, e.Button); break;
+					case iGMouseArea.Header:
+						fMouseData.State = iGControlState.Pressed;
+						fMouseData.Button = e.Button;
+						var he = new iGColHdrMouseDownEventArgs(0, fMouseData.ColIndex - 1, e.Button, ModifierKeys);
+						ee?.Invoke(this, he);
+						Invalidate(fMouseData.Bounds);
+						break;
+					case iGMouseArea.Cells:
+						fMouseData.State = iGControlState.Pressed;
+						fMouseData.Button = e.Button;
+						fMouseData.MousePosWhenPressed = e.Location;
+						var ce = new iGCellMouseDownEventArgs(fMouseData.RowIndex, fMouseData.ColIndex - 1, e.Button, fMouseData.Bounds, e.Location, ModifierKeys);
+						eq?.Invoke(this, ce);
+						if (ce.DoDefault && !fMouseData.IsEmpty && (e.Button == MouseButtons.Left || !IsSelected(fMouseData.RowIndex, fMouseData.ColIndex)))
+							ChangeSelectionOnClick(fMouseData.RowIndex, fMouseData.ColIndex, ModifierKeys);
+						break;
+				}
 				base.OnMouseDown(e);
-				return;
 			}
-			ProcessMouseMove(e.X, e.Y, MouseButtons.None);
-			switch (fMouseData.Area)
-			{
-				case iGMouseArea.RowHdr: ProcessRowHdrMouseDown(e.X, e.Y, e.Button); break;
-				case iGMouseArea.ResizeRow: ProcessRowResizeAreaMouseDown(e.X, e.Y, e.Button); break;
-				case iGMouseArea.Header:
-					fMouseData.State = iGControlState.Pressed;
-					fMouseData.Button = e.Button;
-					var he = new iGColHdrMouseDownEventArgs(0, fMouseData.ColIndex - 1, e.Button, ModifierKeys);
-					ee?.Invoke(this, he);
-					Invalidate(fMouseData.Bounds);
-					break;
-				case iGMouseArea.Cells:
-					fMouseData.State = iGControlState.Pressed;
-					fMouseData.Button = e.Button;
-					fMouseData.MousePosWhenPressed = e.Location;
-					var ce = new iGCellMouseDownEventArgs(fMouseData.RowIndex, fMouseData.ColIndex - 1, e.Button, fMouseData.Bounds, e.Location, ModifierKeys);
-					eq?.Invoke(this, ce);
-					if (ce.DoDefault && !fMouseData.IsEmpty && (e.Button == MouseButtons.Left || !IsSelected(fMouseData.RowIndex, fMouseData.ColIndex)))
-						ChangeSelectionOnClick(fMouseData.RowIndex, fMouseData.ColIndex, ModifierKeys);
-					break;
-			}
-			base.OnMouseDown(e);
 		}
 
 		protected override void OnMouseUp(MouseEventArgs e)
 		{
-			if (IsAutoScroll())
+			lock (this)
 			{
-				// A middle click that did not move keeps auto-scroll on; capture is taken back after the release.
-				if (e.Button == MouseButtons.Middle && !fIsAutoScrollCapture) fTimerAutoScrollSetCapture.Start();
-				base.OnMouseUp(e);
-				return;
-			}
-			switch (fMouseData.Area)
-			{
-				case iGMouseArea.RowHdr: ProcessRowHdrMouseUp(e.X, e.Y, e.Button); break;
-				case iGMouseArea.ResizeRow: ProcessRowResizeAreaMouseUp(e.X, e.Y, e.Button); break;
-				case iGMouseArea.Header:
-					{
-						var md = fMouseData;
-						ef?.Invoke(this, new iGColHdrMouseDownEventArgs(0, md.ColIndex - 1, e.Button, ModifierKeys));
-						fMouseData.State = iGControlState.Normal;
-						Invalidate(md.Bounds);
-						if (md.State == iGControlState.Pressed && e.Button == MouseButtons.Left && md.Bounds.Contains(e.Location))
+				if (IsAutoScroll())
+				{
+					// A middle click that did not move keeps auto-scroll on; capture is taken back after the release.
+					if (e.Button == MouseButtons.Middle && !fIsAutoScrollCapture) fTimerAutoScrollSetCapture.Start();
+					base.OnMouseUp(e);
+					return;
+				}
+				switch (fMouseData.Area)
+				{
+					case iGMouseArea.RowHdr: ProcessRowHdrMouseUp(e.X, e.Y, e.Button); break;
+					case iGMouseArea.ResizeRow: ProcessRowResizeAreaMouseUp(e.X, e.Y, e.Button); break;
+					case iGMouseArea.Header:
 						{
-							var ce = new iGColHdrClickEventArgs(0, md.ColIndex - 1, ModifierKeys);
-							ColHdrClick?.Invoke(this, ce);
-							if (ce.DoDefault) SortByColHdrClick(md.ColIndex);
+							var md = fMouseData;
+							ef?.Invoke(this, new iGColHdrMouseDownEventArgs(0, md.ColIndex - 1, e.Button, ModifierKeys));
+							fMouseData.State = iGControlState.Normal;
+							Invalidate(md.Bounds);
+							if (md.State == iGControlState.Pressed && e.Button == MouseButtons.Left && md.Bounds.Contains(e.Location))
+							{
+								var ce = new iGColHdrClickEventArgs(0, md.ColIndex - 1, ModifierKeys);
+								ColHdrClick?.Invoke(this, ce);
+								if (ce.DoDefault) SortByColHdrClick(md.ColIndex);
+							}
+							break;
 						}
-						break;
-					}
-				case iGMouseArea.Cells:
-					{
-						var md = fMouseData;
-						if (StopAnyMouseAction(true)) dj?.Invoke(this, EventArgs.Empty);
-						fMouseData.State = iGControlState.Normal;
-						er?.Invoke(this, new iGCellMouseDownEventArgs(md.RowIndex, md.ColIndex - 1, e.Button, md.Bounds, e.Location, ModifierKeys));
-						if (md.State == iGControlState.Pressed && md.Bounds.Contains(e.Location))
-							ev?.Invoke(this, new iGCellClickEventArgs(md.RowIndex, md.ColIndex - 1, e.Button, ModifierKeys));
-						break;
-					}
+					case iGMouseArea.Cells:
+						{
+							var md = fMouseData;
+							if (StopAnyMouseAction(true)) dj?.Invoke(this, EventArgs.Empty);
+							fMouseData.State = iGControlState.Normal;
+							er?.Invoke(this, new iGCellMouseDownEventArgs(md.RowIndex, md.ColIndex - 1, e.Button, md.Bounds, e.Location, ModifierKeys));
+							if (md.State == iGControlState.Pressed && md.Bounds.Contains(e.Location))
+								ev?.Invoke(this, new iGCellClickEventArgs(md.RowIndex, md.ColIndex - 1, e.Button, ModifierKeys));
+							break;
+						}
+				}
+				base.OnMouseUp(e);
 			}
-			base.OnMouseUp(e);
 		}
 
 		protected override void OnDoubleClick(EventArgs e)
 		{
-			switch (fMouseData.Area)
+			lock (this)
 			{
-				case iGMouseArea.RowHdr: ProcessRowHdrDoubleClick(); break;
-				case iGMouseArea.ResizeRow: ProcessRowResizeAreaDoubleClick(); break;
-				case iGMouseArea.Header: ColHdrDoubleClick?.Invoke(this, new iGColHdrEventArgs(0, fMouseData.ColIndex - 1)); break;
-				case iGMouseArea.Cells: eu?.Invoke(this, new iGCellEventArgs(fMouseData.RowIndex, fMouseData.ColIndex - 1)); break;
+				switch (fMouseData.Area)
+				{
+					case iGMouseArea.RowHdr: ProcessRowHdrDoubleClick(); break;
+					case iGMouseArea.ResizeRow: ProcessRowResizeAreaDoubleClick(); break;
+					case iGMouseArea.Header: ColHdrDoubleClick?.Invoke(this, new iGColHdrEventArgs(0, fMouseData.ColIndex - 1)); break;
+					case iGMouseArea.Cells: eu?.Invoke(this, new iGCellEventArgs(fMouseData.RowIndex, fMouseData.ColIndex - 1)); break;
+				}
+				base.OnDoubleClick(e);
 			}
-			base.OnDoubleClick(e);
 		}
 
 		protected override void OnMouseLeave(EventArgs e)
 		{
-			if (!IsAutoScroll() && fMouseData.State != iGControlState.Pressed) EmptyMouse();
-			base.OnMouseLeave(e);
+			lock (this)
+			{
+				if (!IsAutoScroll() && fMouseData.State != iGControlState.Pressed) EmptyMouse();
+				base.OnMouseLeave(e);
+			}
 		}
 
 		protected override void OnMouseWheel(MouseEventArgs e)
@@ -325,23 +341,26 @@ namespace EvteRio.Windows.iGridLib
 
 		protected override void OnKeyDown(KeyEventArgs e)
 		{
-			base.OnKeyDown(e);
-			if (e.Handled) return;
-			bool shift = e.Shift, ctrl = e.Control;
-			switch (e.KeyCode)
+			lock (this)
 			{
-				case Keys.Down: NextRowInternal(true, shift); break;
-				case Keys.Up: PrevRowInternal(true, shift); break;
-				case Keys.PageDown: NextPageInternal(true, shift); break;
-				case Keys.PageUp: PrevPageInternal(true, shift); break;
-				case Keys.Right: NextColInternal(false, true); break;
-				case Keys.Left: PrevColInternal(false, true); break;
-				case Keys.Home: if (ctrl || fRowMode) FirstRowInternal(true, shift); else FirstColInternal(true); break;
-				case Keys.End: if (ctrl || fRowMode) LastRowInternal(true, shift); else LastColInternal(true); break;
-				case Keys.A: if (ctrl && fSelectionMode != iGSelectionMode.One) SelectAllCells(); else return; break;
-				default: return;
+				base.OnKeyDown(e);
+				if (e.Handled) return;
+				bool shift = e.Shift, ctrl = e.Control;
+				switch (e.KeyCode)
+				{
+					case Keys.Down: NextRowInternal(true, shift); break;
+					case Keys.Up: PrevRowInternal(true, shift); break;
+					case Keys.PageDown: NextPageInternal(true, shift); break;
+					case Keys.PageUp: PrevPageInternal(true, shift); break;
+					case Keys.Right: NextColInternal(false, true); break;
+					case Keys.Left: PrevColInternal(false, true); break;
+					case Keys.Home: if (ctrl || fRowMode) FirstRowInternal(true, shift); else FirstColInternal(true); break;
+					case Keys.End: if (ctrl || fRowMode) LastRowInternal(true, shift); else LastColInternal(true); break;
+					case Keys.A: if (ctrl && fSelectionMode != iGSelectionMode.One) SelectAllCells(); else return; break;
+					default: return;
+				}
+				e.Handled = true;
 			}
-			e.Handled = true;
 		}
 
 		/// <summary>Moves the current cell to a row (clamped), selecting it or extending the selection with Shift.</summary>

@@ -387,16 +387,23 @@ namespace EvteRio.Windows.iGridLib
 							var row = fRowsMap[i].Row;
 							int rh = VisibleHeight(i);
 							if (rh == 0) continue;
-							int cx = cellsArea.X - fHScrollBar.Value;
+							// A row with row text shows its normal cells at the normal cell height and the
+							// row text below them, from the column at fRowTextStartColNear to the last one.
+							bool hasRowText = GetCellData(row, 0, false)?.Value != null;
+							int nh = hasRowText ? Math.Min(rh, fDefaultRow.NormalCellHeight) : rh;
+							int cx = cellsArea.X - fHScrollBar.Value, rowTextX = cx;
 							for (int o = 1; o < fColCount; o++)
 							{
 								var col = fColDatas[fColsMap[o]];
+								if (o == fRowTextStartColNear) rowTextX = cx;
 								if (!col.Visible) continue;
-								var r = new Rectangle(cx, ry, col.Width, rh);
+								var r = new Rectangle(cx, ry, col.Width, nh);
 								cx += col.Width;
 								if (r.Right < cellsArea.Left || r.Left > cellsArea.Right) continue;
 								DrawCell(g, font, row, col, r, selBack, selFore, focused, hPen, vPen);
 							}
+							if (hasRowText && rh > nh)
+								DrawCell(g, font, row, fColDatas[0], new Rectangle(rowTextX, ry + nh, cx - rowTextX, rh - nh), selBack, selFore, focused, hPen, vPen);
 							if (fRowMode && !fCurCell.IsEmpty && fCurCell.RowIndex == i && fFocusRect && focused)
 								ControlPaint.DrawFocusRectangle(g, new Rectangle(cellsArea.X - fHScrollBar.Value, ry, cx - cellsArea.X + fHScrollBar.Value, rh));
 							if (fRowHeader.GetWidth() > 0)
