@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests.Grid
 {
-	[Collection("Grid")]
+	[Collection("UI")]
 	public class GridInputTests
 	{
 		static int[] Selected(iGrid g) { return g.SelectedRows.Cast<iGRow>().Select(r => r.Index).ToArray(); }

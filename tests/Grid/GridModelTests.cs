@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests.Grid
 {
-	[Collection("Grid")]
+	[Collection("UI")]
 	public class GridModelTests
 	{
 		[Fact]

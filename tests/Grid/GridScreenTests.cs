@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests.Grid
 {
-	[Collection("Grid")]
+	[Collection("UI")]
 	public class GridScreenTests
 	{
 		[Fact]

@@ -167,7 +167,7 @@ namespace Tests.Renlefen
         [InlineData(2)]
         public void WrongPasswordFails(int version)
         {
-            var e = Assert.Throws<RenlefenClientException>(() => RenlefenRequestClient.Create(address(version, false), "demo", "wrong"));
+            var e = Assert.Throws<RenlefenClientException>(() => RenlefenRequestClient.Create(address(version, false), "demo", "wrong").Query("/snapshot/rt/index/all"));
             Assert.Contains("Invalid user name or password", e.Message);
         }
 

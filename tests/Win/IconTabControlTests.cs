@@ -9,6 +9,8 @@ using Xunit;
 
 namespace Tests.Win
 {
+	// WinForms tests share one collection: they click the one screen and must not run side by side.
+	[Collection("UI")]
 	public class IconTabControlTests
 	{
 		// Clicks the left mouse button at a screen point, as a user does (xdotool under Xvfb).

@@ -23,13 +23,18 @@ namespace Six.Renlefen.Client1
 		}
 
 		/// <summary>
-		/// Connects to the address ("v1:host:port,c|u" or "v2:host:port") and logs in.
+		/// A client for the address ("v1:host:port,c|u" or "v2:host:port"); it connects and logs in
+		/// on its first request, so a failed login is reported by that request.
 		/// </summary>
 		public static RenlefenRequestClient Create(string address, string user, string password)
 		{
-			var client = RenlefenStreamingClient.Create(address, user, password);
-			client.Connect();
-			return new RenlefenRequestClient(client);
+			return new RenlefenRequestClient(RenlefenStreamingClient.Create(address, user, password));
+		}
+
+		private void connect()
+		{
+			if (!m_client.IsConnected)
+				m_client.Connect();
 		}
 
 		/// <summary>
@@ -62,6 +67,7 @@ namespace Six.Renlefen.Client1
 			try
 			{
 				m_error = null;
+				connect();
 				try
 				{
 					m_client.Get(prl, AcceptFormat.Table);
@@ -95,6 +101,7 @@ namespace Six.Renlefen.Client1
 			try
 			{
 				m_error = null;
+				connect();
 				try
 				{
 					m_client.Get(prl, format);
