@@ -85,7 +85,11 @@ namespace Tests.App
 				m_dom.DoCallBack(CloseForm);
 				Assert.True(m_thread.Join(20000));
 				Assert.Null(m_error);
+				State = (string)Get("state");
+				AppDomain.Unload(m_dom);
 			}
+
+			public string State;
 
 			static void CloseForm() { OnUi(f => f.Close()); }
 		}
@@ -128,7 +132,7 @@ namespace Tests.App
 			app = new App(m_home);
 			app.Do(Read);
 			app.Close();
-			Assert.Equal("A,B|B|1|/snapshot/rt/stock/all|{X=30,Y=40,Width=900,Height=650}|user1|secret|", app.Get("state"));
+			Assert.Equal("A,B|B|1|/snapshot/rt/stock/all|{X=30,Y=40,Width=900,Height=650}|user1|secret|", app.State);
 		}
 
 		[Fact]
@@ -149,7 +153,7 @@ namespace Tests.App
 			var app = new App(m_home);
 			app.Do(Read);
 			app.Close();
-			Assert.EndsWith("|/new,/mid", (string)app.Get("state"));
+			Assert.EndsWith("|/new,/mid", app.State);
 		}
 
 		static void IconOfLastTab()
