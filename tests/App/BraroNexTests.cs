@@ -18,6 +18,7 @@ namespace Tests.App
 {
 	// Runs BraroNex.exe's Main in its own AppDomain (Settings needs the entry assembly, which the
 	// test host lacks), with its work folder (ApplicationData) under a temp directory.
+	[Collection("UI")]
 	public class BraroNexTests : IDisposable
 	{
 		readonly string m_home = Path.Combine(Path.GetTempPath(), "braronex-" + Guid.NewGuid().ToString("N"));
