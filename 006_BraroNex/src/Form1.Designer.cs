@@ -93,6 +93,7 @@ namespace BraroNex
             place(label8, "Query", 8, 11, 70);
             place(cmbQuery, null, 80, 8, 640);
             cmbQuery.Anchor = anchorLR;
+            cmbQuery.KeyDown += cmbQuery_KeyDown;
             place(lblConnectionType, "", 730, 11, 260);
             lblConnectionType.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             place(label9, "Fields", 8, 39, 70);
@@ -115,6 +116,7 @@ namespace BraroNex
             place(txtCacheTime, "", 714, 64, 50);
             place(chkLog, "Log data", 774, 64, 90);
             place(button8, "Execute", 80, 92, 90);
+            button8.Click += button8_Click;
             place(lblRecords, "", 180, 97, 110);
             place(lblTime, "", 290, 97, 110);
             place(lblPingTime, "", 400, 97, 110);

@@ -36,8 +36,8 @@ namespace BraroNex
 
         static bool m_initMdfApi;
 
-        public event OnReadyEventHandler OnReady;
-        public event OnServerTimingInfoHandler OnServerTimingInfo;
+        public override event OnReadyEventHandler OnReady;
+        public override event OnServerTimingInfoHandler OnServerTimingInfo;
 
         public override int AverageMessageSize
         {
@@ -130,6 +130,8 @@ namespace BraroNex
                 m_connEvent.WaitOne(60000);
                 if (m_connRes != (int) ESessionStatus.Ok)
                 {
+                    connections.Remove(key);
+                    s.session.Dispose();
                     throw new Exception(string.Format("Connect failed: {0} {1}", m_connRes, m_connErr));
                 }
                 return s;
@@ -223,7 +225,7 @@ namespace BraroNex
                 }
                 m_req = null;
             }
-            releaseSession(connection);
+            if (connection != null) releaseSession(connection);
             connection = null;
             if (m_grid != null)
             {
@@ -481,7 +483,7 @@ namespace BraroNex
                 {
                     case (short)EMessageFieldType.INT64:
                         Int64 i64 = f.GetValueAsInt64();
-                        diff = (c.Value as Int64?) ?? Double.NaN;
+                        diff = i64 - ((c.Value as Int64?) ?? Double.NaN);
                         if (m_showZeros)
                         {
                             c.Value = i64;
@@ -494,14 +496,14 @@ namespace BraroNex
                             }
                             else
                             {
-                                diff = (c.Value is Int64) ? ((Int64)c.Value) - i64 : Double.NaN;
+                                diff = (c.Value is Int64) ? i64 - ((Int64)c.Value) : Double.NaN;
                                 c.Value = i64;
                             }
                         }
                         break;
                     case (short)EMessageFieldType.Double:
                         double dbl = f.GetValueAsDouble();
-                        diff = (c.Value as Double?) ?? Double.NaN;
+                        diff = dbl - ((c.Value as Double?) ?? Double.NaN);
                         if (m_showZeros)
                         {
                             c.Value = dbl;
@@ -515,7 +517,7 @@ namespace BraroNex
                             }
                             else
                             {
-                                diff = (c.Value is double) ? ((double)c.Value) - dbl : Double.NaN;
+                                diff = (c.Value is double) ? dbl - ((double)c.Value) : Double.NaN;
                                 c.Value = dbl;
                             }
                         }

@@ -67,10 +67,10 @@ namespace BraroNex
         protected readonly StreamWriter m_dataLogger;
 
         public delegate void OnReadyEventHandler(RenlefenGridUpdater sender);
-        public event OnReadyEventHandler OnReady;
+        public virtual event OnReadyEventHandler OnReady;
 
         public delegate void OnServerTimingInfoHandler(RenlefenGridUpdater sender, ulong pingTurnaroundTime, ulong estimatedDelayTime, ulong queueSize);
-        public event OnServerTimingInfoHandler OnServerTimingInfo;
+        public virtual event OnServerTimingInfoHandler OnServerTimingInfo;
 
 
         public RenlefenGridUpdater(Logger _logger, bool showNulls, bool showZeros, TabPage tab, bool newConn, bool showSystemFields, ProxySettings proxy, bool get, string dataLogFile) {
@@ -710,7 +710,8 @@ namespace BraroNex
 
         private void ClearTable()  {
             ResetBlipps();
-            m_grid.Cols.Clear();
+            m_grid.Rows.Clear();
+            m_rowPos = 0;
         }
 
         private void OnClearTable( Subscription subscription ) {

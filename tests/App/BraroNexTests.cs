@@ -47,18 +47,18 @@ namespace Tests.App
 		}
 
 		// The running program in its AppDomain; Do runs a static method there, on the form's thread.
-		sealed class App
+		internal sealed class App
 		{
 			readonly AppDomain m_dom = AppDomain.CreateDomain("BraroNex", null, AppDomain.CurrentDomain.SetupInformation);
 			readonly Thread m_thread;
 			Exception m_error;
 
-			public App(string home)
+			public App(string home, params string[] args)
 			{
 				var old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 				Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
 				try {
-					m_thread = new Thread(() => { try { m_dom.ExecuteAssemblyByName(typeof(Form1).Assembly.FullName); } catch (Exception e) { m_error = e; } });
+					m_thread = new Thread(() => { try { m_dom.ExecuteAssemblyByName(typeof(Form1).Assembly.FullName, args); } catch (Exception e) { m_error = e; } });
 					m_thread.Start();
 					var sw = System.Diagnostics.Stopwatch.StartNew();
 					while (!(bool)(Get("ready") ?? false) && m_thread.IsAlive && sw.ElapsedMilliseconds < 20000) {
@@ -96,10 +96,10 @@ namespace Tests.App
 		}
 
 		// Mono's Invoke runs on the calling thread when called from another AppDomain; BeginInvoke queues.
-		static void OnUi(Action<Form1> a) { var f = Form1.MainForm; f.EndInvoke(f.BeginInvoke(a, f)); }
-		static void Put(string key, object value) { AppDomain.CurrentDomain.SetData(key, value); }
-		static T F<T>(Form1 f, string name) { return (T)typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f); }
-		static void SetF(Form1 f, string name, object value) { typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, value); }
+		internal static void OnUi(Action<Form1> a) { var f = Form1.MainForm; f.EndInvoke(f.BeginInvoke(a, f)); }
+		internal static void Put(string key, object value) { AppDomain.CurrentDomain.SetData(key, value); }
+		internal static T F<T>(Form1 f, string name) { return (T)typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f); }
+		internal static void SetF(Form1 f, string name, object value) { typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, value); }
 
 		static void Edit()
 		{
