@@ -77,6 +77,17 @@ namespace BraroNex
                 openHistoryToolStripMenuItem, showURLToolStripMenuItem });
 
             timer1.Interval = 1000;
+            timer1.Tick += timer1_Tick;
+            timer1.Enabled = true;
+            listCurrentRENLEFENConnectionsToolStripMenuItem.Click += listCurrentRENLEFENConnectionsToolStripMenuItem_Click;
+            displayIQCacheToolStripMenuItem.Click += displayIQCacheToolStripMenuItem_Click;
+            listCurrentIQSessionToolStripMenuItem.Click += listCurrentIQSessionToolStripMenuItem_Click;
+            logoutIQToolStripMenuItem.Click += logoutIQToolStripMenuItem_Click;
+            saveXMLToolStripMenuItem.Click += saveXMLToolStripMenuItem_Click;
+            showFieldsetToolStripMenuItem.Click += showFieldsetToolStripMenuItem_Click;
+            hideSystemFieldsToolStripMenuItem.Click += hideSystemFieldsToolStripMenuItem_Click;
+            openHistoryToolStripMenuItem.Click += openHistoryToolStripMenuItem_Click;
+            showURLToolStripMenuItem.Click += showURLToolStripMenuItem_Click;
 
             // results above (the menu on top of them), the query panel below
             splitContainer1.Size = new Size(1000, 700);

@@ -110,7 +110,8 @@ namespace BraroNex
             return new Six.Renlefen.Client.ProxySettings { Address = m_proxyAddress, Port = port, Username = m_proxyName, Password = m_proxyPassword, Type = m_proxyType };
         }
 
-        // The updaters raise these on their own threads.
+        // The updaters raise these on their own threads. The clients pass the server's UTC time
+        // (ms) as the first timing value and the TCP delay as the second; the delay is shown.
         void updaterOnReady(RenlefenGridUpdater sender)
         {
             BeginInvoke((Action)(() =>
@@ -125,7 +126,7 @@ namespace BraroNex
         void updaterOnServerTimingInfo(RenlefenGridUpdater sender, ulong pingTurnaroundTime, ulong estimatedDelayTime, ulong queueSize)
         {
             if (IsHandleCreated)
-                BeginInvoke((Action)(() => lblPingTime.Text = pingTurnaroundTime == 0 ? "" : string.Format("Ping: {0} ms", pingTurnaroundTime)));
+                BeginInvoke((Action)(() => lblPingTime.Text = pingTurnaroundTime == 0 ? "" : string.Format("Ping: {0} ms", estimatedDelayTime)));
         }
 
         // Shows a table (an IQ result or a tool's list) in a grid, nulls as the updaters show them.

@@ -223,11 +223,6 @@ namespace BraroNex
         }
 
         void grdResult_CellMouseDown(object sender, iGCellMouseDownEventArgs e) { }
-        void grdResult_BeforeContentsSorted(object sender, EventArgs e) { }
-        void g_AfterContentsSorted(object sender, EventArgs e) { }
-        void g_RequestColHdrToolTipText(object sender, iGRequestColHdrToolTipTextEventArgs e) { }
-        void g_CellDoubleClick(object sender, iGCellEventArgs e) { }
-        void GOnCellDynamicContents(object sender, iGCellDynamicContentsEventArgs e) { }
         void g_KeyDown(object sender, KeyEventArgs e) { }
         void g_KeyUp(object sender, KeyEventArgs e) { }
     }

@@ -925,7 +925,7 @@ namespace BraroNex
         }
 
         public virtual string GetFieldInfo(string fn) {
-            return m_fieldSet.Where( f => f.Nm == fn).Select( f => string.Format( "Type: {0}, Length: {1}, Flags: {2}", f.Type, f.Length, f.Flags==FieldFlags.NoFlags?"":f.Flags.ToString() ) ).FirstOrDefault();
+            return m_fieldSet?.Where( f => f.Nm == fn).Select( f => string.Format( "Type: {0}, Length: {1}, Flags: {2}", f.Type, f.Length, f.Flags==FieldFlags.NoFlags?"":f.Flags.ToString() ) ).FirstOrDefault();
         }
 
         protected void hideField(string name) {
@@ -942,7 +942,7 @@ namespace BraroNex
         /// which includes the system columns.
         /// </summary>
         public virtual void HideSystemFields() {
-            foreach ( FieldInfo f in m_fieldSet) {
+            foreach ( FieldInfo f in m_fieldSet ?? new FieldInfo[0]) {
                 if ( f.Flags.HasFlag( FieldFlags.Hidden ) ) {
                     hideField( f.Nm );
                 }

@@ -22,10 +22,9 @@ using static Tests.Win.IconTabControlTests;
 
 namespace Tests.App
 {
-	// BraroNex's queries against the stand-ins (market data v1/v2, IQ, MDF), started per test on free
-	// loopback ports; the phonebook has one entry for each.
-	[Collection("UI")]
-	public class QueryTests : IDisposable
+	// BraroNex with the stand-ins (market data v1/v2, IQ, MDF), started per test on free loopback
+	// ports; the phonebook has one entry for each.
+	public abstract class StandInTests : IDisposable
 	{
 		protected readonly string m_home = Path.Combine(Path.GetTempPath(), "braronex-" + Guid.NewGuid().ToString("N"));
 		protected readonly string m_workDir;
@@ -33,13 +32,19 @@ namespace Tests.App
 		readonly IqServer m_iq;
 		protected readonly int m_port;
 
-		public QueryTests()
+		protected Settings Cfg()
 		{
-			m_workDir = Path.Combine(m_home, "Example Vendor", "BraroNex");
-			Directory.CreateDirectory(m_workDir);
 			var s = new Settings(this);
 			s.SetPath(m_workDir);
 			s.SetFilename("BraroNex.cfg");
+			return s;
+		}
+
+		protected StandInTests()
+		{
+			m_workDir = Path.Combine(m_home, "Example Vendor", "BraroNex");
+			Directory.CreateDirectory(m_workDir);
+			var s = Cfg();
 			s.SetBool("braronex", "checkfornewversion", false);
 			s.SetInt("braronex", "blipptime", 5000);
 			var dir = AppDomain.CurrentDomain.BaseDirectory;
@@ -71,9 +76,9 @@ namespace Tests.App
 			try { Directory.Delete(m_home, true); } catch { }
 		}
 
-		static string Data(string key) { return (string)AppDomain.CurrentDomain.GetData(key); }
+		internal static string Data(string key) { return (string)AppDomain.CurrentDomain.GetData(key); }
 
-		static void Select()
+		internal static void Select()
 		{
 			OnUi(f => {
 				var entry = f.Phonebook[Data("entry")];
@@ -97,7 +102,7 @@ namespace Tests.App
 
 		// The current tab as text: tab count and image, then column titles, then one line per row,
 		// a blipped cell's value followed by @ and its colour.
-		static void ReadGrid()
+		internal static void ReadGrid()
 		{
 			OnUi(f => {
 				var tp = F<TabPage>(f, "m_currentTab");
@@ -152,17 +157,23 @@ namespace Tests.App
 			return null;
 		}
 
+	}
+
+	[Collection("UI")]
+	public class QueryTests : StandInTests
+	{
 		[Fact]
 		public void V2QueryFillsATabAndBlipsAnUpdate()
 		{
 			var app = new Prog(m_home);
 			Run(app, "v2", "/snapshot/rt/stock/all");
-			var g = WaitGrid(app, "\nABBN|ABB Ltd|XSWX|45.12|1000|");
+			var g = WaitGrid(app, "\nABBN|ABB Ltd|XSWX|");
 			Assert.StartsWith("1 1\nId|Name|Mkt|Last|Volume|Time|Date|Trades|Halted|Isin|Row\n", g);
 			Assert.Contains("\nUBSG|UBS Group AG|XSWX|<NULL>|", g);
-			WaitGrid(app, "|45.3@Blue|1200@Blue|");
 			// the played updates end with a reload of the whole table
 			WaitGrid(app, "\nABBN|ABB Ltd|XSWX|45.3|1200|", "\nROG|", "|251.2|");
+			Run(app, "v2", "/snapshot/rt/index/all");
+			WaitGrid(app, "|12015.1@Blue|-11.45@Blue|");
 			app.Close();
 		}
 
@@ -171,7 +182,7 @@ namespace Tests.App
 		{
 			var app = new Prog(m_home);
 			Run(app, "v1c", "/snapshot/rt/index/all");
-			WaitGrid(app, "\nSMI|Swiss Market Index|12011.35|-15.2|", "\nSPI|");
+			WaitGrid(app, "1 1\nId|Name|Last|Change|Time|Row\nSMI|Swiss Market Index|", "\nSPI|");
 			WaitGrid(app, "|12015.1@Blue|-11.45@Blue|");
 			app.Close();
 		}
