@@ -167,9 +167,8 @@ namespace Tests.App
 		{
 			var app = new Prog(m_home);
 			Run(app, "v2", "/snapshot/rt/stock/all");
-			var g = WaitGrid(app, "\nABBN|ABB Ltd|XSWX|");
+			var g = WaitGrid(app, "\nABBN|ABB Ltd|XSWX|", "\nUBSG|UBS Group AG|XSWX|<NULL>|");
 			Assert.StartsWith("1 1\nId|Name|Mkt|Last|Volume|Time|Date|Trades|Halted|Isin|Row\n", g);
-			Assert.Contains("\nUBSG|UBS Group AG|XSWX|<NULL>|", g);
 			// the played updates end with a reload of the whole table
 			WaitGrid(app, "\nABBN|ABB Ltd|XSWX|45.3|1200|", "\nROG|", "|251.2|");
 			Run(app, "v2", "/snapshot/rt/index/all");
@@ -205,6 +204,8 @@ namespace Tests.App
 			Run(app, "mdf", "EQUITY");
 			WaitGrid(app, "1 3\nRow|AckKey1|AckKey2|DDMMYY|7001|7002|7003|7004", "\n0|ABBN", "\n1|NESN");
 			WaitGrid(app, "|21.6@Blue|", "|120500@Blue|");
+			app.Do(() => OnUi(f => Put("records", F<Label>(f, "lblRecords").Text)));
+			Assert.Equal("Records: 2", app.Get("records"));
 			app.Close();
 		}
 
