@@ -130,6 +130,10 @@ namespace Tests.App
 			Fire(app, "listCurrentRENLEFENConnections");
 			var g = WaitGrid(app, "Server|Username|Protocol|Uses|Ok\n");
 			Assert.EndsWith("Ok\n127.0.0.1|demo|<NULL>|1|True|", g);
+			// closing the query's tab releases its session
+			app.Do(() => OnUi(f => typeof(Form1).GetMethod("tabResults_IconClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, new object[] { 0 })));
+			Fire(app, "listCurrentRENLEFENConnections");
+			Assert.EndsWith("Ok", WaitGrid(app, "2 -1\nServer|"));
 			app.Close();
 		}
 
