@@ -31,10 +31,26 @@ namespace Six.Renlefen.Client1
 			return new RenlefenRequestClient(RenlefenStreamingClient.Create(address, user, password));
 		}
 
-		private void connect()
+		/// <summary>
+		/// Connects if needed and runs one Get; an error the server reported during it is thrown
+		/// as a RenlefenClientException.
+		/// </summary>
+		private void get(string prl, AcceptFormat format)
 		{
+			m_error = null;
 			if (!m_client.IsConnected)
 				m_client.Connect();
+			try
+			{
+				m_client.Get(prl, format);
+			}
+			catch (Exception)
+			{
+				if (m_error == null)
+					throw;
+			}
+			if (m_error != null)
+				throw new RenlefenClientException(m_errorCode, m_error);
 		}
 
 		/// <summary>
@@ -66,19 +82,7 @@ namespace Six.Renlefen.Client1
 			m_client.OnRecordUpdate += onUpdate;
 			try
 			{
-				m_error = null;
-				connect();
-				try
-				{
-					m_client.Get(prl, AcceptFormat.Table);
-				}
-				catch (Exception)
-				{
-					if (m_error == null)
-						throw;
-				}
-				if (m_error != null)
-					throw new RenlefenClientException(m_errorCode, m_error);
+				get(prl, AcceptFormat.Table);
 			}
 			finally
 			{
@@ -100,19 +104,7 @@ namespace Six.Renlefen.Client1
 			m_client.OnText += onText;
 			try
 			{
-				m_error = null;
-				connect();
-				try
-				{
-					m_client.Get(prl, format);
-				}
-				catch (Exception)
-				{
-					if (m_error == null)
-						throw;
-				}
-				if (m_error != null)
-					throw new RenlefenClientException(m_errorCode, m_error);
+				get(prl, format);
 			}
 			finally
 			{
