@@ -215,11 +215,10 @@ namespace Dranono.Utils4
 		/// </summary>
 		/// <param name="s">Value to pack</param>
 		public void Add(string s) {
-			// The prefix is the char count as a 4-byte uint. Get(out string) reads it as a byte
-			// count, so the two agree only when each char encodes to one byte.
-			uint len = (uint)s.Length;
-			Add(len);
-			Add(System.Text.Encoding.Default.GetBytes(s));
+			// The prefix is the encoded byte count as a 4-byte uint, as Get(out string) reads it.
+			byte[] b = System.Text.Encoding.Default.GetBytes(s);
+			Add((uint)b.Length);
+			Add(b);
 		}
 
 		/// <summary>
@@ -227,13 +226,15 @@ namespace Dranono.Utils4
 		/// </summary>
 		/// <param name="s">Value to pack</param>
 		public void AddString256(string s) {
-			// The prefix is one byte: "abc" packs as 3 followed by three bytes.
-			if (s.Length > 255) {
-				throw new ArgumentException("AddString256: String parameter longer than 255 chars");
+			// The prefix is one byte holding the encoded byte count: "abc" packs as 3 followed by
+			// three bytes.
+			byte[] b = System.Text.Encoding.Default.GetBytes(s);
+			if (b.Length > 255) {
+				throw new ArgumentException("AddString256: String parameter longer than 255 bytes");
 			}
-			byte len = (byte)s.Length;
+			byte len = (byte)b.Length;
 			Add(len);
-			Add(System.Text.Encoding.Default.GetBytes(s));
+			Add(b);
 		}
 	
 		/// <summary>
@@ -241,13 +242,14 @@ namespace Dranono.Utils4
 		/// </summary>
 		/// <param name="s">Value to pack</param>
 		public void AddString64K(string s) {
-			// The prefix is a 2-byte ushort, so 65535 is the limit.
-			if (s.Length > 65535) {
-				throw new ArgumentException("AddString64K: String parameter longer than 65535 chars");
+			// The prefix is the encoded byte count as a 2-byte ushort, so 65535 bytes is the limit.
+			byte[] b = System.Text.Encoding.Default.GetBytes(s);
+			if (b.Length > 65535) {
+				throw new ArgumentException("AddString64K: String parameter longer than 65535 bytes");
 			}
-			ushort len = (ushort)s.Length;
+			ushort len = (ushort)b.Length;
 			Add(len);
-			Add(System.Text.Encoding.Default.GetBytes(s));
+			Add(b);
 		}
 	
 		/// <summary>

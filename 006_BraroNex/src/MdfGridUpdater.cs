@@ -130,7 +130,7 @@ namespace BraroNex
                 m_connEvent.WaitOne(60000);
                 if (m_connRes != (int) ESessionStatus.Ok)
                 {
-                    connections.Remove(key);
+                    if (!m_newConn) connections.Remove(key);
                     s.session.Dispose();
                     throw new Exception(string.Format("Connect failed: {0} {1}", m_connRes, m_connErr));
                 }

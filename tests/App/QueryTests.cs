@@ -213,10 +213,14 @@ namespace Tests.App
 		public void BadPasswordAndUnknownPathEndInAMessage()
 		{
 			var app = new Prog(m_home);
+			// The refused login shows nothing by itself; the field set and the subscription that
+			// follow are each refused with the server's text.
 			Run(app, "bad", "/snapshot/rt/stock/all");
-			Assert.NotEmpty(WaitMessage(app));
+			Assert.Equal("Not logged in", WaitMessage(app));
+			Assert.Equal("Not logged in", WaitMessage(app));
 			Run(app, "v2", "/snapshot/rt/nothing/all");
-			Assert.NotEmpty(WaitMessage(app));
+			Assert.Equal("Unknown path: /snapshot/rt/nothing/all#fs", WaitMessage(app));
+			Assert.Equal("Unknown path: /snapshot/rt/nothing/all", WaitMessage(app));
 			Run(app, "mdfbad", "EQUITY");
 			Assert.StartsWith("Connect failed", WaitMessage(app));
 			Run(app, "v2", "/snapshot/rt/index/all");

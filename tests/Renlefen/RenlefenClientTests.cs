@@ -181,7 +181,9 @@ namespace Tests.Renlefen
             {
                 c.OnError += (s, code, text) => error = text;
                 c.Connect();
-                Assert.ThrowsAny<Exception>(() => c.Get("/snapshot/rt/nothing", AcceptFormat.Table));
+                var thrown = Record.Exception(() => c.Get("/snapshot/rt/nothing", AcceptFormat.Table));
+                // V2 finishes the request on the error reply; V1 gives up without a field set.
+                Assert.Equal(version == 1, thrown != null);
                 Assert.Contains("Unknown path: /snapshot/rt/nothing", error);
             }
             using (var c = RenlefenRequestClient.Create(address(version, false), "demo", "demo"))

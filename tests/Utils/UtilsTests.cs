@@ -172,12 +172,12 @@ class Svc : ServiceApp {
 			var b = new LegacyBuffer();
 			var when = new DateTime(2024, 5, 6, 7, 8, 9);
 			b.Add(-5); b.Add(1234567890123L); b.Add((ushort)65000); b.Add(2.5); b.Add(12.34m);
-			b.Add(when); b.Add("text"); b.AddString256("short"); b.AddString64K(""); b.Add((byte)9);
+			b.Add(when); b.Add("Zürich"); b.AddString256("Genève"); b.AddString64K(""); b.Add((byte)9);
 			var r = new LegacyBuffer(b.GetBytes());
 			int i; long l; ushort u; double d; decimal m; DateTime t; string s1, s2, s3; byte by;
 			r.Get(out i); r.Get(out l); r.Get(out u); r.Get(out d); r.Get(out m);
 			r.Get(out t); r.Get(out s1); r.GetString256(out s2); r.GetString64K(out s3); r.Get(out by);
-			Assert.Equal(new object[] { -5, 1234567890123L, (ushort)65000, 2.5, 12.34m, when, "text", "short", "", (byte)9 },
+			Assert.Equal(new object[] { -5, 1234567890123L, (ushort)65000, 2.5, 12.34m, when, "Zürich", "Genève", "", (byte)9 },
 				new object[] { i, l, u, d, m, t, s1, s2, s3, by });
 			Assert.True(r.Eof());
 		}

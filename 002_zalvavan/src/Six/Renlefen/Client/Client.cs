@@ -84,9 +84,17 @@ namespace Six.Renlefen.Client
 
 		public void Login(ClassicLogin login)
 		{
-			var client = RenlefenStreamingClient.Create("v2:" + m_address, login.User, login.Password, -1, m_proxy);
-			client.Connect();
-			m_requests = new RenlefenRequestClient(client);
+			var requests = new RenlefenRequestClient(RenlefenStreamingClient.Create("v2:" + m_address, login.User, login.Password, -1, m_proxy));
+			try
+			{
+				requests.Connect();
+			}
+			catch
+			{
+				requests.Dispose();
+				throw;
+			}
+			m_requests = requests;
 		}
 
 		public ISnapshotRequester CreateSnapshotRequester()

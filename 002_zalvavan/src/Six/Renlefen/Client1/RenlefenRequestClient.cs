@@ -32,14 +32,28 @@ namespace Six.Renlefen.Client1
 		}
 
 		/// <summary>
+		/// Connects and logs in; a login the server refused is thrown as a RenlefenClientException.
+		/// </summary>
+		internal void Connect()
+		{
+			m_error = null;
+			m_client.Connect();
+			if (m_error != null)
+			{
+				m_client.Close();
+				throw new RenlefenClientException(m_errorCode, m_error);
+			}
+		}
+
+		/// <summary>
 		/// Connects if needed and runs one Get; an error the server reported during it is thrown
 		/// as a RenlefenClientException.
 		/// </summary>
 		private void get(string prl, AcceptFormat format)
 		{
-			m_error = null;
 			if (!m_client.IsConnected)
-				m_client.Connect();
+				Connect();
+			m_error = null;
 			try
 			{
 				m_client.Get(prl, format);

@@ -208,15 +208,7 @@ namespace Six.Renlefen.Client1
 
             // Login runs with m_processReply off, so its 200 reply only releases the waiting call.
             m_processReply = false;
-            m_response.msg = null;
             executeCommand(string.Format("LOGIN 1.0 {0} {1} {2}", m_servers[m_server].Username, m_servers[m_server].Password, Environment.MachineName), null, m_messageId++, false, string.Format("Application: {0}\r\nApi: {1}", m_appName, m_apiName));
-            if (m_response.msg == null || m_response.Result != 200)
-            {
-                var result = m_msg.Result;
-                var text = m_msg.Response;
-                Close();
-                throw new RenlefenClientException(result, string.IsNullOrEmpty(text) ? "Login failed" : text);
-            }
 
             if (OnConnected != null)
             {

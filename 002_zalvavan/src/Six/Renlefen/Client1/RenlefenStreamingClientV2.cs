@@ -177,15 +177,7 @@ namespace Six.Renlefen.Client1
 			buf.AddString(m_apiName);
 			buf.CreateHeader((byte) protocol_flag.SINGLE,
 			                 (int) client_command.client_command_login, -1);
-			m_response.msg = null;
 			executeCommand(buf, false);
-			if (!m_response.Finished)
-			{
-				var result = m_response.Result;
-				var text = m_response.msg != null ? m_response.msg.Response : null;
-				Close();
-				throw new RenlefenClientException(result, string.IsNullOrEmpty(text) ? "Login failed" : text);
-			}
 			if (OnConnected != null)
 				OnConnected(m_servers[m_server]);
 		}
@@ -575,6 +567,7 @@ namespace Six.Renlefen.Client1
 			{}
 
 			m_response.Init(msg);
+			m_response.Finished = true;
 			m_requestEvent.Set();
 		}
 
