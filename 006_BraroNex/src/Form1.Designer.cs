@@ -1,5 +1,8 @@
 using System.Drawing;
+using System.IO;
+using System.Threading;
 using System.Windows.Forms;
+using Dranono.Utils4;
 using EvteRio.Windows.iGridLib;
 using Six.Win;
 
@@ -23,6 +26,15 @@ namespace BraroNex
             splitContainer1 = new SplitContainer();
             tabResults = new IconTabControl();
             menuStrip1 = new MenuStrip();
+            fileToolStripMenuItem = new ToolStripMenuItem("&File");
+            openLogToolStripMenuItem = new ToolStripMenuItem("Open log");
+            openLogDirectoryToolStripMenuItem = new ToolStripMenuItem("Open log directory");
+            toolStripMenuItem2 = new ToolStripSeparator();
+            exitToolStripMenuItem = new ToolStripMenuItem("E&xit");
+            phonebookToolStripMenuItem = new ToolStripMenuItem("&Phonebook");
+            helpToolStripMenuItem = new ToolStripMenuItem("&Help");
+            gettingStartedGuideToolStripMenuItem = new ToolStripMenuItem("Getting started guide");
+            checkForNewVersionToolStripMenuItem = new ToolStripMenuItem("Check for new version");
             toolsToolStripMenuItem = new ToolStripMenuItem("&Tools");
             listCurrentRENLEFENConnectionsToolStripMenuItem = new ToolStripMenuItem("List current RENLEFEN connections");
             displayIQCacheToolStripMenuItem = new ToolStripMenuItem("Display IQ cache");
@@ -64,11 +76,17 @@ namespace BraroNex
             lblUpdRec = new Label();
             lblNumUpdates = new Label();
 
+            fileToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] {
+                openLogToolStripMenuItem, openLogDirectoryToolStripMenuItem, toolStripMenuItem2, exitToolStripMenuItem });
             // the advanced tools, shown when special/advanced is set
             toolsToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] {
                 listCurrentRENLEFENConnectionsToolStripMenuItem, displayIQCacheToolStripMenuItem,
                 listCurrentIQSessionToolStripMenuItem, logoutIQToolStripMenuItem });
-            menuStrip1.Items.Add(toolsToolStripMenuItem);
+            helpToolStripMenuItem.DropDownItems.AddRange(new ToolStripItem[] {
+                gettingStartedGuideToolStripMenuItem, checkForNewVersionToolStripMenuItem });
+            // the phonebook's entries are added when it is loaded
+            menuStrip1.Items.AddRange(new ToolStripItem[] {
+                fileToolStripMenuItem, phonebookToolStripMenuItem, toolsToolStripMenuItem, helpToolStripMenuItem });
             menuStrip1.Dock = DockStyle.Top;
 
             // the grid's menu
@@ -79,6 +97,11 @@ namespace BraroNex
             timer1.Interval = 1000;
             timer1.Tick += timer1_Tick;
             timer1.Enabled = true;
+            openLogToolStripMenuItem.Click += (s, e) => openDocument(logger.Filename);
+            openLogDirectoryToolStripMenuItem.Click += (s, e) => openDocument(logdir);
+            exitToolStripMenuItem.Click += (s, e) => Close();
+            gettingStartedGuideToolStripMenuItem.Click += (s, e) => openDocument(Path.Combine(FileUtils.ExeDirectory, @"GettingStarted\GettingStarted.html"));
+            checkForNewVersionToolStripMenuItem.Click += (s, e) => ThreadPool.QueueUserWorkItem(checkNewVersion, false);
             listCurrentRENLEFENConnectionsToolStripMenuItem.Click += listCurrentRENLEFENConnectionsToolStripMenuItem_Click;
             displayIQCacheToolStripMenuItem.Click += displayIQCacheToolStripMenuItem_Click;
             listCurrentIQSessionToolStripMenuItem.Click += listCurrentIQSessionToolStripMenuItem_Click;
@@ -129,10 +152,10 @@ namespace BraroNex
             place(button8, "Execute", 80, 92, 90);
             button8.Click += button8_Click;
             place(lblRecords, "", 180, 97, 110);
-            place(lblTime, "", 290, 97, 110);
-            place(lblPingTime, "", 400, 97, 110);
+            place(lblTime, "", 290, 97, 150);
+            place(lblPingTime, "", 440, 97, 80);
 
-            panelAdvanced.SetBounds(510, 92, 480, 24);
+            panelAdvanced.SetBounds(520, 92, 480, 24);
             int x = 0;
             foreach (var l in new[] { lblCacheEntries, lblCacheRatio, lblAvgSize, lblUpdRec, lblNumUpdates, lblServerInfo }) {
                 l.SetBounds(x, 5, 80, 16);

@@ -39,6 +39,20 @@ namespace BraroNex
             }
         }
 
+        // One item per phonebook entry; choosing one makes it the current entry, as a start link does.
+        void fillPhonebookMenu()
+        {
+            foreach (var p in m_phonebook.Values)
+            {
+                var entry = p;
+                phonebookToolStripMenuItem.DropDownItems.Add(p.Name, null, (s, e) =>
+                {
+                    m_curentPhoneBookEntry = entry;
+                    showPhonebook();
+                });
+            }
+        }
+
         void cleanDownloadDir()
         {
             foreach (var f in Directory.GetFiles(m_downloadDir))
@@ -208,6 +222,10 @@ namespace BraroNex
 
         void removeTab(TabPage tp)
         {
+            // A neighbour is selected first: Mono leaves the page that takes the removed one's
+            // place hidden.
+            if (tabResults.SelectedTab == tp && tabResults.TabPages.Count > 1)
+                tabResults.SelectedIndex = tabResults.SelectedIndex == 0 ? 1 : tabResults.SelectedIndex - 1;
             tabResults.TabPages.Remove(tp);
             if (tabResults.TabPages.Count == 0)
                 addTab();

@@ -315,6 +315,7 @@ namespace BraroNex
 
             foreach (var phone in m_phonebook.Values)
                 phone.FixTypes();
+            fillPhonebookMenu();
             if (m_queries == null)
                 m_queries = new Dictionary<QueryType, PrevTextCollection>();
             if (m_queries.Count < 2)

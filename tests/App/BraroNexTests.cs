@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -157,15 +159,74 @@ namespace Tests.App
 			Assert.EndsWith("|/new,/mid", app.State);
 		}
 
-		static void IconOfLastTab()
+		// The selected tab's close icon; the tab count, whether the form follows the selected tab, and
+		// whether its page shows.
+		internal static void IconOfSelectedTab()
 		{
 			OnUi(f => {
 				var tabs = F<IconTabControl>(f, "tabResults");
-				var last = tabs.TabPages.Count - 1;
-				var icon = (Rectangle)typeof(IconTabControl).GetMethod("GetIconRect", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tabs, new object[] { last, tabs.GetTabRect(last) });
+				var sel = tabs.SelectedIndex;
+				var icon = (Rectangle)typeof(IconTabControl).GetMethod("GetIconRect", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tabs, new object[] { sel, tabs.GetTabRect(sel) });
 				Put("icon", tabs.PointToScreen(new Point(icon.X + 8, icon.Y + 8)));
-				Put("tabs", string.Format("{0} {1}", tabs.TabPages.Count, tabs.SelectedTab == F<TabPage>(f, "m_currentTab") && tabs.SelectedTab.Tag != null));
+				Put("tabs", string.Format("{0} {1} {2}", tabs.TabPages.Count, tabs.SelectedTab == F<TabPage>(f, "m_currentTab") && tabs.SelectedTab.Tag != null, tabs.SelectedTab.Visible));
 			});
+		}
+
+		static Point Center(Control c, Rectangle r) { return c.PointToScreen(new Point(r.X + r.Width / 2, r.Y + r.Height / 2)); }
+
+		static ToolStripMenuItem Menu(Form1 f)
+		{
+			return F<MenuStrip>(f, "menuStrip1").Items.OfType<ToolStripMenuItem>().First(m => m.Text.Replace("&", "") == StandInTests.Data("menu"));
+		}
+
+		// Clicks a menu of the menu strip, then the item of its drop-down, both by their texts.
+		internal static void ClickMenu(App app, string menu, string item)
+		{
+			app.Set("menu", menu);
+			app.Set("item", item);
+			app.Do(() => OnUi(f => Put("at", Center(F<MenuStrip>(f, "menuStrip1"), Menu(f).Bounds))));
+			Click((Point)app.Get("at"));
+			app.Do(() => OnUi(f => {
+				var m = Menu(f);
+				Put("at", Center(m.DropDown, m.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == StandInTests.Data("item")).Bounds));
+			}));
+			Click((Point)app.Get("at"));
+		}
+
+		// Plays the download host through the default proxy: every request gets the version given.
+		static void UseVersionProxy()
+		{
+			var l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", ((IPEndPoint)l.LocalEndpoint).Port);
+			var body = (string)AppDomain.CurrentDomain.GetData("version");
+			new Thread(() => {
+				for (;;)
+					using (var c = l.AcceptTcpClient()) {
+						var s = c.GetStream();
+						var r = new StreamReader(s);
+						Put("asked", r.ReadLine());
+						while (r.ReadLine().Length > 0) { }
+						var w = new StreamWriter(s);
+						w.Write("HTTP/1.1 200 OK\r\nContent-Length: {0}\r\nConnection: close\r\n\r\n{1}", body.Length, body);
+						w.Flush();
+					}
+			}) { IsBackground = true }.Start();
+		}
+
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void CheckForNewVersionAsksTheDownloadHost(bool newer)
+		{
+			var app = new App(m_home);
+			var version = typeof(Form1).Assembly.GetName().Version;
+			app.Set("version", newer ? new Version(version.Major + 1, 0).ToString() : version.ToString());
+			app.Do(UseVersionProxy);
+			ClickMenu(app, "Help", "Check for new version");
+			Assert.Equal(newer ? string.Format("BraroNex {0}.0 is available. Open the download page?", version.Major + 1) : "This is the latest version.", StandInTests.WaitMessage(app));
+			Assert.Equal("GET http://downloads.example/download/BraroNex/version.txt HTTP/1.1", app.Get("asked"));
+			app.Close();
 		}
 
 		static void AddTab() { OnUi(f => typeof(Form1).GetMethod("addTab", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null)); }
@@ -175,13 +236,15 @@ namespace Tests.App
 		{
 			var app = new App(m_home);
 			app.Do(AddTab);
-			app.Do(IconOfLastTab);
-			Assert.Equal("2 True", app.Get("tabs"));
+			app.Do(() => OnUi(f => F<IconTabControl>(f, "tabResults").SelectedIndex = 0));
+			app.Do(IconOfSelectedTab);
+			Assert.Equal("2 True True", app.Get("tabs"));
+			// the first tab, then the only one
 			for (int n = 0; n < 2; n++) {
 				Click((Point)app.Get("icon"));
 				Pump(500);
-				app.Do(IconOfLastTab);
-				Assert.Equal("1 True", app.Get("tabs"));
+				app.Do(IconOfSelectedTab);
+				Assert.Equal("1 True True", app.Get("tabs"));
 			}
 			app.Close();
 		}

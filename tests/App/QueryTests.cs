@@ -187,10 +187,17 @@ namespace Tests.App
 		}
 
 		[Fact]
-		public void IqQueryFillsATab()
+		public void IqEntryPickedFromThePhonebookMenuFillsATab()
 		{
 			var app = new Prog(m_home);
-			Run(app, "iq", "InsTy:Share Ccy:SEK");
+			ClickMenu(app, "Phonebook", "iq");
+			app.Set("query", "InsTy:Share Ccy:SEK");
+			app.Do(() => OnUi(f => {
+				F<ComboBox>(f, "cmbQuery").Text = Data("query");
+				var b = F<Button>(f, "button8");
+				Put("exec", b.PointToScreen(new Point(b.Width / 2, b.Height / 2)));
+			}));
+			Click((Point)app.Get("exec"));
 			var g = WaitGrid(app, "FJRD|Fjord Motors AB ser. B|", "ISBR|");
 			Assert.StartsWith("1 0\nId|Nm|Isin|Mkt|Ccy|InsTy|A|B|Pd|MatDt|Tm\n", g);
 			Assert.Equal(6, g.Split('\n').Length);
