@@ -50,7 +50,7 @@ namespace Dranono.Utils4
 
             /// <summary>
             /// m_supported starts false and becomes true only when an active-check reply lists the
-            /// key, so nothing is sent for the item before that; each reply sets it anew.
+            /// key, so nothing is sent for the item before that.
             /// </summary>
             public ZabbixItem(string key, string name, ZabbixItemType type, bool fromZabbix, 
                               SampleStringEvent onSampleStringEvent, SampleIntEvent onSampleIntEvent,
@@ -418,7 +418,6 @@ namespace Dranono.Utils4
                 try
                 {
                     ZabbixItem item;
-                    foreach (ZabbixItem i in m_itemsKey.Values) i.m_supported = false;
                     // Expects lines of exactly three colon-separated fields, with the key first
                     // and the refresh interval second. Other lines, including keys containing a
                     // colon, are skipped.

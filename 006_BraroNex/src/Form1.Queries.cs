@@ -71,7 +71,7 @@ namespace BraroNex
                     case QueryType.MDF:
                         var m = new MdfGridUpdater(logger, showNulls, showZeros, tp, m_newConnForEvery, m_showSystemFields, proxySettings(), false, dataLog);
                         u = m;
-                        u.OnReady += updaterOnReady;
+                        m.OnReady += updaterOnReady;
                         m.Connect(entry.mdfSelectServer, entry.mdfSelectUsername, entry.mdfSelectPassword);
                         ti.gridUpdater = m;
                         m.Subscribe(ti.grid, query, 0);

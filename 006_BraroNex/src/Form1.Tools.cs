@@ -53,7 +53,10 @@ namespace BraroNex
 
         void hideSystemFieldsToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            currentTabInfo()?.gridUpdater?.HideSystemFields();
+            // MDF tabs have no market-data field set.
+            var u = currentTabInfo()?.gridUpdater;
+            if (u != null && !(u is MdfGridUpdater))
+                u.HideSystemFields();
         }
 
         void saveXMLToolStripMenuItem_Click(object sender, EventArgs e)
@@ -84,7 +87,7 @@ namespace BraroNex
         {
             var g = (iGrid)sender;
             var u = ((TabInfo)g.Tag).gridUpdater;
-            if (u != null && e.ColIndex >= 0)
+            if (u != null && !(u is MdfGridUpdater) && e.ColIndex >= 0)
                 e.Text = u.GetFieldInfo(g.Cols[e.ColIndex].Text);
         }
 

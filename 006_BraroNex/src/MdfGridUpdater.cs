@@ -36,8 +36,8 @@ namespace BraroNex
 
         static bool m_initMdfApi;
 
-        public override event OnReadyEventHandler OnReady;
-        public override event OnServerTimingInfoHandler OnServerTimingInfo;
+        public event OnReadyEventHandler OnReady;
+        public event OnServerTimingInfoHandler OnServerTimingInfo;
 
         public override int AverageMessageSize
         {

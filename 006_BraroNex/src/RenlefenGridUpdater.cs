@@ -67,10 +67,10 @@ namespace BraroNex
         protected readonly StreamWriter m_dataLogger;
 
         public delegate void OnReadyEventHandler(RenlefenGridUpdater sender);
-        public virtual event OnReadyEventHandler OnReady;
+        public event OnReadyEventHandler OnReady;
 
         public delegate void OnServerTimingInfoHandler(RenlefenGridUpdater sender, ulong pingTurnaroundTime, ulong estimatedDelayTime, ulong queueSize);
-        public virtual event OnServerTimingInfoHandler OnServerTimingInfo;
+        public event OnServerTimingInfoHandler OnServerTimingInfo;
 
 
         public RenlefenGridUpdater(Logger _logger, bool showNulls, bool showZeros, TabPage tab, bool newConn, bool showSystemFields, ProxySettings proxy, bool get, string dataLogFile) {
@@ -925,7 +925,7 @@ namespace BraroNex
         }
 
         public virtual string GetFieldInfo(string fn) {
-            return m_fieldSet?.Where( f => f.Nm == fn).Select( f => string.Format( "Type: {0}, Length: {1}, Flags: {2}", f.Type, f.Length, f.Flags==FieldFlags.NoFlags?"":f.Flags.ToString() ) ).FirstOrDefault();
+            return m_fieldSet.Where( f => f.Nm == fn).Select( f => string.Format( "Type: {0}, Length: {1}, Flags: {2}", f.Type, f.Length, f.Flags==FieldFlags.NoFlags?"":f.Flags.ToString() ) ).FirstOrDefault();
         }
 
         protected void hideField(string name) {
@@ -942,7 +942,7 @@ namespace BraroNex
         /// which includes the system columns.
         /// </summary>
         public virtual void HideSystemFields() {
-            foreach ( FieldInfo f in m_fieldSet ?? new FieldInfo[0]) {
+            foreach ( FieldInfo f in m_fieldSet) {
                 if ( f.Flags.HasFlag( FieldFlags.Hidden ) ) {
                     hideField( f.Nm );
                 }

@@ -41,14 +41,6 @@ namespace RenlefenServer
     {
         public List<FieldDef> Fields = new List<FieldDef>();
         public SortedDictionary<uint, object[]> Rows = new SortedDictionary<uint, object[]>();
-
-        public Table Clone()
-        {
-            var t = new Table { Fields = Fields };
-            foreach (var r in Rows)
-                t.Rows[r.Key] = (object[])r.Value.Clone();
-            return t;
-        }
     }
 
     public class DataStore

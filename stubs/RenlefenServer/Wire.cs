@@ -21,11 +21,6 @@ namespace RenlefenServer
             Data.WriteByte(b);
         }
 
-        public void AddNull()
-        {
-            Data.WriteByte(0);
-        }
-
         public void AddUInt(ulong v)
         {
             var n = 1;

@@ -347,7 +347,6 @@ static void queue_free(Queue *q)
 typedef struct Session Session;
 typedef struct Request {
 	uint16_t *name, *sql, *server;
-	int eventQueueMode;
 	Queue *queue;
 	Session *session;
 } Request;
@@ -367,7 +366,7 @@ static int g_nextSessionId = 1;
 static void post(Session *s, Request *r, EventDescription *e)
 {
 	e->request = r;
-	queue_push(r && r->eventQueueMode ? r->queue : s->queue, e);
+	queue_push(s->queue, e);
 }
 
 static EventDescription *event_new(int kind, int64_t due)
@@ -427,7 +426,6 @@ EXPORT uint16_t *ClientSession_GetDataDelivery(Session *s) { LOCK(); uint16_t *r
 /* Events are always queued for polling; background (event queue) mode is the only mode here. */
 EXPORT void ClientSession_SetEventQueueMode(Session *s) { (void)s; }
 EXPORT Queue *ClientSession_GetEventQueue(Session *s) { return s->queue; }
-EXPORT int ClientSession_IsOpen(Session *s) { return s->open; }
 
 EXPORT int ClientSession_Open(Session *s, const uint16_t *user, const uint16_t *password, const uint16_t *application, int timeout)
 {
@@ -504,7 +502,6 @@ EXPORT void ClientRequest_SetName(Request *r, const uint16_t *v) { LOCK(); free(
 EXPORT uint16_t *ClientRequest_GetName(Request *r) { LOCK(); uint16_t *b = bstr(r->name); UNLOCK(); return b; }
 EXPORT void ClientRequest_SetSql(Request *r, const uint16_t *v) { LOCK(); free(r->sql); r->sql = u16dup(v); UNLOCK(); }
 EXPORT uint16_t *ClientRequest_GetSql(Request *r) { LOCK(); uint16_t *b = bstr(r->sql); UNLOCK(); return b; }
-EXPORT void ClientRequest_SetEventQueueMode(Request *r) { LOCK(); r->eventQueueMode = 1; UNLOCK(); }
 EXPORT Queue *ClientRequest_GetEventQueue(Request *r) { return r->queue; }
 
 static EventDescription *reply(Request *r, int type, Record *data, int64_t due)
@@ -747,9 +744,6 @@ EXPORT uint16_t *MessageData_GetFieldAsStringByName(Record *r, const uint16_t *n
 EXPORT int64_t MessageData_GetFieldAsInt64ByIndex(Record *r, int i) { return value_int64(FV(by_index(r, i))); }
 EXPORT int64_t MessageData_GetFieldAsInt64ByID(Record *r, short id) { return value_int64(FV(by_id(r, id))); }
 EXPORT int64_t MessageData_GetFieldAsInt64ByName(Record *r, const uint16_t *n) { return value_int64(FV(by_name(r, n))); }
-EXPORT int MessageData_GetFieldAsIntByIndex(Record *r, int i) { return (int)value_int64(FV(by_index(r, i))); }
-EXPORT int MessageData_GetFieldAsIntByID(Record *r, short id) { return (int)value_int64(FV(by_id(r, id))); }
-EXPORT int MessageData_GetFieldAsIntByName(Record *r, const uint16_t *n) { return (int)value_int64(FV(by_name(r, n))); }
 EXPORT double MessageData_GetFieldAsDoubleByIndex(Record *r, int i) { return value_double(FV(by_index(r, i))); }
 EXPORT double MessageData_GetFieldAsDoubleByID(Record *r, short id) { return value_double(FV(by_id(r, id))); }
 EXPORT double MessageData_GetFieldAsDoubleByName(Record *r, const uint16_t *n) { return value_double(FV(by_name(r, n))); }
@@ -824,7 +818,6 @@ EXPORT short MessageFieldArray_GetElementDataType(CollH *h) { return h->v->elemT
 EXPORT int MessageFieldArray_GetElementDataSize(CollH *h) { return elem_size(h); }
 EXPORT Enum *MessageFieldArray_GetEnumerator(CollH *h) { return get_enum(h); }
 EXPORT int64_t MessageFieldArray_GetInt64At(CollH *h, int i) { return value_int64(item_at(h, i, 0)); }
-EXPORT int MessageFieldArray_GetIntAt(CollH *h, int i) { return (int)value_int64(item_at(h, i, 0)); }
 EXPORT double MessageFieldArray_GetDoubleAt(CollH *h, int i) { return value_double(item_at(h, i, 0)); }
 EXPORT uint16_t *MessageFieldArray_GetStringAt(CollH *h, int i) { return value_string(item_at(h, i, 0)); }
 EXPORT Record *MessageFieldArray_GetRecordAt(CollH *h, int i) { return record_ref(item_at(h, i, 0)); }
@@ -835,7 +828,6 @@ EXPORT short MessageFieldMap_GetElementDataType(CollH *h) { return h->v->elemTyp
 EXPORT int MessageFieldMap_GetElementDataSize(CollH *h) { return elem_size(h); }
 EXPORT Enum *MessageFieldMap_GetEnumerator(CollH *h) { return get_enum(h); }
 EXPORT int64_t MessageFieldMap_GetInt64At(CollH *h, int k) { return value_int64(item_at(h, k, 1)); }
-EXPORT int MessageFieldMap_GetIntAt(CollH *h, int k) { return (int)value_int64(item_at(h, k, 1)); }
 EXPORT double MessageFieldMap_GetDoubleAt(CollH *h, int k) { return value_double(item_at(h, k, 1)); }
 EXPORT uint16_t *MessageFieldMap_GetStringAt(CollH *h, int k) { return value_string(item_at(h, k, 1)); }
 EXPORT Record *MessageFieldMap_GetRecordAt(CollH *h, int k) { return record_ref(item_at(h, k, 1)); }

@@ -57,7 +57,6 @@ namespace EvteRio.Windows.iGridLib
 	public delegate void iGCellDoubleClickEventHandler(object sender, iGCellEventArgs e);
 	public delegate void iGEllipsisButtonClickEventHandler(object sender, iGCellEventArgs e);
 	public delegate void iGCellDynamicContentsEventHandler(object sender, iGCellDynamicContentsEventArgs e);
-	public delegate void iGRequestCellToolTipTextEventHandler(object sender, iGRequestCellToolTipTextEventArgs e);
 	public delegate void iGRequestColHdrToolTipTextEventHandler(object sender, iGRequestColHdrToolTipTextEventArgs e);
 	public delegate void iGRowHdrMouseDownEventHandler(object sender, iGRowHdrMouseDownEventArgs e);
 	public delegate void iGRowHdrMouseUpEventHandler(object sender, iGRowHdrMouseUpEventArgs e);
@@ -92,11 +91,6 @@ namespace EvteRio.Windows.iGridLib
 	public class iGCellDynamicContentsEventArgs : iGCellEventArgs
 	{
 		public iGCellDynamicContentsEventArgs(int rowIndex, int colIndex, string text) : base(rowIndex, colIndex) { Text = text; }
-		public string Text { get; set; }
-	}
-	public class iGRequestCellToolTipTextEventArgs : iGCellEventArgs
-	{
-		public iGRequestCellToolTipTextEventArgs(int rowIndex, int colIndex, string text) : base(rowIndex, colIndex) { Text = text; }
 		public string Text { get; set; }
 	}
 	public class iGColHdrEventArgs : EventArgs

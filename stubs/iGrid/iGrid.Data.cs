@@ -108,7 +108,6 @@ namespace EvteRio.Windows.iGridLib
 		public event EventHandler BeforeContentsSorted;
 		public event EventHandler AfterContentsSorted;
 		public event iGCellDynamicContentsEventHandler CellDynamicContents;
-		public event iGRequestCellToolTipTextEventHandler RequestCellToolTipText;
 		public event iGRequestColHdrToolTipTextEventHandler RequestColHdrToolTipText;
 		#endregion
 

@@ -409,13 +409,9 @@ namespace EvteRio.Windows.iGridLib
 			h(this, e);
 			text = e.Text;
 		}
+		// Nothing overrides a cell's own tooltip text: no caller asks for the cell tooltip event.
 		private void DoRequestCellToolTipText(int rowIndex, int colIndex, ref string text)
 		{
-			var h = RequestCellToolTipText;
-			if (h == null) return;
-			var e = new iGRequestCellToolTipTextEventArgs(rowIndex, colIndex - 1, text);
-			h(this, e);
-			text = e.Text;
 		}
 		private bool IsCellPartClippedInternal(iGClippedCellParts parts, bool unused, int rowIndex, int colIndex, bool isHeader, bool isNull,
 			string cellText, bool hasCheckBox, int checkSize, ImageList imageListCheckBoxes, iGStyleBase style, iGStyleBase rowStyle, iGStyleBase columnStyle)

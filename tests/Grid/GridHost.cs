@@ -44,19 +44,6 @@ namespace Tests.Grid
 			Pump(200);
 		}
 
-		public void Click(int x, int y, string extra = "")
-		{
-			var p = Grid.PointToScreen(new Point(x, y));
-			Xdo(string.Format("mousemove {0} {1} {2} click 1", p.X, p.Y, extra));
-		}
-
-		public Bitmap Snapshot()
-		{
-			var bmp = new Bitmap(Grid.Width, Grid.Height);
-			Grid.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
-			return bmp;
-		}
-
 		public void Dispose() { Form.Dispose(); }
 	}
 }

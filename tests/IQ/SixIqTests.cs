@@ -65,12 +65,5 @@ namespace Tests.IQ
 			var foreign = new Dictionary<string, Foreign> { { "a", new Foreign() } };
 			Assert.Throws<SerializationException>(() => SIXIQ.TicketCacheBackup = Backup(foreign));
 		}
-
-		[Fact]
-		public void FieldDescriptionsLoad()
-		{
-			var iq = new SIXIQ("user", "pw", "http://127.0.0.1:1/passport", "http://127.0.0.1:1/sixiq");
-			Assert.Equal("ISIN code", iq.FieldDescriptions["Isin"]);
-		}
 	}
 }

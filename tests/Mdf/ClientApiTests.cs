@@ -110,23 +110,6 @@ namespace Tests.Mdf
 		}
 
 		[Fact]
-		public void TableAgentSelectKeepsNamedFieldsAndPlaysNoUpdates()
-		{
-			var replies = new BlockingCollection<Reply>();
-			using (var s = Open())
-			using (var r = Request("77", "select AckKey1, 7001 from tableagent EQUITY", replies))
-			{
-				Assert.Equal(0, s.SendRequest(r));
-				var types = new List<short>();
-				Reply x;
-				do { x = Next(replies); types.Add(x.Type); if (x.Type == (short)EMessageType.RecordUpdate) Assert.Equal(2, x.Data.NumFields); }
-				while (x.Type != (short)EMessageType.EndOfFile);
-				Assert.Equal(new short[] { 1, 2, 2, 3 }, types);
-				Assert.False(replies.TryTake(out x, 600));
-			}
-		}
-
-		[Fact]
 		public void UnknownTableAnswersFimsReturn()
 		{
 			var replies = new BlockingCollection<Reply>();

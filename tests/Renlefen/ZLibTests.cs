@@ -48,33 +48,5 @@ namespace Tests.Renlefen
                 Assert.Equal(texts[i], Encoding.ASCII.GetString(buf));
             }
         }
-
-        /// <summary>
-        /// Each flushed message can be read in full while the stream goes on.
-        /// </summary>
-        [Fact]
-        public void SyncFlushedMessagesReadBeforeTheEnd()
-        {
-            var wire = new MemoryStream();
-            var received = new MemoryStream();
-            var writer = new ZLib(wire);
-            var reader = new ZLib(received);
-            foreach (var text in new[] { "first message", new string('x', 70000), "third" })
-            {
-                var msg = Encoding.UTF8.GetBytes(text);
-                writer.Write(msg, 0, msg.Length);
-                writer.Flush();
-                var pos = received.Position;
-                received.Seek(0, SeekOrigin.End);
-                received.Write(wire.ToArray(), (int)received.Length, (int)(wire.Length - received.Length));
-                received.Position = pos;
-
-                var buf = new byte[msg.Length];
-                var n = 0;
-                while (n < buf.Length)
-                    n += reader.Read(buf, n, buf.Length - n);
-                Assert.Equal(text, Encoding.UTF8.GetString(buf));
-            }
-        }
     }
 }

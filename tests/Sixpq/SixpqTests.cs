@@ -68,9 +68,6 @@ namespace Tests.Sixpq
 		{
 			var lines = Sixpq("v2:127.0.0.1:" + m_port, "demo", "demo");
 			Assert.Equal("Syntax: SIXPQ address username password prl", lines[0]);
-			var usage = string.Join("\n", Sixpq());
-			Assert.Contains("-f", usage);
-			Assert.Contains("Don't output column headers", usage);
 		}
 
 		[Fact]

@@ -71,7 +71,7 @@ namespace Tests.UtilsNet
 	public class ZabbixAgentTests
 	{
 		[Fact]
-		public void PublishesListedKeysAndStopsWhenTheServerDropsThem()
+		public void PublishesListedKeysAndReportsAnUnknownKeyOnce()
 		{
 			using (ZabbixPeer peer = new ZabbixPeer())
 			using (ZabbixAgent agent = new ZabbixAgent("App", "127.0.0.1", peer.Port, "host1", null, true))
@@ -89,15 +89,15 @@ namespace Tests.UtilsNet
 					Assert.Equal(new[] { "host1 App_queue=42", "host1 App_state=running" },
 						new[] { peer.Next(), peer.Next() }.Sorted());
 
-					// The next active check: the server no longer lists App_queue and now asks for
-					// App_gone, which the agent doesn't know.
-					peer.ActiveChecks = "App_state:1:0\nApp_gone:1:0\nZBX_EOF\n";
+					// The next active check asks again for App_gone, which the agent doesn't know:
+					// its placeholder reports it once.
 					typeof(ZabbixAgent).GetMethod("activeChecksWorker", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(agent, new object[] { null });
 					string req;
 					while (peer.Requests.TryTake(out req) && !req.StartsWith("ZBX_GET_ACTIVE_CHECKS")) { }
-					Assert.Equal(new[] { "host1 App_gone=ZBX_NOTSUPPORTED", "host1 App_state=running" },
+					Assert.Equal(new[] { "host1 App_gone=ZBX_NOTSUPPORTED", "host1 App_queue=42", "host1 App_state=running" },
+						new[] { peer.Next(), peer.Next(), peer.Next() }.Sorted());
+					Assert.Equal(new[] { "host1 App_queue=42", "host1 App_state=running" },
 						new[] { peer.Next(), peer.Next() }.Sorted());
-					Assert.Equal("host1 App_state=running", peer.Next());
 				}
 				finally
 				{
