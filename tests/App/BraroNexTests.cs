@@ -161,7 +161,7 @@ namespace Tests.App
 
 		// The selected tab's close icon; the tab count, whether the form follows the selected tab, and
 		// whether its page shows.
-		internal static void IconOfSelectedTab()
+		static void IconOfSelectedTab()
 		{
 			OnUi(f => {
 				var tabs = F<IconTabControl>(f, "tabResults");

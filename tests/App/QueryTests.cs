@@ -81,17 +81,19 @@ namespace Tests.App
 		internal static void Select()
 		{
 			OnUi(f => {
-				var entry = f.Phonebook[Data("entry")];
-				entry.FixTypes();
-				SetF(f, "m_curentPhoneBookEntry", entry);
-				typeof(Form1).GetMethod("showPhonebook", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
+				if (Data("entry") != null) {
+					var entry = f.Phonebook[Data("entry")];
+					entry.FixTypes();
+					SetF(f, "m_curentPhoneBookEntry", entry);
+					typeof(Form1).GetMethod("showPhonebook", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
+				}
 				F<ComboBox>(f, "cmbQuery").Text = Data("query");
 				var b = F<Button>(f, "button8");
 				Put("exec", b.PointToScreen(new Point(b.Width / 2, b.Height / 2)));
 			});
 		}
 
-		// Selects a phonebook entry, types the query and clicks Execute.
+		// Selects a phonebook entry (null: keeps the current one), types the query and clicks Execute.
 		internal static void Run(Prog app, string entry, string query)
 		{
 			app.Set("entry", entry);
@@ -191,13 +193,7 @@ namespace Tests.App
 		{
 			var app = new Prog(m_home);
 			ClickMenu(app, "Phonebook", "iq");
-			app.Set("query", "InsTy:Share Ccy:SEK");
-			app.Do(() => OnUi(f => {
-				F<ComboBox>(f, "cmbQuery").Text = Data("query");
-				var b = F<Button>(f, "button8");
-				Put("exec", b.PointToScreen(new Point(b.Width / 2, b.Height / 2)));
-			}));
-			Click((Point)app.Get("exec"));
+			Run(app, null, "InsTy:Share Ccy:SEK");
 			var g = WaitGrid(app, "FJRD|Fjord Motors AB ser. B|", "ISBR|");
 			Assert.StartsWith("1 0\nId|Nm|Isin|Mkt|Ccy|InsTy|A|B|Pd|MatDt|Tm\n", g);
 			Assert.Equal(6, g.Split('\n').Length);
