@@ -408,6 +408,8 @@ namespace BraroNex
                     MessageBox.Show(string.Format("Invalid address: {0}", host));
                     return;
                 }
+                if (MessageBox.Show(string.Format("{0} is not in the phone book. Send the default login to it?", host), "BraroNex", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                    return;
             }
             m_curentPhoneBookEntry = entry;
             showPhonebook();

@@ -238,5 +238,19 @@ namespace Tests.App
 			WaitGrid(app, "\nSMI|Swiss Market Index|");
 			app.Close();
 		}
+
+		[Fact]
+		public void StartLinkToAnotherHostAsksBeforeSendingTheDefaultLogin()
+		{
+			var s = Cfg();
+			s.SetString("default", "username", "demo");
+			s.SetString("default", "password", Convert.ToBase64String(new K(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, new byte[] { 9, 8, 7, 6, 5, 4, 3, 2 }).e("demo")));
+			var host = "v1:127.0.0.1:" + m_port + ",u";
+			var app = new Prog(m_home, "braronex://" + host + "/snapshot/rt/index/all");
+			Assert.Equal(host + " is not in the phone book. Send the default login to it?", WaitMessage(app));
+			app.Do(ReadGrid);
+			Assert.Equal("1 -1\n", app.Get("grid"));
+			app.Close();
+		}
 	}
 }
