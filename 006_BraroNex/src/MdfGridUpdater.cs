@@ -55,7 +55,7 @@ namespace BraroNex
             bool get,
             string dataLogFile) : base(_logger, showNulls, showZeros, tab, newConn, showSystemFields, null, get, dataLogFile)
         {
-            m_newConn = false;
+            m_newConn = newConn;
             logger = _logger;
             m_showNulls = showNulls;
             m_showZeros = showZeros;
@@ -529,7 +529,7 @@ namespace BraroNex
                         break;
 
                     case (short)EMessageFieldType.Null:
-                        c.Value = m_showNulls ? "" : "<NULL>";
+                        c.Value = m_showNulls ? "<NULL>" : "";
                         c.ForeColor = Color.DarkGray;
                         diff = 0;
                         break;

@@ -341,7 +341,7 @@ namespace BraroNex
                     foreach ( Field f in fields ) {
                         // A record is marked as the latency row when its "Id" column holds
                         // "LATENCYW"; the "Mkt" check below then has to confirm it.
-                        if(m_grid.Cols[f.FieldInfo.Id].Text.ToString()=="Id" && f.Value.ToString()=="LATENCYW") {
+                        if(m_grid.Cols[f.FieldInfo.Id].Text.ToString()=="Id" && f.Value?.ToString()=="LATENCYW") {
                             m_rowIdLatency = recordid;
                         }
 
@@ -376,7 +376,7 @@ namespace BraroNex
                     // "TEST"; otherwise the marker goes back to ulong.MaxValue, which means no
                     // latency row.
                     if(m_rowIdLatency!=ulong.MaxValue) {
-                        var name = fields.Where(f=>m_grid.Cols[f.FieldInfo.Id].Text.ToString()=="Mkt").Select(f=>f.Value.ToString()).FirstOrDefault();
+                        var name = fields.Where(f=>m_grid.Cols[f.FieldInfo.Id].Text.ToString()=="Mkt").Select(f=>f.Value?.ToString()).FirstOrDefault();
                         if(name==null || name != "TEST") {
                             m_rowIdLatency = ulong.MaxValue;
                         }
@@ -702,8 +702,10 @@ namespace BraroNex
         private void OnDisconnected() {
             dlog("Disconnected from server");
             if ( !m_disposing ) {
-                m_grid.Invoke( new Action( () => { m_tab.Cursor = Cursors.Arrow; } ) );
-                m_grid.Invoke( new Action( () => { MessageBox.Show( "Disconnected from server" ); } ) );
+                if ( m_grid != null ) {
+                    m_grid.Invoke( new Action( () => { m_tab.Cursor = Cursors.Arrow; } ) );
+                    m_grid.Invoke( new Action( () => { MessageBox.Show( "Disconnected from server" ); } ) );
+                }
                 failSession(m_sess);
             }
         }
