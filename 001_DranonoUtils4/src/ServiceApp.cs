@@ -493,10 +493,11 @@ namespace Dranono.Utils4
 
                 if ( timeLimitExceeded )
                 {
-                    OnAppDailyService();
                     // The midnight of today is stored, not the current time, so the next day's
-                    // target compares greater and the job runs at most once a day.
+                    // target compares greater and the job runs at most once a day; it is set
+                    // before the job so a tick during a long job doesn't start it again.
                     m_lastDailyService = target;
+                    OnAppDailyService();
                     m_settings.SetString( "DailyService", "LastServiceDate", m_lastDailyService.ToString( "yyyy-MM-dd" ) );
 
                     // Saving the date writes the settings file, so the stored change time is
@@ -862,8 +863,8 @@ namespace Dranono.Utils4
                 m_node.Attributes.SetNamedItem( xmlAttr );
 
                 // With auto save on, every single set rewrites the whole file.
-                if ( m_settings.AutoSave )
-                    m_settings.SaveDocument();
+                if ( m_settings.AutoSave && !m_settings.SaveDocument() )
+                    return false;
             }
             catch
             {

@@ -40,7 +40,7 @@ namespace Dranono.Utils4
 			this.m_openForWrite = false;
 			this.m_initiated = false;
 			this.m_webApp = false;
-			this.m_applicationFileName = Assembly.GetEntryAssembly().Location;
+			this.m_applicationFileName = Assembly.GetEntryAssembly()?.Location ?? System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
 		}
 
 		public Settings(object o)
@@ -68,7 +68,7 @@ namespace Dranono.Utils4
 			this.m_openForWrite = false;
 			this.m_initiated = false;
 			this.m_webApp = false;
-			m_applicationFileName = Assembly.GetEntryAssembly().Location;
+			m_applicationFileName = Assembly.GetEntryAssembly()?.Location ?? System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
 		}
 
 		public Settings(string path, string filename)
@@ -82,7 +82,7 @@ namespace Dranono.Utils4
 			this.m_openForWrite = false;
 			this.m_initiated = false;
 			this.m_webApp = false;
-			m_applicationFileName = Assembly.GetEntryAssembly().Location;
+			m_applicationFileName = Assembly.GetEntryAssembly()?.Location ?? System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
 		}
 
 		protected void Init()
@@ -109,10 +109,9 @@ namespace Dranono.Utils4
 					filename.Substring(filename.LastIndexOf(
 					System.IO.Path.DirectorySeparatorChar) + 1));
 
-				if(!File.Exists(filename))
-					filename = string.Format("{0}.cfg", filename.Substring(
-						filename.LastIndexOf(
-						System.IO.Path.DirectorySeparatorChar) + 1));
+				if(!File.Exists(Path.Combine(m_path == "" ? path : m_path, filename)))
+					filename = string.Format("{0}.cfg", 
+						Path.GetFileNameWithoutExtension(filename));
 
 				m_webApp = true;
 			}
@@ -126,7 +125,7 @@ namespace Dranono.Utils4
 					Path.GetFileNameWithoutExtension(
 					m_applicationFileName)));
 
-				if(!File.Exists(filename))
+				if(!File.Exists(Path.Combine(m_path == "" ? path : m_path, filename)))
 					filename = string.Format("{0}.cfg", 
 						Path.GetFileNameWithoutExtension(
 						Path.GetFileNameWithoutExtension(
@@ -168,6 +167,8 @@ namespace Dranono.Utils4
 
 		protected void BuildFullName()
 		{
+			Init();
+
 			if(this.m_fullName.Equals(""))
 			{
 				if(this.m_path.Equals(""))
@@ -429,20 +430,24 @@ namespace Dranono.Utils4
 			}
 		}
 
-		internal void SaveDocument()
+		internal bool SaveDocument()
 		{
 			if(!m_documentLoaded)
-				return;
+				return true;
 
+			bool saved = true;
 			try
 			{
 				m_xml.Save(m_fullName);
 			}
 			catch(Exception)
-			{}
+			{
+				saved = false;
+			}
 
 			m_openForWrite = false;
 			m_documentLoaded = false;
+			return saved;
 		}
 
 		internal XmlNode GetSubNode(XmlNode parent, string name)
@@ -765,6 +770,8 @@ namespace Dranono.Utils4
 					{
 						bf.AssemblyFormat = System.Runtime.Serialization.Formatters.
 							FormatterAssemblyStyle.Simple;
+						bf.Binder = new SerializedValueBinder(
+							Path.GetFileNameWithoutExtension(m_applicationFileName));
 
 						value = bf.Deserialize(unzip);
 					}
@@ -795,6 +802,9 @@ namespace Dranono.Utils4
 				{
 					return false;
 				}
+
+				if(node == null)
+					return false;
 			}
 
 			XmlAttribute attr;
@@ -803,7 +813,7 @@ namespace Dranono.Utils4
 			node.Attributes.SetNamedItem(attr);
 
 			if(AutoSave)
-				this.SaveDocument();
+				return this.SaveDocument();
 
 			return true;
 		}
@@ -917,6 +927,32 @@ namespace Dranono.Utils4
 		public void Dispose()
 		{
 			SaveDocument();
+		}
+
+		/// <summary>
+		/// Lets a serialized value hold only the program's own types and the generic collections,
+		/// so the file can't make the formatter build any other type.
+		/// </summary>
+		private sealed class SerializedValueBinder : System.Runtime.Serialization.SerializationBinder
+		{
+			private string m_assemblyName;
+
+			public SerializedValueBinder(string assemblyName)
+			{
+				m_assemblyName = assemblyName;
+			}
+
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				string name = new AssemblyName(assemblyName).Name;
+				if(name == m_assemblyName)
+					return null;
+				if((name == "mscorlib" || name == "System") && 
+					typeName.StartsWith("System.Collections.Generic.", StringComparison.Ordinal))
+					return null;
+				throw new System.Runtime.Serialization.SerializationException(
+					"Type not allowed in a settings value: " + typeName);
+			}
 		}
 	}
 }

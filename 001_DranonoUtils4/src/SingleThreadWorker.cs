@@ -110,9 +110,8 @@ namespace Dranono.Utils4
 			}
 			catch
 			{
-				// The thread will die on exceptions.
-				m_thread = null;
-				throw;
+				// A failing job is dropped and the thread goes on with the next one; an exception
+				// left to end this background thread would end the whole process.
 			}
 		}
 	}

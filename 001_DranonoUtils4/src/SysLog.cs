@@ -117,10 +117,10 @@ namespace Dranono.Utils4
         {
             Encoding enc = Encoding.GetEncoding(1252);
 
+            InitSysLog();
+
             if (string.IsNullOrEmpty(m_server))
                 return;
-
-            InitSysLog();
 
             IPAddress serv;
             

@@ -18,10 +18,10 @@ namespace Tests.Utils
 			return d;
 		}
 
-		// The test host has no entry assembly, so the settings are tied to this assembly instead.
+		// Tied to this assembly, so its types may be stored as serialized values.
 		static Settings NewSettings(string dir, string file)
 		{
-			var s = new Settings(typeof(UtilsTests));
+			var s = new Settings(new UtilsTests());
 			s.SetPath(dir);
 			s.SetFilename(file);
 			return s;
@@ -87,6 +87,70 @@ namespace Tests.Utils
 		}
 
 		[Fact]
+		public void SettingsValueOfAnOutsideTypeIsNotDeserialized()
+		{
+			var s = NewSettings(NewDir("cfg"), "ser.config");
+			s.SetSerialized("Main", "Data", new System.Data.DataSet("d"));
+			Assert.Equal("none", s.GetSerialized("Main", "Data", "none"));
+		}
+
+		[Fact]
+		public void SettingsByPathNeedNoEntryAssembly()
+		{
+			string dir = NewDir("cfg");
+			Assert.True(new Settings(dir, "p.config").SetString("Main", "Name", "x"));
+			Assert.Equal("x", new Settings(dir, "p.config").GetString("Main", "Name"));
+		}
+
+		[Fact]
+		public void SettingsSetReportsAValueThatWasNotStored()
+		{
+			string dir = NewDir("cfg");
+			Assert.False(NewSettings(Path.Combine(dir, "missing"), "a.config").SetString("Main", "Name", "x"));
+			File.WriteAllText(Path.Combine(dir, "bad.config"), "<settings><Drift>");
+			Assert.False(NewSettings(dir, "bad.config").SetInt("Main", "Count", 1));
+			// The folder goes away after the file was read, so the save fails.
+			string gone = NewDir("gone");
+			var s = NewSettings(gone, "g.config");
+			s.AutoSave = false;
+			Assert.True(s.SetString("Main", "Name", "x"));
+			Directory.Delete(gone, true);
+			s.AutoSave = true;
+			Assert.False(s.SetString("Main", "Name", "y"));
+		}
+
+		[Fact]
+		public void CheckWellFormedReadsTheProgramsSettingsFile()
+		{
+			string dir = NewDir("cfg");
+			string file = Path.Combine(dir, Path.GetFileNameWithoutExtension(typeof(UtilsTests).Assembly.Location) + ".config");
+			File.WriteAllText(file, "<settings><Drift/></settings>");
+			var s = new Settings(new UtilsTests());
+			s.SetPath(dir);
+			string err;
+			Assert.True(s.CheckWellFormed(out err), err);
+			Assert.Equal(file, s.GetFullFileName());
+		}
+
+		[Fact]
+		public void SettingsFindTheDefaultFileBesideTheProgram()
+		{
+			// A program started in another folder reads name.config beside it; a web app whose
+			// folder has no name.config reads name.cfg.
+			string output = CompileAndRun("cfgapp", @"using System; using System.IO; using System.Web; using Dranono.Utils4;
+class P { static void Main() {
+	string dir = AppDomain.CurrentDomain.BaseDirectory;
+	File.WriteAllText(Path.Combine(dir, ""cfgapp.config""), ""<settings><Drift><a b='desktop'/></Drift></settings>"");
+	File.WriteAllText(Path.Combine(dir, ""cfgapp.cfg""), ""<settings><Drift><a b='web'/></Drift></settings>"");
+	Directory.SetCurrentDirectory(Path.GetTempPath());
+	Console.WriteLine(new Settings().GetString(""a"", ""b"", ""none""));
+	File.Delete(Path.Combine(dir, ""cfgapp.config""));
+	HttpContext.Current = new HttpContext(new System.Web.Hosting.SimpleWorkerRequest(""/"", dir, """", """", TextWriter.Null));
+	Console.WriteLine(new Settings().GetString(""a"", ""b"", ""none"")); } }", "-r:System.Web");
+			Assert.StartsWith("desktop\nweb\n", output);
+		}
+
+		[Fact]
 		public void ServiceAppInConsoleModeRunsTheWorker()
 		{
 			string output = CompileAndRun("svc", @"using System; using Dranono.Utils4;
@@ -113,6 +177,41 @@ class Svc : ServiceApp {
 	throw new System.InvalidOperationException(""boom here""); } }", "");
 			Assert.Contains("Unhandled exception - terminating: boom here", output);
 			Assert.Contains("boom here", File.ReadAllText(Path.Combine(s_lastDir, "crash.dmp")));
+		}
+
+		[Fact]
+		public void ServiceAppDailyJobIsNotStartedAgainWhileItRuns()
+		{
+			// A second tick comes while the first tick's daily job still runs.
+			string output = CompileAndRun("daily", @"using System; using System.Reflection; using System.Threading; using Dranono.Utils4;
+class Svc : ServiceApp {
+	static int runs;
+	static ManualResetEvent started = new ManualResetEvent(false), release = new ManualResetEvent(false);
+	public Svc() : base(""TestSvc"", ""Test service"", ""A test"", ""ts"", false) { }
+	protected override void OnAppDailyService() { if (Interlocked.Increment(ref runs) == 1) { started.Set(); release.WaitOne(5000); } }
+	protected override void OnAppInit() { }
+	protected override void OnAppRun() { }
+	protected override void OnAppPause() { }
+	protected override void OnAppContinue() { }
+	protected override void OnAppDeinit() { }
+	protected override void OnAppCmdChar(char cmd) { }
+	protected override void OnAppCmdString(string cmd) { }
+	protected override void OnAppIniFileChanged() { }
+	static void Main() {
+		var s = new Svc();
+		s.setDailyServiceTime(0, 0, false);
+		var tick = typeof(ServiceApp).GetMethod(""service"", BindingFlags.NonPublic | BindingFlags.Instance);
+		var first = new Thread(() => tick.Invoke(s, new object[] { null }));
+		first.Start();
+		started.WaitOne(5000);
+		tick.Invoke(s, new object[] { null });
+		release.Set();
+		first.Join();
+		Console.WriteLine(""daily job runs: "" + runs);
+		Environment.Exit(0);
+	}
+}", "-r:System.ServiceProcess");
+			Assert.Contains("daily job runs: 1", output);
 		}
 
 		static string s_lastDir;
@@ -164,6 +263,19 @@ class Svc : ServiceApp {
 				Assert.True(done.WaitOne(10000));
 			}
 			Assert.Equal(Enumerable.Range(0, 20), order);
+		}
+
+		[Fact]
+		public void SingleThreadWorkerGoesOnAfterAFailingJob()
+		{
+			string output = CompileAndRun("failjob", @"class P { static void Main() {
+	var w = new Dranono.Utils4.SingleThreadWorker();
+	var done = new System.Threading.ManualResetEvent(false);
+	w.Add(() => { throw new System.InvalidOperationException(""job failed""); });
+	w.Add(o => done.Set(), null);
+	System.Console.WriteLine(done.WaitOne(5000) ? ""next job ran"" : ""next job lost"");
+	w.Dispose(); } }", "");
+			Assert.Contains("next job ran", output);
 		}
 
 		[Fact]

@@ -9,7 +9,7 @@ namespace Tests.UtilsNet
 {
 	public class SysLogTests
 	{
-		// Settings(object) because the test host has no entry assembly for Settings(path, file).
+		// Settings(object): tied to this assembly.
 		Settings Config(string name, int port)
 		{
 			string dir = NetPeers.TempDir();
@@ -63,6 +63,8 @@ namespace Tests.UtilsNet
 			{
 				new SysLog(Config("syslog-standalone", port)).SendMessage(SysLogLevel.SEV_ERROR, "from settings");
 				Assert.EndsWith(" NetApp: from settings", Receive(udp, 3000));
+				new SysLog(Config("syslog-udp", port)).SendUdp("raw line");
+				Assert.Equal("raw line", Receive(udp, 3000));
 			}
 		}
 	}
