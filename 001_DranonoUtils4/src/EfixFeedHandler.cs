@@ -301,12 +301,13 @@ namespace Dranono.Utils4
 			}
 			catch (Exception e)
 			{
+				// The reader thread still starts: its first read fails and it reconnects.
 				m_logger.eprintf(SysLogLevel.SEV_ERROR, "Connection to {0}:{1} failed: {2}", m_server, m_port, e.Message);
-				return;
 			}
 			if (FieldListUpdated != null)
 				FieldListUpdated(m_fieldList);
-			m_bw = new BinaryWriter(m_tcp.GetStream(), Encoding.UTF8);
+			if (m_tcp.Connected)
+				m_bw = new BinaryWriter(m_tcp.GetStream(), Encoding.UTF8);
 
 			m_readThread = new Thread(new ThreadStart(readerThread));
 			m_readThread.IsBackground = true;
@@ -572,9 +573,9 @@ namespace Dranono.Utils4
 				{
 					level = int.Parse(f.Value, m_culture);
 				}
-				else if (f.FieldType == 2 || f.FieldType == 5)
+				else if (f.FieldType == 0 || f.FieldType == 4)
 				{
-					// offer
+					// bid
 					buy = true;
 				}
 			}

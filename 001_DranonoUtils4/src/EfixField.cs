@@ -15,10 +15,9 @@ namespace Dranono.Utils4
 		/// <param name="len"></param>
 		internal EfixField(Char[] buf, int len)
 		{
-			// Only the first '=' pair is used; any text after a second '=' in the value is
-			// dropped, since Split cuts at every '='.
+			// Split at the first '=' only, so a value that itself holds '=' is kept whole.
 			string fix = new string(buf, 0, len);
-			string[] kvp = fix.Split("=".ToCharArray());
+			string[] kvp = fix.Split("=".ToCharArray(), 2);
 			if (kvp.Length < 2)
 				throw new FormatException("field without '=' separator");
 

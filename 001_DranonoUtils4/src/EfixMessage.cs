@@ -42,7 +42,7 @@ namespace Dranono.Utils4
 			string[] fields = body.Split("\u0001".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 			foreach (string field in fields)
 			{
-				string[] kvp = field.Split("=".ToCharArray());
+				string[] kvp = field.Split("=".ToCharArray(), 2);
 				if (kvp.Length < 2)
 					throw new FormatException("field without '=' separator");
 				nFieldType = int.Parse(kvp[0]);

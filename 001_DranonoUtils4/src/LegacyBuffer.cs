@@ -95,11 +95,12 @@ namespace Dranono.Utils4
 		public void Add(byte b) {
 			if (m_logger != null) {
 				// Frame 1 is the calling method; for the typed Add overloads that is the overload
-				// itself, e.g. Add with System.Int32. With a logger set, the caller must take at
-				// least one parameter, or indexing [0] throws.
+				// itself, e.g. Add with System.Int32. A caller without parameters logs an empty
+				// type.
 				System.Diagnostics.StackFrame sf = new System.Diagnostics.StackFrame(1, true);
 				String fName = (String)sf.GetMethod().Name;
-				String paramType = sf.GetMethod().GetParameters()[0].ParameterType.ToString();
+				System.Reflection.ParameterInfo[] pars = sf.GetMethod().GetParameters();
+				String paramType = pars.Length > 0 ? pars[0].ParameterType.ToString() : "";
 				m_logger.lprintf("{0}({1}):1 byte", fName, paramType);
 				byte[] logbuf = new byte[1]; 
 				logbuf[0] = b;
@@ -116,7 +117,8 @@ namespace Dranono.Utils4
 			if (m_logger != null) {
 				System.Diagnostics.StackFrame sf = new System.Diagnostics.StackFrame(1, true);
 				String fName = (String)sf.GetMethod().Name;
-				String paramType = sf.GetMethod().GetParameters()[0].ParameterType.ToString();
+				System.Reflection.ParameterInfo[] pars = sf.GetMethod().GetParameters();
+				String paramType = pars.Length > 0 ? pars[0].ParameterType.ToString() : "";
 				m_logger.lprintf("{0}({1}):{2} bytes", fName, paramType, arr.Length);
 				m_logger.hexdump(arr);
 			}
@@ -307,7 +309,8 @@ namespace Dranono.Utils4
 			if (m_logger != null) {
 				System.Diagnostics.StackFrame sf = new System.Diagnostics.StackFrame(1, true);
 				String fName = (String)sf.GetMethod().Name;
-				String paramType = sf.GetMethod().GetParameters()[0].ParameterType.ToString();
+				System.Reflection.ParameterInfo[] pars = sf.GetMethod().GetParameters();
+				String paramType = pars.Length > 0 ? pars[0].ParameterType.ToString() : "";
 				m_logger.lprintf("{0}({1}):1 byte", fName, paramType);
 				byte[] logbuf = new byte[1];
 				logbuf[0] = b;
@@ -338,7 +341,8 @@ namespace Dranono.Utils4
 			if (m_logger != null) {
 				System.Diagnostics.StackFrame sf = new System.Diagnostics.StackFrame(1, true);
 				String fName = (String)sf.GetMethod().Name;
-				String paramType = sf.GetMethod().GetParameters()[0].ParameterType.ToString();
+				System.Reflection.ParameterInfo[] pars = sf.GetMethod().GetParameters();
+				String paramType = pars.Length > 0 ? pars[0].ParameterType.ToString() : "";
 				m_logger.lprintf("{0}({1}):{2} byte", fName, paramType, arr.Length);
 				m_logger.hexdump(arr);
 			}

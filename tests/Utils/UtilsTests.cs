@@ -295,6 +295,20 @@ class Svc : ServiceApp {
 		}
 
 		[Fact]
+		public void LegacyBufferWithALoggerWorksForACallerWithoutParameters()
+		{
+			using (var log = new Logger(this, "UtilsTest", "ut", NewDir("log"))) {
+				log.SetDisplay(false);
+				var b = new LegacyBuffer(log);
+				b.Add((byte)9); b.Add(new byte[] { 1, 2 });
+				var r = new LegacyBuffer(log, b.GetBytes());
+				byte by; byte[] arr;
+				r.Get(out by); r.Get(out arr, 2);
+				Assert.Equal(new object[] { (byte)9, new byte[] { 1, 2 } }, new object[] { by, arr });
+			}
+		}
+
+		[Fact]
 		public void FileUtilsFindsUniqueNamesAndChecksAccess()
 		{
 			string dir = NewDir("files");

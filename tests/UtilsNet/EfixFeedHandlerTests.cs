@@ -4,7 +4,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 using Dranono.Utils4;
 using Xunit;
 
@@ -100,6 +102,55 @@ namespace Tests.UtilsNet
 					Assert.Equal(EfixFeedHandler.EfixStatus.Connected, Take(status));
 				}
 				Assert.Equal(EfixFeedHandler.EfixStatus.Disconnected, Take(status));
+			}
+			peer.Stop();
+		}
+
+		[Fact]
+		public void ReportsOrderbookSidesAndValuesHoldingEqualsSigns()
+		{
+			TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
+			peer.Start();
+			BlockingCollection<EfixFeedHandler.EfixStatus> status = new BlockingCollection<EfixFeedHandler.EfixStatus>();
+			BlockingCollection<object[]> events = new BlockingCollection<object[]>();
+			using (EfixFeedHandler efix = Connect(this, peer, status, "user"))
+			using (TcpClient conn = peer.AcceptTcpClient())
+			{
+				efix.FieldUpdated += (id, name, value) => events.Add(new object[] { id, name, value });
+				efix.OrderbookFieldUpdated += (id, buy, level, name, value) => events.Add(new object[] { id, buy, level, name, value });
+				Stream s = conn.GetStream();
+				ReadMessage(s);
+				// Fields 2 and 5 are the sell side, 0 and 4 the buy side.
+				Send(s, "65521=4\u000165515=ERIC B\u00018=1\u00012=12.5\u00015=300\u0001");
+				Assert.Equal(new object[] { "ERIC B", false, 1, "PRICE", 12.5f }, Take(events));
+				Assert.Equal(new object[] { "ERIC B", false, 1, "QUANTITY", 300f }, Take(events));
+				Assert.Equal("TIME", Take(events)[3]);
+				Send(s, "65521=4\u000165515=ERIC B\u00018=2\u00010=12.25\u00014=100\u0001");
+				Assert.Equal(new object[] { "ERIC B", true, 2, "PRICE", 12.25f }, Take(events));
+				Assert.Equal(new object[] { "ERIC B", true, 2, "QUANTITY", 100f }, Take(events));
+				Assert.Equal("TIME", Take(events)[3]);
+
+				Send(s, "65521=7\u000165515=ERIC B\u000177=Ericsson B=A\u0001");
+				Assert.Equal(new object[] { "ERIC B", "SHORTNAME", "Ericsson B=A" }, Take(events));
+			}
+			peer.Stop();
+		}
+
+		[Fact]
+		public void RetriesWhenTheServerIsDownAtTheFirstConnect()
+		{
+			int port = NetPeers.FreePort();
+			EfixFeedHandler efix = new EfixFeedHandler(NetPeers.NewLogger(this));
+			typeof(EfixFeedHandler).GetField("m_reconnectInterval", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(efix, 1);
+			efix.connect("127.0.0.1", port, "user", "pw");
+			TcpListener peer = new TcpListener(IPAddress.Loopback, port);
+			peer.Start();
+			using (efix)
+			{
+				Task<TcpClient> accept = peer.AcceptTcpClientAsync();
+				Assert.True(accept.Wait(10000), "no reconnect");
+				using (TcpClient conn = accept.Result)
+					Assert.StartsWith("65521=2\u000165517=user\u0001", ReadMessage(conn.GetStream()));
 			}
 			peer.Stop();
 		}
