@@ -15,6 +15,18 @@ namespace RenlefenServer
         private readonly List<TcpListener> m_listeners = new List<TcpListener>();
         private readonly List<Session> m_sessions = new List<Session>();
 
+        /// <summary>
+        /// Tests only. Nonzero: V1 cuts each message in chunks of this many bytes, sent as one
+        /// group (the chunk count in the first header, later headers without it).
+        /// </summary>
+        public int V1GroupChunk;
+
+        /// <summary>
+        /// Tests only. V2 tables carry the difference-encoded flag; records still list all their
+        /// non-empty cells, so only tables without empty cells read the same.
+        /// </summary>
+        public bool V2DiffTables;
+
         public Server(string dataDir)
         {
             Store = new DataStore(dataDir);

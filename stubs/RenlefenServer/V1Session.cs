@@ -314,8 +314,8 @@ namespace RenlefenServer
         }
 
         /// <summary>
-        /// Sends head and body in frames of at most 2000 bytes, flags 3 single, 1 first, 0
-        /// middle, 2 last.
+        /// Sends head and body in frames of at most 2000 bytes (or one group of V1GroupChunk-byte
+        /// chunks), flags 3 single, 1 first, 0 middle, 2 last.
         /// </summary>
         private void send(string head, byte[] body)
         {
@@ -332,11 +332,14 @@ namespace RenlefenServer
                 var ms = new MemoryStream();
                 var w = new BinaryWriter(ms);
                 var pos = 0;
+                var size = m_server.V1GroupChunk != 0 ? m_server.V1GroupChunk : 2000;
+                var chunks = m_server.V1GroupChunk != 0 ? (data.Length + size - 1) / size : 1;
                 do
                 {
-                    var n = Math.Min(2000, data.Length - pos);
+                    var n = Math.Min(size, data.Length - pos);
                     var flags = (pos == 0 ? 1 : 0) | (pos + n == data.Length ? 2 : 0);
-                    w.Write((ushort)1);
+                    if (pos == 0 || chunks == 1)
+                        w.Write((ushort)chunks);
                     w.Write((uint)n);
                     w.Write((ushort)0);
                     w.Write((ushort)flags);

@@ -242,8 +242,9 @@ namespace RenlefenServer
         }
 
         /// <summary>
-        /// Table: header byte (0x40 when the rest is zlib-compressed), reference time, record
-        /// count, then per record the id as delta to the previous one and its non-null fields.
+        /// Table: header byte (0x40 when the rest is zlib-compressed, 0x80 with V2DiffTables),
+        /// reference time, record count, then per record the id as delta to the previous one and
+        /// its non-null fields.
         /// </summary>
         private void writeTable(V2Writer w, Table t, ServerSubscription sub)
         {
@@ -268,14 +269,15 @@ namespace RenlefenServer
                     writeValue(rest, t.Fields[i], row.Value[i], sub);
                 }
             }
+            var diff = m_server.V2DiffTables ? 0x80 : 0;
             if (m_compressed)
             {
-                w.AddByte(0x40);
+                w.AddByte((byte)(0x40 | diff));
                 w.AddBytes(ZLib.Compress(rest.ToArray()));
             }
             else
             {
-                w.AddByte(0);
+                w.AddByte((byte)diff);
                 w.AddBytes(rest.ToArray());
             }
         }

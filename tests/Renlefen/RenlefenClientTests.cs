@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Six.Renlefen.Client1;
 using Xunit;
@@ -206,13 +208,136 @@ namespace Tests.Renlefen
             }
         }
 
-        [Fact]
-        public void V1ReconnectResubscribes()
+        /// <summary>
+        /// Each connection gets its own inactivity check (timeout 0: any idle second).
+        /// </summary>
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void InactivityIsDetectedAfterReconnect(int version)
         {
-            var filled = 0;
-            using (var c = RenlefenStreamingClient.Create(address(1, false), "demo", "demo", 1, null))
+            var timeouts = 0;
+            using (var c = RenlefenStreamingClient.Create(address(version, false), "demo", "demo", 1, null))
+            {
+                c.m_inactivityTimeout = 0;
+                c.OnError += (s, code, text) =>
+                {
+                    if (text == "Inactivity timeout")
+                        Interlocked.Increment(ref timeouts);
+                };
+                c.Connect();
+                waitFor(() => timeouts >= 2, 15);
+            }
+        }
+
+        /// <summary>
+        /// A peer that takes the login and closes the link without a reply.
+        /// </summary>
+        [Fact]
+        public void V1CommandFailsWhenLinkDrops()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                using (var peer = listener.AcceptTcpClient())
+                    peer.GetStream().Read(new byte[20], 0, 20);
+            }) { IsBackground = true }.Start();
+            Exception error = null;
+            using (var c = RenlefenStreamingClient.Create("v1:127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + ",u", "demo", "demo"))
+            {
+                var t = new Thread(() => error = Record.Exception(() => c.Connect())) { IsBackground = true };
+                t.Start();
+                Assert.True(t.Join(10000), "the login still waits");
+                Assert.IsType<IOException>(error);
+            }
+            listener.Stop();
+        }
+
+        [Fact]
+        public void V1ReadsChunkGroups()
+        {
+            m_server.V1GroupChunk = 100;
+            using (var c = RenlefenRequestClient.Create(address(1, false), "demo", "demo"))
+            {
+                var t = c.Query(Stocks).Tables[0];
+                Assert.Equal(new[] { "ABBN", "NESN", "UBSG" }, t.Rows.Cast<DataRow>().Select(r => (string)r["Id"]));
+                Assert.Equal("CH0244767585", t.Rows[2]["Isin"]);
+            }
+        }
+
+        [Fact]
+        public void V2DifferenceTableReachesThrottledSubscription()
+        {
+            m_server.V2DiffTables = true;
+            var initial = new List<string>();
+            using (var c = RenlefenStreamingClient.Create(address(2, false), "demo", "demo"))
+            {
+                c.OnRecordUpdate += (s, updates) =>
+                {
+                    lock (initial)
+                        initial.AddRange(updates.Where(u => u.UpdateType == UpdateType.Initial).Select(u => u.Key));
+                };
+                c.Connect();
+                Subscription sub;
+                c.Subscribe("/snapshot/rt/index/all", 400, out sub);
+                waitFor(() => { lock (initial) return initial.Count == 2; });
+                Assert.Equal(new[] { "SMI", "SPI" }, initial);
+            }
+        }
+
+        /// <summary>
+        /// Mantissa 12 with exponent 18: 1.2e19 lies beyond the long range.
+        /// </summary>
+        [Fact]
+        public void V2NumbersWithLargeExponents()
+        {
+            var w = new EncodingBuffer(20);
+            for (var i = 0; i < 2; i++)
+            {
+                w.AddUInt64(12);
+                w.AddUInt64(18);
+            }
+            var r = new EncodingBuffer();
+            r.Init(w.Buffer, w.Length);
+            double d;
+            bool isnull;
+            r.GetDouble(out d, out isnull);
+            Assert.Equal(1.2e19, d);
+            Assert.Throws<OverflowException>(() => r.GetDecimal(out isnull));
+        }
+
+        /// <summary>
+        /// Four threads take 200 ids each from a fresh table, which grows three times meanwhile.
+        /// </summary>
+        [Fact]
+        public void V2MessageIdsStayUniqueWhileTheTableGrows()
+        {
+            for (var round = 0; round < 200; round++)
+            {
+                var ids = new EncodingId();
+                var taken = new List<int>[4];
+                var threads = Enumerable.Range(0, 4).Select(k => new Thread(() => taken[k] = Enumerable.Range(0, 200).Select(i => ids.GetId()).ToList())).ToList();
+                threads.ForEach(t => t.Start());
+                threads.ForEach(t => t.Join());
+                Assert.Equal(800, taken.SelectMany(l => l).Distinct().Count());
+            }
+        }
+
+        /// <summary>
+        /// The read thread that meets the closed link arms the reconnect itself; V1 also
+        /// resubscribes.
+        /// </summary>
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void ReconnectAfterServerGoesAway(int version)
+        {
+            int filled = 0, connected = 0;
+            using (var c = RenlefenStreamingClient.Create(address(version, false), "demo", "demo", 1, null))
             {
                 c.OnTableFilled += s => Interlocked.Increment(ref filled);
+                c.OnConnected += s => Interlocked.Increment(ref connected);
                 c.Connect();
                 Subscription sub;
                 c.Subscribe("/snapshot/rt/index/all", out sub);
@@ -220,7 +345,7 @@ namespace Tests.Renlefen
                 m_server.Stop();
                 Thread.Sleep(200);
                 m_server.Start(m_port, false);
-                waitFor(() => filled == 2);
+                waitFor(() => connected == 2 && (version == 2 || filled == 2));
                 Assert.True(c.IsConnected);
             }
         }

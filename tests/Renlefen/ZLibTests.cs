@@ -1,14 +1,56 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using Xunit;
+using zalvavan.Compression;
 using ZLib = zalvavan.Compression.Formats.ZLibCompressedStream;
 
 namespace Tests.Renlefen
 {
     public class ZLibTests
     {
+        /// <summary>
+        /// An engine whose data is the first given number of bytes, passed through as they are.
+        /// </summary>
+        private class FirstBytes : Decompressor
+        {
+            private int m_left;
+
+            public FirstBytes(int length)
+            {
+                m_left = length;
+            }
+
+            public override int Decompress(byte[] buffer, int offset, int count, ref bool endOfData, out byte[] decompressed, out int remaining)
+            {
+                var n = Math.Min(count, m_left);
+                m_left -= n;
+                decompressed = new byte[n];
+                Array.Copy(buffer, offset, decompressed, 0, n);
+                remaining = count - n;
+                endOfData |= m_left == 0;
+                return n;
+            }
+        }
+
+        /// <summary>
+        /// The data ends in the first 1024-byte slice of a 5000-byte read; the rest is left for
+        /// whatever follows it.
+        /// </summary>
+        [Fact]
+        public void TransientStreamLeavesAllBytesAfterItsData()
+        {
+            var input = Enumerable.Range(0, 5000).Select(i => (byte)(i % 251)).ToArray();
+            var s = new CompressedStream(new MemoryStream(input), new FirstBytes(500)) { Transient = true };
+            var data = new byte[600];
+            Assert.Equal(500, s.Read(data, 0, data.Length));
+            var rest = new MemoryStream();
+            s.GetRemainingStream().CopyTo(rest);
+            Assert.Equal(input.Skip(500), rest.ToArray());
+        }
+
         [Fact]
         public void RoundTripIsZlib()
         {

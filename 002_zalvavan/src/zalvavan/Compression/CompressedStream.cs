@@ -434,16 +434,18 @@ namespace zalvavan.Compression
                             out m_decompressed,
                             out remaining);
                         // remaining counts the bytes of this slice that lie past the compressed
-                        // data. They are kept for GetRemainingStream. For example, offset 2048,
-                        // slice 1024 and remaining 100 copies from index 2972.
-                        if (remaining > 0)
+                        // data. They are kept for GetRemainingStream, with the buffered bytes
+                        // behind the slice, also when the data ends just at the slice's end. For
+                        // example, offset 2048, slice 1024, remaining 100 and 4096 bytes buffered
+                        // copies 100 + 1024 bytes from index 2972.
+                        if (remaining > 0 || m_endOfData)
                         {
-                            this.m_remainingBytes = new byte[remaining];
+                            this.m_remainingBytes = new byte[remaining + m_compressedCount - toDecompress];
                             Buffer.BlockCopy(this.m_compressed,
                                              (this.m_compressedOffset) +
                                              (toDecompress - remaining),
                                              this.m_remainingBytes, 0,
-                                             remaining);
+                                             this.m_remainingBytes.Length);
                         }
 
                         // The whole slice counts as consumed, including any remaining bytes.

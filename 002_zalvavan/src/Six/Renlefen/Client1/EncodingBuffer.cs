@@ -437,7 +437,7 @@ namespace Six.Renlefen.Client1
 			} 
 			else 
 			{
-				value= mantiss * powers10[exp];
+				value= mantiss * (double) powers10[exp];
 			}
 		}
 
@@ -464,14 +464,15 @@ namespace Six.Renlefen.Client1
 			}
 			// A negative scale becomes the decimal scale directly. For example, 12345 with scale
 			// -2 gives 123.45. A positive scale is multiplied into the value instead, so 12 with
-			// scale 3 gives 12000 at scale 0.
+			// scale 3 gives 12000 at scale 0; a product beyond the long range throws
+			// OverflowException.
 			if (scale < 0)
 			{
 				scale = -scale;
 			}
 			else
 			{
-				unscaled *= powers10[(int) scale];
+				unscaled = checked(unscaled * powers10[(int) scale]);
 				scale = 0;
 			}
 			bool is_negative;

@@ -12,13 +12,18 @@ namespace Six.Renlefen.Client1
 		/// </summary>
 		private bool[] m_ids= new bool[256];
 
+		/// <summary>
+		/// Guards m_ids; the array itself is replaced when the table grows.
+		/// </summary>
+		private readonly object m_lock= new object();
+
         /// <summary>
         /// Returns the first vailable id
         /// </summary>
         /// <returns>Returns correlation id</returns>
         public int GetId()
 		{
-			lock(m_ids)
+			lock(m_lock)
 			{
 				int index;
 				for(index= 0; index < m_ids.Length; index++)
@@ -47,7 +52,7 @@ namespace Six.Renlefen.Client1
 		/// <param name="id">Id to release</param>
 		public void ReleaseId(int id)
 		{
-			lock(m_ids)
+			lock(m_lock)
 			{
 				// An id outside the current table throws IndexOutOfRangeException. Releasing a
 				// free id has no effect.
@@ -60,7 +65,7 @@ namespace Six.Renlefen.Client1
 		/// </summary>
 		public void Clear()
 		{
-			lock(m_ids)
+			lock(m_lock)
 			{
 				// Marks every id free but keeps the current table size.
 				for(int i= 0; i < m_ids.Length; i++)

@@ -101,8 +101,10 @@ namespace Six.Renlefen.Client1
         internal override void Close()
         {
             // m_closing is set before the socket is closed, so exceptions that the closing socket
-            // raises in the read thread do not start another reconnect.
+            // raises in the read thread do not start another reconnect. A command waiting for its
+            // reply is released and fails.
             m_closing = true;
+            m_requestEvent.Set();
             if (m_serviceTimer != null)
             {
                 m_serviceTimer.Dispose();
@@ -287,7 +289,7 @@ namespace Six.Renlefen.Client1
                         // Each further chunk in the group brings its own header without the count,
                         // so only bytes 2 to 19 are refilled and the count in bytes 0 and 1 stays
                         // as it was.
-                        if (_count > 1)
+                        if (_count > 0)
                         {
                             readAll(m_readStream, m_header, 2, 18);
                         }
@@ -654,16 +656,22 @@ namespace Six.Renlefen.Client1
         /// <summary>
         /// Holding the lock on m_client lets only one command wait for its reply at a time. The
         /// event is reset before sending so that a reply arriving quickly is not lost. m_fs is set
-        /// before sending because the reply may be handled on the read thread before Send returns.
+        /// under the lock, before sending, because the reply may be handled on the read thread
+        /// before Send returns. Close sets the event, so a link lost before the reply fails the
+        /// command.
         /// </summary>
         private void executeCommand(string command, string accept, int mid, bool fs, string headers)
         {
-            m_fs = fs;
             lock (m_client)
             {
+                m_fs = fs;
                 m_requestEvent.Reset();
                 sendCommand(command, accept, mid, headers);
                 m_requestEvent.WaitOne();
+                if (m_closing)
+                {
+                    throw new IOException("Disconnected");
+                }
             }
         }
 

@@ -574,8 +574,11 @@ namespace Six.Renlefen.Client1
 		private Subscription findSubscription(int subscrId)
 		{
 			Subscription subscr;
-			if (!m_subscriptions.TryGetValue(subscrId, out subscr))
-				subscr = null;
+			lock (m_subscriptions)
+			{
+				if (!m_subscriptions.TryGetValue(subscrId, out subscr))
+					subscr = null;
+			}
 
 			return subscr;
 		}
@@ -971,7 +974,7 @@ namespace Six.Renlefen.Client1
 				}
 			}
 
-			if (OnRecordUpdate != null && msg.Subscription.MinTimeBetweenUpdates == 0)
+			if (OnRecordUpdate != null && (msg.Subscription.MinTimeBetweenUpdates == 0 || difftable))
 				OnRecordUpdate(msg.Subscription, updates.ToArray());
 
 			if (OnTableFilled != null)
@@ -1475,9 +1478,9 @@ namespace Six.Renlefen.Client1
 
 		private void executeCommand(EncodingBuffer buf, bool fs)
 		{
-			m_fs = fs;
 			lock (m_client)
 			{
+				m_fs = fs;
 				m_requestEvent.Reset();
 				if (m_response == null)
 				{
