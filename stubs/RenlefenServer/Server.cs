@@ -22,6 +22,11 @@ namespace RenlefenServer
         public int V1GroupChunk;
 
         /// <summary>
+        /// Tests only. Head lines (each ending in CRLF) that V1 adds to its replies after the cookie.
+        /// </summary>
+        public string V1HeadLines = "";
+
+        /// <summary>
         /// Tests only. V2 tables carry the difference-encoded flag; records still list all their
         /// non-empty cells, so only tables without empty cells read the same.
         /// </summary>

@@ -263,7 +263,7 @@ namespace RenlefenServer
 
         private void reply(string head, string cookie, byte[] body)
         {
-            send(head + "\r\ncookie:" + cookie + "\r\n\r\n", body);
+            send(head + "\r\ncookie:" + cookie + "\r\n" + m_server.V1HeadLines + "\r\n", body);
         }
 
         protected override void SendUpdate(ServerSubscription sub, int type, uint recId, int[] fields, object[] row)

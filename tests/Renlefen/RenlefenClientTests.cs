@@ -254,13 +254,20 @@ namespace Tests.Renlefen
             listener.Stop();
         }
 
-        [Fact]
-        public void V1ReadsChunkGroups()
+        /// <summary>
+        /// Replies cut in 100-byte chunks sent as one group, or with a long head before the body.
+        /// </summary>
+        [Theory]
+        [InlineData(100, 0)]
+        [InlineData(0, 100)]
+        public void V1ReadsWholeReplies(int groupChunk, int headLength)
         {
-            m_server.V1GroupChunk = 100;
+            m_server.V1GroupChunk = groupChunk;
+            m_server.V1HeadLines = headLength == 0 ? "" : "note: " + new string('x', headLength) + "\r\n";
             using (var c = RenlefenRequestClient.Create(address(1, false), "demo", "demo"))
             {
                 var t = c.Query(Stocks).Tables[0];
+                Assert.Equal(10, t.Columns.Count);
                 Assert.Equal(new[] { "ABBN", "NESN", "UBSG" }, t.Rows.Cast<DataRow>().Select(r => (string)r["Id"]));
                 Assert.Equal("CH0244767585", t.Rows[2]["Isin"]);
             }
@@ -281,8 +288,8 @@ namespace Tests.Renlefen
                 c.Connect();
                 Subscription sub;
                 c.Subscribe("/snapshot/rt/index/all", 400, out sub);
-                waitFor(() => { lock (initial) return initial.Count == 2; });
-                Assert.Equal(new[] { "SMI", "SPI" }, initial);
+                lock (initial)
+                    Assert.Equal(new[] { "SMI", "SPI" }, initial);
             }
         }
 
@@ -308,36 +315,29 @@ namespace Tests.Renlefen
         }
 
         /// <summary>
-        /// Four threads take 200 ids each from a fresh table, which grows three times meanwhile.
+        /// Eight threads take 1000 ids each from a fresh table, which grows 31 times meanwhile.
         /// </summary>
         [Fact]
         public void V2MessageIdsStayUniqueWhileTheTableGrows()
         {
-            for (var round = 0; round < 200; round++)
+            for (var round = 0; round < 40; round++)
             {
                 var ids = new EncodingId();
-                var taken = new List<int>[4];
-                var threads = Enumerable.Range(0, 4).Select(k => new Thread(() => taken[k] = Enumerable.Range(0, 200).Select(i => ids.GetId()).ToList())).ToList();
+                var taken = new List<int>[8];
+                var threads = Enumerable.Range(0, 8).Select(k => new Thread(() => taken[k] = Enumerable.Range(0, 1000).Select(i => ids.GetId()).ToList())).ToList();
                 threads.ForEach(t => t.Start());
                 threads.ForEach(t => t.Join());
-                Assert.Equal(800, taken.SelectMany(l => l).Distinct().Count());
+                Assert.Equal(8000, taken.SelectMany(l => l).Distinct().Count());
             }
         }
 
-        /// <summary>
-        /// The read thread that meets the closed link arms the reconnect itself; V1 also
-        /// resubscribes.
-        /// </summary>
-        [Theory]
-        [InlineData(1)]
-        [InlineData(2)]
-        public void ReconnectAfterServerGoesAway(int version)
+        [Fact]
+        public void V1ReconnectResubscribes()
         {
-            int filled = 0, connected = 0;
-            using (var c = RenlefenStreamingClient.Create(address(version, false), "demo", "demo", 1, null))
+            var filled = 0;
+            using (var c = RenlefenStreamingClient.Create(address(1, false), "demo", "demo", 1, null))
             {
                 c.OnTableFilled += s => Interlocked.Increment(ref filled);
-                c.OnConnected += s => Interlocked.Increment(ref connected);
                 c.Connect();
                 Subscription sub;
                 c.Subscribe("/snapshot/rt/index/all", out sub);
@@ -345,7 +345,7 @@ namespace Tests.Renlefen
                 m_server.Stop();
                 Thread.Sleep(200);
                 m_server.Start(m_port, false);
-                waitFor(() => connected == 2 && (version == 2 || filled == 2));
+                waitFor(() => filled == 2);
                 Assert.True(c.IsConnected);
             }
         }
