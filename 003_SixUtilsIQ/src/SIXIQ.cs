@@ -949,7 +949,7 @@ namespace Six.Utils.IQ
 		private string m_iqUrl;
 		private bool m_cached = false;
 
-		static private Dictionary<string,SIXIQTicket> m_tickets = new Dictionary<string, SIXIQTicket>();
+		static private readonly Dictionary<string,SIXIQTicket> m_tickets = new Dictionary<string, SIXIQTicket>();
 		static private readonly Dictionary<string, SIXIQCacheEntry> m_cache = new Dictionary<string, SIXIQCacheEntry>();
 		static private readonly Dictionary<string, string> m_fieldDescriptions = new Dictionary<string, string>();
 		static private Timer m_serviceTimer;
@@ -1247,8 +1247,9 @@ namespace Six.Utils.IQ
 		private void invalidateTicket() {
             var key = m_ticketUrl + "|" + m_username + "|" + m_password;
             SIXIQTicket t;
-            if (m_tickets.TryGetValue(key, out t))
-                m_tickets.Remove(key);
+            lock (m_tickets)
+                if (m_tickets.TryGetValue(key, out t))
+                    m_tickets.Remove(key);
 		}
 
 		/// <summary>
@@ -1414,7 +1415,7 @@ namespace Six.Utils.IQ
 			set {
 				lock (m_tickets) {
 					if (value == null) {
-						m_tickets = new Dictionary<string, SIXIQTicket>();
+						m_tickets.Clear();
 						return;
 					}
 					using (var ms = new MemoryStream(Convert.FromBase64String(value)))	{
@@ -1422,7 +1423,10 @@ namespace Six.Utils.IQ
 				  		bf.Binder = new TicketCacheBinder();
 				  		using (var gz = new GZipStream(ms, CompressionMode.Decompress)) {
 				  			bf.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
-				  			m_tickets = (Dictionary<string, SIXIQTicket>)bf.Deserialize(gz);
+				  			var tickets = (Dictionary<string, SIXIQTicket>)bf.Deserialize(gz);
+							m_tickets.Clear();
+							foreach (var t in tickets)
+								m_tickets[t.Key] = t.Value;
 
 							// Radera ut gamla ticket.
 							foreach (var key in m_tickets.Where(t => DateTime.Now > t.Value.validTime).Select(t => t.Key).ToList()) {

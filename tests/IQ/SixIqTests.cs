@@ -3,8 +3,12 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
+using IqService;
 using Six.Utils.IQ;
 using Xunit;
 
@@ -54,6 +58,41 @@ namespace Tests.IQ
 			} finally {
 				SIXIQ.TicketCacheBackup = null;
 			}
+		}
+
+		[Fact]
+		public void RefusedTicketsDropWhileTheTicketCacheIsRead()
+		{
+			var l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			var dir = AppDomain.CurrentDomain.BaseDirectory;
+			var stop = new ManualResetEvent(false);
+			Exception failure = null;
+			var reader = new Thread(() => {
+				try {
+					while (!stop.WaitOne(0))
+						Assert.NotNull(SIXIQ.TicketCache);
+				} catch (Exception ex) {
+					failure = ex;
+				}
+			});
+			using (var server = new IqServer(Path.Combine(dir, "iqdata.tsv"), Path.Combine(dir, "IqService.ini"))) {
+				server.TicketLifetime = TimeSpan.Zero; // every query answers 403 and drops the ticket
+				server.Start(port);
+				var iq = new SIXIQ("demo", "demo123", "http://127.0.0.1:" + port + "/passport", "http://127.0.0.1:" + port + "/sixiq");
+				reader.Start();
+				try {
+					for (int i = 0; i < 100 && failure == null; i++)
+						Assert.Equal(403, Assert.Throws<IQException>(() => iq.Query("Id:ALPT", "Id", 0, "", "")).Code);
+				} finally {
+					stop.Set();
+					reader.Join();
+					SIXIQ.TicketCacheBackup = null;
+				}
+			}
+			Assert.Null(failure);
 		}
 
 		[Serializable]
