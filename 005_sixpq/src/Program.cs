@@ -150,10 +150,12 @@ namespace sixpq
             {
                 // Fresh builder per row, so the header text never carries into the first row.
                 sb = new StringBuilder();
+                bool first = true;
                 foreach (int i in fieldList)
                 {
-                    if (sb.Length > 0)
+                    if (!first)
                         sb.Append("\t");
+                    first = false;
 
                     // Database nulls print as <NULL>.
                     if (r.IsNull(ds.Tables[0].Columns[i].Ordinal))

@@ -64,6 +64,23 @@ namespace Tests.Sixpq
 		}
 
 		[Fact]
+		public void EmptyFirstValueKeepsItsColumn()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			Directory.CreateDirectory(Path.Combine(dir, "codes"));
+			var server = new RenlefenServer.Server(dir);
+			try {
+				File.WriteAllText(Path.Combine(dir, "users.txt"), "demo\tdemo\n");
+				// A symbol list of empty symbols arrives as an empty string.
+				File.WriteAllText(Path.Combine(dir, "codes", "all.tbl"), "field\tCodes\tSymbol\t-\t8\nfield\tName\tString\t-\t8\nrow\t1\t,\tAlpha\n");
+				Assert.Equal(new[] { "Codes\tName", "\tAlpha" }, Sixpq("v2:127.0.0.1:" + server.Start(0, false), "demo", "demo", "/codes/all"));
+			} finally {
+				server.Stop();
+				Directory.Delete(dir, true);
+			}
+		}
+
+		[Fact]
 		public void TooFewWordsPrintTheSyntax()
 		{
 			var lines = Sixpq("v2:127.0.0.1:" + m_port, "demo", "demo");
