@@ -683,8 +683,8 @@ static int value_size(const Value *v)
 
 /* a field handle keeps its message alive until released */
 typedef struct { Record *owner; Field *f; } FieldH;
-/* array/map handles keep their message alive; their enumerator belongs to them */
-typedef struct { Value *v; int pos; } Enum;
+/* array/map handles keep their message alive; the enumerators they hand out belong to them */
+typedef struct Enum { Value *v; int pos; struct Enum *next; } Enum;
 typedef struct { Record *owner; Value *v; Enum *en; } CollH;
 typedef struct { int64_t num, den; } ScalarH;
 
@@ -803,15 +803,17 @@ static Value *item_at(CollH *h, int key, int map)
 
 static int elem_size(CollH *h) { return h->v->count ? value_size(&h->v->items[0]) : 0; }
 
-/* NULL for no array: the C# wrapper then fails on the count */
+/* NULL for no array: the C# wrapper then fails on the count; else a new enumerator per call */
 static Enum *get_enum(CollH *h)
 {
 	if (!h) return NULL;
-	if (!h->en) { h->en = calloc(1, sizeof(Enum)); h->en->v = h->v; }
-	return h->en;
+	Enum *en = calloc(1, sizeof(Enum));
+	en->v = h->v;
+	LOCK(); en->next = h->en; h->en = en; UNLOCK();
+	return en;
 }
 
-static void coll_release(CollH *h) { LOCK(); record_release(h->owner); UNLOCK(); free(h->en); free(h); }
+static void coll_release(CollH *h) { LOCK(); record_release(h->owner); UNLOCK(); while (h->en) { Enum *n = h->en->next; free(h->en); h->en = n; } free(h); }
 
 EXPORT int MessageFieldArray_GetCount(CollH *h) { return h->v->count; }
 EXPORT short MessageFieldArray_GetElementDataType(CollH *h) { return h->v->elemType; }
@@ -1014,14 +1016,12 @@ EXPORT int ClientAdminSession_UpdateTKSessionQueryValues(int queryid)
 	return s ? 0 : -1;
 }
 
-/* the BSTR stays the query's until its next update or its end */
+/* a copy the caller frees */
 EXPORT uint16_t *ClientAdminSession_GetTKSessionQueryString(int queryid, int attrid)
 {
-	static uint16_t *empty;
 	LOCK();
 	Query *q = query_by_id(queryid);
-	if (!empty) empty = bstr_n(NULL, 0);
-	uint16_t *r = q && attrid >= 0 && attrid < q->n && q->str[attrid] ? q->str[attrid] : empty;
+	uint16_t *r = bstr(q && attrid >= 0 && attrid < q->n ? q->str[attrid] : NULL);
 	UNLOCK();
 	return r;
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Threading;
 using Galrenor.ClientAPI;
 using Xunit;
@@ -142,14 +143,30 @@ namespace Tests.Mdf
 				var d = Next(replies).Data;
 				var values = new List<object>();
 				using (var arr = d.GetFieldAsArrayByID(7007))
+				{
 					foreach (object o in arr) values.Add(o);
-				Assert.Equal(new object[] { 21.4, 21.45, 21.5 }, values);
+					foreach (object o in arr) // a second pass, with a nested one
+					{
+						values.Add(o);
+						foreach (object p in arr) values.Add(p);
+					}
+				}
+				Assert.Equal(new object[] { 21.4, 21.45, 21.5, 21.4, 21.4, 21.45, 21.5, 21.45, 21.4, 21.45, 21.5, 21.5, 21.4, 21.45, 21.5 }, values);
 				var map = new Dictionary<object, object>();
+				var keys = new List<object>();
 				using (var f = d.GetFieldByID(7008))
 				using (var m = f.GetValueAsMap())
+				{
 					foreach (DictionaryEntry e in m) map[e.Key] = e.Value;
+					foreach (DictionaryEntry e in m)
+					{
+						keys.Add(e.Key);
+						foreach (DictionaryEntry e2 in m) keys.Add(e2.Key);
+					}
+				}
 				Assert.Equal(500L, map[1]);
 				Assert.Equal(300L, map[2]);
+				Assert.Equal(new object[] { 1, 1, 2, 2, 1, 2 }, keys);
 				d.Dispose();
 			}
 		}
@@ -173,6 +190,15 @@ namespace Tests.Mdf
 				int a = admin.AddTKSessionQueryAttribute(q, "Fimslist");
 				Assert.Equal(0, admin.UpdateTKSessionQueryValues(q));
 				Assert.Equal("127.0.0.1", admin.GetTKSessionQueryString(q, a));
+				admin.SetTKSessionQueryString(q, a, new string('x', 4000));
+				GC.Collect();
+				long before = Process.GetCurrentProcess().WorkingSet64;
+				for (int i = 0; i < 5000; i++) // 40 MB of strings if they were kept
+				{
+					Assert.Equal(4000, admin.GetTKSessionQueryString(q, a).Length);
+					if (i % 500 == 0) GC.Collect();
+				}
+				Assert.True(Process.GetCurrentProcess().WorkingSet64 - before < 20 << 20, "query strings not freed");
 				Assert.True(admin.DestroyTKSessionQuery(q));
 				admin.SetHost("127.0.0.1", 0, "demo");
 				Assert.True(admin.IsHostVisible());

@@ -9,6 +9,7 @@ namespace Galrenor.ClientAPI
 	public partial class ArrayEnumerator : IDisposable, IEnumerator
 	{
 		private unsafe void* _handle;
+		private MessageFieldArray mArray;
 		private Int32 mDataType;
 		private Int32 mCount;
 		private Int32 mIndex;
@@ -20,6 +21,8 @@ namespace Galrenor.ClientAPI
 		internal unsafe ArrayEnumerator(MessageFieldArray arrayField, void* handle)
 		{
 			this._handle = handle;
+			// Held so that the array, whose release frees the native enumerator, outlives the loop.
+			this.mArray = arrayField;
 			this.mCount = arrayField.GetCount();
 			this.mIndex = -1;
 			this.mDataType = arrayField.GetElementDataType();

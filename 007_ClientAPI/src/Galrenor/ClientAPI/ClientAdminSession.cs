@@ -16,8 +16,8 @@ namespace Galrenor.ClientAPI
 		unsafe public string GetTKSessionQueryString(Int32 queryid, Int32 attrid)
 		{
 			// None of these calls pass an instance handle, so every ClientAdminSession instance
-			// works on the same native state. The returned BSTR is converted to a managed string.
-			return System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)Module1.ClientAdminSession_GetTKSessionQueryString(queryid, attrid));
+			// works on the same native state. The returned BSTR is copied to a managed string and freed.
+			return Module1.TakeBSTR(Module1.ClientAdminSession_GetTKSessionQueryString(queryid, attrid));
 		}
 
 		/// <!-- 

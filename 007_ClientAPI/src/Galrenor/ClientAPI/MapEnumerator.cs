@@ -7,6 +7,7 @@ namespace Galrenor.ClientAPI
 	public partial class MapEnumerator : IDisposable,IEnumerator
 	{
 		private unsafe void * _handle;
+		private MessageFieldMap mMap;
 
 		private int mDataType;
 		private int mCount;
@@ -19,6 +20,8 @@ namespace Galrenor.ClientAPI
 		unsafe internal MapEnumerator (MessageFieldMap mapField,void * handle)
 		{
 			this._handle = handle;
+			// Held so that the map, whose release frees the native enumerator, outlives the loop.
+			this.mMap = mapField;
 			this.mCount = mapField.GetCount();
 			this.mIndex = -1;
 			this.mDataType = mapField.GetElementDataType();

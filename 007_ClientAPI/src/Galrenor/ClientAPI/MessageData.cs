@@ -266,7 +266,7 @@ namespace Galrenor.ClientAPI
 		}
 
 		/// <summary>
-		/// Unlike MessageFieldArray, each call creates its own enumerator object.
+		/// Like MessageFieldArray, each call creates its own enumerator object.
 		/// </summary>
 		unsafe public virtual IEnumerator GetEnumerator()
 		{

@@ -21,6 +21,11 @@ namespace Galrenor.ClientAPI
 			this.mEnumerator = new ArrayEnumerator(this, Module1.MessageFieldArray_GetEnumerator(_handle));
 		}
 
+		~MessageFieldArray()
+		{
+			Dispose(false);
+		}
+
 		unsafe public Int16 GetElementDataType()
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
@@ -97,13 +102,13 @@ namespace Galrenor.ClientAPI
 		}
 
 		/// <summary>
-		/// Every call returns the same enumerator, so repeated or nested loops share one position.
-		/// Call Reset before a second pass, or MoveNext stays false.
+		/// Every call returns a new enumerator over a new native enumerator, so repeated or nested
+		/// loops each have their own position.
 		/// </summary>
 		unsafe public virtual IEnumerator GetEnumerator()
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return mEnumerator;
+			return new ArrayEnumerator(this, Module1.MessageFieldArray_GetEnumerator(_handle));
 		}
 
 		private unsafe void release_managed()

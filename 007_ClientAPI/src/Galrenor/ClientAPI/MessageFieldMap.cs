@@ -6,17 +6,14 @@ using System.Collections;
 namespace Galrenor.ClientAPI
 {
 	/// <summary>
-	/// Wraps a native keyed map. All enumeration goes through one enumerator that is created in the
-	/// constructor.
+	/// Wraps a native keyed map. Each enumeration gets its own enumerator.
 	/// </summary>
 	public class MessageFieldMap : IDisposable,IEnumerable
 	{
 		unsafe internal MessageFieldMap (void * handle)
 		{
 			this._handle = handle;
-			// The enumerator is built once, and the count and element type are captured now.
-			// GetEnumerator returns this same instance, so a second foreach without Reset
-			// continues from where the first one stopped.
+			// GetEnumerator returns a new enumerator per call, so each foreach starts at the first entry.
 			this.mEnumerator = new MapEnumerator(this,Module1.MessageFieldMap_GetEnumerator(handle));
 		}
 		
@@ -121,7 +118,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return mEnumerator;
+			return new MapEnumerator(this,Module1.MessageFieldMap_GetEnumerator(_handle));
 		}
 		
 		private unsafe void * _handle;
