@@ -194,9 +194,7 @@ namespace EvteRio.Windows.iGridLib
         // heights of exactly those rows.
         int num1 = value - this.fFrozenRowCount;
         this.fFrozenRowCount = value;
-        if (!this.fRedraw)
-          return;
-        if (this.IsScrollableVert())
+        if (this.fRedraw && this.IsScrollableVert())
         {
           // If the first row shown in the scrollable area is now inside the frozen area, the
           // cached first-visible row and the vertical scroll state are reset instead of adjusted.
@@ -264,7 +262,9 @@ namespace EvteRio.Windows.iGridLib
           }
         }
         // Scroll bars and painting are refreshed after any reordering so they reflect the final
-        // row positions.
+        // row positions; while redraw is suspended, resuming it does this.
+        if (!this.fRedraw)
+          return;
         this.AdjustScrollBars();
         this.Invalidate();
       }

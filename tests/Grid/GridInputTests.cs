@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using System.Drawing;
 using EvteRio.Windows.iGridLib;
 using Xunit;
@@ -40,6 +42,25 @@ namespace Tests.Grid
 				var p = g.PointToScreen(new Point(b.X + 10, b.Y - 5));
 				GridHost.Xdo(string.Format("mousemove {0} {1}", p.X, p.Y));
 				Assert.Equal(new[] { 2 }, asked);
+			}
+		}
+
+		[Fact]
+		public void UnfreezingRowsDuringUpdateStillSortsThem()
+		{
+			using (var h = new GridHost(1, 5)) {
+				var g = h.Grid;
+				var values = new[] { 30, 40, 0, 10, 20 };
+				for (int r = 0; r < 5; r++)
+					g.Rows[r].Cells[0].Value = values[r];
+				var frozenRows = typeof(iGrid).GetProperty("FrozenRowCount", BindingFlags.NonPublic | BindingFlags.Instance);
+				g.StaySorted = true;
+				frozenRows.SetValue(g, 2);
+				g.SortObject.Add(0, iGSortOrder.Ascending);
+				g.BeginUpdate();
+				frozenRows.SetValue(g, 0);
+				g.EndUpdate();
+				Assert.Equal(new[] { 0, 10, 20, 30, 40 }, Enumerable.Range(0, 5).Select(r => (int)g.Rows[r].Cells[0].Value));
 			}
 		}
 	}
