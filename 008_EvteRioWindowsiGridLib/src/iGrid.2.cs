@@ -44,9 +44,9 @@ namespace EvteRio.Windows.iGridLib
       }
       set
       {
-        // Any assignment, even false, is rejected while stay sorted mode is on, because the two
-        // modes cannot be combined.
-        if (this.fStaySorted)
+        // Turning it on is rejected while stay sorted mode is on, because the two modes cannot be
+        // combined.
+        if (value && this.fStaySorted)
           throw new Exception("Cannot sort hierarchically in stay sorted mode");
         this.fSortByLevels = value;
       }

@@ -711,11 +711,8 @@ namespace EvteRio.Windows.iGridLib
 							if (RightToLeft == RightToLeft.Yes)
 							{
 								// In right-to-left layout the size box sits at the bottom-left
-								// corner, so a resize hit there is reported with a numeric code
-								// taken from a constant rather than HTBOTTOMRIGHT; the value of
-								// that constant decides which corner the system treats as the
-								// grip.
-								m.Result = new IntPtr(cDefaultVScrollSmallChange);
+								// corner, so a resize hit there is reported as that corner.
+								m.Result = new IntPtr(16); // HTBOTTOMLEFT
 							}
 							else
 							{
@@ -877,9 +874,9 @@ namespace EvteRio.Windows.iGridLib
 
 			fCellControlPaintStyle.ForeColor = value;
 
-			// The header fore colour follows the cell colour only while HeaderSolidSortIconColor
-			// is not flagged as specified.
-			if ((fSpecifiedColors & iGSpecifiedColors.HeaderSolidSortIconColor) == 0)
+			// The header fore colour follows the cell colour only while HeaderForeColor is not
+			// flagged as specified.
+			if ((fSpecifiedColors & iGSpecifiedColors.HeaderForeColor) == 0)
 			{
 				fHeaderControlPaintStyle.ForeColor = value;
 			}
@@ -989,8 +986,10 @@ namespace EvteRio.Windows.iGridLib
 
 		public void About()
 		{
-			Form f = new iGAboutForm();
-			f.ShowDialog(this);
+			using (Form f = new iGAboutForm())
+			{
+				f.ShowDialog(this);
+			}
 		}
 
 		#endregion About.
@@ -1103,8 +1102,8 @@ namespace EvteRio.Windows.iGridLib
 
 		private bool IsTreeColSpecified()
 		{
-			// Index 0 is not treated as a specified tree column; only 1 and above count.
-			return fTreeColIndex >= 1;
+			// Only -1 means no tree column; any other index, 0 included, is a specified column.
+			return fTreeColIndex >= 0;
 		}
 
 		/// <summary>

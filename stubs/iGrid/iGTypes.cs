@@ -24,7 +24,7 @@ namespace EvteRio.Windows.iGridLib
 	public enum iGRowResizeMode { None, RowHdr, RowHdrAndFrozenCols, RowHdrAndAllCols }
 	public enum iGRowSelectionInCellModeTypes { None }
 	public enum iGSelectionMode { One, MultiSimple, MultiExtended }
-	[Flags] public enum iGSpecifiedColors { ScrollBackColor = 1, ScrollForeColor = 2, CellsBackColor = 4, CellsForeColor = 8, HeaderBackColor = 16, HeaderSolidSortIconColor = 32 }
+	[Flags] public enum iGSpecifiedColors { ScrollBackColor = 1, ScrollForeColor = 2, CellsBackColor = 4, CellsForeColor = 8, HeaderBackColor = 16, HeaderSolidSortIconColor = 32, HeaderForeColor = 64 }
 	public enum iGTreeButtonState { Hidden, Visible }
 	public enum iGSortOrder { None, Ascending, Descending }
 	public enum iGRowType { Normal, ManualGroupRow, AutoGroupRow }
