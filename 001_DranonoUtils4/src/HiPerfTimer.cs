@@ -19,9 +19,10 @@ namespace Dranono.Utils4
 		{
 			get
 			{
-				// Multiplying first keeps precision; for example 5e9 ticks at 1e7 Hz gives 500000
-				// ms.
-				return Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
+				// Whole seconds and the rest are scaled apart, so a GHz counter can't overflow after
+				// weeks of uptime; for example 5e9 ticks at 1e7 Hz gives 500000 ms.
+				long ticks = Stopwatch.GetTimestamp();
+				return ticks / Stopwatch.Frequency * 1000 + ticks % Stopwatch.Frequency * 1000 / Stopwatch.Frequency;
 			}
 		}
 

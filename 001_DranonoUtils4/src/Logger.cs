@@ -254,13 +254,15 @@ namespace Dranono.Utils4 {
 					m_flushTimer.Dispose();
 					m_flushTimer = null;
 				}
-				try {
-					if (m_sw != null) {
-						m_sw.Close();
+				lock (m_Lock) {
+					try {
+						if (m_sw != null) {
+							m_sw.Close();
+						}
 					}
+					catch (Exception) {} // Do nothing
+					m_sw = null;
 				}
-				catch (Exception) {} // Do nothing
-				m_sw = null;
 				m_loggerInitiated = false;
 			}
 		}

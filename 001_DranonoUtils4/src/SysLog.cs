@@ -126,7 +126,8 @@ namespace Dranono.Utils4
             
             try
             {
-                serv = Dns.GetHostEntry(m_server).AddressList[0];
+                // The socket is IPv4, so the first IPv4 address is taken.
+                serv = Array.Find(Dns.GetHostEntry(m_server).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork);
             }
             catch (Exception)
             {
