@@ -396,6 +396,7 @@ namespace Dranono.Utils4
 						catch (Exception e)
 						{
 							m_logger.eprintf(SysLogLevel.SEV_ERROR, "Connection to {0}:{1} failed: {2}", m_server, m_port, e.Message);
+							m_tcp.Close();
 						}
 					}
 

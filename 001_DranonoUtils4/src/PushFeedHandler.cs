@@ -327,8 +327,8 @@ namespace Dranono.Utils4
                 if (m_reconnect)
                 {
                     // Pause 10 seconds between reconnect attempts. Setting the stop event cuts the
-                    // pause short.
-                    m_stopEvent.WaitOne(10000, false);
+                    // pause short and ends the thread.
+                    if (m_stopEvent.WaitOne(10000, false)) break;
                     m_logger.eprintf(SysLogLevel.SEV_WARNING, "PUSH: Reconnecting");
                     connectToServer();
                 }
@@ -456,9 +456,8 @@ namespace Dranono.Utils4
 
         private string readString64K(BinaryReader brd)
         {
-            // The length arrives as a signed 16-bit value, so a length of 32768 or more reads as
-            // negative and checkSize rejects it.
-            int size = checkSize(brd.ReadInt16());
+            // The length arrives as an unsigned 16-bit value, so up to 65535 bytes.
+            int size = checkSize(brd.ReadUInt16());
             m_bytesRead += size + 2;
             return Encoding.Default.GetString(brd.ReadBytes(size));
         }

@@ -183,22 +183,27 @@ namespace Dranono.Utils4
 
                 byte[] data = System.Text.Encoding.UTF8.GetBytes(msg);
             
-                tc.Connect(m_server, m_port);
-                NetworkStream ns = tc.GetStream();
-                ns.Write(data, 0, data.Length);
-            
-                string response;
-                // readAll returns only after the server closes the connection; each read waits at
-                // most 6 s.
-                if (readAll(ns, out response))
+                try
                 {
-                    string[] respArray = response.Split("\n".ToCharArray());
-                    tc.Close();
-                    if (respArray.Length < 1) return false;
-                    return respArray[0].StartsWith("OK");
+                    tc.Connect(m_server, m_port);
+                    NetworkStream ns = tc.GetStream();
+                    ns.Write(data, 0, data.Length);
+            
+                    string response;
+                    // readAll returns only after the server closes the connection; each read waits
+                    // at most 6 s.
+                    if (readAll(ns, out response))
+                    {
+                        string[] respArray = response.Split("\n".ToCharArray());
+                        if (respArray.Length < 1) return false;
+                        return respArray[0].StartsWith("OK");
+                    }
+                    return false;
                 }
-                tc.Close();
-                return false;
+                finally
+                {
+                    tc.Close();
+                }
             }
         }
 
@@ -495,16 +500,22 @@ namespace Dranono.Utils4
                     string msg = string.Format("ZBX_GET_ACTIVE_CHECKS\n{0}\n", m_hostname);
                     byte[] data = System.Text.Encoding.UTF8.GetBytes(msg);
 
-                    tc.Connect(m_server, m_port);
-                    NetworkStream ns = tc.GetStream();
-                    ns.Write(data, 0, data.Length);
-
-                    string response;
-                    if (readAll(ns, out response))
+                    try
                     {
-                        processZabbixMsg(response);
+                        tc.Connect(m_server, m_port);
+                        NetworkStream ns = tc.GetStream();
+                        ns.Write(data, 0, data.Length);
+
+                        string response;
+                        if (readAll(ns, out response))
+                        {
+                            processZabbixMsg(response);
+                        }
                     }
-                    tc.Close();
+                    finally
+                    {
+                        tc.Close();
+                    }
                 }
             }
             catch { }
@@ -614,14 +625,20 @@ namespace Dranono.Utils4
                                     // callback exception ends the whole tick, so later items wait
                                     // for the next tick without advancing their counters.
                                     TcpClient tc = new TcpClient();
-                                    tc.Connect(m_server, m_port);
-                                    NetworkStream ns = tc.GetStream();
-                                    ns.Write(data, 0, data.Length);
-                                    string response;
-                                    // The server's reply is read only to finish the exchange; its
-                                    // content is ignored.
-                                    readAll(ns, out response);
-                                    tc.Close();
+                                    try
+                                    {
+                                        tc.Connect(m_server, m_port);
+                                        NetworkStream ns = tc.GetStream();
+                                        ns.Write(data, 0, data.Length);
+                                        string response;
+                                        // The server's reply is read only to finish the exchange;
+                                        // its content is ignored.
+                                        readAll(ns, out response);
+                                    }
+                                    finally
+                                    {
+                                        tc.Close();
+                                    }
                                 } // if (data != null)
                             }
                         }
