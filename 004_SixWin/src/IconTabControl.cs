@@ -49,11 +49,11 @@ namespace Six.Win
             // be does not register.
             SetTabWidth(e.Index, e.Bounds.Width);
             Rectangle tabArea = this.GetTabRect(e.Index);
-            // Equality with Selected fails when other state flags such as Focus are also set, so
-            // the fill colour is skipped in that case.
-            if (e.State == DrawItemState.Selected)
+            // Selected is masked out, since other state flags such as Focus may be set with it.
+            if ((e.State & DrawItemState.Selected) != 0)
             {
-                e.Graphics.FillRectangle(new SolidBrush(m_SelectedTabColor), tabArea);
+                using (Brush brush = new SolidBrush(m_SelectedTabColor))
+                    e.Graphics.FillRectangle(brush, tabArea);
             }
 
             //在Tab上显式Icon
@@ -79,7 +79,7 @@ namespace Six.Win
 
             string tabName = this.TabPages[e.Index].Text;
             Font tabFont = this.Font;
-            Brush borderBrush = new SolidBrush(Color.Black);
+            Brush borderBrush = Brushes.Black;
 
             Rectangle rectName = new Rectangle(tabArea.X, tabArea.Y, tabArea.Width, tabArea.Height);
             if (isImage)
