@@ -253,7 +253,13 @@ namespace BraroNex
 
         private void startSubscribe(object x) {
             m_sw.Start();
-            connection.Subscribe( m_prl, m_aggregateTime, out m_subscription );
+            // A link lost before the reply fails the subscribe on this pool thread, where an
+            // uncaught exception would end the program; the disconnect is reported by OnDisconnected.
+            try {
+                connection.Subscribe( m_prl, m_aggregateTime, out m_subscription );
+            } catch(Exception ex) {
+                logger.eprintf( SysLogLevel.ERR, ex.Message );
+            }
         }
 
         /// <summary>

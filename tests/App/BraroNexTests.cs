@@ -18,8 +18,9 @@ using static Tests.Win.IconTabControlTests;
 
 namespace Tests.App
 {
-	// Runs BraroNex.exe's Main in its own AppDomain (Settings needs the entry assembly, which the
-	// test host lacks), with its work folder (ApplicationData) under a temp directory.
+	// Runs BraroNex.exe's Main in its own AppDomain (its settings values and log take their
+	// types and names from the entry assembly, which has to be BraroNex.exe), with its work
+	// folder (ApplicationData) under a temp directory.
 	[Collection("UI")]
 	public class BraroNexTests : IDisposable
 	{

@@ -193,12 +193,12 @@ namespace Tests.Mdf
 				admin.SetTKSessionQueryString(q, a, new string('x', 4000));
 				GC.Collect();
 				long before = Process.GetCurrentProcess().WorkingSet64;
-				for (int i = 0; i < 5000; i++) // 40 MB of strings if they were kept
+				for (int i = 0; i < 20000; i++) // 160 MB of strings if they were kept
 				{
 					Assert.Equal(4000, admin.GetTKSessionQueryString(q, a).Length);
-					if (i % 500 == 0) GC.Collect();
+					if (i % 2000 == 0) GC.Collect();
 				}
-				Assert.True(Process.GetCurrentProcess().WorkingSet64 - before < 20 << 20, "query strings not freed");
+				Assert.True(Process.GetCurrentProcess().WorkingSet64 - before < 80 << 20, "query strings not freed");
 				Assert.True(admin.DestroyTKSessionQuery(q));
 				admin.SetHost("127.0.0.1", 0, "demo");
 				Assert.True(admin.IsHostVisible());
