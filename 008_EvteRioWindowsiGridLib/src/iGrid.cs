@@ -1102,8 +1102,8 @@ namespace EvteRio.Windows.iGridLib
 
 		private bool IsTreeColSpecified()
 		{
-			// Only -1 means no tree column; any other index, 0 included, is a specified column.
-			return fTreeColIndex >= 0;
+			// Index 0 is not treated as a specified tree column; only 1 and above count.
+			return fTreeColIndex >= 1;
 		}
 
 		/// <summary>
