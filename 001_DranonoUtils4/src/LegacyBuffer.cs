@@ -98,7 +98,7 @@ namespace Dranono.Utils4
 				// itself, e.g. Add with System.Int32. A caller without parameters logs an empty
 				// type.
 				System.Diagnostics.StackFrame sf = new System.Diagnostics.StackFrame(1, true);
-				String fName = (String)sf.GetMethod().Name;
+				String fName = sf.GetMethod().Name;
 				System.Reflection.ParameterInfo[] pars = sf.GetMethod().GetParameters();
 				String paramType = pars.Length > 0 ? pars[0].ParameterType.ToString() : "";
 				m_logger.lprintf("{0}({1}):1 byte", fName, paramType);
@@ -116,7 +116,7 @@ namespace Dranono.Utils4
 		public void Add(byte[] arr) {
 			if (m_logger != null) {
 				System.Diagnostics.StackFrame sf = new System.Diagnostics.StackFrame(1, true);
-				String fName = (String)sf.GetMethod().Name;
+				String fName = sf.GetMethod().Name;
 				System.Reflection.ParameterInfo[] pars = sf.GetMethod().GetParameters();
 				String paramType = pars.Length > 0 ? pars[0].ParameterType.ToString() : "";
 				m_logger.lprintf("{0}({1}):{2} bytes", fName, paramType, arr.Length);
@@ -141,7 +141,7 @@ namespace Dranono.Utils4
 		/// </summary>
 		/// <param name="i">Value to pack</param>
 		public void Add(int i) {
-			Add((byte[])BitConverter.GetBytes(i));
+			Add(BitConverter.GetBytes(i));
 		}
 	
 		/// <summary>
@@ -149,7 +149,7 @@ namespace Dranono.Utils4
 		/// </summary>
 		/// <param name="i">Value to pack</param>
 		public void Add(long i) {
-			Add((byte[])BitConverter.GetBytes(i));
+			Add(BitConverter.GetBytes(i));
 		}
 
 		/// <summary>
@@ -157,7 +157,7 @@ namespace Dranono.Utils4
 		/// </summary>
 		/// <param name="w">Value to pack</param>
 		public void Add(ushort w) {
-			Add((byte[])BitConverter.GetBytes(w));
+			Add(BitConverter.GetBytes(w));
 		}
 	
 		/// <summary>
@@ -165,7 +165,7 @@ namespace Dranono.Utils4
 		/// </summary>
 		/// <param name="w">Value to pack</param>
 		public void Add(uint w) {
-			Add((byte[])BitConverter.GetBytes(w));
+			Add(BitConverter.GetBytes(w));
 		}
 	
 		/// <summary>
@@ -173,7 +173,7 @@ namespace Dranono.Utils4
 		/// </summary>
 		/// <param name="f">Value to pack</param>
 		public void Add(float f) {
-			Add((byte[])BitConverter.GetBytes(f));
+			Add(BitConverter.GetBytes(f));
 		}
 			
 		/// <summary>
@@ -181,7 +181,7 @@ namespace Dranono.Utils4
 		/// </summary>
 		/// <param name="d">Value to pack</param>
 		public void Add(double d) {
-			Add((byte[])BitConverter.GetBytes(d));
+			Add(BitConverter.GetBytes(d));
 		}
 
 		/// <summary>
@@ -308,7 +308,7 @@ namespace Dranono.Utils4
 			b = (byte)c;
 			if (m_logger != null) {
 				System.Diagnostics.StackFrame sf = new System.Diagnostics.StackFrame(1, true);
-				String fName = (String)sf.GetMethod().Name;
+				String fName = sf.GetMethod().Name;
 				System.Reflection.ParameterInfo[] pars = sf.GetMethod().GetParameters();
 				String paramType = pars.Length > 0 ? pars[0].ParameterType.ToString() : "";
 				m_logger.lprintf("{0}({1}):1 byte", fName, paramType);
@@ -340,7 +340,7 @@ namespace Dranono.Utils4
 			}
 			if (m_logger != null) {
 				System.Diagnostics.StackFrame sf = new System.Diagnostics.StackFrame(1, true);
-				String fName = (String)sf.GetMethod().Name;
+				String fName = sf.GetMethod().Name;
 				System.Reflection.ParameterInfo[] pars = sf.GetMethod().GetParameters();
 				String paramType = pars.Length > 0 ? pars[0].ParameterType.ToString() : "";
 				m_logger.lprintf("{0}({1}):{2} byte", fName, paramType, arr.Length);
@@ -463,7 +463,7 @@ namespace Dranono.Utils4
 				return;
 			}
 			byte[] c;
-			Get(out c, (int)len);
+			Get(out c, len);
 			s = System.Text.Encoding.Default.GetString(c);
 		}
 	
@@ -480,7 +480,7 @@ namespace Dranono.Utils4
 				return;
 			}
 			byte[] c;
-			Get(out c, (int)len);
+			Get(out c, len);
 			s = System.Text.Encoding.Default.GetString(c);
 		}
 	
