@@ -552,12 +552,12 @@ namespace Dranono.Utils4
                     // An id containing a colon is an order-book entry. "ABC:B3" gives id ABC, buy
                     // side, level 3. Any letter other than B means the sell side, and a
                     // non-numeric level makes int.Parse throw.
-                    string[] xx = id.Split(":".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                    if (xx.Length > 1)
+                    string[] idParts = id.Split(":".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                    if (idParts.Length > 1)
                     {
                         if (OrderbookFieldUpdated != null)
                         {
-                            OrderbookFieldUpdated(xx[0], xx[1][0] == 'B', int.Parse(xx[1].Substring(1)), fieldName, value);
+                            OrderbookFieldUpdated(idParts[0], idParts[1][0] == 'B', int.Parse(idParts[1].Substring(1)), fieldName, value);
                         }
                     }
                     else
