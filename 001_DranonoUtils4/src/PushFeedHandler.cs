@@ -506,7 +506,7 @@ namespace Dranono.Utils4
                     byte result = readByte(brd);
                     // Any nonzero result code makes the receive thread reconnect after its
                     // 10-second pause.
-                    if (result == 0)
+                    if ((PUSHRES)result == PUSHRES.PUSHRES_OK)
                     {
                         if (m_lastCmd == PUSHCMD.PUSHCMD_LOGON)
                         {

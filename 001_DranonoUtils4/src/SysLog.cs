@@ -77,7 +77,7 @@ namespace Dranono.Utils4
                 case (SLTYPE.SETTINGS):
                     m_application = m_s.GetString("Syslog", "Application", "<UNKNOWN>");
                     ChangeSettings(m_s.GetString("Syslog", "Server", ""),
-                        (SysLogLevel)m_s.GetInt("Syslog", "Level", 4),
+                        (SysLogLevel)m_s.GetInt("Syslog", "Level", (int)SysLogLevel.SEV_WARNING),
                         m_s.GetInt("Syslog", "Port", 514));
                     break;
                 case (SLTYPE.PATH):
@@ -85,7 +85,7 @@ namespace Dranono.Utils4
                     Settings s = new Settings(m_path);
                     m_application = s.GetString("Syslog", "Application", "<UNKNOWN>");
                     ChangeSettings(s.GetString("Syslog", "Server", ""),
-                        (SysLogLevel)s.GetInt("Syslog", "Level", 4),
+                        (SysLogLevel)s.GetInt("Syslog", "Level", (int)SysLogLevel.SEV_WARNING),
                         s.GetInt("Syslog", "Port", 514));
                     break;
                 }
@@ -94,7 +94,7 @@ namespace Dranono.Utils4
                     Settings s = new Settings(m_path, m_fileName);
                     m_application = s.GetString("Syslog", "Application", "<UNKNOWN>");
                     ChangeSettings(s.GetString("Syslog", "Server", ""),
-                        (SysLogLevel)s.GetInt("Syslog", "Level", 4),
+                        (SysLogLevel)s.GetInt("Syslog", "Level", (int)SysLogLevel.SEV_WARNING),
                         s.GetInt("Syslog", "Port", 514));
                     break;
                 }

@@ -398,7 +398,7 @@ namespace Dranono.Utils4
                     IAsyncResult arRead = ns.BeginRead(buffer, 0, 1000, null, null);
                     handles[1] = arRead.AsyncWaitHandle;
                     int wait = WaitHandle.WaitAny(handles, 6000, false);
-                    if (wait == 0x102) return false;  // Timeout
+                    if (wait == WaitHandle.WaitTimeout) return false;  // Timeout
                     if (wait == 0x00) return false;   // Program stopped
 
                     recv = ns.EndRead(arRead);
