@@ -153,8 +153,7 @@ namespace Dranono.Utils4
             if (monthidx < 0) monthidx = 0;
             else if (monthidx > 11) monthidx = 11;
             
-            var curDay = dt.Day;
-            string curDate = String.Format("{0} {1} {2}", months[monthidx], curDay.ToString("00"), dt.ToString("HH:mm:ss"));
+            string curDate = String.Format("{0} {1} {2}", months[monthidx], dt.Day.ToString("00"), dt.ToString("HH:mm:ss"));
             
             var message = String.Format("<{0}>{1} {2} {3}: {4}", 128 + (int)level, curDate, System.Environment.MachineName, m_application, text);
             

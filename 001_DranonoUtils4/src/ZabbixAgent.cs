@@ -458,11 +458,10 @@ namespace Dranono.Utils4
                                     // Builds a placeholder whose name and key are the server key.
                                     // Example: server key "App_x" gives name and key "App_x". It has
                                     // type NONE and is never marked supported.
-                                    string newKey = key;
-                                    item = new ZabbixItem(newKey, key, ZabbixItemType.NONE, true, null, null,
+                                    item = new ZabbixItem(key, key, ZabbixItemType.NONE, true, null, null,
                                                           null, key, null, false, 999, 0, 0);
                                     m_itemsName[key] = item;
-                                    m_itemsKey[newKey] = item;
+                                    m_itemsKey[key] = item;
                                 }
                             }
                         }
