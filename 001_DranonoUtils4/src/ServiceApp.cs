@@ -435,8 +435,7 @@ namespace Dranono.Utils4
                 default:
                     if ( m_longCmdFlag )
                     {
-                        // The value came from a char cast, so this appends the character as is.
-                        m_longCmdString += ((char)c).ToString();
+                        m_longCmdString += c.ToString();
                     }
                     else
                     {
