@@ -33,7 +33,7 @@ namespace Dranono.Utils4
 				{ 
 					const int size = 32768;
 					byte[] buffer = new byte[size];
-					using(MemoryStream memory2 = new MemoryStream())
+					using(MemoryStream decompressed = new MemoryStream())
 					{ 
 						int count = 0;
 						do
@@ -41,11 +41,11 @@ namespace Dranono.Utils4
 							count = compressStream.Read(buffer, 0, size);
 							if (count > 0)
 							{
-								memory2.Write(buffer, 0, count);
+								decompressed.Write(buffer, 0, count);
 							}
 						}
 						while (count > 0);
-						return memory2.ToArray();
+						return decompressed.ToArray();
 					}
 				}
 			}

@@ -23,22 +23,22 @@ namespace Dranono.Utils4
 			int nByteCount = 0;
 			// Chunk is capped at 4096 bytes; a zero length gives an empty array and an empty
 			// message.
-			byte[] nChunk = new byte[Math.Min(length, 4096)];
-			MemoryStream nReadBuffer = new MemoryStream();
+			byte[] chunk = new byte[Math.Min(length, 4096)];
+			MemoryStream readBuffer = new MemoryStream();
 			
 			while (nByteCount < length)
 			{
 				// Read may return fewer bytes than asked, so the loop keeps reading until exactly
 				// length bytes arrive.
-				int nRead = strm.Read(nChunk, 0, Math.Min(nChunk.Length, length - nByteCount));
+				int nRead = strm.Read(chunk, 0, Math.Min(chunk.Length, length - nByteCount));
 				if (nRead <= 0)
 					throw new EndOfStreamException();
-				nReadBuffer.Write(nChunk, 0, nRead);
+				readBuffer.Write(chunk, 0, nRead);
 				nByteCount += nRead;
 			}
 			
 			// GetBuffer may be larger than the data written, so only Length bytes are decoded.
-			string body = Encoding.UTF8.GetString(nReadBuffer.GetBuffer(), 0, (int)nReadBuffer.Length);
+			string body = Encoding.UTF8.GetString(readBuffer.GetBuffer(), 0, (int)readBuffer.Length);
 			string[] fields = body.Split("\u0001".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 			foreach (string field in fields)
 			{

@@ -104,10 +104,10 @@ namespace Dranono.Utils4
 			if (!File.Exists(filename)) return filename;
 		
 			// split out constituent parts
-			Regex pattern2 = new Regex(@" \(([0-9]+)\)");
+			Regex pattern = new Regex(@" \(([0-9]+)\)");
 			string basename = Path.GetFileNameWithoutExtension(filename);
 		
-			Match match = pattern2.Match(basename);
+			Match match = pattern.Match(basename);
 			int objectNumber;
 		
 			// The pattern matches the first " (n)" anywhere in the name, not only at the end;
@@ -116,7 +116,7 @@ namespace Dranono.Utils4
 			{
 				objectNumber++; // increment object number
 				// replace number with new one
-				basename = pattern2.Replace(basename, string.Format(" ({0})", objectNumber));
+				basename = pattern.Replace(basename, string.Format(" ({0})", objectNumber));
 				// record for later...
 				changedFilename = true;
 			}
