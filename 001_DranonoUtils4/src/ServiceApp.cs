@@ -575,7 +575,7 @@ namespace Dranono.Utils4
 
             // The version is read after the arguments so install and remove runs skip it;
             // null-conditional access leaves it null when no version info exists.
-            m_fileVersion = Process.GetCurrentProcess()?.MainModule.FileVersionInfo?.FileVersion?.ToString();
+            m_fileVersion = Process.GetCurrentProcess()?.MainModule.FileVersionInfo?.FileVersion;
 
             if ( m_runningAsService )
             {
@@ -837,7 +837,7 @@ namespace Dranono.Utils4
             {
                 // The lowercased name is used as an XPath relative to this element, so it selects
                 // matching child elements.
-                System.Xml.XmlNodeList nl = m_node.SelectNodes( string.Format( "{0}", collectionName ) );
+                System.Xml.XmlNodeList nl = m_node.SelectNodes( collectionName );
                 // An invalid path throws and is caught below, so null covers both that and an
                 // empty result.
                 if ( nl == null )
