@@ -4,8 +4,8 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using Xunit;
-using zalvavan.Compression;
-using ZLib = zalvavan.Compression.Formats.ZLibCompressedStream;
+using Xceed.Compression;
+using ZLib = Xceed.Compression.Formats.ZLibCompressedStream;
 
 namespace Tests.Renlefen
 {

@@ -184,7 +184,7 @@ namespace Six.Renlefen.Client1
             // uncompressed.
             if (m_servers[m_server].Compressed)
             {
-                m_readStream = new zalvavan.Compression.Formats.ZLibCompressedStream(m_client.GetStream());
+                m_readStream = new Xceed.Compression.Formats.ZLibCompressedStream(m_client.GetStream());
                 m_writeStream = m_client.GetStream();
             }
             else

@@ -853,7 +853,7 @@ namespace Six.Renlefen.Client1
 			{
 				using (var ms = new MemoryStream(buf.Buffer, buf.GetPos(), buf.Length - buf.GetPos()))
 				{
-					using (var decompress = new zalvavan.Compression.Formats.ZLibCompressedStream(ms))
+					using (var decompress = new Xceed.Compression.Formats.ZLibCompressedStream(ms))
 					{
 						var BUFF_SIZE = 32768;
 						var data = new byte[BUFF_SIZE];
@@ -992,7 +992,7 @@ namespace Six.Renlefen.Client1
 				throw new IOException("Protocol error: compressed size");
 			using (var ms = new MemoryStream(buf.Buffer, buf.GetPos(), (int)compressedSize))
 			{
-				using (var decompress = new zalvavan.Compression.Formats.ZLibCompressedStream(ms))
+				using (var decompress = new Xceed.Compression.Formats.ZLibCompressedStream(ms))
 				{
 					var reader = System.Xml.XmlReader.Create(decompress);
 

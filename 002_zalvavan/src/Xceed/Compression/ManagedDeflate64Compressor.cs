@@ -1,6 +1,6 @@
-using zalvavan.Compression.Utils.Exceptions;
+using Xceed.Compression.Utils.Exceptions;
 
-namespace zalvavan.Compression
+namespace Xceed.Compression
 {
 	/// <summary>
 	/// Summary description for ManagedDeflate64Compressor.

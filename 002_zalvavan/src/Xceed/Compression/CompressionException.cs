@@ -2,7 +2,7 @@ using System;
 using System.IO;
 
 
-namespace zalvavan.Compression
+namespace Xceed.Compression
 {
     /// <summary>
     /// The exception that is throw by the compression engine

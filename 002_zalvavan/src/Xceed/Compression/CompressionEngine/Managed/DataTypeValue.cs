@@ -1,4 +1,4 @@
-namespace zalvavan.Compression.CompressionEngine.Managed
+namespace Xceed.Compression.CompressionEngine.Managed
 {
     /// <summary>
     /// Values follow the zlib data_type constants.

@@ -1,6 +1,6 @@
 using System;
 
-namespace zalvavan.Compression.Utils.Exceptions
+namespace Xceed.Compression.Utils.Exceptions
 {
     /// <summary>
     /// Throws the argument exceptions of the compression classes.

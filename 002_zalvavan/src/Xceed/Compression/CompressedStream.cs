@@ -1,11 +1,11 @@
 using System;
 using System.IO;
 using System.Reflection;
-using zalvavan.Compression.Utils.Exceptions;
-using zalvavan.Compression.Utils.Streams;
+using Xceed.Compression.Utils.Exceptions;
+using Xceed.Compression.Utils.Streams;
 
 
-namespace zalvavan.Compression
+namespace Xceed.Compression
 {
     // This class is a stream meant to compress or decompress a Stream object.
     // It is, in reality, a wrapper around any of the compression objects of

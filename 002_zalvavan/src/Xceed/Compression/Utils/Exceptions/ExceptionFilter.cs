@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-namespace zalvavan.Compression.Utils.Exceptions
+namespace Xceed.Compression.Utils.Exceptions
 {
     /// <summary>
     /// Tells which exceptions may reach the caller as they are; any other is wrapped as an

@@ -1,4 +1,4 @@
-namespace zalvavan.Compression.CompressionEngine.Managed
+namespace Xceed.Compression.CompressionEngine.Managed
 {
     /// <summary>
     /// Non-negative codes are normal outcomes and negative codes are errors, so callers can test

@@ -1,7 +1,7 @@
-using zalvavan.Compression.Utils.Exceptions;
+using Xceed.Compression.Utils.Exceptions;
 
 
-namespace zalvavan.Compression
+namespace Xceed.Compression
 {
 	/// <summary>
 	/// Summary description for ManagedDeflate64Decompressor.

@@ -1,4 +1,4 @@
-namespace zalvavan.Compression.CompressionEngine.Managed
+namespace Xceed.Compression.CompressionEngine.Managed
 {
     /// <summary>
     /// The values increase with how much is forced out, and Z_FINISH ends the stream.

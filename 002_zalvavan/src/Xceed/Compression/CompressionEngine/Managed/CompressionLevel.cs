@@ -1,7 +1,7 @@
-namespace zalvavan.Compression.CompressionEngine.Managed
+namespace Xceed.Compression.CompressionEngine.Managed
 {
     /// <summary>
-    /// Same name as zalvavan.Compression.CompressionLevel in another namespace; the two are
+    /// Same name as Xceed.Compression.CompressionLevel in another namespace; the two are
     /// converted by value, and -1 here has no counterpart there.
     /// </summary>
     internal enum CompressionLevel

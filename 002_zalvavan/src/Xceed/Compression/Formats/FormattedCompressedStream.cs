@@ -1,4 +1,4 @@
-namespace zalvavan.Compression.Formats
+namespace Xceed.Compression.Formats
 {
     using System;
     using System.IO;

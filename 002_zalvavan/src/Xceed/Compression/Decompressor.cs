@@ -1,4 +1,4 @@
-namespace zalvavan.Compression
+namespace Xceed.Compression
 {
     internal abstract class Decompressor
     {

@@ -1,4 +1,4 @@
-namespace zalvavan.Compression.CompressionEngine.Managed
+namespace Xceed.Compression.CompressionEngine.Managed
 {
     /// <summary>
     /// Zero is the default strategy, so an unset value means the default.

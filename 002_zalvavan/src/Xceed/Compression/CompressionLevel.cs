@@ -1,4 +1,4 @@
-namespace zalvavan.Compression
+namespace Xceed.Compression
 {
     /// <summary>
     /// Represents the compression level required in an operation.

@@ -1,7 +1,7 @@
-namespace zalvavan.Compression.Formats
+namespace Xceed.Compression.Formats
 {
-    using zalvavan.Compression;
-    using zalvavan.Compression.Utils.Exceptions;
+    using Xceed.Compression;
+    using Xceed.Compression.Utils.Exceptions;
     using System;
     using System.IO;
 

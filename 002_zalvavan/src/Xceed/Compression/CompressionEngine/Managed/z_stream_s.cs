@@ -1,4 +1,4 @@
-namespace zalvavan.Compression.CompressionEngine.Managed
+namespace Xceed.Compression.CompressionEngine.Managed
 {
     /// <summary>
     /// Input, output and totals of one inflate or deflate engine, in the shape of zlib's z_stream.

@@ -1,4 +1,4 @@
-namespace zalvavan.Compression
+namespace Xceed.Compression
 {
     // Interface for compressing data. A class that implements this interface
     // can collect compressed data from another stream and compress it.

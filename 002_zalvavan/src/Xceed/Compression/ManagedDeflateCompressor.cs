@@ -1,9 +1,9 @@
 using System;
-using zalvavan.Compression.CompressionEngine.Managed;
-using zalvavan.Compression.Utils.Exceptions;
+using Xceed.Compression.CompressionEngine.Managed;
+using Xceed.Compression.Utils.Exceptions;
 
 
-namespace zalvavan.Compression
+namespace Xceed.Compression
 {
 	/// <summary>
 	/// Summary description for ManagedDeflateCompressor.
