@@ -199,7 +199,7 @@ namespace Six.Renlefen.Client1
             Interlocked.Exchange(ref m_tmoCount, 0);
             m_timeout.Reset();
             m_timeout.Start();
-            m_readThread = new Thread(fläsTråd);
+            m_readThread = new Thread(readThread);
             m_readThread.IsBackground = true;
             m_readThread.Name = "readThread";
             m_readThread.Start();
@@ -262,7 +262,7 @@ namespace Six.Renlefen.Client1
             }
         }
 
-        private void fläsTråd(object p)
+        private void readThread(object p)
         {
             try
             {
@@ -1413,7 +1413,7 @@ namespace Six.Renlefen.Client1
 
         /// <summary>
         /// Splits the request text into frames of at most 1000 bytes, each with a 20-byte header
-        /// laid out like the one read in fläsTråd. For example, a 2500-byte request gives frames of
+        /// laid out like the one read in readThread. For example, a 2500-byte request gives frames of
         /// 1000, 1000 and 500 bytes with flag values 5, 0 and 2. A request that fits one frame gets
         /// 7.
         /// </summary>

@@ -140,7 +140,7 @@ namespace Six.Renlefen.Client1
 			m_timeout.Reset();
 			m_timeout.Start();
 
-			m_readThread = new Thread(fläsTråd) {IsBackground = true, Name = "readThread"};
+			m_readThread = new Thread(readThread) {IsBackground = true, Name = "readThread"};
 			m_readThread.Start();
 
 			if (m_serviceTimer == null)
@@ -280,7 +280,7 @@ namespace Six.Renlefen.Client1
 			m_bufferPool.Clear();
 		}
 
-		private void fläsTråd(object p)
+		private void readThread(object p)
 		{
 			try
 			{
