@@ -223,9 +223,9 @@ namespace Six.Renlefen.Client1
 					{
 						ms.Write(tmp.Header, 0, tmp.HeaderSize);
 						ms.Write(tmp.Buffer, 0, tmp.Length);
-						var hej = ms.ToArray();
+						var frame = ms.ToArray();
 
-						m_writeStream.Write(hej, 0, hej.Length);
+						m_writeStream.Write(frame, 0, frame.Length);
 						pos += compLen;
 						som = false;
 					}
@@ -1030,9 +1030,8 @@ namespace Six.Renlefen.Client1
 		private void getFieldValue(EncodingBuffer buf, FieldInfo field, EncodingDictionary dict, out object value, long referenceTime)
 		{
 			bool b;
-			var multimediaType = field.Type;
 
-			switch (multimediaType)
+			switch (field.Type)
 			{
 				case FieldType.Bool:
 					bool b1;
