@@ -392,14 +392,14 @@ namespace Xceed.Compression
                                 bytesread += n;
                                 if (m_decompressedCount == 0)
                                 {
-                                    m_decompressed = (byte[]) null;
+                                    m_decompressed = null;
                                     m_decompressedOffset = 0;
                                 }
                             }
                         }
                         else if (m_decompressedCount == 0)
                         {
-                                m_decompressed = (byte[]) null;
+                                m_decompressed = null;
                         }
 
                         // The loop stops when the caller's request is met or the source is done.
@@ -539,7 +539,7 @@ namespace Xceed.Compression
                         }
                     }
 
-                    byte[] data = (byte[]) null;
+                    byte[] data = null;
                     // Dispose sets m_endOfData before its final Flush, so that zero-length write
                     // makes the compressor finish the deflate stream.
                     int compressedCount = m_compressor.Compress(buffer,offset,count,m_endOfData,out data);

@@ -141,7 +141,7 @@ namespace Xceed.Compression
                     }
 
                     m_zstream.next_in = buf;
-                    m_zstream.next_in_index = (uint) 0;
+                    m_zstream.next_in_index = 0;
                     m_zstream.avail_in = (uint) (count + 1);
 
                     ReturnCode retVal = XZLib.Inflate(ref m_zstream, FlushValue.Z_FINISH);

@@ -227,7 +227,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
             if (st.zlib && !st.headerWritten)
             {
                 st.outq.WriteByte(0x78);
-                st.outq.WriteByte((byte)(st.level == 0 || st.level == (CompressionLevel)1 ? 0x01 : st.level == (CompressionLevel)9 ? 0xDA : 0x9C));
+                st.outq.WriteByte((byte)(st.level == CompressionLevel.Z_NO_COMPRESSION || st.level == CompressionLevel.Z_BEST_SPEED ? 0x01 : st.level == CompressionLevel.Z_BEST_COMPRESSION ? 0xDA : 0x9C));
             }
             st.headerWritten = true;
 
