@@ -895,7 +895,7 @@ namespace Six.Renlefen.Client1
 		public void AddNull(System.String value)
 		{
 			// Writes a single zero byte, which every decoder reads as null.
-			this.m_buffer[this.m_write_pos]= 0;
+			this.m_buffer[this.m_write_pos]= INT_PREFIX_NULL;
 			m_write_pos++;
 		}
 
