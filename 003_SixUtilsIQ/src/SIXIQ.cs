@@ -1255,10 +1255,10 @@ namespace Six.Utils.IQ
 		/// <summary>
 		/// Läser in URL, returnerar dataset.
 		/// </summary>
-		/// <param name="filename">URL att ladda.</param>
+		/// <param name="url">URL att ladda.</param>
 		/// <param name="ticket">Aktuellt ticketid.</param>
 		/// <returns></returns>
-		private DataSet xml2ds(string filename, SIXIQTicket ticket) {
+		private DataSet xml2ds(string url, SIXIQTicket ticket) {
             m_xmlLastData = null;
 			var ret = new DataSet();
 			var table = new DataTable("xmldata");
@@ -1273,7 +1273,7 @@ namespace Six.Utils.IQ
             if (!string.IsNullOrEmpty(m_userAgent))
                 wc.Headers.Add("User-Agent", m_userAgent);
             wc.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.BypassCache);
-			m_xmlLastData = wc.DownloadData(filename + getId(ticket));
+			m_xmlLastData = wc.DownloadData(url + getId(ticket));
             
 			XmlReader xmlLastData = XmlReader.Create(new MemoryStream(m_xmlLastData));
             doc.Load(xmlLastData);
