@@ -1206,8 +1206,7 @@ namespace Six.Utils.IQ
 			                                                  m_ticketUrl, HttpUtility.UrlEncode(m_username),
 			                                                  HttpUtility.UrlEncode(m_password), DateTime.Now.Ticks));
 
-				XmlReader xmlLastData = XmlReader.Create(new MemoryStream(m_xmlLastData));
-                doc.Load(xmlLastData);
+                doc.Load(XmlReader.Create(new MemoryStream(m_xmlLastData)));
 				var nsmgr = new XmlNamespaceManager(doc.NameTable);
 				nsmgr.AddNamespace("tkt", "http://services.six.se/schemas/passport/GetTicketHTTPResponse");
 				var status = doc.SelectSingleNode("/tkt:GetTicketHTTPResponse/tkt:status", nsmgr);
@@ -1275,8 +1274,7 @@ namespace Six.Utils.IQ
             wc.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.BypassCache);
 			m_xmlLastData = wc.DownloadData(url + getId(ticket));
             
-			XmlReader xmlLastData = XmlReader.Create(new MemoryStream(m_xmlLastData));
-            doc.Load(xmlLastData);
+            doc.Load(XmlReader.Create(new MemoryStream(m_xmlLastData)));
 			var status = doc.SelectSingleNode("/SixIqResult/table/status");
 			if (status == null)
 				throw new IQException("Unknown response format (status missing)");
