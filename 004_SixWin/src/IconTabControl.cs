@@ -183,16 +183,16 @@ namespace Six.Win
             rRect.Width = 16;
             rRect.Height = 16;
 
-            int width = m_XOffsetNormal;
+            int offset = m_XOffsetNormal;
             if (index == this.SelectedIndex)
             {
-                width = m_XOffsetSelected;
+                offset = m_XOffsetSelected;
             }
             // The icon's X is the tab's left edge plus its cached width plus a negative offset, so
             // the icon sits near the right edge. For example, a tab at X 100 that is 80 wide with
             // the normal offset of -14 puts the icon at X 166. With no cached width yet, the icon
             // is drawn at the left edge plus the offset.
-            rRect.Offset(GetTabWidth(index) + width, 2);
+            rRect.Offset(GetTabWidth(index) + offset, 2);
             return rRect;
         }
 
