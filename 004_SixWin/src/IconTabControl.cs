@@ -179,9 +179,9 @@ namespace Six.Win
         /// <returns></returns>
         private Rectangle GetIconRect(int index, Rectangle tabRect)
         {
-            Rectangle rRect = new Rectangle(tabRect.Location, tabRect.Size);
-            rRect.Width = 16;
-            rRect.Height = 16;
+            Rectangle rectIcon = new Rectangle(tabRect.Location, tabRect.Size);
+            rectIcon.Width = 16;
+            rectIcon.Height = 16;
 
             int offset = m_XOffsetNormal;
             if (index == this.SelectedIndex)
@@ -192,8 +192,8 @@ namespace Six.Win
             // the icon sits near the right edge. For example, a tab at X 100 that is 80 wide with
             // the normal offset of -14 puts the icon at X 166. With no cached width yet, the icon
             // is drawn at the left edge plus the offset.
-            rRect.Offset(GetTabWidth(index) + offset, 2);
-            return rRect;
+            rectIcon.Offset(GetTabWidth(index) + offset, 2);
+            return rectIcon;
         }
 
         /// <summary>
