@@ -59,20 +59,20 @@ namespace Six.Win
             //在Tab上显式Icon
             if (_icon != null)
             {
-                Rectangle rectImage = GetIconRect(e.Index, tabArea);
-                e.Graphics.DrawIcon(_icon, rectImage);                
+                Rectangle rectIcon = GetIconRect(e.Index, tabArea);
+                e.Graphics.DrawIcon(_icon, rectIcon);                
             }
 
             //显式Tab文本
-            Rectangle rectText = new Rectangle(tabArea.X, tabArea.Y, tabArea.Width, tabArea.Height);
-            rectText.Offset(2, 2);
+            Rectangle rectImage = new Rectangle(tabArea.X, tabArea.Y, tabArea.Width, tabArea.Height);
+            rectImage.Offset(2, 2);
             bool isImage = false;
             if (this.ImageList != null)
             {
                 TabPage page = this.TabPages[e.Index];
                 if (page.ImageIndex >= 0)
                 {
-                    this.ImageList.Draw(e.Graphics, new Point(rectText.X, rectText.Y), page.ImageIndex);
+                    this.ImageList.Draw(e.Graphics, new Point(rectImage.X, rectImage.Y), page.ImageIndex);
                     isImage = true;
                 }
             }
