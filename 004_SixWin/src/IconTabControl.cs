@@ -79,7 +79,7 @@ namespace Six.Win
 
             string tabName = this.TabPages[e.Index].Text;
             Font tabFont = this.Font;
-            Brush borderBrush = Brushes.Black;
+            Brush textBrush = Brushes.Black;
 
             Rectangle rectName = new Rectangle(tabArea.X, tabArea.Y, tabArea.Width, tabArea.Height);
             if (isImage)
@@ -92,7 +92,7 @@ namespace Six.Win
             {
                 rectName.Offset(2, 4);
             }
-            e.Graphics.DrawString(tabName, tabFont, borderBrush, new PointF(rectName.X, rectName.Y));
+            e.Graphics.DrawString(tabName, tabFont, textBrush, new PointF(rectName.X, rectName.Y));
 
         }
 
