@@ -126,10 +126,10 @@ namespace sixpq
             }
             else
             {
-                string[] fields2 = fields.Split(",".ToCharArray());
+                string[] fieldNames = fields.Split(",".ToCharArray());
                 // Names not found in the table are dropped without a message, and the order given
                 // is kept, so "b,a" prints b before a and a repeated name prints twice.
-                fieldList.AddRange(from f in fields2 where ds.Tables[0].Columns.Contains(f) select ds.Tables[0].Columns[f].Ordinal);
+                fieldList.AddRange(from f in fieldNames where ds.Tables[0].Columns.Contains(f) select ds.Tables[0].Columns[f].Ordinal);
             }
 
             StringBuilder sb = new StringBuilder();
