@@ -86,10 +86,10 @@ namespace sixpq
                             s.Connect();
                             s.Login(new ClassicLogin(args[1], args[2]));
 
-                            using (ISnapshotRequester er = s.CreateSnapshotRequester())
+                            using (ISnapshotRequester requester = s.CreateSnapshotRequester())
                             {
                                 // Waits at most 60 seconds for the snapshot.
-                                ds = er.Query(prl, TimeSpan.FromSeconds(60));
+                                ds = requester.Query(prl, TimeSpan.FromSeconds(60));
                             }
                         }
                     }
