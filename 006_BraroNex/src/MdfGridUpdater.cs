@@ -293,14 +293,14 @@ namespace BraroNex
                 }
                 else
                 {
-                    var ee = "";
+                    var reason = "";
                     if (m_subErrors.ContainsKey(result))
                     {
-                        ee = ": " + m_subErrors[result];
+                        reason = ": " + m_subErrors[result];
                     }
-                    logger.lprintf(string.Format("MDF Select: Subscribe: Request failed: {0}{1}", result, ee));
-                    dlog(string.Format("Subscribe: Request failed: {0}{1}", result, ee));
-                    MessageBox.Show(string.Format("Request failed: {0}{1}", result, ee), "BraroNex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                    logger.lprintf(string.Format("MDF Select: Subscribe: Request failed: {0}{1}", result, reason));
+                    dlog(string.Format("Subscribe: Request failed: {0}{1}", result, reason));
+                    MessageBox.Show(string.Format("Request failed: {0}{1}", result, reason), "BraroNex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 }
             }
         }
@@ -328,12 +328,12 @@ namespace BraroNex
                 switch (messagetype)
                 {
                     case (short)EMessageType.FimsReturn:
-                        MessageField f1 = messagedata.GetFieldByID((short)FIDS.Number);
-                        MessageField f2 = messagedata.GetFieldByID((short)FIDS.RequestName);
-                        string txt = "Request Error: " + f1.GetValueAsString() + ": " + f2.GetValueAsString();
+                        MessageField numberField = messagedata.GetFieldByID((short)FIDS.Number);
+                        MessageField nameField = messagedata.GetFieldByID((short)FIDS.RequestName);
+                        string txt = "Request Error: " + numberField.GetValueAsString() + ": " + nameField.GetValueAsString();
                         logger.eprintf(SysLogLevel.Critical, string.Format("MDF Select: Request error: {0}", txt));
-                        f1.Dispose();
-                        f2.Dispose();
+                        numberField.Dispose();
+                        nameField.Dispose();
                         m_tab.Cursor = Cursors.Arrow;
                         MessageBox.Show(txt, "BraroNex", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                         break;

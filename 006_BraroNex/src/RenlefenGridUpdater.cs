@@ -191,14 +191,14 @@ namespace BraroNex
             m_compression=compression;
             // "host:port" in the server field overrides the port argument. Example: "srv:9000"
             // gives host "srv" and port 9000. A non-numeric port throws.
-            string[] tmp = server.Split( ":".ToCharArray(),StringSplitOptions.RemoveEmptyEntries );
+            string[] parts = server.Split( ":".ToCharArray(),StringSplitOptions.RemoveEmptyEntries );
 
-            if(tmp.Length==0) {
+            if(parts.Length==0) {
                 throw new Exception( "Invalid address" );
             }
-            if ( tmp.Length > 1 ) {
-                port = int.Parse( tmp[ 1 ].Trim() );
-                server = tmp[ 0 ].Trim();
+            if ( parts.Length > 1 ) {
+                port = int.Parse( parts[ 1 ].Trim() );
+                server = parts[ 0 ].Trim();
             }
 
             m_server=server;
@@ -581,26 +581,26 @@ namespace BraroNex
                             double diff = Stopwatch.GetTimestamp() - sendTime;
                             diff /= Stopwatch.Frequency;
                             diff *= 1000;
-                            var tmp = new Field { FieldInfo = new FieldInfo { Id = 0 }, Value = diff };
+                            var delayField = new Field { FieldInfo = new FieldInfo { Id = 0 }, Value = diff };
                             var cell2 = row.Cells[ m_grid.Cols[ "Pd" ].Index ];
                             // A "<NULL>" marker is replaced with 0.0 first, so blippaCell can do
                             // numeric arithmetic on the old value.
                             if(cell2.Value!=null && cell2.Value.ToString()=="<NULL>") {
                                 cell2.Value = 0.0;
                             }
-                            blippaCell( tmp, "Pd", cell2 );
+                            blippaCell( delayField, "Pd", cell2 );
 
                         } else if ( recordid == m_rowIdLatency && fname == "Nms" ) {
                             var sendTime = long.Parse( f.Value.ToString() );
                             double diff = Stopwatch.GetTimestamp() - sendTime;
                             diff /= Stopwatch.Frequency;
                             diff *= 1000;
-                            var tmp = new Field { FieldInfo = new FieldInfo { Id = 0 }, Value = diff };
+                            var delayField = new Field { FieldInfo = new FieldInfo { Id = 0 }, Value = diff };
                             var cell2 = row.Cells[ m_grid.Cols[ "PdD" ].Index ];
                             if(cell2.Value!=null && cell2.Value.ToString()=="<NULL>") {
                                 cell2.Value = 0.0;
                             }
-                            blippaCell( tmp, "Pd", cell2 );
+                            blippaCell( delayField, "Pd", cell2 );
                         }
 
                         // The field's own cell is updated as well, so "Nm" and "Nms" still show
@@ -821,9 +821,9 @@ namespace BraroNex
                 while ( m_blippar.Count > 0 && m_blippar.Peek() is { } info && info.time < currentTime ) {
                     info = m_blippar.Dequeue();
                     try {
-                        var x = (int)info.cell.AuxValue-1;
-                        info.cell.AuxValue = x;
-                        if ( x== 0 ) {
+                        var pending = (int)info.cell.AuxValue-1;
+                        info.cell.AuxValue = pending;
+                        if ( pending== 0 ) {
                             // Colours are restored from row 0's style, which assumes all rows
                             // share one style.
                             info.cell.BackColor = m_grid.Rows[ 0 ].CellStyle.BackColor;
