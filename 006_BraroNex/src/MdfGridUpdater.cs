@@ -399,7 +399,7 @@ namespace BraroNex
                     {
                         var f = messagedata.GetField(i);
                         dlog(string.Format("{0} {1}", ((FIDS)f.Id).ToString(), f.DataType));
-                        m_grid.Cols.Add(((short)f.Id).ToString(), ((FIDS)f.Id).ToString());
+                        m_grid.Cols.Add(f.Id.ToString(), ((FIDS)f.Id).ToString());
                     }
                     dlog("-------------");
                 }

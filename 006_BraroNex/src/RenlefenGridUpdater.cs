@@ -871,7 +871,7 @@ namespace BraroNex
                 if ( RenlefenStreamingClient.TotalNumUpdates == 0 ) {
                     return 0;
                 }
-                return ( double ) RenlefenStreamingClient.TotalNumRecordUpdates / ( double ) RenlefenStreamingClient.TotalNumUpdates;
+                return ( double ) RenlefenStreamingClient.TotalNumRecordUpdates / RenlefenStreamingClient.TotalNumUpdates;
             }
         }
 
