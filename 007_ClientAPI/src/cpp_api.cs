@@ -122,7 +122,7 @@ internal struct @CSyncObject
 
 /// <summary>
 /// One queued event of TK_NETInterfaces (88 bytes on both sides): what the library can't raise
-/// itself, a C# thread reads here (see Module1.ClientSession_Run). The rest of the block is the
+/// itself, a C# thread reads here (see NativeMethods.ClientSession_Run). The rest of the block is the
 /// library's own.
 /// </summary>
 [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Explicit, Size = 88), System.Runtime.CompilerServices.NativeCppClass]

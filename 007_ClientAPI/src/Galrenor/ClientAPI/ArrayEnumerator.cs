@@ -36,7 +36,7 @@ namespace Galrenor.ClientAPI
 
 		unsafe virtual public void Reset()
 		{
-			Module1.MessageFieldArrayEnumerator_Reset(this._handle);
+			NativeMethods.MessageFieldArrayEnumerator_Reset(this._handle);
 			this.mIndex = -1;
 			this.mFetched = -1;
 		}

@@ -12,7 +12,7 @@ namespace Galrenor.ClientAPI
 
 		unsafe public ClientSession()
 		{
-			_handle = Module1.ClientSession_Construct();
+			_handle = NativeMethods.ClientSession_Construct();
 			lock (s_sessions) s_sessions[(IntPtr)_handle] = this;
 		}
 
@@ -28,8 +28,8 @@ namespace Galrenor.ClientAPI
 		/// -->
 		unsafe public string Fimslist
 		{
-			get { return Module1.TakeBSTR(Module1.ClientSession_GetFimslist(_handle)); }
-			set { Module1.ClientSession_SetFimslist(_handle, value); }
+			get { return NativeMethods.TakeBSTR(NativeMethods.ClientSession_GetFimslist(_handle)); }
+			set { NativeMethods.ClientSession_SetFimslist(_handle, value); }
 		}
 
 		/// <!-- 
@@ -38,10 +38,10 @@ namespace Galrenor.ClientAPI
 		/// -->
 		unsafe public string DataDelivery
 		{
-			get { return Module1.TakeBSTR(Module1.ClientSession_GetDataDelivery(_handle)); }
+			get { return NativeMethods.TakeBSTR(NativeMethods.ClientSession_GetDataDelivery(_handle)); }
 			set
 			{
-				Module1.ClientSession_SetDataDelivery(_handle, value);
+				NativeMethods.ClientSession_SetDataDelivery(_handle, value);
 				m_DataDeliveryRequestReply = value == "ClientRequest.RequestReply" ? 1 : 0;
 			}
 		}
@@ -52,7 +52,7 @@ namespace Galrenor.ClientAPI
 		unsafe public void SetBackgroundMode()
 		{
 			m_EventQueueMode = 1;
-			Module1.ClientSession_SetEventQueueMode(_handle);
+			NativeMethods.ClientSession_SetEventQueueMode(_handle);
 			SessionEventQueueRunner runner = new SessionEventQueueRunner();
 			runner._handle = _handle;
 			m_runner = new Thread(runner.run) { IsBackground = true, Name = "ClientSession events" };
@@ -64,7 +64,7 @@ namespace Galrenor.ClientAPI
 		/// -->
 		unsafe public Int32 Open(string user, string password, string application, Int32 timeout)
 		{
-			return Module1.ClientSession_Open(_handle, user, password, application, timeout);
+			return NativeMethods.ClientSession_Open(_handle, user, password, application, timeout);
 		}
 
 		/// <!-- 
@@ -72,7 +72,7 @@ namespace Galrenor.ClientAPI
 		/// -->
 		unsafe public Int32 SendRequest(ClientRequest request)
 		{
-			return Module1.ClientSession_SendRequest(_handle, request.get_handle());
+			return NativeMethods.ClientSession_SendRequest(_handle, request.get_handle());
 		}
 
 		unsafe internal void EventArrived(EventDescription* e)
@@ -104,11 +104,11 @@ namespace Galrenor.ClientAPI
 			if (_handle == null) return;
 			if (m_runner != null)
 			{
-				Module1.EventQueue_ReleaseEventQueue(Module1.ClientSession_GetEventQueue(_handle));
+				NativeMethods.EventQueue_ReleaseEventQueue(NativeMethods.ClientSession_GetEventQueue(_handle));
 				m_runner.Join();
 			}
 			lock (s_sessions) s_sessions.Remove((IntPtr)_handle);
-			Module1.ClientSession_Destruct(_handle);
+			NativeMethods.ClientSession_Destruct(_handle);
 			_handle = null;
 		}
 	}
@@ -119,7 +119,7 @@ namespace Galrenor.ClientAPI
 
 		unsafe public ClientRequest()
 		{
-			_handle = Module1.ClientRequest_Construct();
+			_handle = NativeMethods.ClientRequest_Construct();
 			lock (s_requests) s_requests[(IntPtr)_handle] = this;
 		}
 
@@ -132,14 +132,14 @@ namespace Galrenor.ClientAPI
 
 		unsafe public string Name
 		{
-			get { return Module1.TakeBSTR(Module1.ClientRequest_GetName(_handle)); }
-			set { Module1.ClientRequest_SetName(_handle, value); }
+			get { return NativeMethods.TakeBSTR(NativeMethods.ClientRequest_GetName(_handle)); }
+			set { NativeMethods.ClientRequest_SetName(_handle, value); }
 		}
 
 		unsafe public string Sql
 		{
-			get { return Module1.TakeBSTR(Module1.ClientRequest_GetSql(_handle)); }
-			set { Module1.ClientRequest_SetSql(_handle, value); }
+			get { return NativeMethods.TakeBSTR(NativeMethods.ClientRequest_GetSql(_handle)); }
+			set { NativeMethods.ClientRequest_SetSql(_handle, value); }
 		}
 
 		/// <summary>
@@ -149,7 +149,7 @@ namespace Galrenor.ClientAPI
 		{
 			if (_handle == null) return;
 			lock (s_requests) s_requests.Remove((IntPtr)_handle);
-			Module1.ClientRequest_Destruct(_handle);
+			NativeMethods.ClientRequest_Destruct(_handle);
 			_handle = null;
 		}
 	}
@@ -158,12 +158,12 @@ namespace Galrenor.ClientAPI
 	{
 		unsafe public ClientAdminSession()
 		{
-			Module1.ClientAdminSession_Construct();
+			NativeMethods.ClientAdminSession_Construct();
 		}
 
 		public Int32 GetNumTKSessions()
 		{
-			return Module1.ClientAdminSession_GetNumTKSessions();
+			return NativeMethods.ClientAdminSession_GetNumTKSessions();
 		}
 
 		/// <!-- 
@@ -174,7 +174,7 @@ namespace Galrenor.ClientAPI
 		{
 			int sid = 0, pid = 0, state = 0;
 			char* u = null;
-			int r = Module1.ClientAdminSession_GetTKSession(index, &sid, &pid, &state, &u);
+			int r = NativeMethods.ClientAdminSession_GetTKSession(index, &sid, &pid, &state, &u);
 			sessionid = sid;
 			processId = pid;
 			connectionState = state;
@@ -187,7 +187,7 @@ namespace Galrenor.ClientAPI
 			short t = 0;
 			int o = 0, size = 0;
 			char* n = null;
-			int r = Module1.ClientAdminSession_GetTKSessionAttributeDecl(sessionid, index, &t, &o, &size, &n);
+			int r = NativeMethods.ClientAdminSession_GetTKSessionAttributeDecl(sessionid, index, &t, &o, &size, &n);
 			type = t;
 			isOut = o != 0;
 			valuesize = size;
@@ -197,7 +197,7 @@ namespace Galrenor.ClientAPI
 
 		private void release_managed()
 		{
-			Module1.ClientAdminSession_Destruct();
+			NativeMethods.ClientAdminSession_Destruct();
 		}
 	}
 
@@ -209,7 +209,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return Module1.MessageField_GetValueAsInt(_handle);
+			return NativeMethods.MessageField_GetValueAsInt(_handle);
 		}
 	}
 
@@ -230,8 +230,8 @@ namespace Galrenor.ClientAPI
 				{
 					tagVARIANT v;
 					uint fetched;
-					Module1.MessageFieldArrayEnumerator_Next(this._handle, 1, &v, &fetched);
-					this.mCurrent = Module1.VariantValue(&v, v.vt == tagVARIANT.VT_RECORD ? Module1.MessageFieldArrayEnumerator_GetRecordValue(this._handle, &v) : null);
+					NativeMethods.MessageFieldArrayEnumerator_Next(this._handle, 1, &v, &fetched);
+					this.mCurrent = NativeMethods.VariantValue(&v, v.vt == tagVARIANT.VT_RECORD ? NativeMethods.MessageFieldArrayEnumerator_GetRecordValue(this._handle, &v) : null);
 				}
 				return this.mCurrent;
 			}
@@ -255,8 +255,8 @@ namespace Galrenor.ClientAPI
 				{
 					tagVARIANT* v = stackalloc tagVARIANT[2];
 					uint fetched;
-					Module1.MessageFieldMapEnumerator_Next(_handle, 2, v, &fetched);
-					mCurrent = new DictionaryEntry(v[0].lVal, Module1.VariantValue(&v[1], v[1].vt == tagVARIANT.VT_RECORD ? Module1.MessageFieldMapEnumerator_GetRecordValue(_handle, &v[1]) : null));
+					NativeMethods.MessageFieldMapEnumerator_Next(_handle, 2, v, &fetched);
+					mCurrent = new DictionaryEntry(v[0].lVal, NativeMethods.VariantValue(&v[1], v[1].vt == tagVARIANT.VT_RECORD ? NativeMethods.MessageFieldMapEnumerator_GetRecordValue(_handle, &v[1]) : null));
 				}
 				return mCurrent;
 			}

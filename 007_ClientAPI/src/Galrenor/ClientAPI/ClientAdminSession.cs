@@ -17,7 +17,7 @@ namespace Galrenor.ClientAPI
 		{
 			// None of these calls pass an instance handle, so every ClientAdminSession instance
 			// works on the same native state. The returned BSTR is copied to a managed string and freed.
-			return Module1.TakeBSTR(Module1.ClientAdminSession_GetTKSessionQueryString(queryid, attrid));
+			return NativeMethods.TakeBSTR(NativeMethods.ClientAdminSession_GetTKSessionQueryString(queryid, attrid));
 		}
 
 		/// <!-- 
@@ -26,7 +26,7 @@ namespace Galrenor.ClientAPI
 		/// -->
 		unsafe public static void InitializeThreadAccess()
 		{
-			Module1.ClientAdminSession_InitializeThreadAccess();
+			NativeMethods.ClientAdminSession_InitializeThreadAccess();
 		}
 
 		/// <!-- 
@@ -35,64 +35,64 @@ namespace Galrenor.ClientAPI
 		unsafe public static void UninitializeThreadAccess()
 		{
 			// Call this on the same thread that called InitializeThreadAccess.
-			Module1.ClientAdminSession_UninitializeThreadAccess();
+			NativeMethods.ClientAdminSession_UninitializeThreadAccess();
 		}
 
 		unsafe public Int32 GetNumTKSessionAttributes(Int32 sessionid)
 		{
-			return Module1.ClientAdminSession_GetNumTKSessionAttributes(sessionid);
+			return NativeMethods.ClientAdminSession_GetNumTKSessionAttributes(sessionid);
 		}
 
 		unsafe public Int32 CreateTKSessionQuery(Int32 sessionid)
 		{
-			return Module1.ClientAdminSession_CreateTKSessionQuery(sessionid);
+			return NativeMethods.ClientAdminSession_CreateTKSessionQuery(sessionid);
 		}
 
 		unsafe public Int32 AddTKSessionQueryAttribute(Int32 queryid, string name)
 		{
-			return Module1.ClientAdminSession_AddTKSessionQueryAttribute(queryid, name);
+			return NativeMethods.ClientAdminSession_AddTKSessionQueryAttribute(queryid, name);
 		}
 
 		unsafe public Boolean DestroyTKSessionQuery(Int32 queryid)
 		{
 			// A nonzero native result maps to true, and zero maps to false.
-			return Module1.ClientAdminSession_DestroyTKSessionQuery(queryid) == 0 ? false : true;
+			return NativeMethods.ClientAdminSession_DestroyTKSessionQuery(queryid) == 0 ? false : true;
 		}
 
 		unsafe public Int32 UpdateTKSessionQueryValues(Int32 queryid)
 		{
-			return Module1.ClientAdminSession_UpdateTKSessionQueryValues(queryid);
+			return NativeMethods.ClientAdminSession_UpdateTKSessionQueryValues(queryid);
 		}
 
 		unsafe public Int32 GetTKSessionQueryInt(Int32 queryid, Int32 attrid)
 		{
-			return Module1.ClientAdminSession_GetTKSessionQueryInt(queryid, attrid);
+			return NativeMethods.ClientAdminSession_GetTKSessionQueryInt(queryid, attrid);
 		}
 
 		unsafe public void SetTKSessionQueryString(Int32 queryid, Int32 attrid, System.String value)
 		{
-			Module1.ClientAdminSession_SetTKSessionQueryString(queryid, attrid, value);
+			NativeMethods.ClientAdminSession_SetTKSessionQueryString(queryid, attrid, value);
 		}
 
 		unsafe public void SetTKSessionQueryInt(Int32 queryid, Int32 attrid, Int32 value)
 		{
-			Module1.ClientAdminSession_SetTKSessionQueryInt(queryid, attrid, value);
+			NativeMethods.ClientAdminSession_SetTKSessionQueryInt(queryid, attrid, value);
 		}
 
 		unsafe public void UpdateTKSessionInfo()
 		{
-			Module1.ClientAdminSession_UpdateTKSessionInfo();
+			NativeMethods.ClientAdminSession_UpdateTKSessionInfo();
 		}
 
 		unsafe public void SetHost(string host, Int32 port, string loginid)
 		{
-			Module1.ClientAdminSession_SetHost(host, port, loginid);
+			NativeMethods.ClientAdminSession_SetHost(host, port, loginid);
 		}
 
 		unsafe public Boolean IsHostVisible()
 		{
 			// Same mapping: any nonzero result means the host is visible.
-			return Module1.ClientAdminSession_IsHostVisible() == 0 ? false : true;
+			return NativeMethods.ClientAdminSession_IsHostVisible() == 0 ? false : true;
 		}
 
 		[System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]

@@ -25,7 +25,7 @@ namespace Galrenor.ClientAPI
 		unsafe public static void InitializeThreadAccess()
 		{
 			// The setting applies only to the calling thread, so each thread needs its own call.
-			Module1.ClientSession_InitializeThreadAccess();
+			NativeMethods.ClientSession_InitializeThreadAccess();
 		}
 
 		/// <!-- 
@@ -33,7 +33,7 @@ namespace Galrenor.ClientAPI
 		/// -->
 		unsafe public static void UninitializeThreadAccess()
 		{
-			Module1.ClientSession_UninitializeThreadAccess();
+			NativeMethods.ClientSession_UninitializeThreadAccess();
 		}
 
 		/// <summary>
@@ -42,7 +42,7 @@ namespace Galrenor.ClientAPI
 		/// </summary>
 		private void release_session()
 		{
-			Module1.ClientSession_UninitializeThreadAccess();
+			NativeMethods.ClientSession_UninitializeThreadAccess();
 			release_managed();
 		}
 

@@ -36,7 +36,7 @@ namespace Galrenor.ClientAPI
 				{
 					// Each read of Current creates a new MessageField over a new native handle, so
 					// reading it twice gives two objects to dispose.
-					return new MessageField(Module1.MessageData_GetField(mMessageData._handle, index));
+					return new MessageField(NativeMethods.MessageData_GetField(mMessageData._handle, index));
 				}
 				else
 				{

@@ -42,7 +42,7 @@ namespace Galrenor.ClientAPI
 		{
 			// The native enumerator is rewound along with the managed index so that both restart
 			// together.
-			Module1.MessageFieldMapEnumerator_Reset(_handle);
+			NativeMethods.MessageFieldMapEnumerator_Reset(_handle);
 			mIndex = -1;
 			mFetched = -1;
 		}

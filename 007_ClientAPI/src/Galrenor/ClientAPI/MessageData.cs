@@ -30,7 +30,7 @@ namespace Galrenor.ClientAPI
 			{
 				// Only this accessor prefixes its message with the class name.
 				if (_handle == null) throw new ApplicationException("MessageData: Object is null or already disposed.");
-				return Module1.MessageData_GetNumFields(_handle);
+				return NativeMethods.MessageData_GetNumFields(_handle);
 			}
 		}
 
@@ -39,14 +39,14 @@ namespace Galrenor.ClientAPI
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
 			// The native lookup by ID already yields a bool, while the lookup by name below yields
 			// an integer.
-			return Module1.MessageData_HasFieldWithID(_handle, id) ? true : false;
+			return NativeMethods.MessageData_HasFieldWithID(_handle, id) ? true : false;
 		}
 		
 		unsafe public Boolean HasFieldWithName(System.String name)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
 			// Any nonzero native result counts as true.
-			return Module1.MessageData_HasFieldWithName(_handle, name) != 0 ? true : false;
+			return NativeMethods.MessageData_HasFieldWithName(_handle, name) != 0 ? true : false;
 		}
 
 		unsafe public System.String GetFieldAsStringByID(short id)
@@ -54,7 +54,7 @@ namespace Galrenor.ClientAPI
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
 			// The returned BSTR belongs to this method. It is copied first and freed right after,
 			// so each call allocates and frees one native string.
-			char* r__ = Module1.MessageData_GetFieldAsStringByID(_handle, id);
+			char* r__ = NativeMethods.MessageData_GetFieldAsStringByID(_handle, id);
 			string ret__ = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)r__);
 			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)r__);
 			return ret__;
@@ -63,7 +63,7 @@ namespace Galrenor.ClientAPI
 		unsafe public System.String GetFieldAsStringByName(System.String name)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			char* r__ = Module1.MessageData_GetFieldAsStringByName(_handle, name);
+			char* r__ = NativeMethods.MessageData_GetFieldAsStringByName(_handle, name);
 			string ret__ = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)r__);
 			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)r__);
 			return ret__;
@@ -72,7 +72,7 @@ namespace Galrenor.ClientAPI
 		unsafe public System.String GetFieldAsStringByIndex(Int32 index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			char* r__ = Module1.MessageData_GetFieldAsStringByIndex(_handle, index);
+			char* r__ = NativeMethods.MessageData_GetFieldAsStringByIndex(_handle, index);
 			string ret__ = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)r__);
 			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)r__);
 			return ret__;
@@ -81,19 +81,19 @@ namespace Galrenor.ClientAPI
 		unsafe public Double GetFieldAsDoubleByID(short id)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageData_GetFieldAsDoubleByID(_handle, id);
+			return NativeMethods.MessageData_GetFieldAsDoubleByID(_handle, id);
 		}
 
 		unsafe public Double GetFieldAsDoubleByName(System.String name)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageData_GetFieldAsDoubleByName(_handle, name);
+			return NativeMethods.MessageData_GetFieldAsDoubleByName(_handle, name);
 		}
 
 		unsafe public Double GetFieldAsDoubleByIndex(Int32 index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageData_GetFieldAsDoubleByIndex(_handle, index);
+			return NativeMethods.MessageData_GetFieldAsDoubleByIndex(_handle, index);
 		}
 
 		/// <summary>
@@ -102,55 +102,55 @@ namespace Galrenor.ClientAPI
 		unsafe public Int16 GetFieldTypeByIndex(int index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageData_GetFieldTypeByIndex(_handle, index);
+			return NativeMethods.MessageData_GetFieldTypeByIndex(_handle, index);
 		}
 
 		unsafe public Int16 GetFieldTypeByID(Int16 id)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageData_GetFieldTypeByID(_handle, id);
+			return NativeMethods.MessageData_GetFieldTypeByID(_handle, id);
 		}
 
 		unsafe public Int16 GetFieldTypeByName(System.String name)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageData_GetFieldTypeByName(_handle, name);
+			return NativeMethods.MessageData_GetFieldTypeByName(_handle, name);
 		}
 
 		unsafe public Int64 GetFieldAsInt64ByID(Int16 id)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageData_GetFieldAsInt64ByID(_handle, id);
+			return NativeMethods.MessageData_GetFieldAsInt64ByID(_handle, id);
 		}
 
 		unsafe public Int64 GetFieldAsInt64ByName(System.String name)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageData_GetFieldAsInt64ByName(_handle, name);
+			return NativeMethods.MessageData_GetFieldAsInt64ByName(_handle, name);
 		}
 
 		unsafe public Int64 GetFieldAsInt64ByIndex(Int32 index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageData_GetFieldAsInt64ByIndex(_handle, index);
+			return NativeMethods.MessageData_GetFieldAsInt64ByIndex(_handle, index);
 		}
 
 		unsafe public Int32 GetFieldSizeByID(short id)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageData_GetFieldSizeByID(_handle, id);
+			return NativeMethods.MessageData_GetFieldSizeByID(_handle, id);
 		}
 
 		unsafe public Int32 GetFieldSizeByName(System.String name)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageData_GetFieldSizeByName(_handle, name);
+			return NativeMethods.MessageData_GetFieldSizeByName(_handle, name);
 		}
 
 		unsafe public Int32 GetFieldSizeByIndex(Int32 index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageData_GetFieldSizeByIndex(_handle, index);
+			return NativeMethods.MessageData_GetFieldSizeByIndex(_handle, index);
 		}
 
 		/// <summary>
@@ -162,55 +162,55 @@ namespace Galrenor.ClientAPI
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
 			// A null native result makes the MessageFieldArray constructor throw
 			// ApplicationException, since building its enumerator reads the count.
-			return new MessageFieldArray(Module1.MessageData_GetFieldAsArrayByID(_handle, id));
+			return new MessageFieldArray(NativeMethods.MessageData_GetFieldAsArrayByID(_handle, id));
 		}
 
 		unsafe public MessageFieldArray GetFieldAsArrayByName(System.String name)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return new MessageFieldArray(Module1.MessageData_GetFieldAsArrayByName(_handle, name));
+			return new MessageFieldArray(NativeMethods.MessageData_GetFieldAsArrayByName(_handle, name));
 		}
 
 		unsafe public MessageFieldArray GetFieldAsArrayByIndex(Int32 index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return new MessageFieldArray(Module1.MessageData_GetFieldAsArrayByIndex(_handle, index));
+			return new MessageFieldArray(NativeMethods.MessageData_GetFieldAsArrayByIndex(_handle, index));
 		}
 
 		unsafe public MessageFieldMap GetFieldAsMapByID(Int16 id)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return new MessageFieldMap(Module1.MessageData_GetFieldAsMapByID(_handle, id));
+			return new MessageFieldMap(NativeMethods.MessageData_GetFieldAsMapByID(_handle, id));
 		}
 
 		unsafe public MessageFieldMap GetFieldAsMapByName(System.String name)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return new MessageFieldMap(Module1.MessageData_GetFieldAsMapByName(_handle, name));
+			return new MessageFieldMap(NativeMethods.MessageData_GetFieldAsMapByName(_handle, name));
 		}
 
 		unsafe public MessageFieldMap GetFieldAsMapByIndex(Int32 index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return new MessageFieldMap(Module1.MessageData_GetFieldAsMapByIndex(_handle, index));
+			return new MessageFieldMap(NativeMethods.MessageData_GetFieldAsMapByIndex(_handle, index));
 		}
 
 		unsafe public Scalar GetFieldAsScalarByID(Int16 id)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return new Scalar(Module1.MessageData_GetFieldAsScalarByID(_handle, id));
+			return new Scalar(NativeMethods.MessageData_GetFieldAsScalarByID(_handle, id));
 		}
 		
 		unsafe public Scalar GetFieldAsScalarByName(System.String name)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return new Scalar(Module1.MessageData_GetFieldAsScalarByName(_handle, name));
+			return new Scalar(NativeMethods.MessageData_GetFieldAsScalarByName(_handle, name));
 		}
 		
 		unsafe public Scalar GetFieldAsScalarByIndex(Int32 index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return new Scalar(Module1.MessageData_GetFieldAsScalarByIndex(_handle, index));
+			return new Scalar(NativeMethods.MessageData_GetFieldAsScalarByIndex(_handle, index));
 		}
 
 		/// <summary>
@@ -220,37 +220,37 @@ namespace Galrenor.ClientAPI
 		unsafe public Int16 GetFieldIDByIndex(int index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageData_GetFieldIDByIndex(_handle, index);
+			return NativeMethods.MessageData_GetFieldIDByIndex(_handle, index);
 		}
 
 		unsafe public Int16 GetFieldIDByName(System.String name)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageData_GetFieldIDByName(_handle, name);
+			return NativeMethods.MessageData_GetFieldIDByName(_handle, name);
 		}
 
 		unsafe public MessageField GetField(int index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return new MessageField(Module1.MessageData_GetField(_handle, index));
+			return new MessageField(NativeMethods.MessageData_GetField(_handle, index));
 		}
 
 		unsafe public MessageField GetFieldByID(Int16 id)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return new MessageField(Module1.MessageData_GetFieldByID(_handle, id));
+			return new MessageField(NativeMethods.MessageData_GetFieldByID(_handle, id));
 		}
 
 		unsafe public MessageField GetFieldByName(System.String name)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return new MessageField(Module1.MessageData_GetFieldByName(_handle, name));
+			return new MessageField(NativeMethods.MessageData_GetFieldByName(_handle, name));
 		}
 
 		unsafe public System.String GetFieldNameByIndex(int index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			char* r__ = Module1.MessageData_GetFieldNameByIndex(_handle, index);
+			char* r__ = NativeMethods.MessageData_GetFieldNameByIndex(_handle, index);
 			string ret__ = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)r__);
 			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)r__);
 			return ret__;
@@ -259,7 +259,7 @@ namespace Galrenor.ClientAPI
 		unsafe public System.String GetFieldNameByID(Int16 id)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			char* r__ = Module1.MessageData_GetFieldNameByID(_handle, id);
+			char* r__ = NativeMethods.MessageData_GetFieldNameByID(_handle, id);
 			string ret__ = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)r__);
 			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)r__);
 			return ret__;
@@ -280,7 +280,7 @@ namespace Galrenor.ClientAPI
 			// into ApplicationException.
 			if (_handle != null)
 			{
-				Module1.MessageData_Release(_handle);
+				NativeMethods.MessageData_Release(_handle);
 				_handle = null;
 			}
 		}

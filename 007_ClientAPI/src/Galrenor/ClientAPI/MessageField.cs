@@ -30,7 +30,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return Module1.MessageField_GetId(_handle);
+			return NativeMethods.MessageField_GetId(_handle);
 		}
 		public short Id
 		{
@@ -47,7 +47,7 @@ namespace Galrenor.ClientAPI
 			}
 			// The native call returns a BSTR owned by this wrapper. It is copied into a managed
 			// string and then freed, so the pointer must not be used after FreeBSTR.
-			IntPtr p = new IntPtr(Module1.MessageField_GetName(_handle));
+			IntPtr p = new IntPtr(NativeMethods.MessageField_GetName(_handle));
             string s = Marshal.PtrToStringBSTR(p);
             Marshal.FreeBSTR(p);
             return s;
@@ -65,7 +65,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return Module1.MessageField_GetDataType(_handle);
+			return NativeMethods.MessageField_GetDataType(_handle);
 		}
 		public short DataType
 		{
@@ -80,7 +80,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			IntPtr p = new IntPtr(Module1.MessageField_GetValueAsString(_handle));
+			IntPtr p = new IntPtr(NativeMethods.MessageField_GetValueAsString(_handle));
             string s = Marshal.PtrToStringBSTR(p);
             Marshal.FreeBSTR(p);
             return s;
@@ -104,7 +104,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return Module1.MessageField_GetValueAsDouble(_handle);
+			return NativeMethods.MessageField_GetValueAsDouble(_handle);
 		}
 		public double ValueAsDouble
 		{
@@ -123,7 +123,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return new MessageData(Module1.MessageField_GetValueAsRecord(_handle));
+			return new MessageData(NativeMethods.MessageField_GetValueAsRecord(_handle));
 		}
 		public MessageData ValueAsRecord
 		{
@@ -138,7 +138,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return new MessageFieldArray(Module1.MessageField_GetValueAsArray(_handle));
+			return new MessageFieldArray(NativeMethods.MessageField_GetValueAsArray(_handle));
 		}
 		public MessageFieldArray ValueAsArray
 		{
@@ -153,7 +153,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return new MessageFieldMap(Module1.MessageField_GetValueAsMap(_handle));
+			return new MessageFieldMap(NativeMethods.MessageField_GetValueAsMap(_handle));
 		}
 		public MessageFieldMap ValueAsMap
 		{
@@ -172,7 +172,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}	
-			return new Scalar(Module1.MessageField_GetValueAsScalar(_handle));
+			return new Scalar(NativeMethods.MessageField_GetValueAsScalar(_handle));
 		}
 		public Scalar ValueAsScalar
 		{
@@ -187,7 +187,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return Module1.MessageField_GetValueSize(_handle);
+			return NativeMethods.MessageField_GetValueSize(_handle);
 		}
 		public int ValueSize
 		{
@@ -202,7 +202,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return Module1.MessageField_GetValueAsInt64(_handle);
+			return NativeMethods.MessageField_GetValueAsInt64(_handle);
 		}
 		public long ValueAsInt64
 		{
@@ -226,7 +226,7 @@ namespace Galrenor.ClientAPI
 			void * tmp = _handle;	
 			if( tmp!= null)
 			{	
-				Module1.MessageField_Release(tmp);
+				NativeMethods.MessageField_Release(tmp);
 				_handle = null;
 			}
 		}

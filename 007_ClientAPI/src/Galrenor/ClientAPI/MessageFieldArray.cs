@@ -18,7 +18,7 @@ namespace Galrenor.ClientAPI
 			// constructor reads the count and element type through this object. A null handle
 			// therefore makes construction throw.
 			_handle = handle;
-			this.mEnumerator = new ArrayEnumerator(this, Module1.MessageFieldArray_GetEnumerator(_handle));
+			this.mEnumerator = new ArrayEnumerator(this, NativeMethods.MessageFieldArray_GetEnumerator(_handle));
 		}
 
 		~MessageFieldArray()
@@ -29,7 +29,7 @@ namespace Galrenor.ClientAPI
 		unsafe public Int16 GetElementDataType()
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageFieldArray_GetElementDataType(_handle);
+			return NativeMethods.MessageFieldArray_GetElementDataType(_handle);
 		}
 
 		unsafe public short ElementDataType
@@ -43,7 +43,7 @@ namespace Galrenor.ClientAPI
 		unsafe public Int32 GetElementDataSize()
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageFieldArray_GetElementDataSize(_handle);
+			return NativeMethods.MessageFieldArray_GetElementDataSize(_handle);
 		}
 
 		unsafe public Int32 ElementDataSize
@@ -57,7 +57,7 @@ namespace Galrenor.ClientAPI
 		unsafe public Int32 GetCount()
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageFieldArray_GetCount(_handle);
+			return NativeMethods.MessageFieldArray_GetCount(_handle);
 		}
 
 		unsafe public Int32 Count
@@ -75,13 +75,13 @@ namespace Galrenor.ClientAPI
 		unsafe public MessageData GetRecordAt(Int32 index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return new MessageData(Module1.MessageFieldArray_GetRecordAt(_handle, index));
+			return new MessageData(NativeMethods.MessageFieldArray_GetRecordAt(_handle, index));
 		}
 
 		unsafe public System.String GetStringAt(Int32 index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			char* r__ = Module1.MessageFieldArray_GetStringAt(_handle, index);
+			char* r__ = NativeMethods.MessageFieldArray_GetStringAt(_handle, index);
 			// The text is copied into a managed string before the BSTR is freed. Swapping these
 			// two lines would read freed memory.
 			string ret__ = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)r__);
@@ -92,13 +92,13 @@ namespace Galrenor.ClientAPI
 		unsafe public Int64 GetInt64At(Int32 index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageFieldArray_GetInt64At(_handle, index);
+			return NativeMethods.MessageFieldArray_GetInt64At(_handle, index);
 		}
 
 		unsafe public Double GetDoubleAt(Int32 index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return Module1.MessageFieldArray_GetDoubleAt(_handle, index);
+			return NativeMethods.MessageFieldArray_GetDoubleAt(_handle, index);
 		}
 
 		/// <summary>
@@ -108,7 +108,7 @@ namespace Galrenor.ClientAPI
 		unsafe public virtual IEnumerator GetEnumerator()
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			return new ArrayEnumerator(this, Module1.MessageFieldArray_GetEnumerator(_handle));
+			return new ArrayEnumerator(this, NativeMethods.MessageFieldArray_GetEnumerator(_handle));
 		}
 
 		private unsafe void release_managed()
@@ -118,7 +118,7 @@ namespace Galrenor.ClientAPI
 			if (this.mEnumerator != null) ((IDisposable)this.mEnumerator).Dispose();
 			if (_handle != null)
 			{
-				Module1.MessageFieldArray_Release(_handle);
+				NativeMethods.MessageFieldArray_Release(_handle);
 				_handle = null;
 			}
 		}

@@ -14,7 +14,7 @@ namespace Galrenor.ClientAPI
 		{
 			this._handle = handle;
 			// GetEnumerator returns a new enumerator per call, so each foreach starts at the first entry.
-			this.mEnumerator = new MapEnumerator(this,Module1.MessageFieldMap_GetEnumerator(handle));
+			this.mEnumerator = new MapEnumerator(this,NativeMethods.MessageFieldMap_GetEnumerator(handle));
 		}
 		
 		~MessageFieldMap ()
@@ -28,7 +28,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return Module1.MessageFieldMap_GetElementDataType(_handle);
+			return NativeMethods.MessageFieldMap_GetElementDataType(_handle);
 		}
 		public short ElementDataType
 		{
@@ -43,7 +43,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return Module1.MessageFieldMap_GetElementDataSize(_handle);
+			return NativeMethods.MessageFieldMap_GetElementDataSize(_handle);
 		}
 		public int ElementDataSize
 		{
@@ -58,7 +58,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return Module1.MessageFieldMap_GetCount(_handle);
+			return NativeMethods.MessageFieldMap_GetCount(_handle);
 		}
 		public int Count
 		{
@@ -77,7 +77,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return new MessageData(Module1.MessageFieldMap_GetRecordAt(_handle,key));
+			return new MessageData(NativeMethods.MessageFieldMap_GetRecordAt(_handle,key));
 		}
 	
 		unsafe public string GetStringAt(int key)
@@ -87,7 +87,7 @@ namespace Galrenor.ClientAPI
 				throw new ApplicationException("Object is null or already disposed.");
 			}
 			 // The returned BSTR is owned here, and it is freed right after being copied.
-			 IntPtr p = new IntPtr(Module1.MessageFieldMap_GetStringAt(_handle,key));
+			 IntPtr p = new IntPtr(NativeMethods.MessageFieldMap_GetStringAt(_handle,key));
             string s = Marshal.PtrToStringBSTR(p);
             Marshal.FreeBSTR(p);
             return s;
@@ -99,7 +99,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return Module1.MessageFieldMap_GetInt64At(_handle,key);
+			return NativeMethods.MessageFieldMap_GetInt64At(_handle,key);
 		}
 		
 	
@@ -109,7 +109,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return Module1.MessageFieldMap_GetDoubleAt(_handle,key);
+			return NativeMethods.MessageFieldMap_GetDoubleAt(_handle,key);
 		}
 		
 		unsafe public virtual IEnumerator GetEnumerator()
@@ -118,7 +118,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return new MapEnumerator(this,Module1.MessageFieldMap_GetEnumerator(_handle));
+			return new MapEnumerator(this,NativeMethods.MessageFieldMap_GetEnumerator(_handle));
 		}
 		
 		private unsafe void * _handle;
@@ -144,7 +144,7 @@ namespace Galrenor.ClientAPI
 			void * tmp = _handle;	
 			if( tmp!= null)
 			{	
-				Module1.MessageFieldMap_Release(tmp);
+				NativeMethods.MessageFieldMap_Release(tmp);
 				// A cleared handle makes every getter and GetEnumerator throw, and makes a
 				// repeated Dispose a no-op.
 				_handle = null;

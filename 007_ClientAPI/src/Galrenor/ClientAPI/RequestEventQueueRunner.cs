@@ -7,7 +7,7 @@ namespace Galrenor.ClientAPI
 		{
 			// This method does not initialize thread access itself, so the running thread must
 			// already have done so.
-			Module1.ClientRequest_Run(_handle);
+			NativeMethods.ClientRequest_Run(_handle);
 		}
 	}
 }

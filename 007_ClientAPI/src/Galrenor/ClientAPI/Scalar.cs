@@ -27,7 +27,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return Module1.Scalar_GetNumerator(_handle);
+			return NativeMethods.Scalar_GetNumerator(_handle);
 		}
 		public long Numerator
 		{
@@ -42,7 +42,7 @@ namespace Galrenor.ClientAPI
 			{
 				throw new ApplicationException("Object is null or already disposed.");
 			}
-			return Module1.Scalar_GetDenominator(_handle);
+			return NativeMethods.Scalar_GetDenominator(_handle);
 		}
 		public long Denominator
 		{
@@ -61,8 +61,8 @@ namespace Galrenor.ClientAPI
 			// precision. Example: 12345 / 100 gives 123.45m, and 1 / 3 gives
 			// 0.3333333333333333333333333333m. A zero denominator throws DivideByZeroException.
 			decimal x, y;
-			long row = Module1.Scalar_GetNumerator(_handle);
-			long lastname = Module1.Scalar_GetDenominator(_handle);
+			long row = NativeMethods.Scalar_GetNumerator(_handle);
+			long lastname = NativeMethods.Scalar_GetDenominator(_handle);
 			y = new decimal(row);
 			x = new decimal(lastname);
 			return (decimal)(y / x);
@@ -89,7 +89,7 @@ namespace Galrenor.ClientAPI
 			void * tmp = _handle;	
 			if( tmp!= null)
 			{	
-				Module1.Scalar_Release(tmp);
+				NativeMethods.Scalar_Release(tmp);
 				_handle = null;
 			}
 		}

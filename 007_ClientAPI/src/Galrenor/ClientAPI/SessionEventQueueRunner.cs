@@ -7,9 +7,9 @@ namespace Galrenor.ClientAPI
 		{
 			// The queue thread initializes its own access, because the setting is per thread, and
 			// uninitializes it after Run returns.
-			Module1.ClientSession_InitializeThreadAccess();
-			Module1.ClientSession_Run(_handle);
-			Module1.ClientSession_UninitializeThreadAccess();
+			NativeMethods.ClientSession_InitializeThreadAccess();
+			NativeMethods.ClientSession_Run(_handle);
+			NativeMethods.ClientSession_UninitializeThreadAccess();
 		}
 	}
 }

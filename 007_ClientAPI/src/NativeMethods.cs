@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ConstrainedExecution;
 using System.Security;
 
-class Module1
+class NativeMethods
 {
     /// <summary>
     /// Every binding below uses Cdecl, so the caller pops the arguments; declaring a different
