@@ -60,12 +60,12 @@ namespace Galrenor.ClientAPI
 			// Both longs convert to decimal exactly; the division then rounds to decimal
 			// precision. Example: 12345 / 100 gives 123.45m, and 1 / 3 gives
 			// 0.3333333333333333333333333333m. A zero denominator throws DivideByZeroException.
-			decimal x, y;
-			long row = NativeMethods.Scalar_GetNumerator(_handle);
-			long lastname = NativeMethods.Scalar_GetDenominator(_handle);
-			y = new decimal(row);
-			x = new decimal(lastname);
-			return (decimal)(y / x);
+			decimal divisor, dividend;
+			long numerator = NativeMethods.Scalar_GetNumerator(_handle);
+			long denominator = NativeMethods.Scalar_GetDenominator(_handle);
+			dividend = new decimal(numerator);
+			divisor = new decimal(denominator);
+			return dividend / divisor;
 		}
 		public decimal Decimal
 		{
