@@ -58,11 +58,11 @@ namespace Galrenor.ClientAPI
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
-		protected void raise_RequestReply(string value0, Int16 value1, MessageData value2)
+		protected void raise_RequestReply(string name, Int16 messageType, MessageData messageData)
 		{
-			RequestReplyEventHandler handler__;
-			if ((handler__ = this.RequestReply__) != null)
-				handler__(value0, value1, value2);
+			RequestReplyEventHandler handler;
+			if ((handler = this.RequestReply__) != null)
+				handler(name, messageType, messageData);
 		}
 
 		unsafe internal void RequestReplyArrived(char* name, Int16 messageType, MessageData messageData)

@@ -212,13 +212,13 @@ namespace Galrenor.ClientAPI
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
-		protected void raise_OpenResult(Int32 value0, string value1)
+		protected void raise_OpenResult(Int32 result, string errorMessage)
 		{
-			OpenResultEventHandler handler__;
+			OpenResultEventHandler handler;
 			// The field is copied to a local first, so a handler removed on another thread after
 			// the null check cannot cause a NullReferenceException.
-			if ((handler__ = this.OpenResult__) != null)
-				handler__(value0, value1);
+			if ((handler = this.OpenResult__) != null)
+				handler(result, errorMessage);
 		}
 
 		private ConnectionProblemEventHandler ConnectionProblem__;
@@ -238,11 +238,11 @@ namespace Galrenor.ClientAPI
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
-		protected void raise_ConnectionProblem(Int32 value0, Int32 value1, Int32 value2, string value3)
+		protected void raise_ConnectionProblem(Int32 problemType, Int32 problemId, Int32 time, string errorMessage)
 		{
-			ConnectionProblemEventHandler handler__;
-			if ((handler__ = this.ConnectionProblem__) != null)
-				handler__(value0, value1, value2, value3);
+			ConnectionProblemEventHandler handler;
+			if ((handler = this.ConnectionProblem__) != null)
+				handler(problemType, problemId, time, errorMessage);
 		}
 
 		private ServiceStatusChangedEventHandler ServiceStatusChanged__;
@@ -262,11 +262,11 @@ namespace Galrenor.ClientAPI
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
-		protected void raise_ServiceStatusChanged(string value0, Boolean value1)
+		protected void raise_ServiceStatusChanged(string service, Boolean up)
 		{
-			ServiceStatusChangedEventHandler handler__;
-			if ((handler__ = this.ServiceStatusChanged__) != null)
-				handler__(value0, value1);
+			ServiceStatusChangedEventHandler handler;
+			if ((handler = this.ServiceStatusChanged__) != null)
+				handler(service, up);
 		}
 
 		private RequestReplyEventHandler RequestReply__;
@@ -286,11 +286,11 @@ namespace Galrenor.ClientAPI
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
-		protected void raise_RequestReply(string value0, Int16 value1, MessageData value2)
+		protected void raise_RequestReply(string name, Int16 messageType, MessageData messageData)
 		{
-			RequestReplyEventHandler handler__;
-			if ((handler__ = this.RequestReply__) != null)
-				handler__(value0, value1, value2);
+			RequestReplyEventHandler handler;
+			if ((handler = this.RequestReply__) != null)
+				handler(name, messageType, messageData);
 		}
 
 		unsafe internal void RequestReplyArrived(char* name, Int16 messageType, MessageData messageData)
