@@ -41,19 +41,19 @@ namespace Galrenor.ClientAPI
 			}
 		}
 
-		private RequestReplyEventHandler RequestReply__;
+		private RequestReplyEventHandler m_RequestReply;
 
 		public event RequestReplyEventHandler RequestReply
 		{
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			add
 			{
-				RequestReply__ = (RequestReplyEventHandler)Delegate.Combine(RequestReply__, value);
+				m_RequestReply = (RequestReplyEventHandler)Delegate.Combine(m_RequestReply, value);
 			}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			remove
 			{
-				RequestReply__ = (RequestReplyEventHandler)Delegate.Remove(RequestReply__, value);
+				m_RequestReply = (RequestReplyEventHandler)Delegate.Remove(m_RequestReply, value);
 			}
 		}
 
@@ -61,7 +61,7 @@ namespace Galrenor.ClientAPI
 		protected void raise_RequestReply(string name, Int16 messageType, MessageData messageData)
 		{
 			RequestReplyEventHandler handler;
-			if ((handler = this.RequestReply__) != null)
+			if ((handler = this.m_RequestReply) != null)
 				handler(name, messageType, messageData);
 		}
 
@@ -74,7 +74,7 @@ namespace Galrenor.ClientAPI
 			RequestReplyEventHandler handler;
 			// Handlers run synchronously in subscription order, and the first exception stops the
 			// rest.
-			if ((handler = RequestReply__) != null)
+			if ((handler = m_RequestReply) != null)
 					handler(reqname, messageType, messageData);
 		}
 	}

@@ -191,7 +191,7 @@ namespace Galrenor.ClientAPI
 		/// <summary>
 		/// Backing delegate for OpenResult. It is null while no handler is attached.
 		/// </summary>
-		private OpenResultEventHandler OpenResult__;
+		private OpenResultEventHandler m_OpenResult;
 
 		public event OpenResultEventHandler OpenResult
 		{
@@ -202,12 +202,12 @@ namespace Galrenor.ClientAPI
 			{
 				// Combine with a null list returns the added handler, and removing the last
 				// handler sets the field back to null.
-				OpenResult__ = (OpenResultEventHandler)Delegate.Combine(OpenResult__, value);
+				m_OpenResult = (OpenResultEventHandler)Delegate.Combine(m_OpenResult, value);
 			}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			remove
 			{
-				OpenResult__ = (OpenResultEventHandler)Delegate.Remove(OpenResult__, value);
+				m_OpenResult = (OpenResultEventHandler)Delegate.Remove(m_OpenResult, value);
 			}
 		}
 
@@ -217,23 +217,23 @@ namespace Galrenor.ClientAPI
 			OpenResultEventHandler handler;
 			// The field is copied to a local first, so a handler removed on another thread after
 			// the null check cannot cause a NullReferenceException.
-			if ((handler = this.OpenResult__) != null)
+			if ((handler = this.m_OpenResult) != null)
 				handler(result, errorMessage);
 		}
 
-		private ConnectionProblemEventHandler ConnectionProblem__;
+		private ConnectionProblemEventHandler m_ConnectionProblem;
 
 		public event ConnectionProblemEventHandler ConnectionProblem
 		{
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			add
 			{
-				ConnectionProblem__ = (ConnectionProblemEventHandler)Delegate.Combine(ConnectionProblem__, value);
+				m_ConnectionProblem = (ConnectionProblemEventHandler)Delegate.Combine(m_ConnectionProblem, value);
 			}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			remove
 			{
-				ConnectionProblem__ = (ConnectionProblemEventHandler)Delegate.Remove(ConnectionProblem__, value);
+				m_ConnectionProblem = (ConnectionProblemEventHandler)Delegate.Remove(m_ConnectionProblem, value);
 			}
 		}
 
@@ -241,23 +241,23 @@ namespace Galrenor.ClientAPI
 		protected void raise_ConnectionProblem(Int32 problemType, Int32 problemId, Int32 time, string errorMessage)
 		{
 			ConnectionProblemEventHandler handler;
-			if ((handler = this.ConnectionProblem__) != null)
+			if ((handler = this.m_ConnectionProblem) != null)
 				handler(problemType, problemId, time, errorMessage);
 		}
 
-		private ServiceStatusChangedEventHandler ServiceStatusChanged__;
+		private ServiceStatusChangedEventHandler m_ServiceStatusChanged;
 
 		public event ServiceStatusChangedEventHandler ServiceStatusChanged
 		{
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			add
 			{
-				ServiceStatusChanged__ = (ServiceStatusChangedEventHandler)Delegate.Combine(ServiceStatusChanged__, value);
+				m_ServiceStatusChanged = (ServiceStatusChangedEventHandler)Delegate.Combine(m_ServiceStatusChanged, value);
 			}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			remove
 			{
-				ServiceStatusChanged__ = (ServiceStatusChangedEventHandler)Delegate.Remove(ServiceStatusChanged__, value);
+				m_ServiceStatusChanged = (ServiceStatusChangedEventHandler)Delegate.Remove(m_ServiceStatusChanged, value);
 			}
 		}
 
@@ -265,23 +265,23 @@ namespace Galrenor.ClientAPI
 		protected void raise_ServiceStatusChanged(string service, Boolean up)
 		{
 			ServiceStatusChangedEventHandler handler;
-			if ((handler = this.ServiceStatusChanged__) != null)
+			if ((handler = this.m_ServiceStatusChanged) != null)
 				handler(service, up);
 		}
 
-		private RequestReplyEventHandler RequestReply__;
+		private RequestReplyEventHandler m_RequestReply;
 
 		public event RequestReplyEventHandler RequestReply
 		{
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			add
 			{
-				RequestReply__ = (RequestReplyEventHandler)Delegate.Combine(RequestReply__, value);
+				m_RequestReply = (RequestReplyEventHandler)Delegate.Combine(m_RequestReply, value);
 			}
 			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			remove
 			{
-				RequestReply__ = (RequestReplyEventHandler)Delegate.Remove(RequestReply__, value);
+				m_RequestReply = (RequestReplyEventHandler)Delegate.Remove(m_RequestReply, value);
 			}
 		}
 
@@ -289,7 +289,7 @@ namespace Galrenor.ClientAPI
 		protected void raise_RequestReply(string name, Int16 messageType, MessageData messageData)
 		{
 			RequestReplyEventHandler handler;
-			if ((handler = this.RequestReply__) != null)
+			if ((handler = this.m_RequestReply) != null)
 				handler(name, messageType, messageData);
 		}
 
@@ -302,7 +302,7 @@ namespace Galrenor.ClientAPI
 			RequestReplyEventHandler handler;
 			// Handlers run synchronously on the thread delivering the reply, in subscription
 			// order. An exception from one skips the rest and propagates to the native caller.
-			if ((handler = RequestReply__) != null)
+			if ((handler = m_RequestReply) != null)
 					handler(reqname, messageType, messageData);
 		}
 	}
