@@ -31,7 +31,7 @@ namespace Galrenor.ClientAPI
 		virtual public Boolean MoveNext()
 		{
 			// Starting from -1, a count of 3 gives true for indexes 0, 1 and 2, then false.
-			return (++this.mIndex < this.mCount) ? true : false;
+			return ++this.mIndex < this.mCount;
 		}
 
 		unsafe virtual public void Reset()

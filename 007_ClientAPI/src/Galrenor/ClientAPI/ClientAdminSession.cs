@@ -56,7 +56,7 @@ namespace Galrenor.ClientAPI
 		unsafe public Boolean DestroyTKSessionQuery(Int32 queryid)
 		{
 			// A nonzero native result maps to true, and zero maps to false.
-			return NativeMethods.ClientAdminSession_DestroyTKSessionQuery(queryid) == 0 ? false : true;
+			return NativeMethods.ClientAdminSession_DestroyTKSessionQuery(queryid) != 0;
 		}
 
 		unsafe public Int32 UpdateTKSessionQueryValues(Int32 queryid)
@@ -92,7 +92,7 @@ namespace Galrenor.ClientAPI
 		unsafe public Boolean IsHostVisible()
 		{
 			// Same mapping: any nonzero result means the host is visible.
-			return NativeMethods.ClientAdminSession_IsHostVisible() == 0 ? false : true;
+			return NativeMethods.ClientAdminSession_IsHostVisible() != 0;
 		}
 
 		[System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]

@@ -39,14 +39,14 @@ namespace Galrenor.ClientAPI
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
 			// The native lookup by ID already yields a bool, while the lookup by name below yields
 			// an integer.
-			return NativeMethods.MessageData_HasFieldWithID(_handle, id) ? true : false;
+			return NativeMethods.MessageData_HasFieldWithID(_handle, id);
 		}
 		
 		unsafe public Boolean HasFieldWithName(System.String name)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
 			// Any nonzero native result counts as true.
-			return NativeMethods.MessageData_HasFieldWithName(_handle, name) != 0 ? true : false;
+			return NativeMethods.MessageData_HasFieldWithName(_handle, name) != 0;
 		}
 
 		unsafe public System.String GetFieldAsStringByID(short id)

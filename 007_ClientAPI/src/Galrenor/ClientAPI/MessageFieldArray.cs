@@ -115,7 +115,7 @@ namespace Galrenor.ClientAPI
 		{
 			// The enumerator is emptied before the array handle it was obtained from is released.
 			// Nulling the handle afterwards makes a second Dispose a no-op.
-			if (this.mEnumerator != null) ((IDisposable)this.mEnumerator).Dispose();
+			if (this.mEnumerator != null) this.mEnumerator.Dispose();
 			if (_handle != null)
 			{
 				NativeMethods.MessageFieldArray_Release(_handle);
