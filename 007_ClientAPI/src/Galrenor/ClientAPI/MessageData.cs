@@ -54,28 +54,28 @@ namespace Galrenor.ClientAPI
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
 			// The returned BSTR belongs to this method. It is copied first and freed right after,
 			// so each call allocates and frees one native string.
-			char* r__ = NativeMethods.MessageData_GetFieldAsStringByID(_handle, id);
-			string ret__ = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)r__);
-			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)r__);
-			return ret__;
+			char* p = NativeMethods.MessageData_GetFieldAsStringByID(_handle, id);
+			string s = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)p);
+			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)p);
+			return s;
 		}
 
 		unsafe public System.String GetFieldAsStringByName(System.String name)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			char* r__ = NativeMethods.MessageData_GetFieldAsStringByName(_handle, name);
-			string ret__ = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)r__);
-			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)r__);
-			return ret__;
+			char* p = NativeMethods.MessageData_GetFieldAsStringByName(_handle, name);
+			string s = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)p);
+			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)p);
+			return s;
 		}
 
 		unsafe public System.String GetFieldAsStringByIndex(Int32 index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			char* r__ = NativeMethods.MessageData_GetFieldAsStringByIndex(_handle, index);
-			string ret__ = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)r__);
-			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)r__);
-			return ret__;
+			char* p = NativeMethods.MessageData_GetFieldAsStringByIndex(_handle, index);
+			string s = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)p);
+			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)p);
+			return s;
 		}
 
 		unsafe public Double GetFieldAsDoubleByID(short id)
@@ -250,19 +250,19 @@ namespace Galrenor.ClientAPI
 		unsafe public System.String GetFieldNameByIndex(int index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			char* r__ = NativeMethods.MessageData_GetFieldNameByIndex(_handle, index);
-			string ret__ = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)r__);
-			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)r__);
-			return ret__;
+			char* p = NativeMethods.MessageData_GetFieldNameByIndex(_handle, index);
+			string s = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)p);
+			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)p);
+			return s;
 		}
 
 		unsafe public System.String GetFieldNameByID(Int16 id)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			char* r__ = NativeMethods.MessageData_GetFieldNameByID(_handle, id);
-			string ret__ = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)r__);
-			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)r__);
-			return ret__;
+			char* p = NativeMethods.MessageData_GetFieldNameByID(_handle, id);
+			string s = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)p);
+			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)p);
+			return s;
 		}
 
 		/// <summary>

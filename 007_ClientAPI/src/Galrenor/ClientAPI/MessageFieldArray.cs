@@ -81,12 +81,12 @@ namespace Galrenor.ClientAPI
 		unsafe public System.String GetStringAt(Int32 index)
 		{
 			if (_handle == null) throw new ApplicationException("Object is null or already disposed.");
-			char* r__ = NativeMethods.MessageFieldArray_GetStringAt(_handle, index);
+			char* p = NativeMethods.MessageFieldArray_GetStringAt(_handle, index);
 			// The text is copied into a managed string before the BSTR is freed. Swapping these
 			// two lines would read freed memory.
-			string ret__ = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)r__);
-			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)r__);
-			return ret__;
+			string s = System.Runtime.InteropServices.Marshal.PtrToStringBSTR((IntPtr)p);
+			System.Runtime.InteropServices.Marshal.FreeBSTR((IntPtr)p);
+			return s;
 		}
 
 		unsafe public Int64 GetInt64At(Int32 index)
