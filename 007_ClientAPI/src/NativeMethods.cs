@@ -234,7 +234,7 @@ class NativeMethods
 
     [DllImport("TK_NETInterfaces", CallingConvention = CallingConvention.Cdecl, EntryPoint = "ClientSession_SetDataDelivery", CharSet = CharSet.Unicode, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity()]
-    public static extern unsafe void ClientSession_SetDataDelivery(void* session, [In] [MarshalAs(UnmanagedType.LPWStr, SizeParamIndex=-1)] String fimslist);
+    public static extern unsafe void ClientSession_SetDataDelivery(void* session, [In] [MarshalAs(UnmanagedType.LPWStr, SizeParamIndex=-1)] String dataDelivery);
 
     [DllImport("TK_NETInterfaces", CallingConvention = CallingConvention.Cdecl, EntryPoint = "ClientRequest_GetSql", CharSet = CharSet.Unicode, ExactSpelling = true, PreserveSig = true, SetLastError = false)]
     [SuppressUnmanagedCodeSecurity()]
