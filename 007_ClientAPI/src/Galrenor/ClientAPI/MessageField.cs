@@ -223,10 +223,9 @@ namespace Galrenor.ClientAPI
 			// Clearing the handle after release makes a second Dispose a no-op, and makes every
 			// getter throw ApplicationException instead of passing a released handle to native
 			// code.
-			void * tmp = _handle;	
-			if( tmp!= null)
+			if( _handle!= null)
 			{	
-				NativeMethods.MessageField_Release(tmp);
+				NativeMethods.MessageField_Release(_handle);
 				_handle = null;
 			}
 		}

@@ -135,16 +135,14 @@ namespace Galrenor.ClientAPI
 		{
 			// The enumerator is cleared before the map handle is released, so it no longer refers
 			// to the native enumerator obtained from that handle.
-			IDisposable tmp1 = mEnumerator;
-			if( tmp1!=null)
+			if( mEnumerator!=null)
 			{
-				tmp1.Dispose();
+				mEnumerator.Dispose();
 			}
 		
-			void * tmp = _handle;	
-			if( tmp!= null)
+			if( _handle!= null)
 			{	
-				NativeMethods.MessageFieldMap_Release(tmp);
+				NativeMethods.MessageFieldMap_Release(_handle);
 				// A cleared handle makes every getter and GetEnumerator throw, and makes a
 				// repeated Dispose a no-op.
 				_handle = null;

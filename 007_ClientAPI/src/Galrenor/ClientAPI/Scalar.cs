@@ -84,12 +84,11 @@ namespace Galrenor.ClientAPI
 		
 		unsafe private void InternalRelease()
 		{
-			// The handle is read into a local, released, then cleared, so a second Dispose or a
+			// The handle is released, then cleared, so a second Dispose or a
 			// finalizer run does nothing.
-			void * tmp = _handle;	
-			if( tmp!= null)
+			if( _handle!= null)
 			{	
-				NativeMethods.Scalar_Release(tmp);
+				NativeMethods.Scalar_Release(_handle);
 				_handle = null;
 			}
 		}
