@@ -487,11 +487,11 @@ namespace EvteRio.Windows.iGridLib
       // do not lose delegates. The same applies to every event below.
       [MethodImpl(MethodImplOptions.Synchronized)] add
       {
-        this.ae = (iGAdjustTreeButtonLocationEventHandler) Delegate.Combine((Delegate) this.ae, (Delegate) value);
+        this.fAdjustTreeButtonLocation = (iGAdjustTreeButtonLocationEventHandler) Delegate.Combine(this.fAdjustTreeButtonLocation, value);
       }
       [MethodImpl(MethodImplOptions.Synchronized)] remove
       {
-        this.ae = (iGAdjustTreeButtonLocationEventHandler) Delegate.Remove((Delegate) this.ae, (Delegate) value);
+        this.fAdjustTreeButtonLocation = (iGAdjustTreeButtonLocationEventHandler) Delegate.Remove(this.fAdjustTreeButtonLocation, value);
       }
     }
 
@@ -501,11 +501,11 @@ namespace EvteRio.Windows.iGridLib
     {
       [MethodImpl(MethodImplOptions.Synchronized)] add
       {
-        this.af = (EventHandler) Delegate.Combine((Delegate) this.af, (Delegate) value);
+        this.fVScrollBarWidthChanged = (EventHandler) Delegate.Combine(this.fVScrollBarWidthChanged, value);
       }
       [MethodImpl(MethodImplOptions.Synchronized)] remove
       {
-        this.af = (EventHandler) Delegate.Remove((Delegate) this.af, (Delegate) value);
+        this.fVScrollBarWidthChanged = (EventHandler) Delegate.Remove(this.fVScrollBarWidthChanged, value);
       }
     }
 
@@ -515,11 +515,11 @@ namespace EvteRio.Windows.iGridLib
     {
       [MethodImpl(MethodImplOptions.Synchronized)] add
       {
-        this.ag = (EventHandler) Delegate.Combine((Delegate) this.ag, (Delegate) value);
+        this.fHScrollBarHeightChanged = (EventHandler) Delegate.Combine(this.fHScrollBarHeightChanged, value);
       }
       [MethodImpl(MethodImplOptions.Synchronized)] remove
       {
-        this.ag = (EventHandler) Delegate.Remove((Delegate) this.ag, (Delegate) value);
+        this.fHScrollBarHeightChanged = (EventHandler) Delegate.Remove(this.fHScrollBarHeightChanged, value);
       }
     }
 
@@ -529,11 +529,11 @@ namespace EvteRio.Windows.iGridLib
     {
       [MethodImpl(MethodImplOptions.Synchronized)] add
       {
-        this.ah = (EventHandler) Delegate.Combine((Delegate) this.ah, (Delegate) value);
+        this.fVScrollBarVisibleChanged = (EventHandler) Delegate.Combine(this.fVScrollBarVisibleChanged, value);
       }
       [MethodImpl(MethodImplOptions.Synchronized)] remove
       {
-        this.ah = (EventHandler) Delegate.Remove((Delegate) this.ah, (Delegate) value);
+        this.fVScrollBarVisibleChanged = (EventHandler) Delegate.Remove(this.fVScrollBarVisibleChanged, value);
       }
     }
 
@@ -543,11 +543,11 @@ namespace EvteRio.Windows.iGridLib
     {
       [MethodImpl(MethodImplOptions.Synchronized)] add
       {
-        this.ai = (EventHandler) Delegate.Combine((Delegate) this.ai, (Delegate) value);
+        this.fHScrollBarVisibleChanged = (EventHandler) Delegate.Combine(this.fHScrollBarVisibleChanged, value);
       }
       [MethodImpl(MethodImplOptions.Synchronized)] remove
       {
-        this.ai = (EventHandler) Delegate.Remove((Delegate) this.ai, (Delegate) value);
+        this.fHScrollBarVisibleChanged = (EventHandler) Delegate.Remove(this.fHScrollBarVisibleChanged, value);
       }
     }
 
@@ -557,11 +557,11 @@ namespace EvteRio.Windows.iGridLib
     {
       [MethodImpl(MethodImplOptions.Synchronized)] add
       {
-        this.aj = (iGScrollEventHandler) Delegate.Combine((Delegate) this.aj, (Delegate) value);
+        this.fVScrollBarScroll = (iGScrollEventHandler) Delegate.Combine(this.fVScrollBarScroll, value);
       }
       [MethodImpl(MethodImplOptions.Synchronized)] remove
       {
-        this.aj = (iGScrollEventHandler) Delegate.Remove((Delegate) this.aj, (Delegate) value);
+        this.fVScrollBarScroll = (iGScrollEventHandler) Delegate.Remove(this.fVScrollBarScroll, value);
       }
     }
 
@@ -571,11 +571,11 @@ namespace EvteRio.Windows.iGridLib
     {
       [MethodImpl(MethodImplOptions.Synchronized)] add
       {
-        this.ak = (iGScrollEventHandler) Delegate.Combine((Delegate) this.ak, (Delegate) value);
+        this.fHScrollBarScroll = (iGScrollEventHandler) Delegate.Combine(this.fHScrollBarScroll, value);
       }
       [MethodImpl(MethodImplOptions.Synchronized)] remove
       {
-        this.ak = (iGScrollEventHandler) Delegate.Remove((Delegate) this.ak, (Delegate) value);
+        this.fHScrollBarScroll = (iGScrollEventHandler) Delegate.Remove(this.fHScrollBarScroll, value);
       }
     }
 
@@ -585,11 +585,11 @@ namespace EvteRio.Windows.iGridLib
     {
       [MethodImpl(MethodImplOptions.Synchronized)] add
       {
-        this.al = (EventHandler) Delegate.Combine((Delegate) this.al, (Delegate) value);
+        this.fVScrollBarValueChanged = (EventHandler) Delegate.Combine(this.fVScrollBarValueChanged, value);
       }
       [MethodImpl(MethodImplOptions.Synchronized)] remove
       {
-        this.al = (EventHandler) Delegate.Remove((Delegate) this.al, (Delegate) value);
+        this.fVScrollBarValueChanged = (EventHandler) Delegate.Remove(this.fVScrollBarValueChanged, value);
       }
     }
 
@@ -599,11 +599,11 @@ namespace EvteRio.Windows.iGridLib
     {
       [MethodImpl(MethodImplOptions.Synchronized)] add
       {
-        this.am = (EventHandler) Delegate.Combine((Delegate) this.am, (Delegate) value);
+        this.fHScrollBarValueChanged = (EventHandler) Delegate.Combine(this.fHScrollBarValueChanged, value);
       }
       [MethodImpl(MethodImplOptions.Synchronized)] remove
       {
-        this.am = (EventHandler) Delegate.Remove((Delegate) this.am, (Delegate) value);
+        this.fHScrollBarValueChanged = (EventHandler) Delegate.Remove(this.fHScrollBarValueChanged, value);
       }
     }
 
@@ -613,11 +613,11 @@ namespace EvteRio.Windows.iGridLib
     {
       [MethodImpl(MethodImplOptions.Synchronized)] add
       {
-        this.an = (iGScrollBarCustomButtonDrawEventHandler) Delegate.Combine((Delegate) this.an, (Delegate) value);
+        this.fVScrollBarCustomButtonDrawForeground = (iGScrollBarCustomButtonDrawEventHandler) Delegate.Combine(this.fVScrollBarCustomButtonDrawForeground, value);
       }
       [MethodImpl(MethodImplOptions.Synchronized)] remove
       {
-        this.an = (iGScrollBarCustomButtonDrawEventHandler) Delegate.Remove((Delegate) this.an, (Delegate) value);
+        this.fVScrollBarCustomButtonDrawForeground = (iGScrollBarCustomButtonDrawEventHandler) Delegate.Remove(this.fVScrollBarCustomButtonDrawForeground, value);
       }
     }
 
@@ -627,11 +627,11 @@ namespace EvteRio.Windows.iGridLib
     {
       [MethodImpl(MethodImplOptions.Synchronized)] add
       {
-        this.ao = (iGScrollBarCustomButtonDrawEventHandler) Delegate.Combine((Delegate) this.ao, (Delegate) value);
+        this.fVScrollBarCustomButtonDrawBackground = (iGScrollBarCustomButtonDrawEventHandler) Delegate.Combine(this.fVScrollBarCustomButtonDrawBackground, value);
       }
       [MethodImpl(MethodImplOptions.Synchronized)] remove
       {
-        this.ao = (iGScrollBarCustomButtonDrawEventHandler) Delegate.Remove((Delegate) this.ao, (Delegate) value);
+        this.fVScrollBarCustomButtonDrawBackground = (iGScrollBarCustomButtonDrawEventHandler) Delegate.Remove(this.fVScrollBarCustomButtonDrawBackground, value);
       }
     }
 
@@ -641,11 +641,11 @@ namespace EvteRio.Windows.iGridLib
     {
       [MethodImpl(MethodImplOptions.Synchronized)] add
       {
-        this.ap = (iGScrollBarCustomButtonMouseDownUpEventHandler) Delegate.Combine((Delegate) this.ap, (Delegate) value);
+        this.fVScrollBarCustomButtonMouseDown = (iGScrollBarCustomButtonMouseDownUpEventHandler) Delegate.Combine(this.fVScrollBarCustomButtonMouseDown, value);
       }
       [MethodImpl(MethodImplOptions.Synchronized)] remove
       {
-        this.ap = (iGScrollBarCustomButtonMouseDownUpEventHandler) Delegate.Remove((Delegate) this.ap, (Delegate) value);
+        this.fVScrollBarCustomButtonMouseDown = (iGScrollBarCustomButtonMouseDownUpEventHandler) Delegate.Remove(this.fVScrollBarCustomButtonMouseDown, value);
       }
     }
 
@@ -655,11 +655,11 @@ namespace EvteRio.Windows.iGridLib
     {
       [MethodImpl(MethodImplOptions.Synchronized)] add
       {
-        this.aq = (iGScrollBarCustomButtonMouseDownUpEventHandler) Delegate.Combine((Delegate) this.aq, (Delegate) value);
+        this.fVScrollBarCustomButtonMouseUp = (iGScrollBarCustomButtonMouseDownUpEventHandler) Delegate.Combine(this.fVScrollBarCustomButtonMouseUp, value);
       }
       [MethodImpl(MethodImplOptions.Synchronized)] remove
       {
-        this.aq = (iGScrollBarCustomButtonMouseDownUpEventHandler) Delegate.Remove((Delegate) this.aq, (Delegate) value);
+        this.fVScrollBarCustomButtonMouseUp = (iGScrollBarCustomButtonMouseDownUpEventHandler) Delegate.Remove(this.fVScrollBarCustomButtonMouseUp, value);
       }
     }
 
@@ -669,11 +669,11 @@ namespace EvteRio.Windows.iGridLib
     {
       [MethodImpl(MethodImplOptions.Synchronized)] add
       {
-        this.ar = (iGScrollBarCustomButtonMouseEnterLeaveEventHandler) Delegate.Combine((Delegate) this.ar, (Delegate) value);
+        this.fVScrollBarCustomButtonMouseEnter = (iGScrollBarCustomButtonMouseEnterLeaveEventHandler) Delegate.Combine(this.fVScrollBarCustomButtonMouseEnter, value);
       }
       [MethodImpl(MethodImplOptions.Synchronized)] remove
       {
-        this.ar = (iGScrollBarCustomButtonMouseEnterLeaveEventHandler) Delegate.Remove((Delegate) this.ar, (Delegate) value);
+        this.fVScrollBarCustomButtonMouseEnter = (iGScrollBarCustomButtonMouseEnterLeaveEventHandler) Delegate.Remove(this.fVScrollBarCustomButtonMouseEnter, value);
       }
     }
 
@@ -683,11 +683,11 @@ namespace EvteRio.Windows.iGridLib
     {
       [MethodImpl(MethodImplOptions.Synchronized)] add
       {
-        this.at = (iGScrollBarCustomButtonMouseEnterLeaveEventHandler) Delegate.Combine((Delegate) this.at, (Delegate) value);
+        this.fVScrollBarCustomButtonMouseLeave = (iGScrollBarCustomButtonMouseEnterLeaveEventHandler) Delegate.Combine(this.fVScrollBarCustomButtonMouseLeave, value);
       }
       [MethodImpl(MethodImplOptions.Synchronized)] remove
       {
-        this.at = (iGScrollBarCustomButtonMouseEnterLeaveEventHandler) Delegate.Remove((Delegate) this.at, (Delegate) value);
+        this.fVScrollBarCustomButtonMouseLeave = (iGScrollBarCustomButtonMouseEnterLeaveEventHandler) Delegate.Remove(this.fVScrollBarCustomButtonMouseLeave, value);
       }
     }
   }

@@ -17,18 +17,18 @@ namespace EvteRio.Windows.iGridLib
 		{
 			// Subscribing the same handler twice makes it run twice per press, and removing it
 			// once leaves one copy still attached.
-			add { ee += value; }
+			add { fColHdrMouseDown += value; }
 			// Removing a handler that was never added, or passing null, leaves the existing
 			// subscriptions unchanged.
-			remove { ee -= value; }
+			remove { fColHdrMouseDown -= value; }
 		}
 
 		[Category("Column Header Mouse")]
 		[Description("Occurs when the mouse pointer is over a column header and a mouse button is released.")]
 		public event iGColHdrMouseUpEventHandler ColHdrMouseUp
 		{
-			add { ef += value; }
-			remove { ef -= value; }
+			add { fColHdrMouseUp += value; }
+			remove { fColHdrMouseUp -= value; }
 		}
 
 		[Category("Column Header Mouse")]
@@ -37,8 +37,8 @@ namespace EvteRio.Windows.iGridLib
 		{
 			// Enter and Leave share one handler type but store their subscribers separately, so a
 			// handler added here is not called on leave.
-			add { eg += value; }
-			remove { eg -= value; }
+			add { fColHdrMouseEnter += value; }
+			remove { fColHdrMouseEnter -= value; }
 		}
 
 		[Category("Column Header Mouse")]
@@ -47,16 +47,16 @@ namespace EvteRio.Windows.iGridLib
 		{
 			// A handler added only here is not called on enter; subscribe to both events to track
 			// the whole hover.
-			add { eh += value; }
-			remove { eh -= value; }
+			add { fColHdrMouseLeave += value; }
+			remove { fColHdrMouseLeave -= value; }
 		}
 
 		[Category("Column Header Mouse")]
 		[Description("Occurs when the mouse pointer passes over a column header.")]
 		public event iGColHdrMouseMoveEventHandler ColHdrMouseMove
 		{
-			add { ei += value; }
-			remove { ei -= value; }
+			add { fColHdrMouseMove += value; }
+			remove { fColHdrMouseMove -= value; }
 		}
 
 		[Category("Column Header Action")]
@@ -65,8 +65,8 @@ namespace EvteRio.Windows.iGridLib
 		{
 			// The description says the default action adjusts the column's width, so a handler
 			// here runs alongside or ahead of that.
-			add { ej += value; }
-			remove { ej -= value; }
+			add { fColDividerDoubleClick += value; }
+			remove { fColDividerDoubleClick -= value; }
 		}
 
 		[Category("Columns")]
@@ -75,16 +75,16 @@ namespace EvteRio.Windows.iGridLib
 		{
 			// Start, changing and end of a resize are three separate subscriptions; a handler on
 			// one is not called for the others.
-			add { ek += value; }
-			remove { ek -= value; }
+			add { fColWidthStartChange += value; }
+			remove { fColWidthStartChange -= value; }
 		}
 
 		[Category("Columns")]
 		[Description("Occurs when the user has finished column resizing.")]
 		public event iGColWidthEventHandler ColWidthEndChange
 		{
-			add { el += value; }
-			remove { el -= value; }
+			add { fColWidthEndChange += value; }
+			remove { fColWidthEndChange -= value; }
 		}
 
 		[Category("Columns")]
@@ -93,16 +93,16 @@ namespace EvteRio.Windows.iGridLib
 		{
 			// This is raised repeatedly during one resize, between the start and end events, so
 			// handlers here should stay light.
-			add { em += value; }
-			remove { em -= value; }
+			add { fColWidthChanging += value; }
+			remove { fColWidthChanging -= value; }
 		}
 
 		[Category("Column Header Action")]
 		[Description("Occurs when the user starts to drag a column header.")]
 		public event iGColHdrStartDragEventHandler ColHdrStartDrag
 		{
-			add { en += value; }
-			remove { en -= value; }
+			add { fColHdrStartDrag += value; }
+			remove { fColHdrStartDrag -= value; }
 		}
 
 		[Category("Column Header Action")]
@@ -111,8 +111,8 @@ namespace EvteRio.Windows.iGridLib
 		{
 			// The description says column grouping or moving is the default action once dragging
 			// ends.
-			add { eo += value; }
-			remove { eo -= value; }
+			add { fColHdrEndDrag += value; }
+			remove { fColHdrEndDrag -= value; }
 		}
 
 		[Category("Column Header Action")]
@@ -121,8 +121,8 @@ namespace EvteRio.Windows.iGridLib
 		{
 			// This uses the same handler type as ColHdrEndDrag but keeps its own subscribers, so
 			// the same method can be attached to both without being called twice for one event.
-			add { ep += value; }
-			remove { ep -= value; }
+			add { fColHdrDragging += value; }
+			remove { fColHdrDragging -= value; }
 		}
 
 
@@ -134,16 +134,16 @@ namespace EvteRio.Windows.iGridLib
 		[Description("Occurs when the mouse pointer is over a cell and a mouse button is pressed.")]
 		public event iGCellMouseDownEventHandler CellMouseDown
 		{
-			add { eq += value; }
-			remove { eq -= value; }
+			add { fCellMouseDown += value; }
+			remove { fCellMouseDown -= value; }
 		}
 
 		[Category("Cell Mouse")]
 		[Description("Occurs when the mouse pointer is over a cell and a mouse button is released.")]
 		public event iGCellMouseUpEventHandler CellMouseUp
 		{
-			add { er += value; }
-			remove { er -= value; }
+			add { fCellMouseUp += value; }
+			remove { fCellMouseUp -= value; }
 		}
 
 		[Category("Cell Mouse")]
@@ -151,16 +151,16 @@ namespace EvteRio.Windows.iGridLib
 		public event iGCellMouseEnterLeaveEventHandler CellMouseEnter
 		{
 			// Enter and Leave share one handler type but keep separate subscribers.
-			add { es += value; }
-			remove { es -= value; }
+			add { fCellMouseEnter += value; }
+			remove { fCellMouseEnter -= value; }
 		}
 
 		[Category("Cell Mouse")]
 		[Description("Occurs when the mouse pointer leaves a cell.")]
 		public event iGCellMouseEnterLeaveEventHandler CellMouseLeave
 		{
-			add { et += value; }
-			remove { et -= value; }
+			add { fCellMouseLeave += value; }
+			remove { fCellMouseLeave -= value; }
 		}
 
 		[Category("Cell Action")]
@@ -168,24 +168,24 @@ namespace EvteRio.Windows.iGridLib
 		public event iGCellDoubleClickEventHandler CellDoubleClick
 		{
 			// Click and double-click are separate events, each with its own handler type.
-			add { eu += value; }
-			remove { eu -= value; }
+			add { fCellDoubleClick += value; }
+			remove { fCellDoubleClick -= value; }
 		}
 
 		[Category("Cell Action")]
 		[Description("Occurs when a cell is clicked.")]
 		public event iGCellClickEventHandler CellClick
 		{
-			add { ev += value; }
-			remove { ev -= value; }
+			add { fCellClick += value; }
+			remove { fCellClick -= value; }
 		}
 
 		[Category("Cell Mouse")]
 		[Description("Occurs when the mouse pointer passes over a cell.")]
 		public event iGCellMouseMoveEventHandler CellMouseMove
 		{
-			add { ew += value; }
-			remove { ew -= value; }
+			add { fCellMouseMove += value; }
+			remove { fCellMouseMove -= value; }
 		}
 
 		[Category("Cell Action")]
@@ -194,8 +194,8 @@ namespace EvteRio.Windows.iGridLib
 		{
 			// This is apart from CellClick, so a handler on CellClick alone is not subscribed
 			// here.
-			add { ex += value; }
-			remove { ex -= value; }
+			add { fCellEllipsisButtonClick += value; }
+			remove { fCellEllipsisButtonClick -= value; }
 		}
 
 
@@ -207,16 +207,16 @@ namespace EvteRio.Windows.iGridLib
 		[Description("Occurs when the mouse pointer is over a row header and a mouse button is pressed.")]
 		public event iGRowHdrMouseDownEventHandler RowHdrMouseDown
 		{
-			add { ey += value; }
-			remove { ey -= value; }
+			add { fRowHdrMouseDown += value; }
+			remove { fRowHdrMouseDown -= value; }
 		}
 
 		[Category("Row Header Mouse")]
 		[Description("Occurs when the mouse pointer is over a row header and a mouse button is released.")]
 		public event iGRowHdrMouseUpEventHandler RowHdrMouseUp
 		{
-			add { ez += value; }
-			remove { ez -= value; }
+			add { fRowHdrMouseUp += value; }
+			remove { fRowHdrMouseUp -= value; }
 		}
 
 		[Category("Row Header Mouse")]
@@ -225,16 +225,16 @@ namespace EvteRio.Windows.iGridLib
 		{
 			// As with cells and column headers, row-header enter and leave keep separate
 			// subscribers.
-			add { fa += value; }
-			remove { fa -= value; }
+			add { fRowHdrMouseEnter += value; }
+			remove { fRowHdrMouseEnter -= value; }
 		}
 
 		[Category("Row Header Mouse")]
 		[Description("Occurs when the mouse pointer leaves a row header.")]
 		public event iGRowHdrMouseEnterLeaveEventHandler RowHdrMouseLeave
 		{
-			add { fb += value; }
-			remove { fb -= value; }
+			add { fRowHdrMouseLeave += value; }
+			remove { fRowHdrMouseLeave -= value; }
 		}
 
 		[Category("Row Header Action")]
@@ -243,16 +243,16 @@ namespace EvteRio.Windows.iGridLib
 		{
 			// Row-header click and double-click have separate handler types and separate
 			// subscribers.
-			add { fc += value; }
-			remove { fc -= value; }
+			add { fRowHdrDoubleClick += value; }
+			remove { fRowHdrDoubleClick -= value; }
 		}
 
 		[Category("Row Header Action")]
 		[Description("Occurs when a row header is clicked.")]
 		public event iGRowHdrClickEventHandler RowHdrClick
 		{
-			add { fd += value; }
-			remove { fd -= value; }
+			add { fRowHdrClick += value; }
+			remove { fRowHdrClick -= value; }
 		}
 		#endregion
 	}

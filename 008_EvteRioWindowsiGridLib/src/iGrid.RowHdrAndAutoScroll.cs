@@ -537,8 +537,8 @@ namespace EvteRio.Windows.iGridLib
 			/// </summary>
 			protected virtual void OnRowHdrDoubleClick(iGRowHdrDoubleClickEventArgs e)
 			{
-				if (fc != null)
-					fc(this, e);
+				if (fRowHdrDoubleClick != null)
+					fRowHdrDoubleClick(this, e);
 			}
 
 			/// <summary>
@@ -546,8 +546,8 @@ namespace EvteRio.Windows.iGridLib
 			/// </summary>
 			protected virtual void OnRowHdrMouseDown(iGRowHdrMouseDownEventArgs e)
 			{
-				if (ey != null)
-					ey(this, e);
+				if (fRowHdrMouseDown != null)
+					fRowHdrMouseDown(this, e);
 			}
 
 			/// <summary>
@@ -555,8 +555,8 @@ namespace EvteRio.Windows.iGridLib
 			/// </summary>
 			protected virtual void OnRowHdrMouseUp(iGRowHdrMouseUpEventArgs e)
 			{
-				if (ez != null)
-					ez(this, e);
+				if (fRowHdrMouseUp != null)
+					fRowHdrMouseUp(this, e);
 			}
 
 			/// <summary>
@@ -564,8 +564,8 @@ namespace EvteRio.Windows.iGridLib
 			/// </summary>
 			protected virtual void OnRowHdrMouseEnter(iGRowHdrMouseEnterLeaveEventArgs e)
 			{
-				if (fa != null)
-					fa(this, e);
+				if (fRowHdrMouseEnter != null)
+					fRowHdrMouseEnter(this, e);
 			}
 
 			/// <summary>
@@ -573,8 +573,8 @@ namespace EvteRio.Windows.iGridLib
 			/// </summary>
 			protected virtual void OnRowHdrMouseLeave(iGRowHdrMouseEnterLeaveEventArgs e)
 			{
-				if (fb != null)
-					fb(this, e);
+				if (fRowHdrMouseLeave != null)
+					fRowHdrMouseLeave(this, e);
 			}
 
 			/// <summary>
@@ -591,8 +591,8 @@ namespace EvteRio.Windows.iGridLib
 			/// </summary>
 			protected virtual void OnRowHdrClick(iGRowHdrClickEventArgs e)
 			{
-				if (fd != null)
-					fd(this, e);
+				if (fRowHdrClick != null)
+					fRowHdrClick(this, e);
 			}
 			#endregion RowHdr Action Events
 

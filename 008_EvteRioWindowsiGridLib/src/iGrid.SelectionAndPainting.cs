@@ -24,9 +24,9 @@ namespace EvteRio.Windows.iGridLib
         [Category("Selection"), Description("Occurs when selection with mouse pressed move is started.")]
         public event iGSelectionStartEndChangeEventHandler	SelectionStartChange
         {
-            // Subscriptions are stored in the dh delegate field.
-            add { dh += value; }
-            remove { dh -= value; }
+            // Subscriptions are stored in the fSelectionStartChange delegate field.
+            add { fSelectionStartChange += value; }
+            remove { fSelectionStartChange -= value; }
         }
         /// <summary>
         /// Occurs while the selection is changing with mouse pressed move.
@@ -34,9 +34,9 @@ namespace EvteRio.Windows.iGridLib
         [Category("Selection"), Description("Occurs while the selection is changing with mouse pressed move.")]
         public event iGSelectionChangingEventHandler SelectionChanging
         {
-            // Subscriptions are stored in the di delegate field.
-            add { di += value; }
-            remove { di -= value; }
+            // Subscriptions are stored in the fSelectionChanging delegate field.
+            add { fSelectionChanging += value; }
+            remove { fSelectionChanging -= value; }
         }
         /// <summary>
         /// Occurs when the selection has been changed with mouse pressed move.
@@ -44,9 +44,9 @@ namespace EvteRio.Windows.iGridLib
         [Category("Selection"), Description("Occurs when the selection has been changed with mouse pressed move.")]
         public event iGSelectionStartEndChangeEventHandler	SelectionEndChange
         {
-            // Subscriptions are stored in the dj delegate field.
-            add { dj += value; }
-            remove { dj -= value; }
+            // Subscriptions are stored in the fSelectionEndChange delegate field.
+            add { fSelectionEndChange += value; }
+            remove { fSelectionEndChange -= value; }
         }
         /// <summary>
         /// Occurs when the current cell is changed.
@@ -54,9 +54,9 @@ namespace EvteRio.Windows.iGridLib
         [Category("Selection"), Description("Occurs when the current cell is changed.")]
         public event System.EventHandler CurCellChanged
         {
-            // Subscriptions are stored in the dk delegate field.
-            add { dk += value; }
-            remove { dk -= value; }
+            // Subscriptions are stored in the fCurCellChanged delegate field.
+            add { fCurCellChanged += value; }
+            remove { fCurCellChanged -= value; }
         }
         /// <summary>
         /// Occurs when the current cell is about to be changed by the user.
@@ -64,9 +64,9 @@ namespace EvteRio.Windows.iGridLib
         [Category("Selection"), Description("Occurs when the current cell is about to be changed by the user.")]
         public event iGCurCellChangeRequestEventHandler CurCellChangeRequest
         {
-            // Subscriptions are stored in the dl delegate field.
-            add { dl += value; }
-            remove { dl -= value; }
+            // Subscriptions are stored in the fCurCellChangeRequest delegate field.
+            add { fCurCellChangeRequest += value; }
+            remove { fCurCellChangeRequest -= value; }
         }
         /// <summary>
         /// Occurs when the current row is changed.
@@ -74,9 +74,9 @@ namespace EvteRio.Windows.iGridLib
         [Category("Selection"), Description("Occurs when the current row is changed.")]
         public event System.EventHandler CurRowChanged
         {
-            // Subscriptions are stored in the dm delegate field.
-            add { dm += value; }
-            remove { dm -= value; }
+            // Subscriptions are stored in the fCurRowChanged delegate field.
+            add { fCurRowChanged += value; }
+            remove { fCurRowChanged -= value; }
         }
         /// <summary>
         /// Occurs when the current row is about to be changed by the user.
@@ -84,9 +84,9 @@ namespace EvteRio.Windows.iGridLib
         [Category("Selection"), Description("Occurs when the current row is about to be changed by the user.")]
         public event iGCurRowChangeRequestEventHandler CurRowChangeRequest
         {
-            // Subscriptions are stored in the dn delegate field.
-            add { dn += value; }
-            remove { dn -= value; }
+            // Subscriptions are stored in the fCurRowChangeRequest delegate field.
+            add { fCurRowChangeRequest += value; }
+            remove { fCurRowChangeRequest -= value; }
         }
         /// <summary>
         /// Occurs when the selection is changed.
@@ -94,9 +94,9 @@ namespace EvteRio.Windows.iGridLib
         [Category("Selection"), Description("Occurs when the selection is changed.")]
         public event System.EventHandler SelectionChanged
         {
-            // Subscriptions are stored in the dp delegate field.
-            add { dp += value; }
-            remove { dp -= value; }
+            // Subscriptions are stored in the fSelectionChanged delegate field.
+            add { fSelectionChanged += value; }
+            remove { fSelectionChanged -= value; }
         }
         #endregion //Events
 

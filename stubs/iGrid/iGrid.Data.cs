@@ -66,37 +66,37 @@ namespace EvteRio.Windows.iGridLib
 		#endregion
 
 		#region Events (backing fields of the fragments' events, and the field events they raise)
-		private iGSelectionStartEndChangeEventHandler dh, dj;
-		private iGSelectionChangingEventHandler di;
-		private EventHandler dk, dm, dp;
-		private iGCurCellChangeRequestEventHandler dl;
-		private iGCurRowChangeRequestEventHandler dn;
-		private iGAdjustTreeButtonLocationEventHandler ae;
-		private EventHandler af, ag, ah, ai, al, am;
-		private iGScrollEventHandler aj, ak;
-		private iGScrollBarCustomButtonDrawEventHandler an, ao;
-		private iGScrollBarCustomButtonMouseDownUpEventHandler ap, aq;
-		private iGScrollBarCustomButtonMouseEnterLeaveEventHandler ar, at;
-		private iGColHdrMouseDownEventHandler ee;
-		private iGColHdrMouseUpEventHandler ef;
-		private iGColHdrMouseEnterLeaveEventHandler eg, eh;
-		private iGColHdrMouseMoveEventHandler ei;
-		private iGColDividerDoubleClickEventHandler ej;
-		private iGColWidthEventHandler ek, el, em;
-		private iGColHdrStartDragEventHandler en;
-		private iGColHdrEndDragEventHandler eo, ep;
-		private iGCellMouseDownEventHandler eq;
-		private iGCellMouseUpEventHandler er;
-		private iGCellMouseEnterLeaveEventHandler es, et;
-		private iGCellDoubleClickEventHandler eu;
-		private iGCellClickEventHandler ev;
-		private iGCellMouseMoveEventHandler ew;
-		private iGEllipsisButtonClickEventHandler ex;
-		private iGRowHdrMouseDownEventHandler ey;
-		private iGRowHdrMouseUpEventHandler ez;
-		private iGRowHdrMouseEnterLeaveEventHandler fa, fb;
-		private iGRowHdrDoubleClickEventHandler fc;
-		private iGRowHdrClickEventHandler fd;
+		private iGSelectionStartEndChangeEventHandler fSelectionStartChange, fSelectionEndChange;
+		private iGSelectionChangingEventHandler fSelectionChanging;
+		private EventHandler fCurCellChanged, fCurRowChanged, fSelectionChanged;
+		private iGCurCellChangeRequestEventHandler fCurCellChangeRequest;
+		private iGCurRowChangeRequestEventHandler fCurRowChangeRequest;
+		private iGAdjustTreeButtonLocationEventHandler fAdjustTreeButtonLocation;
+		private EventHandler fVScrollBarWidthChanged, fHScrollBarHeightChanged, fVScrollBarVisibleChanged, fHScrollBarVisibleChanged, fVScrollBarValueChanged, fHScrollBarValueChanged;
+		private iGScrollEventHandler fVScrollBarScroll, fHScrollBarScroll;
+		private iGScrollBarCustomButtonDrawEventHandler fVScrollBarCustomButtonDrawForeground, fVScrollBarCustomButtonDrawBackground;
+		private iGScrollBarCustomButtonMouseDownUpEventHandler fVScrollBarCustomButtonMouseDown, fVScrollBarCustomButtonMouseUp;
+		private iGScrollBarCustomButtonMouseEnterLeaveEventHandler fVScrollBarCustomButtonMouseEnter, fVScrollBarCustomButtonMouseLeave;
+		private iGColHdrMouseDownEventHandler fColHdrMouseDown;
+		private iGColHdrMouseUpEventHandler fColHdrMouseUp;
+		private iGColHdrMouseEnterLeaveEventHandler fColHdrMouseEnter, fColHdrMouseLeave;
+		private iGColHdrMouseMoveEventHandler fColHdrMouseMove;
+		private iGColDividerDoubleClickEventHandler fColDividerDoubleClick;
+		private iGColWidthEventHandler fColWidthStartChange, fColWidthEndChange, fColWidthChanging;
+		private iGColHdrStartDragEventHandler fColHdrStartDrag;
+		private iGColHdrEndDragEventHandler fColHdrEndDrag, fColHdrDragging;
+		private iGCellMouseDownEventHandler fCellMouseDown;
+		private iGCellMouseUpEventHandler fCellMouseUp;
+		private iGCellMouseEnterLeaveEventHandler fCellMouseEnter, fCellMouseLeave;
+		private iGCellDoubleClickEventHandler fCellDoubleClick;
+		private iGCellClickEventHandler fCellClick;
+		private iGCellMouseMoveEventHandler fCellMouseMove;
+		private iGEllipsisButtonClickEventHandler fCellEllipsisButtonClick;
+		private iGRowHdrMouseDownEventHandler fRowHdrMouseDown;
+		private iGRowHdrMouseUpEventHandler fRowHdrMouseUp;
+		private iGRowHdrMouseEnterLeaveEventHandler fRowHdrMouseEnter, fRowHdrMouseLeave;
+		private iGRowHdrDoubleClickEventHandler fRowHdrDoubleClick;
+		private iGRowHdrClickEventHandler fRowHdrClick;
 		private iGRowHeightEventHandler fRowHeightStartChange, fRowHeightChanging, fRowHeightEndChange;
 
 		public event iGRowHdrMouseMoveEventHandler RowHdrMouseMove;
@@ -429,7 +429,7 @@ namespace EvteRio.Windows.iGridLib
 				if (selected) fSelectedRows.Add(row); else fSelectedRows.Remove(row);
 			}
 			InvalidateAsync();
-			dp?.Invoke(this, EventArgs.Empty);
+			fSelectionChanged?.Invoke(this, EventArgs.Empty);
 		}
 		private void SelectCellInternal(iGRowData row, int colIndex, bool selected)
 		{
@@ -439,7 +439,7 @@ namespace EvteRio.Windows.iGridLib
 			if (selected) fSelectedCells.Add(new iGCell(this, row, fColDatas[colIndex]));
 			else fSelectedCells.RemoveAll(c => c.fRow == row && c.fCol.Index == colIndex);
 			Invalidate();
-			dp?.Invoke(this, EventArgs.Empty);
+			fSelectionChanged?.Invoke(this, EventArgs.Empty);
 		}
 		internal void AdjustSelectedRowsCollection() { lock (this) fSelectedRows.Sort((a, b) => a.Index.CompareTo(b.Index)); }
 		internal void AdjustSelectedCellsCollection() { lock (this) fSelectedCells.Sort((a, b) => a.RowIndex != b.RowIndex ? a.RowIndex.CompareTo(b.RowIndex) : a.fCol.Order.CompareTo(b.fCol.Order)); }
@@ -542,8 +542,8 @@ namespace EvteRio.Windows.iGridLib
 			if (old.RowIndex != fCurCell.RowIndex || old.ColIndex != fCurCell.ColIndex)
 			{
 				Invalidate();
-				dk?.Invoke(this, EventArgs.Empty);
-				if (old.RowIndex != fCurCell.RowIndex) dm?.Invoke(this, EventArgs.Empty);
+				fCurCellChanged?.Invoke(this, EventArgs.Empty);
+				if (old.RowIndex != fCurCell.RowIndex) fCurRowChanged?.Invoke(this, EventArgs.Empty);
 			}
 		}
 		private int FirstVisibleColIndex()

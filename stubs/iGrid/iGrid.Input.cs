@@ -79,15 +79,15 @@ namespace EvteRio.Windows.iGridLib
 				var r = new Rectangle(ColOrderToX(order), GetBorderSize(), fColDatas[colIndex].Width, fHeaderHeight);
 				fMouseData = new iGMouseEventsData(0, order, colIndex, 0, iGMouseArea.Header, iGControlState.Normal, r, new Point(x, y), null, false, iGElemControl.None, button);
 				fColHdrDrawnHot = new iGColHdrNavigator(0, colIndex);
-				eg?.Invoke(this, new iGColHdrEventArgs(0, colIndex - 1));
+				fColHdrMouseEnter?.Invoke(this, new iGColHdrEventArgs(0, colIndex - 1));
 				GridToolTipInitFromMouseData();
 			}
 			fMouseData.MousePos = new Point(x, y);
-			ei?.Invoke(this, new iGColHdrEventArgs(0, colIndex - 1));
+			fColHdrMouseMove?.Invoke(this, new iGColHdrEventArgs(0, colIndex - 1));
 		}
 		private void DoColHdrMouseLeaveWrapper()
 		{
-			eh?.Invoke(this, new iGColHdrEventArgs(0, fMouseData.ColIndex - 1));
+			fColHdrMouseLeave?.Invoke(this, new iGColHdrEventArgs(0, fMouseData.ColIndex - 1));
 			fColHdrDrawnHot = iGColHdrNavigator.Empty;
 			GridToolTipClear();
 			Invalidate(fMouseData.Bounds);
@@ -101,15 +101,15 @@ namespace EvteRio.Windows.iGridLib
 				LeaveMouseArea();
 				var r = new Rectangle(ColOrderToX(order), rowY, fColDatas[colIndex].Width, rowH);
 				fMouseData = new iGMouseEventsData(row, order, colIndex, 0, iGMouseArea.Cells, iGControlState.Normal, r, new Point(x, y), null, false, iGElemControl.None, button);
-				es?.Invoke(this, new iGCellEventArgs(row, colIndex - 1));
+				fCellMouseEnter?.Invoke(this, new iGCellEventArgs(row, colIndex - 1));
 				GridToolTipInitFromMouseData();
 			}
 			fMouseData.MousePos = new Point(x, y);
-			ew?.Invoke(this, new iGCellEventArgs(row, colIndex - 1));
+			fCellMouseMove?.Invoke(this, new iGCellEventArgs(row, colIndex - 1));
 		}
 		private void DoCellMouseLeaveWrapper()
 		{
-			et?.Invoke(this, new iGCellEventArgs(fMouseData.RowIndex, fMouseData.ColIndex - 1));
+			fCellMouseLeave?.Invoke(this, new iGCellEventArgs(fMouseData.RowIndex, fMouseData.ColIndex - 1));
 			GridToolTipClear();
 		}
 
@@ -159,7 +159,7 @@ namespace EvteRio.Windows.iGridLib
 			if (fSelectionMode == iGSelectionMode.One) return false;
 			fPressedSelection = new object();
 			fMouseData.Area = iGMouseArea.Cells;
-			dh?.Invoke(this, EventArgs.Empty);
+			fSelectionStartChange?.Invoke(this, EventArgs.Empty);
 			ProcessCellMouseMovePressed(x, y);
 			return true;
 		}
@@ -169,10 +169,10 @@ namespace EvteRio.Windows.iGridLib
 			if (fMouseData.Button != MouseButtons.Left || fSelectionMode == iGSelectionMode.One) return;
 			if (!GetCellAtPointForMousePressedSelection(x, y, fMouseData.RowIndex, fMouseData.ColOrder, out int row, out int col, out Rectangle b)) return;
 			if (fCurCell.RowIndex == row && (fRowMode || fCurCell.ColIndex == col)) return;
-			if (fPressedSelection == null) { fPressedSelection = new object(); dh?.Invoke(this, EventArgs.Empty); }
+			if (fPressedSelection == null) { fPressedSelection = new object(); fSelectionStartChange?.Invoke(this, EventArgs.Empty); }
 			SetCurCellInternal(row, fRowMode ? fCurCell.ColIndex : col, false);
 			SelectCur(true);
-			di?.Invoke(this, EventArgs.Empty);
+			fSelectionChanging?.Invoke(this, EventArgs.Empty);
 		}
 		#endregion
 
@@ -208,7 +208,7 @@ namespace EvteRio.Windows.iGridLib
 						fMouseData.State = iGControlState.Pressed;
 						fMouseData.Button = e.Button;
 						var he = new iGColHdrMouseDownEventArgs(0, fMouseData.ColIndex - 1, e.Button, ModifierKeys);
-						ee?.Invoke(this, he);
+						fColHdrMouseDown?.Invoke(this, he);
 						Invalidate(fMouseData.Bounds);
 						break;
 					case iGMouseArea.Cells:
@@ -216,7 +216,7 @@ namespace EvteRio.Windows.iGridLib
 						fMouseData.Button = e.Button;
 						fMouseData.MousePosWhenPressed = e.Location;
 						var ce = new iGCellMouseDownEventArgs(fMouseData.RowIndex, fMouseData.ColIndex - 1, e.Button, fMouseData.Bounds, e.Location, ModifierKeys);
-						eq?.Invoke(this, ce);
+						fCellMouseDown?.Invoke(this, ce);
 						if (ce.DoDefault && !fMouseData.IsEmpty && (e.Button == MouseButtons.Left || !IsSelected(fMouseData.RowIndex, fMouseData.ColIndex)))
 							ChangeSelectionOnClick(fMouseData.RowIndex, fMouseData.ColIndex, ModifierKeys);
 						break;
@@ -243,7 +243,7 @@ namespace EvteRio.Windows.iGridLib
 					case iGMouseArea.Header:
 						{
 							var md = fMouseData;
-							ef?.Invoke(this, new iGColHdrMouseDownEventArgs(0, md.ColIndex - 1, e.Button, ModifierKeys));
+							fColHdrMouseUp?.Invoke(this, new iGColHdrMouseDownEventArgs(0, md.ColIndex - 1, e.Button, ModifierKeys));
 							fMouseData.State = iGControlState.Normal;
 							Invalidate(md.Bounds);
 							if (md.State == iGControlState.Pressed && e.Button == MouseButtons.Left && md.Bounds.Contains(e.Location))
@@ -257,11 +257,11 @@ namespace EvteRio.Windows.iGridLib
 					case iGMouseArea.Cells:
 						{
 							var md = fMouseData;
-							if (StopAnyMouseAction(true)) dj?.Invoke(this, EventArgs.Empty);
+							if (StopAnyMouseAction(true)) fSelectionEndChange?.Invoke(this, EventArgs.Empty);
 							fMouseData.State = iGControlState.Normal;
-							er?.Invoke(this, new iGCellMouseDownEventArgs(md.RowIndex, md.ColIndex - 1, e.Button, md.Bounds, e.Location, ModifierKeys));
+							fCellMouseUp?.Invoke(this, new iGCellMouseDownEventArgs(md.RowIndex, md.ColIndex - 1, e.Button, md.Bounds, e.Location, ModifierKeys));
 							if (md.State == iGControlState.Pressed && md.Bounds.Contains(e.Location))
-								ev?.Invoke(this, new iGCellClickEventArgs(md.RowIndex, md.ColIndex - 1, e.Button, ModifierKeys));
+								fCellClick?.Invoke(this, new iGCellClickEventArgs(md.RowIndex, md.ColIndex - 1, e.Button, ModifierKeys));
 							break;
 						}
 				}
@@ -278,7 +278,7 @@ namespace EvteRio.Windows.iGridLib
 					case iGMouseArea.RowHdr: ProcessRowHdrDoubleClick(); break;
 					case iGMouseArea.ResizeRow: ProcessRowResizeAreaDoubleClick(); break;
 					case iGMouseArea.Header: ColHdrDoubleClick?.Invoke(this, new iGColHdrEventArgs(0, fMouseData.ColIndex - 1)); break;
-					case iGMouseArea.Cells: eu?.Invoke(this, new iGCellEventArgs(fMouseData.RowIndex, fMouseData.ColIndex - 1)); break;
+					case iGMouseArea.Cells: fCellDoubleClick?.Invoke(this, new iGCellEventArgs(fMouseData.RowIndex, fMouseData.ColIndex - 1)); break;
 				}
 				base.OnDoubleClick(e);
 			}

@@ -41,10 +41,10 @@ namespace EvteRio.Windows.iGridLib
 			fHScrollBar = new iGHScrollBar { Visible = false, TabStop = false };
 			fVScrollBar.SetDefaultWidth();
 			fHScrollBar.SetDefaultHeight();
-			fVScrollBar.ValueChanged += (s, e) => { NullFirstVisibleOnScreenRow(); Invalidate(); al?.Invoke(this, e); };
-			fHScrollBar.ValueChanged += (s, e) => { Invalidate(); am?.Invoke(this, e); };
-			fVScrollBar.Scroll += (s, e) => aj?.Invoke(this, e);
-			fHScrollBar.Scroll += (s, e) => ak?.Invoke(this, e);
+			fVScrollBar.ValueChanged += (s, e) => { NullFirstVisibleOnScreenRow(); Invalidate(); fVScrollBarValueChanged?.Invoke(this, e); };
+			fHScrollBar.ValueChanged += (s, e) => { Invalidate(); fHScrollBarValueChanged?.Invoke(this, e); };
+			fVScrollBar.Scroll += (s, e) => fVScrollBarScroll?.Invoke(this, e);
+			fHScrollBar.Scroll += (s, e) => fHScrollBarScroll?.Invoke(this, e);
 			Controls.Add(fVScrollBar);
 			Controls.Add(fHScrollBar);
 		}
@@ -247,8 +247,8 @@ namespace EvteRio.Windows.iGridLib
 				if (h && !v) v = fTotalRowsHeight > areaH - fHScrollBar.Height;
 				areaW -= v ? fVScrollBar.Width : 0;
 				areaH -= h ? fHScrollBar.Height : 0;
-				SetScrollRange(fVScrollBar, v, fTotalRowsHeight, areaH, fDefaultRow.Height, ah);
-				SetScrollRange(fHScrollBar, h, width, areaW, 16, ai);
+				SetScrollRange(fVScrollBar, v, fTotalRowsHeight, areaH, fDefaultRow.Height, fVScrollBarVisibleChanged);
+				SetScrollRange(fHScrollBar, h, width, areaW, 16, fHScrollBarVisibleChanged);
 				LayoutVScrollBar(b, h);
 				LayoutHScrollBar(b, v);
 				if (fAutoResizeCols) DoAutoResizeCols(0, 0, false, true);
@@ -274,8 +274,8 @@ namespace EvteRio.Windows.iGridLib
 			fHScrollBar.Bounds = new Rectangle(borderSize, ClientSize.Height - borderSize - fHScrollBar.Height,
 				Math.Max(0, ClientSize.Width - 2 * borderSize - (vScrollBarVisible ? fVScrollBar.Width : 0)), fHScrollBar.Height);
 		}
-		private void OnVScrollBarWidthChanged(EventArgs e) { af?.Invoke(this, e); }
-		private void OnHScrollBarHeightChanged(EventArgs e) { ag?.Invoke(this, e); }
+		private void OnVScrollBarWidthChanged(EventArgs e) { fVScrollBarWidthChanged?.Invoke(this, e); }
+		private void OnHScrollBarHeightChanged(EventArgs e) { fHScrollBarHeightChanged?.Invoke(this, e); }
 		private bool IsPointOverHScrollBar(int x, int y) { return fHScrollBar.Visible && fHScrollBar.Bounds.Contains(x, y); }
 		private bool IsPointOverVScrollBar(int x, int y) { return fVScrollBar.Visible && fVScrollBar.Bounds.Contains(x, y); }
 		private bool IsDrawSizeBox() { return fVScrollBar.Visible && fHScrollBar.Visible; }
