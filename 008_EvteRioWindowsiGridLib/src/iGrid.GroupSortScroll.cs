@@ -192,7 +192,7 @@ namespace EvteRio.Windows.iGridLib
         // Signed change in the frozen row count. A positive value means rows moved into the frozen
         // area and a negative value means rows left it. The scroll position is corrected by the
         // heights of exactly those rows.
-        int num1 = value - this.fFrozenRowCount;
+        int delta = value - this.fFrozenRowCount;
         this.fFrozenRowCount = value;
         if (this.fRedraw && this.IsScrollableVert())
         {
@@ -203,19 +203,19 @@ namespace EvteRio.Windows.iGridLib
             this.NullFirstVisibleOnScreenRow();
             this.NullVScrollBar();
           }
-          else if (num1 > 0)
+          else if (delta > 0)
           {
-            // The newly frozen rows are the last num1 rows below the new count. Only visible rows
+            // The newly frozen rows are the last delta rows below the new count. Only visible rows
             // in expanded parents are counted. For example, going from 2 to 4 frozen rows with
             // rows 3 and 2 at 20 pixels each adds 40 to the first-visible Y.
             int rowIndex = this.fFrozenRowCount - 1;
-            while (num1 > 0)
+            while (delta > 0)
             {
               iGRowData rowDataInternal = this.GetRowDataInternal(rowIndex);
               if (this.IsRowVisible(rowDataInternal.Visible, rowDataInternal.ParentExpanded))
                 this.fFirstVisibleOnScreenRowY += rowDataInternal.Height;
               --rowIndex;
-              --num1;
+              --delta;
             }
             // The scroll bar value stays put while the first-visible Y has grown, so the
             // difference tells the helper how far forward to move the first visible row.
@@ -223,17 +223,17 @@ namespace EvteRio.Windows.iGridLib
           }
           else
           {
-            // Rows that left the frozen area start at the new count and run upward through num1
+            // Rows that left the frozen area start at the new count and run upward through delta
             // rows. Their visible heights are taken back off the first-visible Y.
-            int num2 = num1;
+            int remaining = delta;
             int rowIndex = this.fFrozenRowCount;
-            while (num2 < 0)
+            while (remaining < 0)
             {
               iGRowData rowDataInternal = this.GetRowDataInternal(rowIndex);
               if (this.IsRowVisible(rowDataInternal.Visible, rowDataInternal.ParentExpanded))
                 this.fFirstVisibleOnScreenRowY -= rowDataInternal.Height;
               ++rowIndex;
-              ++num2;
+              ++remaining;
             }
             // Same correction in the other direction. Here the first-visible Y has shrunk, so the
             // first visible row must move back.
@@ -243,22 +243,22 @@ namespace EvteRio.Windows.iGridLib
         // In stay sorted mode with unsorted frozen rows, rows that have just been unfrozen may be
         // out of order. They are re-placed by the sort rules. This is skipped when no rows exist
         // beyond the frozen area.
-        if (num1 < 0 && this.fStaySorted && (!this.fSortFrozenRows && this.fRowCount > this.fFrozenRowCount))
+        if (delta < 0 && this.fStaySorted && (!this.fSortFrozenRows && this.fRowCount > this.fFrozenRowCount))
         {
           iGCellData[] cells = new iGCellData[this.fColCount];
           // Starts at the old last frozen row and walks down to the new count. For example, going
           // from 5 to 2 frozen rows visits rows 4, 3 and 2. Working from the bottom keeps the
           // indexes of the rows still to be visited unchanged while each row is moved.
-          for (int rowIndex1 = this.fFrozenRowCount - num1 - 1; rowIndex1 >= this.fFrozenRowCount; --rowIndex1)
+          for (int rowIndex = this.fFrozenRowCount - delta - 1; rowIndex >= this.fFrozenRowCount; --rowIndex)
           {
-            this.GetRowCells(rowIndex1, cells);
-            iGRowData rowDataInternal = this.GetRowDataInternal(rowIndex1);
+            this.GetRowCells(rowIndex, cells);
+            iGRowData rowDataInternal = this.GetRowDataInternal(rowIndex);
             // The cell values are read into the shared buffer first, because the insertion point
             // is found by comparing this row's type, style and cells with the sorted rows.
-            int rowIndex2 = this.GetRowBeforeToInsert(rowDataInternal.Type, rowDataInternal.CellStyle, cells, rowIndex1, rowIndex1 + 1, false);
+            int insertIndex = this.GetRowBeforeToInsert(rowDataInternal.Type, rowDataInternal.CellStyle, cells, rowIndex, rowIndex + 1, false);
             // The row is moved to the slot before the returned insertion index, so one is
             // subtracted.
-            this.MoveRowsInternal(rowIndex1, 1, rowIndex2 - 1, false);
+            this.MoveRowsInternal(rowIndex, 1, insertIndex - 1, false);
           }
         }
         // Scroll bars and painting are refreshed after any reordering so they reflect the final
@@ -284,19 +284,19 @@ namespace EvteRio.Windows.iGridLib
           throw new ArgumentOutOfRangeException();
         // Translates the public count into the stored form by adding the same extra column that
         // the getter subtracts.
-        int num = value + 1;
-        if (this.fFrozenColCount == num)
+        int storedCount = value + 1;
+        if (this.fFrozenColCount == storedCount)
           return;
         // A frozen boundary may not cut through spanned columns. The columns on either side of the
         // new boundary, taken in display order, must be separable. The check is skipped when the
         // boundary is at either end.
-        if (num < this.fColCount && num > 0 && !this.CanSeparateCols(this.fColsMap[num - 1], this.fColsMap[num], (iGSpanCols) null))
+        if (storedCount < this.fColCount && storedCount > 0 && !this.CanSeparateCols(this.fColsMap[storedCount - 1], this.fColsMap[storedCount], null))
           throw new ArgumentException("Invalid span cols value");
-        this.fFrozenColCount = num;
+        this.fFrozenColCount = storedCount;
         // Row text may not start inside the frozen columns. Its start is pushed to the boundary
         // when it falls before it.
-        if (this.fRowTextStartColNear < num)
-          this.fRowTextStartColNear = num;
+        if (this.fRowTextStartColNear < storedCount)
+          this.fRowTextStartColNear = storedCount;
         if (!this.fRedraw)
           return;
         this.AdjustScrollBars();
@@ -370,12 +370,12 @@ namespace EvteRio.Windows.iGridLib
           iGCellData[] cells = new iGCellData[this.fColCount];
           // Bottom-up order keeps the indexes of the not-yet-processed frozen rows valid while
           // rows are moved below them.
-          for (int rowIndex1 = this.fFrozenRowCount - 1; rowIndex1 >= 0; --rowIndex1)
+          for (int rowIndex = this.fFrozenRowCount - 1; rowIndex >= 0; --rowIndex)
           {
-            this.GetRowCells(rowIndex1, cells);
-            iGRowData rowDataInternal = this.GetRowDataInternal(rowIndex1);
-            int rowIndex2 = this.GetRowBeforeToInsert(rowDataInternal.Type, rowDataInternal.CellStyle, cells, rowIndex1, rowIndex1 + 1, false);
-            this.MoveRowsInternal(rowIndex1, 1, rowIndex2 - 1, false);
+            this.GetRowCells(rowIndex, cells);
+            iGRowData rowDataInternal = this.GetRowDataInternal(rowIndex);
+            int insertIndex = this.GetRowBeforeToInsert(rowDataInternal.Type, rowDataInternal.CellStyle, cells, rowIndex, rowIndex + 1, false);
+            this.MoveRowsInternal(rowIndex, 1, insertIndex - 1, false);
           }
           if (!this.fRedraw)
             return;
@@ -396,31 +396,31 @@ namespace EvteRio.Windows.iGridLib
       get
       {
         if (!this.IsTreeColSpecified())
-          return (iGCol) null;
+          return null;
         return new iGCol(this, this.fTreeColIndex);
       }
       set
       {
-        int num;
+        int colIndex;
         // A null column is stored as index -1, which means no tree column.
         if (value == null)
         {
-          num = -1;
+          colIndex = -1;
         }
         else
         {
-          num = value.fIndex;
+          colIndex = value.fIndex;
           // Extra columns are rejected. Only normal columns may hold the tree.
-          if (this.IsExtraCol(num))
+          if (this.IsExtraCol(colIndex))
             throw new ArgumentException("Only the normal columns can contain the tree");
         }
-        if (this.fTreeColIndex == num)
+        if (this.fTreeColIndex == colIndex)
           return;
         // A tree column cannot be set while group rows exist. Clearing it with null is always
         // allowed.
-        if (num != -1 && this.GetGroupRowCount() > 0)
+        if (colIndex != -1 && this.GetGroupRowCount() > 0)
           throw new Exception("Group row count is greater than zero");
-        this.fTreeColIndex = num;
+        this.fTreeColIndex = colIndex;
         if (!this.fRedraw)
           return;
         this.Invalidate();
