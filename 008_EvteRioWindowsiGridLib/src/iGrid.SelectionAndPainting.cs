@@ -696,7 +696,7 @@ namespace EvteRio.Windows.iGridLib
             width = wholeArea.Width - 2 * borderSize;
             height = wholeArea.Height - 2 * borderSize;
 
-            bool isWheelRightToLeft = RightToLeft == RightToLeft.Yes;
+            bool isRightToLeft = RightToLeft == RightToLeft.Yes;
 
             if (fRedraw)
             {
@@ -707,14 +707,13 @@ namespace EvteRio.Windows.iGridLib
                 height -= headerWithGroupBoxHeight;
 
                 DrawCellsAndRowHdrs(e.Graphics, x, y, width, height,
-                    e.ClipRectangle, isWheelRightToLeft);
+                    e.ClipRectangle, isRightToLeft);
 
                 //if the control is there only for a design, 
                 //and no collections are specify (in order to control size, ...)
                 if (this.DesignMode && fRowCount == 0)
                 {
-                    Rectangle bounds = GetCellsAreaBounds();
-                    RectangleF fbounds = (RectangleF)bounds;
+                    RectangleF fbounds = GetCellsAreaBounds();
                     fbounds.Inflate(-3, -3);
                     e.Graphics.DrawString(this.Name, this.Font, SystemBrushes.WindowText, fbounds);
                 }
@@ -724,7 +723,7 @@ namespace EvteRio.Windows.iGridLib
             }
 
             DrawHeader(e.Graphics, x, y, width, height,
-                e.ClipRectangle, isWheelRightToLeft);
+                e.ClipRectangle, isRightToLeft);
 
             DrawBorder( e.Graphics, wholeArea.X, wholeArea.Y, wholeArea.Width, wholeArea.Height );
             DrawScrollBars(e.Graphics);
@@ -858,9 +857,9 @@ namespace EvteRio.Windows.iGridLib
         {
             int x0;
             int y0;
-            int offset = Math.Min(bounds.Width, bounds.Height);
-            offset -= 8;
-            if (offset <= 0)
+            int size = Math.Min(bounds.Width, bounds.Height);
+            size -= 8;
+            if (size <= 0)
                 return;
             using (Pen pen = new Pen(color))
             {
@@ -870,27 +869,27 @@ namespace EvteRio.Windows.iGridLib
                 {
                     // For sizes 1 to 6 there is no room for four squares, so one square of the
                     // full size is drawn instead.
-                    if (offset < 7)
+                    if (size < 7)
                     {
-                        x0 = bounds.X + (bounds.Width - offset) / 2;
-                        y0 = bounds.Y + (bounds.Height - offset) / 2;
-                        g.DrawRectangle(pen, x0, y0, offset - 1, offset - 1);
+                        x0 = bounds.X + (bounds.Width - size) / 2;
+                        y0 = bounds.Y + (bounds.Height - size) / 2;
+                        g.DrawRectangle(pen, x0, y0, size - 1, size - 1);
                         // A square needs at least 3 pixels to have any interior left inside its
                         // 1-pixel outline, so smaller squares are never filled.
-                        if (offset > 2 && action == iGActions.SelectAllCells)
-                            g.FillRectangle(brush, x0 + 1, y0 + 1, offset - 2, offset - 2);
+                        if (size > 2 && action == iGActions.SelectAllCells)
+                            g.FillRectangle(brush, x0 + 1, y0 + 1, size - 2, size - 2);
 
                         return;
                     }
                     // Rounds the size down to 5 plus an even number, so the two squares and the
                     // gap between them fit exactly. For example, 8 becomes 5 + 2 * 1 = 7 and 10
                     // becomes 9.
-                    offset = 5 + 2 * ((offset - 5) / 2);
-                    x0 = bounds.X + (bounds.Width - offset) / 2;
-                    y0 = bounds.Y + (bounds.Height - offset) / 2;
+                    size = 5 + 2 * ((size - 5) / 2);
+                    x0 = bounds.X + (bounds.Width - size) / 2;
+                    y0 = bounds.Y + (bounds.Height - size) / 2;
                     // Side of each square. For example, a size of 7 gives (7 - 5) / 2 + 2 = 3, so
                     // the second square starts at x0 + 4 and ends at x0 + 6.
-                    int step = (offset - 5) / 2 + 2;
+                    int step = (size - 5) / 2 + 2;
 
                     if (step <= 0)
                         return;
