@@ -740,12 +740,12 @@ namespace EvteRio.Windows.iGridLib
 							radius = 0;
 					}
 
-					bool IsFirst = IsRowFirstVisible(rowToResizeIndex);
+					bool isFirst = IsRowFirstVisible(rowToResizeIndex);
 
 					// The top band of a row belongs to the divider below the previous visible row,
 					// so that row is the one resized. The first visible row has no divider above
 					// it.
-					if ((!IsFirst) && (y >= rowToResizeY - radius / 2) && (y < rowToResizeY + radius / 2))
+					if ((!isFirst) && (y >= rowToResizeY - radius / 2) && (y < rowToResizeY + radius / 2))
 					{
 						rowToResizeIndex = GetPrevVisibleRow(rowToResizeIndex);
 						rowToResizeHeight = GetRowDataInternal(rowToResizeIndex).Height;
